@@ -1,0 +1,27 @@
+using System.Security;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Permissions;
+using System.Security.Principal;
+using DalroFen.Utils.Log;
+using DalroFen.Utils.Logging;
+using Microsoft.IdentityModel.Claims;
+using Microsoft.SharePoint.Administration;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+
+namespace DalroFen.Utils.MEK
+{
+    /// <summary>
+    /// Has no members, only an empty constructor.
+    /// </summary>
+    class BackupMek
+    {
+        public  BackupMek()
+        {
+            
+        }
+    }
+
+   
+}

@@ -1,0 +1,11 @@
+namespace DalroFen.Utils.XmlServices
+{
+    /// <summary>
+    /// Whether a policy entry is being added or removed.
+    /// </summary>
+    public enum ActionPolice
+    {
+        Add,
+        Remove
+    }
+}

@@ -1,0 +1,512 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Xml;
+using DalroFen.Utils;
+using DalroFen.Utils.Crypt;
+using DalroFen.Utils.Extension;
+using DalroFen.Utils.Log;
+using DalroFen.Utils.Resouces;
+using DalroFen.Utils.SecureComm;
+using DalroFen.Utils.XmlRepositories.Domains;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
+using System.Xml.Linq;
+
+namespace DalroFen
+{
+    public partial class EvraZo : IHttpModule
+    {
+        private void AuthorizeForInfoPath(SPList deslist, string name, List<AclDTO> list, bool isViewRequest)
+        {
+            var path = "/" + deslist.RootFolder.Url;
+            var requestURL = SPEncode.UrlDecodeAsUrl((HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?") != -1) ?
+                                            HttpContext.Current.Request.Url.AbsoluteUri.Substring(0, HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?")) : HttpContext.Current.Request.Url.AbsoluteUri);
+            var action = "";
+            action = GetAction(requestURL, deslist);
+            if (!string.IsNullOrEmpty(name))
+            {
+                path = path + "/" + name;
+                if (!CPAuthenticate(deslist, list, SPContext.Current.Web, isViewRequest))
+                {
+
+
+                    FileLog.WriteDebug(DebugLocation.cwsfr,
+                                   "EvraZo:CheckProtectLibraryAndPermissionUser" ,
+                                   "Access denied for " +
+                                    _currentLoginName +
+                                   " when attempting to access " + path );
+                    KMLog.Write(SPResource.ProductName, Severity.High, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    try
+                    {
+                        FileLog.WriteDebug(DebugLocation.cwsfr, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
+                        SPUtility.HandleAccessDenied(new Exception("You don’t have access rights to see this content"));
+                    }
+                    catch (ThreadAbortException)
+                    {
+                        throw;
+                    }
+                    catch (Exception exc)
+                    {
+                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:CheckProtectLibraryAndPermissionUser", exc.ToString());
+                        HttpContext.Current.Response.StatusCode = 403;
+                        HttpContext.Current.ApplicationInstance.CompleteRequest();
+                    }
+                }
+                else
+                {
+                    KMLog.Write(SPResource.ProductName, Severity.High, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                }
+            }
+        }
+
+        private string CreateRedirectAdress(string requestUrl)
+        {
+            string redirectTo = string.Empty;
+            if (requestUrl.IndexOf("Source=") > -1)
+            {
+                string urlTmp = SPEncode.UrlDecodeAsUrl(requestUrl.Substring(requestUrl.IndexOf("Source=") + 7));
+                for (int i = 0; i < 3; i++)
+                {
+                    redirectTo += urlTmp.Substring(0, urlTmp.IndexOf("/") + 1);
+                    urlTmp = urlTmp.Substring(urlTmp.IndexOf("/") + 1);
+                }
+                redirectTo = redirectTo.Substring(0, redirectTo.Length - 1);
+            }
+            else if (requestUrl.IndexOf("Using=") > -1)
+            {
+                string urlTmp = SPEncode.UrlDecodeAsUrl(requestUrl.Substring(requestUrl.IndexOf("Using=") + 6));
+                for (int i = 0; i < 3; i++)
+                {
+                    redirectTo += urlTmp.Substring(0, urlTmp.IndexOf("/") + 1);
+                    urlTmp = urlTmp.Substring(urlTmp.IndexOf("/") + 1);
+                }
+                redirectTo = redirectTo.Substring(0, redirectTo.Length - 1);
+            }
+            else
+            {
+                redirectTo = SPContext.Current.Site.Url;
+            }
+            return redirectTo;
+        }
+
+        private void ProcessCopyLocation(HttpApplication app, List<AclDTO> protectList, string sourceUrl, string[] destUrls)
+        {
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "BEGIN");
+            bool isSucess = false;
+            using (SPSite sourceSite = new SPSite(SPContext.Current.Site.ID))
+            {
+                using (SPWeb sourceWeb = sourceSite.OpenWeb(SPContext.Current.Web.ID))
+                {
+                    sourceWeb.AllowUnsafeUpdates = true;
+                    sourceWeb.Update();
+                    foreach (var des in destUrls)
+                    {
+                        string destFileName = des.Substring(des.LastIndexOf('/') + 1);
+                        string fileExtension = sourceUrl.Substring(sourceUrl.LastIndexOf("."));
+                        string sourceFolder = sourceUrl.Substring(0, sourceUrl.LastIndexOf('/'));
+                        string destFolder = des.Substring(0, des.LastIndexOf('/')).Replace(_httpMode + app.Request.Url.Authority, string.Empty);
+                        if (IsSupported(fileExtension))
+                        {
+                            var sourceList = SPContext.Current.Web.GetList(sourceFolder);
+                            if (isLibraryInList(sourceList, protectList) &&
+                               !isLibraryInList(SPContext.Current.Web.GetList(destFolder), protectList))
+                            {
+                                // authenticate permision
+                                if (CPAuthenticate(sourceList, protectList, SPContext.Current.Web, false))
+                                {
+                                    byte[] des_array = null;
+                                    try
+                                    {
+                                        des_array = ReadTheFile(SPContext.Current.Site.Url, sourceUrl);
+                                    }
+                                    catch (Exception exc)
+                                    {
+                                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                    }
+                                    if (des_array != null)
+                                    {
+                                        SPFolder folder = null;
+                                        try
+                                        {
+                                            folder = sourceWeb.GetFolder(destFolder);
+                                            if (folder.Exists && !string.IsNullOrEmpty(folder.Url))
+                                            {
+                                                try
+                                                {
+                                                    folder.Files.Add(destFileName, des_array, true);
+                                                    isSucess = true;
+                                                }
+                                                catch (Exception exc)
+                                                {
+                                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                                }
+                                            }
+                                        }
+                                        catch (Exception exc)
+                                        {
+                                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                        }
+                                    }
+                                }
+                            }
+                            else if (!isLibraryInList(SPContext.Current.Web.GetList(sourceFolder), protectList) &&
+                                     isLibraryInList(SPContext.Current.Web.GetList(destFolder), protectList))
+                            {
+                                SPFile sourceFileIn = sourceWeb.GetFile(sourceUrl);
+                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileIn.Url);
+                                sourceFileIn.OpenBinary();
+                                try
+                                {
+                                    isSucess = true;
+                                }
+                                catch (Exception exc)
+                                {
+                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                }
+                            }
+                            else
+                            {
+                                SPFile sourceFileOut = sourceWeb.GetFile(sourceUrl);
+                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
+                                SPFolder folder = null;
+                                try
+                                {
+                                    folder = sourceWeb.GetFolder(destFolder);
+                                    if (folder.Exists && !string.IsNullOrEmpty(folder.Url))
+                                    {
+                                        try
+                                        {
+                                            sourceFileOut.CopyTo(des, true);
+                                            isSucess = true;
+                                        }
+                                        catch (Exception exc)
+                                        {
+                                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                        }
+                                    }
+                                }
+                                catch (Exception exc)
+                                {
+                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                }
+                            }
+                        }
+                        else
+                        {
+                            SPFile sourceFileOut = sourceWeb.GetFile(sourceUrl);
+                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
+                            SPFolder folder = null;
+                            try
+                            {
+                                folder = sourceWeb.GetFolder(destFolder);
+                                if (folder.Exists && !string.IsNullOrEmpty(folder.Url))
+                                {
+                                    try
+                                    {
+                                        sourceFileOut.CopyTo(des, true);
+                                        isSucess = true;
+                                    }
+                                    catch (Exception exc)
+                                    {
+                                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                    }
+                                }
+                            }
+                            catch (Exception exc)
+                            {
+                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                            }
+                        }
+                        app.CompleteRequest();
+                        if (isSucess)
+                        {
+                            KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Copy \t Object: " + "From: " + _httpMode + app.Request.Url.Authority + sourceUrl + ", To: " + _httpMode + app.Request.Url.Authority + des);
+                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "Copy sucess from location '" + sourceUrl + "' to location '" + des + @"'");
+                            app.Response.Output.WriteLine("HTTP/1.1 200 OK");
+                            app.Response.Write("<script type='text/javascript'>window.frameElement.commitPopup();</script>");
+                            app.Response.Flush();
+                        }
+                        else
+                        {
+                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "Copy location failure '" + sourceUrl + "' to location '" + des + @"'");
+                            var template = Constants.CreatErrorPageCopyLocation();
+                            var errorPage = string.Format(template.ToString(), SPContext.Current.Web.Url, des, "Copy location failure!!!");
+                            if (!string.IsNullOrEmpty(errorPage))
+                            {
+                                app.Response.Output.WriteLine(errorPage);
+                            }
+                            else
+                            {
+                                app.Response.Output.WriteLine("Copy failure location '" + sourceUrl + "' to location '" + des + @"'");
+                            }
+                            app.Response.Flush();
+                        }
+                    }
+                    sourceWeb.AllowUnsafeUpdates = false;
+                    sourceWeb.Update();
+                }
+            }
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "END");
+        }
+
+        private void UpdateAllFilesDirectly(HttpApplication application, HttpRequest req)
+        {
+            var destination = req.Form["destination"];
+            FileLog.WriteDebug(DebugLocation.cwsfr, "UpdateAllFilesDirectly", "daFolderUpload->" + destination);
+            if (!string.IsNullOrEmpty(destination))
+            {
+                destination = destination.Split(',')[0].Replace(Environment.NewLine, string.Empty);
+                for (int i = req.Files.Count - 1; i >= 0; i--)
+                {
+                    HttpPostedFile postedFile = req.Files[i];
+                    var fileExtensionPart = Path.GetExtension(postedFile.FileName);
+                    var fileName = Path.GetFileName(postedFile.FileName);
+                    FileLog.WriteDebug(DebugLocation.cwsfr, "UpdateAllFilesDirectly", "fileName->" + fileName);
+                    byte[] hackBufferByte = new byte[postedFile.ContentLength];
+                    postedFile.InputStream.Read(hackBufferByte, 0, (int)postedFile.InputStream.Length);
+                    string xmlDocument = hackBufferByte.ToDefaultEncodingString();
+                    if (fileExtensionPart == ".xml" && xmlDocument.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
+                    {
+                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:WriteTheFile", "About upload infopath xml file!");
+                        PutXmlInfoPathFile(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                    }
+                    else
+                    {
+                        PutAllFileDirectly(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                    }
+                    KMLog.Write(SPResource.ProductName, Severity.Notice, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + SPContext.Current.Site.Url + destination + "/" + fileName + "\t KeyGUID: " + _keyGuid);
+                }
+                application.CompleteRequest();
+                application.Response.Output.WriteLine("HTTP/1.1 200 OK");
+            }
+        }
+
+        private void UpdateFileDirectly(HttpRequest req, Stream anInputStream)
+        {
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "anInputStream.Length = " + anInputStream.Length);
+            var hackBuffer = new byte[anInputStream.Length];
+            anInputStream.Read(hackBuffer, 0, (int)anInputStream.Length);
+            var packageString = hackBuffer.ToDefaultEncodingString();
+            if (packageString.Length > 16 && packageString.Substring(16).StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:propertyupdate"))
+            {
+                var byteLength = Int32.Parse(packageString.Substring(0, packageString.IndexOf("<")), NumberStyles.HexNumber);
+                packageString = packageString.Substring(byteLength + 32);
+            }
+            hackBuffer = packageString.ToByteArray();
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "About to upload directly to " + _httpMode + req.Url.Authority + req.RawUrl);
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", _currentLoginName + " is uploading " + req.RawUrl);
+            try
+            {
+                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "site = " + SPContext.Current.Site);
+                var daUtils = new Encryptor(EncryptionAlgorithm.AesHmac);
+                var daLibrary = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
+                var fileName = req.RawUrl.Substring(req.RawUrl.LastIndexOf('/') + 1);
+                var fileExtensionPart = fileName.Substring(fileName.LastIndexOf(".")).ToLower();
+                if (fileExtensionPart == ".xml" && packageString.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
+                {
+                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:WriteTheFile", "About upload infopath xml file!");
+                    PutXmlInfoPathFile(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                }
+                else
+                {
+                    PutAllFileDirectly(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                }
+            }
+            catch (Exception exc)
+            {
+                FileLog.WriteDebug(DebugLocation.cwsfr, exc.ToString());
+            }
+            finally
+            {
+                KMLog.Write(SPResource.ProductName, Severity.Notice, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + _httpMode + req.Url.Authority + req.RawUrl + "\t KeyGUID: " + _keyGuid);
+            }
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "Data updated.");
+            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "END");
+        }
+
+        private void PutXmlInfoPathFile(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
+        {
+            var daUtils = new Encryptor(EncryptionAlgorithm.AesHmac);
+            using (SPSite site1 = new SPSite(site.ID))
+            {
+                using (SPWeb web = site1.OpenWeb())
+                {
+                    web.AllowUnsafeUpdates = true;
+                    web.Update();
+                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
+                    SPFolder daFolder = web.GetFolder(daLibrary);
+                    SPFile fileToUpdate = null;
+                    var ivStr = RandomPassword.Generate(16);
+                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + daFolder.Files.Count + " files.");
+                    foreach (SPFile daItem in daFolder.Files)
+                    {
+                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "In da loop");
+                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
+                        if (req.RawUrl.ToLower().Contains((daItem).ToString().ToLower()))
+                        {
+                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", daItem.ToString());
+                            fileToUpdate = daItem;
+                            break;
+                        }
+                    }
+                    var xmlDoc = new XmlDocument { XmlResolver = null };
+                    xmlDoc.Load(new MemoryStream(hackBuffer));
+                    var xRoot = XDocument.Parse(xmlDoc.OuterXml);
+                    var myNamespace = (XNamespace)xRoot.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
+                    if (!CPPattern.IsProtected(xmlDoc.OuterXml))
+                    {
+                        var xx = xRoot.Root.DescendantNodes().OfType<XElement>().Where(x =>
+                        x.Name.Namespace == myNamespace
+                        && (!x.HasElements
+                        || x.HasElements && x.Descendants().First().Name.Namespace != myNamespace)
+                        ).Select(x => new
+                            {
+                                x,
+                                prefixedName = "my:" + x.Name.LocalName,
+                                realvalue = !x.HasElements ? x.Value : x.ToString()
+                            }).Distinct().ToList();
+                        var wsPath = "";
+                        var kmKeyGuid = "";
+                        if (_keyState == KeyState.Synching.ToString())
+                        {
+                            wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.SyncKey, Message = _keyGuid }));
+                            if (!string.IsNullOrEmpty(wsPath))
+                            {
+                                var str = wsPath.Split('#');
+                                kmKeyGuid = str[0];
+                                _encryptionKey = str[1].ToBase64ByteArray();
+                            }
+                        }
+                        foreach (var node in xx)
+                        {
+                            if (!string.IsNullOrEmpty(node.realvalue))
+                            {
+                                var isBool = true;
+                                var isDate = true;
+                                try
+                                {
+                                    bool.Parse(node.realvalue);
+                                }
+                                catch
+                                {
+                                    isBool = false;
+                                }
+                                try
+                                {
+                                    DateTime.Parse(node.realvalue);
+                                }
+                                catch
+                                {
+                                    isDate = false;
+                                }
+                                if (!isDate && !isBool)
+                                {
+                                    string encryptStringV1 = string.Empty;
+                                    string encodedString = string.Empty;
+                                    if (!node.x.HasElements)
+                                    {
+                                        if (_keyState == KeyState.Sync.ToString())
+                                        {
+                                            encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encodedString = new CPPattern
+                                            {
+                                                KeyGuid = _keyGuid,
+                                                IV = ivStr,
+                                                EncryptedString = encryptStringV1
+                                            }.ToString();
+                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
+                                        }
+                                        else if (_keyState == KeyState.Synching.ToString())
+                                        {
+                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            {
+                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encodedString = new CPPattern
+                                                {
+                                                    KeyGuid = kmKeyGuid,
+                                                    IV = ivStr,
+                                                    EncryptedString = encryptStringV1
+                                                }.ToString();
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
+                                            }
+                                            else
+                                            {
+                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encodedString = new CPPattern
+                                                {
+                                                    KeyGuid = _keyGuid,
+                                                    IV = ivStr,
+                                                    EncryptedString = encryptStringV1
+                                                }.ToString();
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        var pattern = string.Format("<{0}.*?>(.*?)</{0}>", node.prefixedName);
+                                        var hasSignatures = Regex.Match(xmlDoc.InnerXml, pattern).Groups[1].Value;
+                                        if (_keyState == KeyState.Sync.ToString())
+                                        {
+                                            encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encodedString = new CPPattern
+                                            {
+                                                KeyGuid = _keyGuid,
+                                                IV = ivStr,
+                                                EncryptedString = encryptStringV1
+                                            }.ToString();
+                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                        }
+                                        else if (_keyState == KeyState.Synching.ToString())
+                                        {
+                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            {
+                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encodedString = new CPPattern
+                                                {
+                                                    KeyGuid = kmKeyGuid,
+                                                    IV = ivStr,
+                                                    EncryptedString = encryptStringV1
+                                                }.ToString();
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                            }
+                                            else
+                                            {
+                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encodedString = new CPPattern
+                                                {
+                                                    KeyGuid = _keyGuid,
+                                                    IV = ivStr,
+                                                    EncryptedString = encryptStringV1
+                                                }.ToString();
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                            }
+
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    if (fileToUpdate != null)
+                    {
+                        fileToUpdate.SaveBinary(xmlDoc.OuterXml.ToUTF8ByteArray());
+                    }
+                    else
+                    {
+                        fileToUpdate = daFolder.Files.Add(fileName, xmlDoc.OuterXml.ToUTF8ByteArray(), true);
+                    }
+                    web.AllowUnsafeUpdates = false;
+                    web.Update();
+                }
+            }
+        }
+    }
+}

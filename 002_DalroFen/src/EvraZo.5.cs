@@ -1,0 +1,206 @@
+using System;
+using System.Linq;
+using System.Web;
+using System.IO;
+using Microsoft.SharePoint;
+
+using DalroFen.Utils;
+using DalroFen.Utils.Crypt;
+using DalroFen.Utils.SecureComm;
+using DalroFen.Utils.Manager;
+using DalroFen.Utils.Log;
+using DalroFen.Utils.Extension;
+using DalroFen.Utils.Serialization;
+using DalroFen.Utils.Resouces;
+
+namespace DalroFen
+{
+    public partial class EvraZo : IHttpModule
+    {
+        private void PutAllFileDirectly(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
+        {
+            // One encryptor and one key-server client are set up per call; the client is only used
+            // when the key state is SLIGHTLY_OLD.
+            Encryptor eb = new Encryptor(EncryptionAlgorithm.AesCts);
+            DalroFenClient c = new DalroFenClient(CPRegistry.KMServer, 5194);
+
+            // The site is reopened by ID so the web and folder objects are owned and disposed
+            // within this method, not borrowed from the caller's site.
+            using (SPSite osite = new SPSite(site.ID))
+            {
+                using (SPWeb web = osite.OpenWeb(daLibrary, false))
+                {
+                    // Unsafe updates have to be allowed so a GET-less module request can write to
+                    // the library; this is turned back off at the end of the method.
+                    web.AllowUnsafeUpdates = true;
+                    web.Update();
+                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
+                    string extension = Path.GetExtension(fileName);
+                    SPFolder folder = web.GetFolder(daLibrary);
+                    SPFile file = null;
+
+                    // A fresh 16-character IV is made for each call and kept in plain form inside
+                    // the stored pattern. Decryption needs it together with the key named by
+                    // KeyGuid.
+                    string iv = RandomPassword.Generate(16);
+                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + folder.Files.Count + " files.");
+                    foreach (SPFile ff in folder.Files)
+                    {
+                        FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "In da loop");
+                        FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", ff.ToString().ToLower());
+
+                        // Matching is a case-insensitive substring test of the request's raw URL
+                        // against each file's string form, and the first hit wins. A short name
+                        // contained in a longer one can therefore match a different file than the
+                        // one being uploaded.
+                        if (req.RawUrl.ToLower().Contains(ff.ToString().ToLower()))
+                        {
+                            FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", ff.ToString());
+                            file = ff;
+                            break;
+                        }
+                    }
+                    if (file == null)
+                    {
+                        // Types that IsSupported rejects are stored unencrypted, exactly as
+                        // received.
+                        if (!IsSupported(extension))
+                        {
+                            folder.Files.Add(fileName, hackBuffer, true);
+                            return;
+                        }
+
+                        // The key state is compared as a string against the enum name, so
+                        // _keyState must hold the exact text of a KeyState member.
+                        if (_keyState == KeyState.GOOD.ToString())
+                        {
+                            byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                            // The stored content is not the raw ciphertext but a serialized
+                            // CPPattern holding the key GUID, the IV and the ciphertext as text.
+                            // The last argument overwrites any file with the same name.
+                            file = folder.Files.Add(fileName, new CPPattern
+                            {
+                                KeyGuid = _keyGuid,
+                                IV = iv,
+                                EncryptedString = bffer.ToDefaultEncodingString()
+                            }.ToString().ToByteArray(), true);
+                        }
+                        else if (_keyState == KeyState.SLIGHTLY_OLD.ToString())
+                        {
+                            // Asks the key server to force a new key for the current key GUID. The
+                            // reply is expected as "guid#base64key", and only an exact two-part
+                            // split is accepted.
+                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.GENERATE_KEY_FORCE, Message = _keyGuid }.Serialize2String());
+                            if (!string.IsNullOrEmpty(messageFromServer))
+                            {
+                                string[] info = messageFromServer.Split('#');
+                                if (info.Length == 2)
+                                {
+                                    string guid = info[0];
+                                    // The renewed GUID and key replace the module's fields, so
+                                    // later uploads handled by this instance use them too. The
+                                    // GUID is stored next to the ciphertext so a reader can fetch
+                                    // the matching key.
+                                    _keyGuid = guid;
+                                    _encryptionKey = info[1].ToBase64ByteArray();
+                                    byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                                    file = folder.Files.Add(fileName, new CPPattern
+                                    {
+                                        KeyGuid = guid,
+                                        IV = iv,
+                                        EncryptedString = bffer.ToDefaultEncodingString()
+                                    }.ToString().ToByteArray(), true);
+                                }
+                            }
+                            else
+                            {
+                                // If the key server gives no reply, the failure is logged and the
+                                // file is still encrypted, using the existing key and GUID.
+                                KMLog.Write(SPResource.ProductName, Severity.MESSEDUP, string.Format(SPResource.RenewKeystates, daLibrary));
+                                byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                                file = folder.Files.Add(fileName, new CPPattern
+                                {
+                                    KeyGuid = _keyGuid,
+                                    IV = iv,
+                                    EncryptedString = bffer.ToDefaultEncodingString()
+                                }.ToString().ToByteArray(), true);
+                            }
+
+                        }
+                        else
+                        {
+                            // Any key state other than GOOD or SLIGHTLY_OLD stores the upload
+                            // unencrypted.
+                            file = folder.Files.Add(fileName, hackBuffer, true);
+                        }
+                    }
+                    else
+                    {
+                        // When an existing file matched the URL, its contents are replaced in
+                        // place with SaveBinary, so the file keeps its identity. The branches
+                        // below mirror the new-file case.
+                        if (!IsSupported(extension))
+                        {
+                            file.SaveBinary(hackBuffer);
+                            return;
+                        }
+
+                        if (_keyState == KeyState.GOOD.ToString())
+                        {
+                            byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                            file.SaveBinary(new CPPattern
+                            {
+                                KeyGuid = _keyGuid,
+                                IV = iv,
+                                EncryptedString = bffer.ToDefaultEncodingString()
+                            }.ToString().ToByteArray());
+                        }
+                        else if (_keyState == KeyState.SLIGHTLY_OLD.ToString())
+                        {
+                            // This is the same renewal exchange as for a new file; a successful
+                            // reply replaces the module's key for all later calls.
+                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.GENERATE_KEY_FORCE, Message = _keyGuid }.Serialize2String());
+                            if (!string.IsNullOrEmpty(messageFromServer))
+                            {
+                                string[] info = messageFromServer.Split('#');
+                                if (info.Length == 2)
+                                {
+                                    string guid = info[0];
+                                    _keyGuid = guid;
+                                    _encryptionKey = info[1].ToBase64ByteArray();
+                                    byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                                    file.SaveBinary(new CPPattern
+                                    {
+                                        KeyGuid = guid,
+                                        IV = iv,
+                                        EncryptedString = bffer.ToDefaultEncodingString()
+                                    }.ToString().ToByteArray());
+                                }
+                            }
+                            else
+                            {
+                                KMLog.Write(SPResource.ProductName, Severity.MESSEDUP, string.Format(SPResource.RenewKeystates, daLibrary));
+                                byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
+                                file.SaveBinary(new CPPattern
+                                {
+                                    KeyGuid = _keyGuid,
+                                    IV = iv,
+                                    EncryptedString = bffer.ToDefaultEncodingString()
+                                }.ToString().ToByteArray());
+                            }
+
+                        }
+                        else
+                        {
+                            file.SaveBinary(hackBuffer);
+                        }
+                    }
+
+                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "The file is updated.");
+                    web.AllowUnsafeUpdates = false;
+                    web.Update();
+                }
+            }
+        }
+    }
+}

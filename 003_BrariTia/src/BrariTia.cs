@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+
+using DalroFen.Utils;
+using DalroFen.Utils.Log;
+using DalroFen.Utils.Resouces;
+using DalroFen.Utils.SecureComm;
+using DalroFen.Utils.XmlRepositories.Domains;
+using DalroFen.Utils.XmlServices;
+using VelsaLin.Model;
+
+namespace BrariTia
+{
+    public partial class BrariTia : ServiceBase
+    {
+        private KMPoller _daPoller;
+        private KMServer _daServer;
+        private Timer _heartBeat;
+        private Thread _pollerThread;
+        private bool _pollerIsDown = true;
+
+        public BrariTia()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            var callback = new TimerCallback(heartBeat_Tick);
+            _heartBeat = new Timer(callback, null, 10000, 10000);
+        }
+
+        protected override void OnStop()
+        {
+            try
+            {
+                if (_daServer != null)
+                {
+                    _daServer.Stop();
+                }
+            }
+
+            catch
+            {
+            }
+            try
+            {
+                if (_daPoller != null)
+                {
+                    _daPoller.Stop();
+                }
+
+            }
+            catch
+            {
+            }
+            try
+            {
+                if (_pollerThread != null)
+                {
+                    _pollerThread.Abort();
+
+                }
+            }
+            catch { }
+        }
+
+        private void heartBeat_Tick(Object state)
+        {
+
+
+            #region Check BuildNumber
+            //check for the build number that we used to update the version where we reversed. Since we are
+            //promoting the code to user, in the Installer they will always have the new build number so we will
+            //check here for the old build number..if presesnt we will run the upgrade code.
+            //so this code should only get called once.
+            if (File.Exists(CPRegistry.InstalledDirPath + "BuildNumber.txt"))
+            {
+                try
+                {
+                    StreamReader rd = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                    string oldBuidNumber = rd.ReadToEnd();
+                    rd.Close();
+                    rd = null;
+                    FileLog.WriteDebug(DebugLocation.ServiceManager, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
+                    if (oldBuidNumber.StartsWith("1.7"))
+                    {
+                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Upgrade registry from old version " + oldBuidNumber);
+                        CPRegistry.UpgradeFrom172();
+
+                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Reverse ExpirationInterval and DeactivationInterval for 1.7.* buildnumber");
+                        new KeyService().UpgradeFrom172To180();
+
+                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Upgrade the AccessListUser data from 1.7.* to the 1.8.0");
+                        new AccessUserService().UpgradeFrom172To180();
+
+                        //We need to delete the topo file because its built differently in 1.8.0.
+                        //So we need to delete it. So it will be built on the next time it runs
+                        String topologyPath = CPRegistry.InstalledDirPath + "topo.xml";
+                        if (File.Exists(topologyPath))
+                        {
+                            File.Delete(topologyPath);
+                            FileLog.WriteDebug(DebugLocation.ServiceManager, "Delete old file Topo.xml success");
+                        }
+
+                        SPContact theFisrtSpContact = new SPContactService().GetTheFistSPContact();
+                        if (theFisrtSpContact != null)
+                        {
+                            Topology newTopology = new Topology()
+                            {
+                                FilePath = CPRegistry.InstalledDirPath + "topo.xml",
+                                SPMasterIP = theFisrtSpContact.Address,
+                                Port = theFisrtSpContact.Port
+                            };
+                            newTopology.LoadTopology(false);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    FileLog.WriteDebug(DebugLocation.ServiceManager, ex.ToString());
+                }
+            }
+            //then create a new file with the new version number.
+            FileLog.WriteDebug(DebugLocation.ServiceManager, "About to attempt writing the build number.");
+            try
+            {
+                FileStream writeText = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                byte[] bytes = Encoding.Default.GetBytes("1.8.0.44");
+                writeText.Write(bytes, 0, bytes.Length);
+                writeText.Flush();
+                writeText.Close();
+                writeText = null;
+            }
+            catch (Exception exx)
+            {
+                FileLog.WriteDebug(DebugLocation.ServiceManager, "There was a problem writing the build number.");
+                FileLog.WriteDebug(DebugLocation.ServiceManager, exx.ToString());
+            }
+            #endregion
+
+            if (_daServer == null || _daServer.IsDown)
+            {
+                _daServer = new KMServer();
+            }
+            if (_daPoller == null)
+            {
+                _daPoller = new KMPoller();
+                _daPoller.Init();
+            }
+            if (_pollerThread == null)
+            {
+                _pollerThread = new Thread(_daPoller.Poll);
+
+                try
+                {
+                    _pollerThread.Start();
+                }
+                catch (Exception ex)
+                {
+                    FileLog.WriteDebug(DebugLocation.ServiceManager, KMResource.ProductName + "Service:heartBeat_Tick", ex.ToString());
+
+                }
+            }
+
+        }
+    }
+}
