@@ -7,7 +7,8 @@ namespace DalroFen.Utils
     {
         Demo = 0,
         StandAlone = 1,
-        Enterprise = 2
+        Enterprise = 2,
+        Eval = 3
     }
 
     /// <summary>

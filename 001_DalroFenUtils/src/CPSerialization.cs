@@ -3,9 +3,9 @@ using System.Xml.Serialization;
 
 namespace DalroFen.Utils
 {
-    public class CPSerialization
+    public static class CPSerialization
     {
-        public static string Serialize2String<T>(T data) where T : class
+        public static string Serialize2String<T>(this T data) where T : class
         {
             if (data == null)
             {

@@ -153,5 +153,9 @@ namespace DalroFen.Utils
         /// Key under which application data is stored and found again.
         /// </summary>
         public const string DATA_KEY = "DalroFenData";
+        /// <summary>
+        /// The algorithm every document and field is encrypted and decrypted with.
+        /// </summary>
+        public const DalroFen.Utils.Crypt.EncryptionAlgorithm CURRENT_ALGORITHM = DalroFen.Utils.Crypt.EncryptionAlgorithm.Rijndael;
     }
 }

@@ -34,7 +34,7 @@ namespace DalroFen.Utils
         protected override bool ReleaseHandle()
         {
             // Runs only for a valid handle; returning false reports that the close failed.
-            return Win32.CloseHandle(handle);
+            return ShareMemory.CloseHandle(handle);
         }
 
 

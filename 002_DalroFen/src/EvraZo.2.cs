@@ -28,8 +28,8 @@ namespace DalroFen
             int found = 0;
             string replacedString = string.Empty;
                         
-            FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "old content = '" + strNewContent + "'");
-            FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "is172 = '" + (strOldContent.IndexOf(protectedMarker, found) > 0) + "'");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "old content = '" + strNewContent + "'");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "is172 = '" + (strOldContent.IndexOf(protectedMarker, found) > 0) + "'");
 
             if (strOldContent.IndexOf(protectedMarker, found) > 0)
             {
@@ -47,29 +47,29 @@ namespace DalroFen
                     Decryptor decryptor = new Decryptor(Constants.CURRENT_ALGORITHM);
                     string keyString = GetEncryptionKeyString(keyguid);
 
-                    FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "keyGuid = '" + keyguid + "'");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "keyGuid = '" + keyguid + "'");
 
                     if (string.IsNullOrEmpty(keyString))
                     {
                         //log the error
-                        KMLog.Write(SPResource.ProductName, Severity.High, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "LensWatcher", "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        FileLog.WriteDebug(DebugLocation.Lens, "LensWatcher", "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         found = endOfFoundString + 2;
                         continue;
                     }
 
                     string[] keyParts = keyString.Split(new char[] { '#' });
 
-                    FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "keyParts.Count = '" + keyParts.Count() + "'");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "keyParts.Count = '" + keyParts.Count() + "'");
 
                     if (keyParts.Length != 2)
                     {
                         //log the error
                         //log it as the crypto engine integration failure
-                        KMLog.Write(SPResource.ProductName, Severity.High, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "LensWatcher", "The encryption key is not valid");
+                        FileLog.WriteDebug(DebugLocation.Lens, "LensWatcher", "The encryption key is not valid");
                         found = endOfFoundString + 2;
                         continue; // not valid key, leave the content unchanged.
                     }
@@ -78,13 +78,13 @@ namespace DalroFen
 
                     _keyState = keyParts[0];
 
-                    FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "_keyState = '" + _keyState + "'");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "_keyState = '" + _keyState + "'");
 
                     if (keyblock != null && !string.IsNullOrEmpty(_keyState))
                     {
-                        if (_keyState == KeyState.REVOKED.ToString() || _keyState == KeyState.EXPIRED.ToString())
+                        if (_keyState == KeyState.Destroyed.ToString() || _keyState == KeyState.Deactivated.ToString())
                         {
-                            KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                            KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         }
                         else
                         {
@@ -98,7 +98,7 @@ namespace DalroFen
 
                             string responseText = decryptor.Decrypt(HttpUtility.UrlDecode(replacedString).ConvertAscii2Native().ToBase64ByteArray(), keyblock, ivValueString.ToByteArray()).ToUTF8EncodingString();
 
-                            FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "responseText = '" + responseText + "'");
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "responseText = '" + responseText + "'");
 
                             //bug#31183 workaround 
                             //need to remove the tags
@@ -110,7 +110,7 @@ namespace DalroFen
                     found = endOfFoundString + 2; // Terminating ^^ length
                 }
 
-                FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
             }
             // The old, Base64 encrypted document, format
             if (CPPattern.IsProtected(strNewContent))
@@ -126,9 +126,9 @@ namespace DalroFen
                     if (string.IsNullOrEmpty(keyString))
                     {
                         //log the error
-                        KMLog.Write(SPResource.ProductName, Severity.High, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "LensWatcher", "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        FileLog.WriteDebug(DebugLocation.Lens, "LensWatcher", "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         continue;
                     }
 
@@ -137,9 +137,9 @@ namespace DalroFen
                     if (keyParts.Length != 2)
                     {
                         //log the error
-                        KMLog.Write(SPResource.ProductName, Severity.High, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "LensWatcher", "The encryption key is not valid");
+                        FileLog.WriteDebug(DebugLocation.Lens, "LensWatcher", "The encryption key is not valid");
                         continue; // No valid key, leave the content unchanged.
                     }
 
@@ -149,9 +149,9 @@ namespace DalroFen
 
                     if (keyblock != null && !string.IsNullOrEmpty(_keyState))
                     {
-                        if (_keyState == KeyState.REVOKED.ToString() || _keyState == KeyState.EXPIRED.ToString())
+                        if (_keyState == KeyState.Destroyed.ToString() || _keyState == KeyState.Deactivated.ToString())
                         {
-                            KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState.ToLower() + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                            KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState.ToLower() + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                             continue;
                         }
 
@@ -165,7 +165,7 @@ namespace DalroFen
                 }
             }
 
-            FileLog.WriteDebug(DebugLocation.Header, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
             return strNewContent;
         }
         #endregion Retrieve encrypted data for InfoPath documents
@@ -173,11 +173,11 @@ namespace DalroFen
         #region List View Web Part response
         private string DecryptResponseList(string output)
         {
-            FileLog.WriteDebug(DebugLocation.Header, "EvraZo:DecryptResponseList", "Before response = '" + output + "'");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DecryptResponseList", "Before response = '" + output + "'");
 
-            if (_keyState == KeyState.REVOKED.ToString() || _keyState == KeyState.EXPIRED.ToString())
+            if (_keyState == KeyState.Destroyed.ToString() || _keyState == KeyState.Deactivated.ToString())
             {
-                KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                 return output;
             }
 
@@ -204,9 +204,9 @@ namespace DalroFen
                     if (string.IsNullOrEmpty(keyString))
                     {
                         //log the error
-                        KMLog.Write(SPResource.ProductName, Severity.High, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "Failed to retrieve encryption key. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "EvraZo:DecryptResponseList", "Failed to retrieve encryption key. ACL name '" + _httpMode + _authority + _listUrl + _fileName + "'");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DecryptResponseList", "Failed to retrieve encryption key. ACL name '" + _httpMode + _authority + _listUrl + _fileName + "'");
                         continue;
                     }
 
@@ -215,9 +215,9 @@ namespace DalroFen
                     if (keyParts.Length != 2)
                     {
                         //log the error
-                        KMLog.Write(SPResource.ProductName, Severity.High, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                        KMLog.Write(SPResource.ProductName, Severity.One, "The encryption key is not valid. Cannot decrypt the file\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                         //log the error
-                        FileLog.WriteDebug(DebugLocation.Header, "EvraZo:DecryptResponseList", "The encryption key is not valid");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DecryptResponseList", "The encryption key is not valid");
                         continue; // No valid key, leave the content unchanged.
                     }
 
@@ -227,13 +227,13 @@ namespace DalroFen
 
                     if (keyblock != null && !string.IsNullOrEmpty(_keyState))
                     {
-                        if (_keyState == KeyState.REVOKED.ToString() || _keyState == KeyState.EXPIRED.ToString())
+                        if (_keyState == KeyState.Destroyed.ToString() || _keyState == KeyState.Deactivated.ToString())
                         {
-                            KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
+                            KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Denied (Read) to " + _keyState + " data\t Object: " + _httpMode + _authority + _listUrl + _fileName);
                             continue;
                         }
 
-                        FileLog.WriteDebug(DebugLocation.Header, "EvraZo:DecryptResponseList", "encryptedString" + pattern.EncryptedString);
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DecryptResponseList", "encryptedString" + pattern.EncryptedString);
 
                         try
                         {
@@ -253,7 +253,7 @@ namespace DalroFen
                             //unecrypt is failed, just go on
                             //assuming string IsProtected was falsepositive
                             //log the exception
-                            FileLog.WriteDebug(DebugLocation.Header, "EvraZo", "Exception->" + ex);
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", "Exception->" + ex);
                         }
                     }
                 }

@@ -1,7 +1,6 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,20 +31,20 @@ namespace DalroFen
         /// </summary>
         private static SPUser GetCurrentSPUser(SPWeb web)
         {
-            FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "web.Url->" + web.Url);
-            FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "HttpContext.Current.User.Identity.Name->" + HttpContext.Current.User.Identity.Name);
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "web.Url->" + web.Url);
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "HttpContext.Current.User.Identity.Name->" + HttpContext.Current.User.Identity.Name);
             SPUser daUser = null;
             SPUser anotheruser = null;
             foreach (SPUser aUser in web.AllUsers)
             {
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "aUser.LoginName->" + aUser.LoginName);
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "aUser.Sid->" + aUser.Sid);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "aUser.LoginName->" + aUser.LoginName);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "aUser.Sid->" + aUser.Sid);
                 string userName =  HttpContext.Current.User.Identity.Name;
                 string currentUser = aUser.LoginName.IndexOf("|") > 0 ? aUser.LoginName.Substring(aUser.LoginName.LastIndexOf("|") + 1).ToLower() : aUser.LoginName.ToLower();
                 userName = userName.IndexOf("|") > 0 ? userName.Substring(userName.LastIndexOf("|") + 1).ToLower() : userName.ToLower();
 
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "currentUser->" + currentUser );
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "userName->" + userName);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "currentUser->" + currentUser );
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "userName->" + userName);
 
                 if (currentUser == userName)
                 {
@@ -65,14 +64,14 @@ namespace DalroFen
                 daUser = anotheruser;
             }
 
-            FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:GetCurrentSPUser", "daUser->" + (daUser == null ? "Null" : daUser.LoginName));
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "daUser->" + (daUser == null ? "Null" : daUser.LoginName));
 
             return daUser;
         }
 
         private  void EncryptFilesInHttpRequest(HttpRequest req, SPList desList)
         {
-            Encryptor en = new Encryptor(EncryptionAlgorithm.AES256);
+            Encryptor en = new Encryptor(EncryptionAlgorithm.Rijndael);
 
             // HttpFileCollection has no public constructor, so a fresh empty collection is built
             // by reflection; files added to it replace req.Files only at the end of the method.
@@ -136,9 +135,9 @@ namespace DalroFen
                             // In the Enable state the key server is asked once per form for the
                             // current default key; the reply is "guid#base64key", and the fetched
                             // key overwrites the shared _encryptionKey for later uploads too.
-                            if (_keyState == KeyState.Enable.ToString())
+                            if (_keyState == KeyState.Expired.ToString())
                             {
-                                keyGuid = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.GetDefaultKey, Message = _keyGuid }.Serialize2String());
+                                keyGuid = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
                                 if (!String.IsNullOrEmpty(keyGuid))
                                 {
@@ -185,7 +184,7 @@ namespace DalroFen
                                     if (x.X.HasElements == false)
                                     {
                                         // 如果是Default状态，使用默认Key,否则使用CipherKeep中的Key加密
-                                        if (_keyState == KeyState.Default.ToString())
+                                        if (_keyState == KeyState.Active.ToString())
                                         {
                                             sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                             sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
@@ -196,7 +195,7 @@ namespace DalroFen
                                             // unencrypted.
                                             xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, sFormatedContent));
                                         }
-                                        else if (_keyState == KeyState.Enable.ToString())
+                                        else if (_keyState == KeyState.Expired.ToString())
                                         {
                                             // If the key server gave no reply, the field is still
                                             // encrypted with the last held key under _keyGuid and
@@ -209,7 +208,7 @@ namespace DalroFen
                                             }
                                             else
                                             {
-                                                KMLog.Write(SPResource.ProductName, Severity.Warning, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
+                                                KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
                                                 sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
@@ -226,13 +225,13 @@ namespace DalroFen
                                         string pattern = string.Format("<{0}.*?>(.*?)</{0}>", x.Name);
                                         string catchvalue = System.Text.RegularExpressions.Regex.Match(xdoc.InnerXml, pattern).Groups[1].Value;
 
-                                        if (_keyState == KeyState.Default.ToString())
+                                        if (_keyState == KeyState.Active.ToString())
                                         {
                                             sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                             sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                             xdoc.InnerXml = xdoc.InnerXml.Replace(catchvalue, sFormatedContent);
                                         }
-                                        else if (_keyState == KeyState.Enable.ToString())
+                                        else if (_keyState == KeyState.Expired.ToString())
                                         {
                                             if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
                                             {
@@ -242,7 +241,7 @@ namespace DalroFen
                                             }
                                             else
                                             {
-                                                KMLog.Write(SPResource.ProductName, Severity.Warning, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
+                                                KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
                                                 sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
@@ -259,13 +258,13 @@ namespace DalroFen
 
                             // The log records keyDefaultGuid, which stays empty in the Default
                             // state even though _keyGuid was used.
-                            KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
+                            KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
                         }
 
                     }
                     else      //非Infopath文件
                     {
-                        if (_keyState == KeyState.Default.ToString())
+                        if (_keyState == KeyState.Active.ToString())
                         {
                             byte[] encrptbyte = en.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
 
@@ -276,11 +275,11 @@ namespace DalroFen
                             var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                             miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
-                            KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload encrypt file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
+                            KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload encrypt file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                         }
-                        else if (_keyState == KeyState.Enable.ToString())
+                        else if (_keyState == KeyState.Expired.ToString())
                         {
-                            string jj = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.GetDefaultKey, Message = _keyGuid }.Serialize2String());
+                            string jj = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
                             if (!String.IsNullOrEmpty(jj))
                             {
@@ -298,12 +297,12 @@ namespace DalroFen
                                     var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                                     miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
-                                    KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload encrypted file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
+                                    KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload encrypted file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
                                 }
                             }
                             else
                             {
-                                KMLog.Write(SPResource.ProductName, Severity.Warning, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
+                                KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
                                 byte[] encrptbyte = en.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
 
@@ -311,7 +310,7 @@ namespace DalroFen
                                 var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                                 miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
-                                KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload encrypted file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
+                                KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload encrypted file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                             }
                         }
                         else
@@ -321,7 +320,7 @@ namespace DalroFen
                             var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                             miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], hpf });
 
-                            KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload normal file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
+                            KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload normal file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                         }
                     }
                 }
@@ -330,7 +329,7 @@ namespace DalroFen
                     // 不支持加密的文件直接传输
                     var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                     miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], hpf });
-                    KMLog.Write(SPResource.ProductName, Severity.Success, "User: " + _currentLoginName + "\t Request: Upload unsupported file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName);
+                    KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload unsupported file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName);
                 }
             }
 
@@ -339,7 +338,7 @@ namespace DalroFen
             // encrypted.
             if (files.Count > 0)
             {
-                FieldInfo rfiFiles = req.GetType().GetField("_files", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo rfiFiles = req.GetType().GetField("_files", BindingFlags.Instance | BindingFlags.NonPublic) ?? req.GetType().GetField("files", BindingFlags.Instance | BindingFlags.NonPublic);
                 rfiFiles.SetValue(req, files);
             }
         }
@@ -369,8 +368,8 @@ namespace DalroFen
             }
             catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:AlternateFileData", ex.Message);
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:AlternateFileData", ex.StackTrace);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:AlternateFileData", ex.Message);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:AlternateFileData", ex.StackTrace);
             }
             finally
             {
@@ -400,23 +399,23 @@ namespace DalroFen
             // raises is logged and rethrown so the request does not continue.
             if (!this.CPAuthenticate(desList, list, SPContext.Current.Web, isViewReqest))
             {
-                FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:CheckProtectLibraryAndPermissionUser", "Access denied for " + this._currentLoginName + " when attempting to access /" + desList.RootFolder.Url);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:CheckProtectLibraryAndPermissionUser", "Access denied for " + this._currentLoginName + " when attempting to access /" + desList.RootFolder.Url);
 
-                KMLog.Write(SPResource.ProductName, Severity.Verbose, "User: " + this._currentLoginName + "\t Request: Denied\t Object: " + desList.ParentWeb.Url + "/" + desList.RootFolder.Url + "\t Action: " + action);
+                KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + this._currentLoginName + "\t Request: Denied\t Object: " + desList.ParentWeb.Url + "/" + desList.RootFolder.Url + "\t Action: " + action);
                 try
                 {
-                    FileLog.WriteDebug(DebugLocation.ClientForm, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
+                    FileLog.WriteDebug(DebugLocation.Lens, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
                     SPUtility.HandleAccessDenied(new Exception("You don’t have access rights to see this content"));
                 }
                 catch (Exception e)
                 {
-                    FileLog.WriteDebug(DebugLocation.ClientForm, "EvraZo:CheckProtectLibraryAndPermissionUser", e.ToString());
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:CheckProtectLibraryAndPermissionUser", e.ToString());
                     throw;
                 }
             }
             else
             {
-                KMLog.Write(SPResource.ProductName, Severity.Verbose, "User: " + this._currentLoginName + "\t Request: Permitted\t Object: " + desList.ParentWeb.Url + "/" + desList.RootFolder.Url + "\t Action: " + action);
+                KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + this._currentLoginName + "\t Request: Permitted\t Object: " + desList.ParentWeb.Url + "/" + desList.RootFolder.Url + "\t Action: " + action);
             }
         }
 

@@ -36,15 +36,15 @@ namespace DalroFen
                 {
 
 
-                    FileLog.WriteDebug(DebugLocation.cwsfr,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                    "EvraZo:CheckProtectLibraryAndPermissionUser" ,
                                    "Access denied for " +
                                     _currentLoginName +
                                    " when attempting to access " + path );
-                    KMLog.Write(SPResource.ProductName, Severity.High, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
                     try
                     {
-                        FileLog.WriteDebug(DebugLocation.cwsfr, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
+                        FileLog.WriteDebug(DebugLocation.Lens, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
                         SPUtility.HandleAccessDenied(new Exception("You don’t have access rights to see this content"));
                     }
                     catch (ThreadAbortException)
@@ -53,14 +53,14 @@ namespace DalroFen
                     }
                     catch (Exception exc)
                     {
-                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:CheckProtectLibraryAndPermissionUser", exc.ToString());
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:CheckProtectLibraryAndPermissionUser", exc.ToString());
                         HttpContext.Current.Response.StatusCode = 403;
                         HttpContext.Current.ApplicationInstance.CompleteRequest();
                     }
                 }
                 else
                 {
-                    KMLog.Write(SPResource.ProductName, Severity.High, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
                 }
             }
         }
@@ -97,7 +97,7 @@ namespace DalroFen
 
         private void ProcessCopyLocation(HttpApplication app, List<AclDTO> protectList, string sourceUrl, string[] destUrls)
         {
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "BEGIN");
             bool isSucess = false;
             using (SPSite sourceSite = new SPSite(SPContext.Current.Site.ID))
             {
@@ -127,7 +127,7 @@ namespace DalroFen
                                     }
                                     catch (Exception exc)
                                     {
-                                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                     }
                                     if (des_array != null)
                                     {
@@ -144,13 +144,13 @@ namespace DalroFen
                                                 }
                                                 catch (Exception exc)
                                                 {
-                                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                                 }
                                             }
                                         }
                                         catch (Exception exc)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                         }
                                     }
                                 }
@@ -159,21 +159,22 @@ namespace DalroFen
                                      isLibraryInList(SPContext.Current.Web.GetList(destFolder), protectList))
                             {
                                 SPFile sourceFileIn = sourceWeb.GetFile(sourceUrl);
-                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileIn.Url);
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileIn.Url);
                                 sourceFileIn.OpenBinary();
                                 try
                                 {
+                                    sourceFileIn.CopyTo(des, true);
                                     isSucess = true;
                                 }
                                 catch (Exception exc)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                 }
                             }
                             else
                             {
                                 SPFile sourceFileOut = sourceWeb.GetFile(sourceUrl);
-                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
                                 SPFolder folder = null;
                                 try
                                 {
@@ -187,20 +188,20 @@ namespace DalroFen
                                         }
                                         catch (Exception exc)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                         }
                                     }
                                 }
                                 catch (Exception exc)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                 }
                             }
                         }
                         else
                         {
                             SPFile sourceFileOut = sourceWeb.GetFile(sourceUrl);
-                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileOut.Url);
                             SPFolder folder = null;
                             try
                             {
@@ -214,27 +215,27 @@ namespace DalroFen
                                     }
                                     catch (Exception exc)
                                     {
-                                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                     }
                                 }
                             }
                             catch (Exception exc)
                             {
-                                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", exc.ToString());
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                             }
                         }
                         app.CompleteRequest();
                         if (isSucess)
                         {
-                            KMLog.Write(SPResource.ProductName, Severity.Medium, "User: " + _currentLoginName + "\t Request: Copy \t Object: " + "From: " + _httpMode + app.Request.Url.Authority + sourceUrl + ", To: " + _httpMode + app.Request.Url.Authority + des);
-                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "Copy sucess from location '" + sourceUrl + "' to location '" + des + @"'");
-                            app.Response.Output.WriteLine("HTTP/1.1 200 OK");
+                            KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Copy \t Object: " + "From: " + _httpMode + app.Request.Url.Authority + sourceUrl + ", To: " + _httpMode + app.Request.Url.Authority + des);
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "Copy sucess from location '" + sourceUrl + "' to location '" + des + @"'");
+                            app.Response.StatusCode = 200;
                             app.Response.Write("<script type='text/javascript'>window.frameElement.commitPopup();</script>");
                             app.Response.Flush();
                         }
                         else
                         {
-                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "Copy location failure '" + sourceUrl + "' to location '" + des + @"'");
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "Copy location failure '" + sourceUrl + "' to location '" + des + @"'");
                             var template = Constants.CreatErrorPageCopyLocation();
                             var errorPage = string.Format(template.ToString(), SPContext.Current.Web.Url, des, "Copy location failure!!!");
                             if (!string.IsNullOrEmpty(errorPage))
@@ -252,13 +253,13 @@ namespace DalroFen
                     sourceWeb.Update();
                 }
             }
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:ProcessCopyLocation", "END");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "END");
         }
 
         private void UpdateAllFilesDirectly(HttpApplication application, HttpRequest req)
         {
             var destination = req.Form["destination"];
-            FileLog.WriteDebug(DebugLocation.cwsfr, "UpdateAllFilesDirectly", "daFolderUpload->" + destination);
+            FileLog.WriteDebug(DebugLocation.Lens, "UpdateAllFilesDirectly", "daFolderUpload->" + destination);
             if (!string.IsNullOrEmpty(destination))
             {
                 destination = destination.Split(',')[0].Replace(Environment.NewLine, string.Empty);
@@ -267,30 +268,30 @@ namespace DalroFen
                     HttpPostedFile postedFile = req.Files[i];
                     var fileExtensionPart = Path.GetExtension(postedFile.FileName);
                     var fileName = Path.GetFileName(postedFile.FileName);
-                    FileLog.WriteDebug(DebugLocation.cwsfr, "UpdateAllFilesDirectly", "fileName->" + fileName);
+                    FileLog.WriteDebug(DebugLocation.Lens, "UpdateAllFilesDirectly", "fileName->" + fileName);
                     byte[] hackBufferByte = new byte[postedFile.ContentLength];
                     postedFile.InputStream.Read(hackBufferByte, 0, (int)postedFile.InputStream.Length);
                     string xmlDocument = hackBufferByte.ToDefaultEncodingString();
                     if (fileExtensionPart == ".xml" && xmlDocument.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                     {
-                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:WriteTheFile", "About upload infopath xml file!");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
                         PutXmlInfoPathFile(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
                     }
                     else
                     {
                         PutAllFileDirectly(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
                     }
-                    KMLog.Write(SPResource.ProductName, Severity.Notice, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + SPContext.Current.Site.Url + destination + "/" + fileName + "\t KeyGUID: " + _keyGuid);
+                    KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + SPContext.Current.Site.Url + destination + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                 }
                 application.CompleteRequest();
-                application.Response.Output.WriteLine("HTTP/1.1 200 OK");
+                application.Response.StatusCode = 200;
             }
         }
 
         private void UpdateFileDirectly(HttpRequest req, Stream anInputStream)
         {
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "BEGIN");
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "anInputStream.Length = " + anInputStream.Length);
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "anInputStream.Length = " + anInputStream.Length);
             var hackBuffer = new byte[anInputStream.Length];
             anInputStream.Read(hackBuffer, 0, (int)anInputStream.Length);
             var packageString = hackBuffer.ToDefaultEncodingString();
@@ -300,18 +301,18 @@ namespace DalroFen
                 packageString = packageString.Substring(byteLength + 32);
             }
             hackBuffer = packageString.ToByteArray();
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "About to upload directly to " + _httpMode + req.Url.Authority + req.RawUrl);
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", _currentLoginName + " is uploading " + req.RawUrl);
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "About to upload directly to " + _httpMode + req.Url.Authority + req.RawUrl);
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", _currentLoginName + " is uploading " + req.RawUrl);
             try
             {
-                FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "site = " + SPContext.Current.Site);
-                var daUtils = new Encryptor(EncryptionAlgorithm.AesHmac);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "site = " + SPContext.Current.Site);
+                var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
                 var daLibrary = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
                 var fileName = req.RawUrl.Substring(req.RawUrl.LastIndexOf('/') + 1);
                 var fileExtensionPart = fileName.Substring(fileName.LastIndexOf(".")).ToLower();
                 if (fileExtensionPart == ".xml" && packageString.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                 {
-                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:WriteTheFile", "About upload infopath xml file!");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
                     PutXmlInfoPathFile(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
                 }
                 else
@@ -321,37 +322,37 @@ namespace DalroFen
             }
             catch (Exception exc)
             {
-                FileLog.WriteDebug(DebugLocation.cwsfr, exc.ToString());
+                FileLog.WriteDebug(DebugLocation.Lens, exc.ToString());
             }
             finally
             {
-                KMLog.Write(SPResource.ProductName, Severity.Notice, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + _httpMode + req.Url.Authority + req.RawUrl + "\t KeyGUID: " + _keyGuid);
+                KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + _httpMode + req.Url.Authority + req.RawUrl + "\t KeyGUID: " + _keyGuid);
             }
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "Data updated.");
-            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:UpdateFileDirectly", "END");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "Data updated.");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "END");
         }
 
         private void PutXmlInfoPathFile(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
         {
-            var daUtils = new Encryptor(EncryptionAlgorithm.AesHmac);
+            var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
             using (SPSite site1 = new SPSite(site.ID))
             {
                 using (SPWeb web = site1.OpenWeb())
                 {
                     web.AllowUnsafeUpdates = true;
                     web.Update();
-                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
                     SPFolder daFolder = web.GetFolder(daLibrary);
                     SPFile fileToUpdate = null;
                     var ivStr = RandomPassword.Generate(16);
-                    FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + daFolder.Files.Count + " files.");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + daFolder.Files.Count + " files.");
                     foreach (SPFile daItem in daFolder.Files)
                     {
-                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", "In da loop");
-                        FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
                         if (req.RawUrl.ToLower().Contains((daItem).ToString().ToLower()))
                         {
-                            FileLog.WriteDebug(DebugLocation.cwsfr, "EvraZo:PutAllFileDirectly", daItem.ToString());
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", daItem.ToString());
                             fileToUpdate = daItem;
                             break;
                         }
@@ -374,9 +375,9 @@ namespace DalroFen
                             }).Distinct().ToList();
                         var wsPath = "";
                         var kmKeyGuid = "";
-                        if (_keyState == KeyState.Synching.ToString())
+                        if (_keyState == KeyState.Expired.ToString())
                         {
-                            wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.SyncKey, Message = _keyGuid }));
+                            wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
                             if (!string.IsNullOrEmpty(wsPath))
                             {
                                 var str = wsPath.Split('#');
@@ -412,7 +413,7 @@ namespace DalroFen
                                     string encodedString = string.Empty;
                                     if (!node.x.HasElements)
                                     {
-                                        if (_keyState == KeyState.Sync.ToString())
+                                        if (_keyState == KeyState.Active.ToString())
                                         {
                                             encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
@@ -423,7 +424,7 @@ namespace DalroFen
                                             }.ToString();
                                             xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                         }
-                                        else if (_keyState == KeyState.Synching.ToString())
+                                        else if (_keyState == KeyState.Expired.ToString())
                                         {
                                             if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {
@@ -453,7 +454,7 @@ namespace DalroFen
                                     {
                                         var pattern = string.Format("<{0}.*?>(.*?)</{0}>", node.prefixedName);
                                         var hasSignatures = Regex.Match(xmlDoc.InnerXml, pattern).Groups[1].Value;
-                                        if (_keyState == KeyState.Sync.ToString())
+                                        if (_keyState == KeyState.Active.ToString())
                                         {
                                             encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
@@ -464,7 +465,7 @@ namespace DalroFen
                                             }.ToString();
                                             xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
                                         }
-                                        else if (_keyState == KeyState.Synching.ToString())
+                                        else if (_keyState == KeyState.Expired.ToString())
                                         {
                                             if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {

@@ -7,10 +7,8 @@ using Microsoft.SharePoint;
 using DalroFen.Utils;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.SecureComm;
-using DalroFen.Utils.Manager;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Extension;
-using DalroFen.Utils.Serialization;
 using DalroFen.Utils.Resouces;
 
 namespace DalroFen
@@ -21,7 +19,7 @@ namespace DalroFen
         {
             // One encryptor and one key-server client are set up per call; the client is only used
             // when the key state is SLIGHTLY_OLD.
-            Encryptor eb = new Encryptor(EncryptionAlgorithm.AesCts);
+            Encryptor eb = new Encryptor(EncryptionAlgorithm.Rijndael);
             DalroFenClient c = new DalroFenClient(CPRegistry.KMServer, 5194);
 
             // The site is reopened by ID so the web and folder objects are owned and disposed
@@ -34,7 +32,7 @@ namespace DalroFen
                     // the library; this is turned back off at the end of the method.
                     web.AllowUnsafeUpdates = true;
                     web.Update();
-                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
                     string extension = Path.GetExtension(fileName);
                     SPFolder folder = web.GetFolder(daLibrary);
                     SPFile file = null;
@@ -43,11 +41,11 @@ namespace DalroFen
                     // the stored pattern. Decryption needs it together with the key named by
                     // KeyGuid.
                     string iv = RandomPassword.Generate(16);
-                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + folder.Files.Count + " files.");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + folder.Files.Count + " files.");
                     foreach (SPFile ff in folder.Files)
                     {
-                        FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "In da loop");
-                        FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", ff.ToString().ToLower());
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", ff.ToString().ToLower());
 
                         // Matching is a case-insensitive substring test of the request's raw URL
                         // against each file's string form, and the first hit wins. A short name
@@ -55,7 +53,7 @@ namespace DalroFen
                         // one being uploaded.
                         if (req.RawUrl.ToLower().Contains(ff.ToString().ToLower()))
                         {
-                            FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", ff.ToString());
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", ff.ToString());
                             file = ff;
                             break;
                         }
@@ -72,7 +70,7 @@ namespace DalroFen
 
                         // The key state is compared as a string against the enum name, so
                         // _keyState must hold the exact text of a KeyState member.
-                        if (_keyState == KeyState.GOOD.ToString())
+                        if (_keyState == KeyState.Active.ToString())
                         {
                             byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
                             // The stored content is not the raw ciphertext but a serialized
@@ -85,12 +83,12 @@ namespace DalroFen
                                 EncryptedString = bffer.ToDefaultEncodingString()
                             }.ToString().ToByteArray(), true);
                         }
-                        else if (_keyState == KeyState.SLIGHTLY_OLD.ToString())
+                        else if (_keyState == KeyState.Expired.ToString())
                         {
                             // Asks the key server to force a new key for the current key GUID. The
                             // reply is expected as "guid#base64key", and only an exact two-part
                             // split is accepted.
-                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.GENERATE_KEY_FORCE, Message = _keyGuid }.Serialize2String());
+                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
                             if (!string.IsNullOrEmpty(messageFromServer))
                             {
                                 string[] info = messageFromServer.Split('#');
@@ -116,7 +114,7 @@ namespace DalroFen
                             {
                                 // If the key server gives no reply, the failure is logged and the
                                 // file is still encrypted, using the existing key and GUID.
-                                KMLog.Write(SPResource.ProductName, Severity.MESSEDUP, string.Format(SPResource.RenewKeystates, daLibrary));
+                                KMLog.Write(SPResource.ProductName, Severity.Critical, string.Format(SPResource.RenewKeystates, daLibrary));
                                 byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
                                 file = folder.Files.Add(fileName, new CPPattern
                                 {
@@ -145,7 +143,7 @@ namespace DalroFen
                             return;
                         }
 
-                        if (_keyState == KeyState.GOOD.ToString())
+                        if (_keyState == KeyState.Active.ToString())
                         {
                             byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
                             file.SaveBinary(new CPPattern
@@ -155,11 +153,11 @@ namespace DalroFen
                                 EncryptedString = bffer.ToDefaultEncodingString()
                             }.ToString().ToByteArray());
                         }
-                        else if (_keyState == KeyState.SLIGHTLY_OLD.ToString())
+                        else if (_keyState == KeyState.Expired.ToString())
                         {
                             // This is the same renewal exchange as for a new file; a successful
                             // reply replaces the module's key for all later calls.
-                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.GENERATE_KEY_FORCE, Message = _keyGuid }.Serialize2String());
+                            string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
                             if (!string.IsNullOrEmpty(messageFromServer))
                             {
                                 string[] info = messageFromServer.Split('#');
@@ -179,7 +177,7 @@ namespace DalroFen
                             }
                             else
                             {
-                                KMLog.Write(SPResource.ProductName, Severity.MESSEDUP, string.Format(SPResource.RenewKeystates, daLibrary));
+                                KMLog.Write(SPResource.ProductName, Severity.Critical, string.Format(SPResource.RenewKeystates, daLibrary));
                                 byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
                                 file.SaveBinary(new CPPattern
                                 {
@@ -196,7 +194,7 @@ namespace DalroFen
                         }
                     }
 
-                    FileLog.WriteDebug(DebugLocation.Write, "EvraZo:PutAllFileDirectly", "The file is updated.");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "The file is updated.");
                     web.AllowUnsafeUpdates = false;
                     web.Update();
                 }

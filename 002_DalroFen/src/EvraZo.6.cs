@@ -15,10 +15,7 @@ using System.Net.Sockets;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.XmlRepositories.Domains;
-using DalroFen.Common;
 using System.Security.Principal;
-using DalroFen.Utils.EncryptionSynchronizationService;
-using DalroFen.Utils.EncryptionSynchronizationService.SynchronizationTasks;
 
 #endregion
 
@@ -68,13 +65,13 @@ namespace DalroFen
         /// </returns>
         private static bool IsFileProtected(string fileData, string fileName, out FileType fileType)
         {
-            FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", "BEGIN");
             bool result = false;
-            fileType = FileType.Default;
+            fileType = FileType.None;
 
             try
             {
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", "About to open file " + fileName);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", "About to open file " + fileName);
                 // The extension keeps its leading dot, so ".xml" compares against the text from
                 // the last '.' onward; a name with no '.' skips both the protection and InfoPath
                 // checks and returns false.
@@ -99,27 +96,27 @@ namespace DalroFen
                     // on an unprotected file.
                     if (fileData.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                     {
-                        fileType = FileType.InfoPath;
+                        fileType = FileType.Infopath;
                     }
                 }
 
                 if (result)
                 {
-                    FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo", "The file is protected!");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", "The file is protected!");
                 }
                 else
                 {
-                    FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo", "The file is unprotected");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", "The file is unprotected");
                 }
             }
             catch (Exception ex)
             {
                 // Any failure, such as a null fileData or fileName, is logged and reported as
                 // unprotected rather than thrown.
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo", ex.Message);
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo", ex.StackTrace);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", ex.Message);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", ex.StackTrace);
             }
-            FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo", "END");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo", "END");
             return result;
         }
 
@@ -132,7 +129,7 @@ namespace DalroFen
         /// </returns>
         private bool IsFileProtected(SPFileVersion aVersionFile)
         {
-            FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", "BEGIN");
             bool result = false;
             try
             {
@@ -157,14 +154,14 @@ namespace DalroFen
                     }
                 }
 
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", "END");
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", "END");
 
             }
             catch (Exception ex)
             {
                 // Read or decoding errors make the version count as unprotected.
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", ex.Message);
-                FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsFileProtected", ex.StackTrace);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", ex.Message);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", ex.StackTrace);
             }
             return result;
         }
@@ -178,7 +175,7 @@ namespace DalroFen
         /// </returns>
         private bool IsSupported(string fileType)
         {
-            FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsSupported", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsSupported", "BEGIN");
             bool result = false;
             foreach (string t in _supportedFiles)
             {
@@ -187,11 +184,11 @@ namespace DalroFen
                 // A null fileType throws here.
                 if (fileType.ToLower().Equals(t.ToLower()))
                 {
-                    FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsSupported", "The file type " + fileType + " is supported.");
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsSupported", "The file type " + fileType + " is supported.");
                     result = true;
                 }
             }
-            FileLog.WriteDebug(DebugLocation.EvraZo, "EvraZo:IsSupported", "END");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsSupported", "END");
             return result;
         }
 
@@ -214,7 +211,7 @@ namespace DalroFen
             DalroFenClient secCom = new DalroFenClient(CPRegistry.KMServer, 5194);
             string strKey = secCom.WriteTo(new CPMessage
             {
-                Command = CPCommand.Command_GetDynamicKey,
+                Command = CPCommand.RequestDEK,
                 Message = _keyGuid
             }.Serialize2String());
             if (!string.IsNullOrEmpty(strKey))
@@ -253,7 +250,7 @@ namespace DalroFen
             DalroFenClient secCom = new DalroFenClient(CPRegistry.KMServer, 5194);
             string strKey = secCom.WriteTo(new CPMessage
             {
-                Command = CPCommand.Command_GetDynamicKey,
+                Command = CPCommand.RequestDEK,
                 Message = keyGuid
             }.Serialize2String());
 
@@ -283,6 +280,12 @@ namespace DalroFen
         /// <returns></returns>
         public HttpPostedFile ConstructHttpPostedFile(byte[] data, string filename, string contentType)
         {
+            // Mono's System.Web has neither of the two internal classes below; its HttpPostedFile
+            // is built over any stream, from an offset and a length.
+            ConstructorInfo monoPostedFile = typeof(HttpPostedFile).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(String), typeof(String), typeof(Stream), typeof(Int64), typeof(Int64) }, null);
+            if (monoPostedFile != null)
+                return (HttpPostedFile)monoPostedFile.Invoke(new object[] { filename, contentType, new MemoryStream(data), 0L, (long)data.Length });
+
             // Get the System.Web assembly
             Assembly systemWebAssembly = typeof(HttpPostedFile).Assembly;
 

@@ -13,7 +13,6 @@ using DalroFen.Utils.XmlRepositories;
 using DalroFen.Utils.Security;
 using DalroFen.Utils.Security.SharePoint;
 using DalroFen.Utils.XmlRepositories.Domains;
-using DalroFen.Utils.Security.Exceptions;
 
 namespace DalroFen
 {
@@ -145,7 +144,7 @@ namespace DalroFen
                 UpdateFileDirectly(req, req.InputStream);
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessPutCommand", "The file, " + req.RawUrl + ", is encrypted.");
                 application.CompleteRequest();
-                application.Response.Output.WriteLine("HTTP/1.1 200 OK");
+                application.Response.StatusCode = 200;
             }
 
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessPutCommand", "END");
@@ -170,7 +169,7 @@ namespace DalroFen
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessGetCommand", "The file is being decrypted.");
                     byte[] theFileData = ReadTheFile(SPContext.Current.Site.Url, Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(req.RawUrl));
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessGetCommand", req.RawUrl + " has been decrypted for " + _currentLoginName);
-                    KMLog.Write(SPResource.ProductName, Severity.Information, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + req.RawUrl);
+                    KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + req.RawUrl);
 
                     try
                     {
@@ -248,7 +247,7 @@ namespace DalroFen
                 else
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessGetCommand", "Access denied to " + _currentLoginName + " when attempting to access " + req.RawUrl);
-                    KMLog.Write(SPResource.ProductName, Severity.Warning, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + _httpMode + req.Url.Authority + req.RawUrl);
+                    KMLog.Write(SPResource.ProductName, Severity.Three, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + _httpMode + req.Url.Authority + req.RawUrl);
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessGetCommand", "try redirecting to " + _redirectAddress + "/_Layouts/accessdenied.aspx");
 
                     try
@@ -295,7 +294,7 @@ namespace DalroFen
             // EXTRACT source url from RawUrl
 
             int destLibStartIndex = req.RawUrl.IndexOf("SourceUrl=") + 13;
-            string srcUrl = req.RawUrl.Substring(destLibStartIndex, req.RawUrl.IndexOf("Source="));
+            string srcUrl = req.RawUrl.Substring(destLibStartIndex, req.RawUrl.IndexOf("Source=") + "Source=".Length - destLibStartIndex);
             srcUrl = Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(srcUrl);
 
             // Extract source URL that is used by the "pulldown" menu download of an office document.
@@ -326,7 +325,7 @@ namespace DalroFen
                 if (CPAuthenticate(spList, protectList, SPContext.Current.Web, false))
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DownloadViaPulldown", srcFile + " has been decrypted for " + _currentLoginName);
-                    KMLog.Write(SPResource.ProductName, Severity.Information, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + srcFile);
+                    KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + srcFile);
 
                     byte[] theFileData = null;
                     theFileData = ReadTheFile(SPContext.Current.Site.Url, srcFile);
@@ -418,7 +417,7 @@ namespace DalroFen
                 else
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DownloadViaPulldown", _currentLoginName + " has been denied access to " + srcFile);
-                    KMLog.Write(SPResource.ProductName, Severity.Warning, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + _httpMode + req.Url.Authority + srcFile);
+                    KMLog.Write(SPResource.ProductName, Severity.Three, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + _httpMode + req.Url.Authority + srcFile);
 
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DownloadViaPulldown", "Redirect to accessdenied.aspx page");
                     SPUtility.HandleAccessDenied(new Exception("You don’t have access rights to see this content"));
@@ -520,7 +519,7 @@ namespace DalroFen
                     {
                         strKMMessage = "User: " + _currentLoginName + "\t Request: Delete item\t Object: " + SPContext.Current.Web.Url + "/" + strItemURL.Substring(0, strItemURL.LastIndexOf("/") + 1) + itemId;
                     }
-                    KMLog.Write(SPResource.ProductName, Severity.Information, strKMMessage);
+                    KMLog.Write(SPResource.ProductName, Severity.Informational, strKMMessage);
                 }
             }
             catch (Exception ex)

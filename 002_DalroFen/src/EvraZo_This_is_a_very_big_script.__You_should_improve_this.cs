@@ -24,17 +24,10 @@ using Microsoft.SharePoint.Administration;
 using System.Linq;
 using DalroFen.Utils.SPService;
 using System.Xml.Linq;
-using DalroFen.Utils.Admin;
 using System.Xml.XPath;
 using System.Xml.Schema;
 using System.Security.Cryptography;
-using Microsoft.SharePoint.Administration.Claims;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Administration.Backup;
-using Microsoft.SharePoint.JSGrid;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages.Communication;
 
 namespace DalroFen
 {
@@ -77,7 +70,7 @@ namespace DalroFen
             if (req.RequestType.ToUpper() == "PROPFIND")
             {
                 // A random thing that IE randomly sends. We can disregard and log this debug output for sanity. 
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "We are ignoring a PROPFIND request.");
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "We are ignoring a PROPFIND request.");
             }
             else
             {
@@ -85,15 +78,15 @@ namespace DalroFen
                 if (req.LogonUserIdentity.Name.ToLower().EndsWith("guest"))
                     return;
 
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Version 1.8.0.44");
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Version 1.8.0.44");
 
                 var urlDecode = SPEncode.UrlDecodeAsUrl(req.RawUrl);
 
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.UrlReferrer = " + req.UrlReferrer);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "urlDecode = " + urlDecode);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.UrlReferrer = " + req.UrlReferrer);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "urlDecode = " + urlDecode);
 
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.RequestType = " + req.RequestType);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.ContentLength = " + req.ContentLength);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.RequestType = " + req.RequestType);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.ContentLength = " + req.ContentLength);
 
                 string[] arrExclude = {
                                           ".js",
@@ -138,17 +131,17 @@ namespace DalroFen
                                             : System.Web.HttpContext.Current.User.Identity.Name;
                 }
                 catch (Exception) { }
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.RequestType = " + req.RequestType);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.FilePath = " + req.FilePath);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.ApplicationPath = " + req.ApplicationPath);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.RawUrl = " + req.RawUrl);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.RequestType = " + req.RequestType);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.FilePath = " + req.FilePath);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.ApplicationPath = " + req.ApplicationPath);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.RawUrl = " + req.RawUrl);
 
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.Url.AbsoluteUri: " + req.Url.AbsoluteUri);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.Url.Port = " + req.Url.Port);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.Url.Authority = " + req.Url.Authority);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "req.Url.Host = " + req.Url.Host);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "application.Server.MachineName = " + application.Server.MachineName);
-                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Dns.GetHostName() = " + Dns.GetHostName());
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.Url.AbsoluteUri: " + req.Url.AbsoluteUri);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.Url.Port = " + req.Url.Port);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.Url.Authority = " + req.Url.Authority);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "req.Url.Host = " + req.Url.Host);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "application.Server.MachineName = " + application.Server.MachineName);
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Dns.GetHostName() = " + Dns.GetHostName());
 
                 var cmd = "";
                 var folder = "";
@@ -207,7 +200,7 @@ namespace DalroFen
                     if (req.FilePath.ToLower().EndsWith("/_vti_bin/shtml.dll"))
                     {
                         var listUrl = req.RawUrl.Replace("/_vti_bin/shtml.dll","");
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "listUrl = " + listUrl);
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "listUrl = " + listUrl);
                         if (!string.IsNullOrEmpty(listUrl))
                         {
                             var isProtected = false;
@@ -216,14 +209,14 @@ namespace DalroFen
                             {
                                 using (SPSite siteSafe = new SPSite(req.Url.ToString()))
                                 {
-                                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "site.Url->" + siteSafe.Url);
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + siteSafe.Url);
 
                                     foreach (AclDTO dto in _protectList)
                                     {
                                         var endM = listUrl.IndexOf("/Forms");
                                         var desUrl = listUrl.Remove(endM);
 
-                                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
+                                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
 
                                         if (siteSafe.ID.ToString() == dto.SiteId && dto.ListAbsolutePath == siteSafe.Url + desUrl)
                                         {
@@ -281,13 +274,13 @@ namespace DalroFen
                 if (req.FilePath.ToLower().Contains("/_layouts/") && req.FilePath.ToLower().EndsWith(".aspx"))
                 {
                     spInstallLocation = SPUtil.GetSPLocation();
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "spInstallLocation = " + spInstallLocation);
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "req.FilePath.ToLower() = " + req.FilePath.ToLower());
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "req.RequestType = " + req.RequestType);
                     if (req.FilePath.ToLower().EndsWith("postback.formserver.aspx") &&
@@ -311,12 +304,12 @@ namespace DalroFen
                         }
                         if (!string.IsNullOrEmpty(incompleteInfoListUrl))
                         {
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                            FileLog.WriteDebug(DebugLocation.Lens,
                                                "EvraZo:PreRequestHandlerExecute", "listUrl = " + listUrl);
                             listUrl = incompleteInfoListUrl;
                             return;
                         }
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute", "listUrl = " + listUrl);
 
                         if (!string.IsNullOrEmpty(listUrl))
@@ -332,7 +325,7 @@ namespace DalroFen
                             }
                             if (isLibraryInList(checkInList, _protectList))
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                                FileLog.WriteDebug(DebugLocation.Lens,
                                                    "EvraZo:PreRequestHandlerExecute",
                                                    "The list is protected!");
                                 if (license.IsValid())
@@ -381,7 +374,7 @@ namespace DalroFen
                             {
                                 if (!string.IsNullOrEmpty(infoPathXsnLocation))
                                 {
-                                    KMLog.Write(SPResource.ProductName, Severity.Error, 
+                                    KMLog.Write(SPResource.ProductName, Severity.One, 
                                                 "User: " + _currentLoginName + "\t Request: Create new document\t Object: " + SPContext.Current.Site.Url + "/" + checkInList.RootFolder.Url);
                                 }
                                 AuthorizeForInfoPath(checkInList, formFileName, _protectList, false);
@@ -449,7 +442,7 @@ namespace DalroFen
                     else if (req.RawUrl.ToLower().Contains("copyresults.aspx?"))
                     {
                         _redirectAddress = CreateRedirectAdress(req.RawUrl);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Process copy location for Firefox browser");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Process copy location for Firefox browser");
                         var srcUrl = req.QueryString["SourceUrl"];
                         var dstUrls = req.QueryString["DestUrls"].Split(new[] { '|' });
                         if (!string.IsNullOrEmpty(srcUrl) && dstUrls.Length > 0)
@@ -473,7 +466,7 @@ namespace DalroFen
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                         }
 
                         //Determine the list is a generic or issue list and is protected
@@ -515,7 +508,7 @@ namespace DalroFen
                                             EncryptFilesInHttpRequest(req, checkInList);
                                         }
 
-                                        NameValueCollection nv = (NameValueCollection)typeof(HttpRequest).GetField("_form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(req);
+                                        NameValueCollection nv = (NameValueCollection)(typeof(HttpRequest).GetField("_form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) ?? typeof(HttpRequest).GetField("form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)).GetValue(req);
                                         System.Reflection.PropertyInfo reflectedProperty = typeof(NameValueCollection).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                                         reflectedProperty.SetValue(nv, false, null);
                                         bool isSet = false;
@@ -542,7 +535,7 @@ namespace DalroFen
                                                             valueNeedEncrypt = nv[key];
                                                         }
                                                         // Encrypt the request
-                                                        if (_keyState == KeyState.synActive.ToString())
+                                                        if (_keyState == KeyState.Active.ToString())
                                                         {
 
                                                             var output = encryptor.Encrypt(valueNeedEncrypt.ToUTF8ByteArray(),
@@ -555,7 +548,7 @@ namespace DalroFen
                                                             }.ToString();
                                                             isSet = true;
                                                         }
-                                                        else if (_keyState == KeyState.asynActive.ToString())
+                                                        else if (_keyState == KeyState.Expired.ToString())
                                                         {
                                                             DalroFenClient dalroFenClient =
                                                                 new DalroFenClient(CPRegistry.KMServer,
@@ -564,7 +557,7 @@ namespace DalroFen
                                                                 dalroFenClient.WriteTo(
                                                                     new CPMessage()
                                                                     {
-                                                                        Command = CPCommand.RenewKeystates,
+                                                                        Command = CPCommand.RequestNewDEK,
                                                                         Message =
                                                                             _keyGuid
                                                                     }.Serialize2String());
@@ -695,7 +688,7 @@ namespace DalroFen
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                         }
 
                         // Determine the list is a document library and is protected
@@ -725,12 +718,12 @@ namespace DalroFen
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "Unable to load object at " + folder);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.Message);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.StackTrace);
                     }
 
@@ -762,12 +755,12 @@ namespace DalroFen
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "Unable to load object at " + listId);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.Message);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.StackTrace);
                     }
 
@@ -814,12 +807,12 @@ namespace DalroFen
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "Unable to load object at " + listId);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.Message);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.StackTrace);
                     }
 
@@ -856,12 +849,12 @@ namespace DalroFen
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "Unable to load object at " + listId);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.Message);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.StackTrace);
                     }
 
@@ -874,7 +867,7 @@ namespace DalroFen
                             {
                                 if (license.IsValid())
                                 {
-                                    NameValueCollection nv = (NameValueCollection)typeof(HttpRequest).GetField("_form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(req);
+                                    NameValueCollection nv = (NameValueCollection)(typeof(HttpRequest).GetField("_form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) ?? typeof(HttpRequest).GetField("form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)).GetValue(req);
                                     System.Reflection.PropertyInfo reflectedProperty = typeof(NameValueCollection).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                                     reflectedProperty.SetValue(nv, false, null);
                                     bool isSet = false;
@@ -898,7 +891,7 @@ namespace DalroFen
                                                               select v.Element("RTEContents").Value).FirstOrDefault();
                                             if(!string.IsNullOrEmpty(oriData))
                                             {
-                                                if (_keyState == KeyState.synActive.ToString())
+                                                if (_keyState == KeyState.Active.ToString())
                                                 {
                                                     byte[] output = encryptor.Encrypt(oriData.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray());
                                                     nv[key] = nv[key].Replace(SPEncode.HtmlEncode(oriData), SPEncode.HtmlEncode(new CPPattern()
@@ -909,10 +902,10 @@ namespace DalroFen
                                                                                                         }.ToString()));
                                                     isSet = true;
                                                 }
-                                                else if (_keyState == KeyState.asynActive.ToString())
+                                                else if (_keyState == KeyState.Expired.ToString())
                                                 {
                                                     DalroFenClient dalroFenClient = new DalroFenClient(CPRegistry.KMServer, 5194);
-                                                    var result = dalroFenClient.WriteTo(new CPMessage() { Command = CPCommand.RenewKeystates, Message = _keyGuid }.Serialize2String());
+                                                    var result = dalroFenClient.WriteTo(new CPMessage() { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
                                                     if (!String.IsNullOrEmpty(result))
                                                     {
@@ -988,12 +981,12 @@ namespace DalroFen
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "Unable to load object at " + fileName);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.Message);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                            ex.StackTrace);
                     }
 
@@ -1033,7 +1026,7 @@ namespace DalroFen
                     XNamespace nspace = "http://schemas.microsoft.com/sharepoint/soap/";
 
                     var itemCheckOutFile = xdoc.Descendants(soapEnv + "Body").Descendants(nspace + "CheckOutFile").Select(d => new { PageUrl = d.Element(nspace + "pageUrl").Value, CheckoutToLocal = d.Element(nspace + "checkoutToLocal").Value }).ToList();
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "itemCheckOutFile.Count->" + itemCheckOutFile.Count);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "itemCheckOutFile.Count->" + itemCheckOutFile.Count);
                     if (itemCheckOutFile.Count > 0)
                     {
                         foreach (var item in itemCheckOutFile)
@@ -1046,25 +1039,25 @@ namespace DalroFen
                             }
                             catch (Exception ex)
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                             }
                             if (flag)
                             {
                                 var responseCheckOut = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><CheckOutFileResponse xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"><CheckOutFileResult>{0}</CheckOutFileResult></CheckOutFileResponse></soap:Body></soap:Envelope>";
                                 var pageUrl = SPEncode.UrlDecodeAsUrl(item.PageUrl);
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "pageUrl->" + pageUrl);
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "pageUrl->" + pageUrl);
                                 SPUser user = null;
                                 SPSecurity.RunWithElevatedPrivileges(delegate()
                                                                          {
                                                                              using (SPSite site = new SPSite(new Uri(pageUrl).ToString()))
                                                                              {
-                                                                                 FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "site.Url->" + site.Url);
+                                                                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + site.Url);
                                                                                  using (var web = site.OpenWeb())
                                                                                  {
-                                                                                     FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "web.Url->" + web.Url);
+                                                                                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "web.Url->" + web.Url);
                                                                                      user = GetCurrentSPUser(web);
                                                                                      var fileUrl = pageUrl.Substring(pageUrl.IndexOf("/", 8) + 1);
-                                                                                     FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "fileUrl->" + fileUrl);
+                                                                                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "fileUrl->" + fileUrl);
                                                                                      SPList checkInList = null;
                                                                                      try
                                                                                      {
@@ -1073,15 +1066,15 @@ namespace DalroFen
                                                                                      }
                                                                                      catch (Exception ex)
                                                                                      {
-                                                                                         FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Unable to load object at " + fileUrl);
-                                                                                         FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.Message);
-                                                                                         FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.StackTrace);
+                                                                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Unable to load object at " + fileUrl);
+                                                                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.Message);
+                                                                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.StackTrace);
                                                                                      }
-                                                                                     FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "selectList->" + (checkInList != null ? checkInList.RootFolder.Url : string.Empty));
+                                                                                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "selectList->" + (checkInList != null ? checkInList.RootFolder.Url : string.Empty));
                                                                                      if (checkInList != null && isLibraryInList(_aclList, checkInList, web, site) && !(CPAuthenticate(checkInList, _aclList, web, false)))
                                                                                      {
-                                                                                         FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Access denied for " + user + " when attempting to check out file '" + pageUrl + "'");
-                                                                                         KMLog.Write(SPResource.ProductName, Severity.Error,
+                                                                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Access denied for " + user + " when attempting to check out file '" + pageUrl + "'");
+                                                                                         KMLog.Write(SPResource.ProductName, Severity.One,
                                                                                                                     "User: " + _currentLoginName + "\t Request: Denied (CheckOut) \t Object: " + _httpMode + context.Request.Url.Authority + fileUrl);
 
                                                                                          application.CompleteRequest();
@@ -1092,7 +1085,7 @@ namespace DalroFen
                                                                                      }
                                                                                      else
                                                                                      {
-                                                                                         KMLog.Write(SPResource.ProductName, Severity.Error,
+                                                                                         KMLog.Write(SPResource.ProductName, Severity.One,
                                                                                                                     "User: " + _currentLoginName + "\t Request: CheckOut\t Object: " + _httpMode + context.Request.Url.Authority + fileUrl);
                                                                                      }
                                                                                  }
@@ -1103,32 +1096,32 @@ namespace DalroFen
                     }
 
                     var itemUndoCheckOutFile = xdoc.Descendants(soapEnv + "Body").Descendants(nspace + "UndoCheckOut").Select(d => new {PageUrl = d.Element(nspace + "pageUrl").Value}).ToList();
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "itemUndoCheckOutFile.Count->" + itemUndoCheckOutFile.Count);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "itemUndoCheckOutFile.Count->" + itemUndoCheckOutFile.Count);
                     if (itemUndoCheckOutFile.Count > 0)
                     {
                         foreach (var item in itemUndoCheckOutFile)
                         {
                             var responseCheckOut = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><UndoCheckOutResponse xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"><UndoCheckOutResult>{0}</UndoCheckOutResult></UndoCheckOutResponse></soap:Body></soap:Envelope>";
                             var pageUrl = SPEncode.UrlDecodeAsUrl(item.PageUrl);
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "pageUrl->" + pageUrl);
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "pageUrl->" + pageUrl);
                             SPUser user = null;
                             SPSecurity.RunWithElevatedPrivileges(delegate()
                                                                      {
                                                                          using (SPSite site = new SPSite(new Uri(pageUrl).ToString()))
                                                                          {
-                                                                             FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "site.Url->" + site.Url);
+                                                                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + site.Url);
                                                                              using (var web = site.OpenWeb())
                                                                              {
-                                                                                 FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "web.Url->" + web.Url);
+                                                                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "web.Url->" + web.Url);
                                                                                  user = GetCurrentSPUser(web);
                                                                                  var fileUrl = pageUrl.Substring(pageUrl.IndexOf("/", 8) + 1);
                                                                                  var checkInList = web.GetList(fileUrl);// really should parse out the document path from the pageUrl
-                                                                                 FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "fileUrl->" + fileUrl);
-                                                                                 FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "selectList->" + checkInList.RootFolder.Url);
+                                                                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "fileUrl->" + fileUrl);
+                                                                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "selectList->" + checkInList.RootFolder.Url);
                                                                                  if (isLibraryInList(_aclList, checkInList, web, site) && !(CPAuthenticate(checkInList, _aclList, web, false)))
                                                                                  {
-                                                                                     FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Access denied for " + user + " when attempting to check out file '" + pageUrl + "'");
-                                                                                     KMLog.Write(SPResource.ProductName, Severity.Error,
+                                                                                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Access denied for " + user + " when attempting to check out file '" + pageUrl + "'");
+                                                                                     KMLog.Write(SPResource.ProductName, Severity.One,
                                                                                                                     "User: " + _currentLoginName + "\t Request: Denied(UndoCheckOut) \t Object: " + _httpMode + context.Request.Url.Authority + fileUrl);
 
                                                                                      application.CompleteRequest();
@@ -1138,7 +1131,7 @@ namespace DalroFen
                                                                                  }
                                                                                  else
                                                                                  {
-                                                                                     KMLog.Write(SPResource.ProductName, Severity.Error,
+                                                                                     KMLog.Write(SPResource.ProductName, Severity.One,
                                                                                                                     "User: " + _currentLoginName + "\t Request: UndoCheckOut \t Object: " + _httpMode + context.Request.Url.Authority + fileUrl);
                                                                                  }
                                                                              }
@@ -1153,7 +1146,7 @@ namespace DalroFen
                     XNamespace nspace = "http://schemas.microsoft.com/sharepoint/clientquery/2009";
 
                     var methodRecycle = xdoc.Descendants(nspace + "Actions").Descendants(nspace + "Method").Where(d=>d.Attribute("Name").Value == "Recycle").Select(d => new {Name= d.Attribute("Name").Value, ObjectPathId= d.Attribute("ObjectPathId").Value}).ToList();
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "methodRecycle.Count->" + methodRecycle.Count);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "methodRecycle.Count->" + methodRecycle.Count);
                     if(methodRecycle.Count>0)
                     {
                         var itemID = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "Number" && i.Parent.Parent.Attribute("Name").Value == "GetItemById" select new {Key= Convert.ToInt32(i.Parent.Parent.Attribute("Id").Value) , Value= (i.Value)}).ToList();
@@ -1162,21 +1155,21 @@ namespace DalroFen
                         _redirectAddress = CreateRedirectAdress(req.RawUrl);
 
                         var desList = SPContext.Current.Web.Lists[new Guid(guid)];
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "desList->" + desList.RootFolder.Url);
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "desList->" + desList.RootFolder.Url);
                         if (isLibraryInList(desList, _protectList))
                         {
                             if (!CPAuthenticate(desList, _protectList, SPContext.Current.Web, false))
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "Access denied for " + _currentLoginName + " when attempting to access " + desList.RootFolder.Url);
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Access denied for " + _currentLoginName + " when attempting to access " + desList.RootFolder.Url);
 
-                                KMLog.Write(SPResource.ProductName, Severity.Error,
+                                KMLog.Write(SPResource.ProductName, Severity.One,
                                                           "User: " + _currentLoginName + "\t Request: Denied\t Object: " + desList.ParentWeb.Url + "/" +
                                                           desList.RootFolder.Url + "\t Action: Delete Item");
 
                                 StringBuilder resultBuilder = new StringBuilder();
                                 foreach (var itemId in itemID)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "itemID->" + itemId);
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "itemID->" + itemId);
                                     var items = desList.GetItemById(int.Parse(itemId.Value));
                                     resultBuilder.Append(string.Format(",{0},{{\r\"IsNull\":false\r}},{1},{{\r\"_ObjectType_\":\"SP.ListItem\",\"_ObjectIdentity_\":\"740c6a0b-85e2-48a0-a494-e0f1759d4aa7:web:53e1d2f2-5f66-4f08-9447-c4973e27dd94:list:c0b9015f-fe20-4087-9c01-a2d41e553c20:item:222,1\",\"_ObjectVersion_\":\"1\",\"FileLeafRef\":\"{2}\"\r}},20,\"\\/Guid(cad65eef-1bff-4165-89f0-1c2396df2160)\\/\",0,{{\r\"HasException\":true,\"ErrorInfo\":{{\r\"ErrorMessage\":\"Access denied. You do not have permission to perform this action or access this resource.\",\"ErrorValue\":\"Access Denied\"\r}}\r}}", itemId.Key, itemId.Key + 1, items.File.Name));
                                 }
@@ -1191,7 +1184,7 @@ namespace DalroFen
                                 
                                 foreach (var itemId in itemID)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "itemID->" + itemId);
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "itemID->" + itemId);
                                     DeleteFile(desList.ID,int.Parse(itemId.Value), true);
                                 }
                                 var result = "[\r{\r\"SchemaVersion\":\"14.0.0.0\",\"LibraryVersion\":\"14.0.4762.1000\",\"ErrorInfo\":null\r},3,{\r\"IsNull\":false\r},5,{\r\"IsNull\":false\r},7,{\r\"IsNull\":false\r},9,{\r\"IsNull\":false\r},11,{\r\"IsNull\":false\r},12,{\r\"_ObjectType_\":\"SP.ListItem\",\"_ObjectIdentity_\":\"740c6a0b-85e2-48a0-a494-e0f1759d4aa7:web:53e1d2f2-5f66-4f08-9447-c4973e27dd94:list:c0b9015f-fe20-4087-9c01-a2d41e553c20:item:100,1\",\"_ObjectVersion_\":\"1\",\"FileLeafRef\":\"SslStream Class.htm\"\r},13,\"\\/Guid(ceb276f2-b994-4ac9-a186-2f5f7b788c63)\\/\",0,{\r\"HasException\":false,\"ErrorInfo\":null\r}\r]";
@@ -1208,14 +1201,14 @@ namespace DalroFen
                 {
                     var fileToDelete = req.RawUrl;
 
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute", "fileToDelete = " + fileToDelete);
                     var targetListUrl = fileToDelete.Substring(0, fileToDelete.LastIndexOf('/'));
                     var checkInList = SPContext.Current.Web.GetList(targetListUrl);
                     if (isLibraryInList(checkInList, _protectList))
                     {
                         CheckProtectLibraryAndPermissionUser(checkInList, _protectList, false);
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                                "EvraZo:PreRequestHandlerExecute",
                                                "About to delete a file.");
                         try
@@ -1224,8 +1217,8 @@ namespace DalroFen
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "We hit an error on the delete.");
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "We hit an error on the delete.");
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                         }
                         return;
                     }
@@ -1236,7 +1229,7 @@ namespace DalroFen
                     _redirectAddress = req.UrlReferrer.AbsoluteUri;
                     try
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                        FileLog.WriteDebug(DebugLocation.Lens,
                                            "EvraZo:PreRequestHandlerExecute",
                                            "About to delete a file.");
                         var checkInList = SPContext.Current.Web.Lists[new Guid(req.QueryString["List"])];
@@ -1247,14 +1240,14 @@ namespace DalroFen
                             DeleteFile(checkInList.ID, Int32.Parse(req.QueryString["ID"]), true);
                             if (!string.IsNullOrEmpty(_redirectAddress))
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "redirect to '" + _redirectAddress + "' when delete finish");
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "redirect to '" + _redirectAddress + "' when delete finish");
                                 try
                                 {
                                     context.Response.Redirect(_redirectAddress);
                                 }
                                 catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                                 }
                             }
                         }
@@ -1263,22 +1256,22 @@ namespace DalroFen
                             DeleteFile(checkInList.ID, int.Parse(req.QueryString["ID"]), false);
                             if (!string.IsNullOrEmpty(_redirectAddress))
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "redirect to '" + _redirectAddress + "' when delete finish");
+                                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "redirect to '" + _redirectAddress + "' when delete finish");
                                 try
                                 {
                                     context.Response.Redirect(_redirectAddress);
                                 }
                                 catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                                 }
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", "We hit an error on the delete.");
-                        FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute", ex.ToString());
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "We hit an error on the delete.");
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                     }
                     return;
                 }
@@ -1286,7 +1279,7 @@ namespace DalroFen
                 if (req.FilePath.ToLower().Contains("/_vti_bin/cellstorage.svc") ||
                     req.FilePath.ToLower().Contains("/_vti_bin/cellstorage.https.svc"))
                 {
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "request stream is: " + req.BinaryRead(req.ContentLength).ToDefaultEncodingString());
                     return;
@@ -1294,7 +1287,7 @@ namespace DalroFen
                 else
                 {
                     //RawUrl is the content linked to the current HttpRequest and will also show the page name
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "\tThe URL is: " + req.RawUrl);
 
@@ -1303,7 +1296,7 @@ namespace DalroFen
                     if (req.FilePath.LastIndexOf('.') > 0)
                         fileExtension = req.FilePath.Substring(req.FilePath.LastIndexOf('.'));
 
-                    FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                    FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
                                        "fileExtension = " + fileExtension);
 
@@ -1325,7 +1318,7 @@ namespace DalroFen
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                            FileLog.WriteDebug(DebugLocation.Lens,
                                                "EvraZo:PreRequestHandlerExecute", "ex = " + ex);
                         }
                         
@@ -1340,11 +1333,11 @@ namespace DalroFen
                             }
                             else if (req.RequestType.ToUpper().Contains("GET"))
                             {
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                                FileLog.WriteDebug(DebugLocation.Lens,
                                                    "EvraZo:PreRequestHandlerExecute",
                                                    "We are downloading a file via 'GET' command!");
 
-                                FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+                                FileLog.WriteDebug(DebugLocation.Lens,
                                                    "EvraZo:PreRequestHandlerExecute",
                                                    _currentLoginName + " is submitting request " + req.RawUrl);
 
@@ -1358,9 +1351,9 @@ namespace DalroFen
 
             }
 
-            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin,
+            FileLog.WriteDebug(DebugLocation.Lens,
                                "EvraZo:PreRequestHandlerExecute", "Nothing more to do.\r\n");
-            FileLog.WriteDebug(DebugLocation.PreRequestHandlerExecuteBegin, "EvraZo:PreRequestHandlerExecute",
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute",
                                "END");
             GC.Collect();
         }

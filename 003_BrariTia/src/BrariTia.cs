@@ -7,7 +7,6 @@ using System.Threading;
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Resouces;
-using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;
 using VelsaLin.Model;
@@ -37,6 +36,7 @@ namespace BrariTia
         {
             try
             {
+                _heartBeat.Dispose();
                 if (_daServer != null)
                 {
                     _daServer.Stop();
@@ -85,16 +85,16 @@ namespace BrariTia
                     string oldBuidNumber = rd.ReadToEnd();
                     rd.Close();
                     rd = null;
-                    FileLog.WriteDebug(DebugLocation.ServiceManager, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
+                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
                     if (oldBuidNumber.StartsWith("1.7"))
                     {
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Upgrade registry from old version " + oldBuidNumber);
+                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade registry from old version " + oldBuidNumber);
                         CPRegistry.UpgradeFrom172();
 
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Reverse ExpirationInterval and DeactivationInterval for 1.7.* buildnumber");
+                        FileLog.WriteDebug(DebugLocation.KMService, "Reverse ExpirationInterval and DeactivationInterval for 1.7.* buildnumber");
                         new KeyService().UpgradeFrom172To180();
 
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "Upgrade the AccessListUser data from 1.7.* to the 1.8.0");
+                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade the AccessListUser data from 1.7.* to the 1.8.0");
                         new AccessUserService().UpgradeFrom172To180();
 
                         //We need to delete the topo file because its built differently in 1.8.0.
@@ -103,7 +103,7 @@ namespace BrariTia
                         if (File.Exists(topologyPath))
                         {
                             File.Delete(topologyPath);
-                            FileLog.WriteDebug(DebugLocation.ServiceManager, "Delete old file Topo.xml success");
+                            FileLog.WriteDebug(DebugLocation.KMService, "Delete old file Topo.xml success");
                         }
 
                         SPContact theFisrtSpContact = new SPContactService().GetTheFistSPContact();
@@ -121,11 +121,11 @@ namespace BrariTia
                 }
                 catch (Exception ex)
                 {
-                    FileLog.WriteDebug(DebugLocation.ServiceManager, ex.ToString());
+                    FileLog.WriteDebug(DebugLocation.KMService, ex.ToString());
                 }
             }
             //then create a new file with the new version number.
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "About to attempt writing the build number.");
+            FileLog.WriteDebug(DebugLocation.KMService, "About to attempt writing the build number.");
             try
             {
                 FileStream writeText = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
@@ -137,8 +137,8 @@ namespace BrariTia
             }
             catch (Exception exx)
             {
-                FileLog.WriteDebug(DebugLocation.ServiceManager, "There was a problem writing the build number.");
-                FileLog.WriteDebug(DebugLocation.ServiceManager, exx.ToString());
+                FileLog.WriteDebug(DebugLocation.KMService, "There was a problem writing the build number.");
+                FileLog.WriteDebug(DebugLocation.KMService, exx.ToString());
             }
             #endregion
 
@@ -161,7 +161,7 @@ namespace BrariTia
                 }
                 catch (Exception ex)
                 {
-                    FileLog.WriteDebug(DebugLocation.ServiceManager, KMResource.ProductName + "Service:heartBeat_Tick", ex.ToString());
+                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", ex.ToString());
 
                 }
             }

@@ -19,34 +19,34 @@ namespace BrariTia
         {
             if (portals == null)
                 throw new ArgumentNullException("portals");
-            FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "Begin");
+            FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "Begin");
 
-            FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "portals.Count->" + portals.Count()); 
+            FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "portals.Count->" + portals.Count()); 
             List<AclDTO> ret = new List<AclDTO>();
             foreach (var item in portals)
             {
-                FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "item.Name->" + item.Name); 
-                FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "item.ACLKey->" + item.ACLKey); 
+                FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "item.Name->" + item.Name); 
+                FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "item.ACLKey->" + item.ACLKey); 
                 // Only portals with an ACLKey get an entry, so the IsNullOrEmpty checks on ACLKey
                 // further down always take the Split branch.
                 if (!string.IsNullOrEmpty(item.ACLKey))
                 {
                     var keys = new KeyService().GetAllKeyByTopo(item.Id);
-                    FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "keys.Count->" + keys.Count);
+                    FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "keys.Count->" + keys.Count);
                     Key keyActive = null;
                     // Every key's state is refreshed before it is tested. If several keys are
                     // active after the refresh, the last one in the list wins.
                     foreach (var key in keys)
                     {
-                        FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "before key.State->" + key.State);
+                        FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "before key.State->" + key.State);
                         new KeyService().UpdateKeyState(key);
-                        FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "after key.State->" + key.State);
+                        FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "after key.State->" + key.State);
                         if (key.State == KeyState.Active)
                         {
                             keyActive = key;
                         }
                     }
-                    FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "keyActive = null ->" + (keyActive == null));
+                    FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "keyActive = null ->" + (keyActive == null));
                     // With no active key, a new one is created for the portal. If creation returns
                     // null, the portal is left out of the result.
                     if (keyActive == null)
@@ -58,8 +58,8 @@ namespace BrariTia
                             // The log entry is written only when a new key was actually generated,
                             // not when an existing active key is reused.
                             string message = string.Format("User: " + KMResource.ProductName + ":Service" + " \t Request: " + "Generated new key" + " \tObject: "+ keyActive.KeyGuid);
-                            FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "keyActive.KeyGuid->"+keyActive.KeyGuid);
-                            new LogService().Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Information.ToString(), DateTime.Now, message);
+                            FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "keyActive.KeyGuid->"+keyActive.KeyGuid);
+                            new LogService().Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Informational.ToString(), DateTime.Now, message);
                         }
                     }
                     if (keyActive != null)
@@ -86,7 +86,7 @@ namespace BrariTia
                     }
                 }
             }
-            FileLog.WriteDebug(DebugLocation.CPService, "DTOUtil->BuildAccessControlList", "End");
+            FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "End");
 
             // Returns an empty list when there are no portals or none qualify, never null.
             return ret;

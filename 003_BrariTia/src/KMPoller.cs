@@ -8,7 +8,6 @@ using System.Threading;
 
 
 using DalroFen.Utils;
-using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Resouces;
 using DalroFen.Utils.SecureComm;
@@ -27,7 +26,7 @@ namespace BrariTia
 
         public void Init()
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Init", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Init", "BEGIN");
             SPContact spContact = new SPContactService().GetTheFistSPContact();
             if (spContact != null)
             {
@@ -36,7 +35,7 @@ namespace BrariTia
             }
 
             _accessLists = DTOUtil.BuildAccessControlList(new PortalService().GetActivePortal());
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Init", "END");
+            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Init", "END");
         }
 
 
@@ -57,14 +56,14 @@ namespace BrariTia
 
         public void Poll()
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "BEGIN");
             Thread.Sleep(2000);
             int loopCounter = 5;
             while (!_stop)
             {
                 loopCounter++;
-                FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll" , "Version 1.8.0.44");
-                FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "loopCounter = " + loopCounter);
+                FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll" , "Version 1.8.0.44");
+                FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "loopCounter = " + loopCounter);
                 String reply = "";
                 var cantConnect = true;
                 while (cantConnect)
@@ -79,62 +78,62 @@ namespace BrariTia
                         }
 
                         cantConnect = _address.Length == 0;
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "cantConnect = " + cantConnect);
+                        FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "cantConnect = " + cantConnect);
                     }
                     catch(Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", ex.ToString());
+                        FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", ex.ToString());
                     }
                     Thread.Sleep(10000);
                 }
                 var poller = new DalroFenClient(_address, _port);
                 try
                 {
-                    reply = poller.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestActiveLicense } )  );
+                    reply = poller.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RegisterKM } )  );
            
 
                     if(String.IsNullOrEmpty(reply))
                     {
                         String message = String.Format("User: " + KMResource.ProductName + ":Service \t Request: Failed to connect to " + SPResource.ProductName + " Service\t Object: {0} {1}", _address, _port);
-                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Warning.ToString(), DateTime.Now, message);
+                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Three.ToString(), DateTime.Now, message);
                     }
                     else if(reply.Contains(CPCommand.InvalidLicense.ToString()))
                     {
-                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Warning.ToString(), DateTime.Now, CommonResource.LicenseInvalidMessage);
+                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Three.ToString(), DateTime.Now, CommonResource.LicenseInvalidMessage);
                     }
-                    else if (reply.Contains(CPCommand.SPAlreadyDisplayedWarning.ToString()))
+                    else if (reply.Contains(CPCommand.SPWasRegistered.ToString()))
                     {
-                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Warning.ToString(), DateTime.Now, KMResource.KMExistInSP);
+                        _logger.Insert(KMResource.ProductName, "Application", KMResource.ProductName, Severity.Three.ToString(), DateTime.Now, KMResource.KMExistInSP);
                     }
 
                 }
                 catch (Exception err)
                 {
-                    FileLog.WriteDebug(DebugLocation.ServiceManager, "KMPoller", err.ToString());
+                    FileLog.WriteDebug(DebugLocation.KMService, "KMPoller", err.ToString());
 
                 }
-                FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll" , "reply = " + reply);
+                FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll" , "reply = " + reply);
                 if (!String.IsNullOrEmpty(reply))
                 {
                     //Before create a sync command let's check to see if a sync is needed
                     List<AclDTO> newAcl = DTOUtil.BuildAccessControlList(new PortalService().GetActivePortal());
                     bool theSame = ( CPSerialization.Serialize2String(_accessLists.ToArray())== CPSerialization.Serialize2String(newAcl.ToArray()) );
-                    FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll" , "theSame = " + theSame);
+                    FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll" , "theSame = " + theSame);
                     if (!theSame)
                     {
                         //Lets try to sync while in this thread
                         try
                         {
-                            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "CPSerialization.Serialize2String(newAcl.ToArray())->" + CPSerialization.Serialize2String(newAcl.ToArray()));
+                            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "CPSerialization.Serialize2String(newAcl.ToArray())->" + CPSerialization.Serialize2String(newAcl.ToArray()));
                             var cpMsg = CPSerialization.Serialize2String(new CPMessage()
                             {
-                                Command = CPCommand.ACLsPushPackaging,
+                                Command = CPCommand.SendAcl,
                                 Message = CPSerialization.Serialize2String(newAcl.ToArray())
                             });
-                            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "message->" + cpMsg);
+                            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "message->" + cpMsg);
                             poller = new DalroFenClient(_address, _port);
                             reply = poller.WriteTo(cpMsg);
-                            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "reply->" + reply);
+                            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "reply->" + reply);
                             if (!String.IsNullOrEmpty(reply))
                             {
                                 _accessLists = newAcl;
@@ -142,7 +141,7 @@ namespace BrariTia
                         }
                         catch(Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMPoller:Poll", ex.ToString());
+                            FileLog.WriteDebug(DebugLocation.KMService, "KMPoller:Poll", ex.ToString());
                         }
                     }
 
@@ -150,7 +149,7 @@ namespace BrariTia
                 GC.Collect();
                 Thread.Sleep(10000);
             }
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMPoller->Poll", "END");
+            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "END");
         }
     }
 }

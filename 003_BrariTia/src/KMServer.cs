@@ -5,11 +5,9 @@ using System.Net;
 using DalroFen.Utils;
 using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;
-using VelsaLin.Model;
 
 namespace BrariTia
 {
@@ -23,11 +21,11 @@ namespace BrariTia
 
         public KMServer()
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Init", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Init", "BEGIN");
             this._server = new DalroFenServer(_port);
             this._server.MessageReceived += this.MessageReceived;
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Init", "Open port'" + _port + "' Listener");
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Init", "END");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Init", "Open port'" + _port + "' Listener");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Init", "END");
         }
 
         public bool IsDown
@@ -46,68 +44,68 @@ namespace BrariTia
         /// </summary>
         public void Init(int listenPort)
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Init", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Init", "BEGIN");
             this._port = listenPort;
             this._server = new DalroFenServer(_port);
             this._server.MessageReceived += this.MessageReceived;
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Init", "END");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Init", "END");
         }
 
         public void Stop()
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Stop", "try to stop socket listener");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Stop", "try to stop socket listener");
             try
             {
                 this._server.Stop();
             }
             catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Stop", ex.ToString());
+                FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Stop", ex.ToString());
             }
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:Stop", "END");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:Stop", "END");
         }
 
         private void MessageReceived(string message, EndPoint remoteEndpoint, ref string reply)
         {
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:MessageReceived", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "BEGIN");
 
             string sRemoteEndpoint = remoteEndpoint.ToString();
             sRemoteEndpoint = sRemoteEndpoint.Substring(0, sRemoteEndpoint.LastIndexOf(':'));
 
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:MessageReceived", "Message from " + sRemoteEndpoint);
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "Message from " + sRemoteEndpoint);
 
             String IP = remoteEndpoint.ToString().Substring(0, remoteEndpoint.ToString().LastIndexOf(":"));
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:MessageReceived", "We are talking to: " + remoteEndpoint);
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer:MessageReceived", "The client said that: " + message);
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "We are talking to: " + remoteEndpoint);
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "The client said that: " + message);
 
             if (String.IsNullOrEmpty(message)) return;
 
             CPMessage cpMsg = CPSerialization.DeserializeFromString<CPMessage>(message); //deserialize
 
-            FileLog.WriteDebug(DebugLocation.ServiceManager, "KMServer->MessageReceived", String.Format("Message have command '{0}'", cpMsg.Command));
+            FileLog.WriteDebug(DebugLocation.KMService, "KMServer->MessageReceived", String.Format("Message have command '{0}'", cpMsg.Command));
 
             String[] arrays = null;
             switch (cpMsg.Command)
             {
-                case CPCommand.RequestACLPoll:
+                case CPCommand.RequestAcl:
                     try
                     {
                         _acl2Send = CPSerialization.Serialize2String(new CPMessage
                                                              {
-                                                                 Command = CPCommand.ACLsPushPackaging,
+                                                                 Command = CPCommand.SendAcl,
                                                                  Message = CPSerialization.Serialize2String(DTOUtil.BuildAccessControlList(new PortalService().GetActivePortal()).ToArray())
                                                              }
                                                  ); //prepaire acl list
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMServer->MessageReceived", "message2send->" + _acl2Send);
+                        FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "message2send->" + _acl2Send);
                         reply = SendAcl(IP);
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMServer->MessageReceived", "reply->" + reply);
+                        FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "reply->" + reply);
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.ServiceManager, "BrariTia->KMServer", ex.ToString());
+                        FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer", ex.ToString());
                     }
                     break;
-                case CPCommand.DeliverLicenseToClient:
+                case CPCommand.EnterLicense:
                     //check ip
 
                     SPContact spContact = new SPContactService().GetTheFistSPContact();
@@ -123,25 +121,25 @@ namespace BrariTia
                         return;
                     }
                     break;
-                case CPCommand.NoRequestRelatedToActualKEy:
+                case CPCommand.RequestDEK:
                     reply = new KeyService().GetActualKey(cpMsg.Message);
                     return;
-                case CPCommand.NoRequestRelatedToNewKey:
+                case CPCommand.RequestNewDEK:
                     reply = new KeyService().GetNewKey(cpMsg.Message);
                     return;
-                case CPCommand.WriteLogToService:
+                case CPCommand.EnterLog:
                     byte[] bytes = Convert.FromBase64String(cpMsg.Message);
                     String log = System.Text.Encoding.Unicode.GetString(bytes);
                     arrays = log.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 1)
+                    if (arrays.Count() > 3)
                     {
                         new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);
                     }
                     reply = "Write log ok";
                     return;
-                case CPCommand.WriteLogToServiceForDecryptLibtary:
+                case CPCommand.DecryptedComplete:
                     arrays = cpMsg.Message.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 1)
+                    if (arrays.Count() > 4)
                     {
                         string libraryGuid = arrays[4];
                         new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);

@@ -8,8 +8,6 @@ using System.ServiceProcess;
 using System.Threading;
 
 using DalroFen.Utils;
-using DalroFen.Utils.CPEncryptionFiles;
-using DalroFen.Utils.Log;
 using DalroFen.Utils.Resouces;
 
 namespace BrariTia
@@ -86,7 +84,7 @@ namespace BrariTia
         private void ProjectInstaller_Committed(object sender, InstallEventArgs e)
         {
             var recoveryList = new List<SC_ACTION>();
-            recoveryList.Add(new SC_ACTION { Type = SC_ACTION_TYPE.SC_ACTION_RESTART, Delay = 5000 });
+            recoveryList.Add(new SC_ACTION { Type = (int)SC_ACTION_TYPE.RestartService, Delay = 5000 });
             try
             {
                 ServiceRecoveryProperty.ChangeRecoveryProperty(CommonResource.KMServiceName, recoveryList, 345600,

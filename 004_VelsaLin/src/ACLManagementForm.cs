@@ -47,18 +47,18 @@ namespace VelsaLin
             var license = new CPLicense();
             if (license.IsValid())
             {
-                if (license.CurrentEdition == CPEdition.STANDALONE)
+                if (license.CurrentEdition == CPEdition.StandAlone)
                 {
                     // The standalone edition needs the two built-in policies. They are looked up
                     // by name and created with AuditOnly if absent, so this runs on every
                     // construction without adding duplicates.
                     if (!AccessListService.Exist("None"))
                         AccessListService.Insert("None",
-                            AccessControlListType.NONE, AccessControlPolicyType.AuditOnly);
+                            AccessControlListType.None, AccessControlPolicyType.InclusionPolicy);
 
                     if (!AccessListService.Exist("Block Admins"))
                         AccessListService.Insert("Block Admins",
-                            AccessControlListType.BLOCK, AccessControlPolicyType.AuditOnly);
+                            AccessControlListType.BlockAdmins, AccessControlPolicyType.InclusionPolicy);
 
                     pnlACL.Visible = true;
                     gridACLList.Dock = DockStyle.Fill;
@@ -112,9 +112,9 @@ namespace VelsaLin
             tbAccessListName.Text = accessList.Name;
             // A default CreatedDate, as on a new unsaved list, leaves the date blank.
             lblACLDateCreated.Text = "Created Date: " + (accessList.CreatedDate == DateTime.MinValue ? string.Empty : accessList.CreatedDate.ToShortDateString());
-            rdoNone.Checked = accessList.Type == AccessControlListType.NONE;
-            rdoBlockAdmins.Checked = accessList.Type == AccessControlListType.BLOCK;
-            rdoByUser.Checked = accessList.Type == AccessControlListType.ALLOW;            
+            rdoNone.Checked = accessList.Type == AccessControlListType.None;
+            rdoBlockAdmins.Checked = accessList.Type == AccessControlListType.BlockAdmins;
+            rdoByUser.Checked = accessList.Type == AccessControlListType.SpecifyUsers;            
         }
 
         #endregion Fucntion
@@ -133,7 +133,7 @@ namespace VelsaLin
                 LoadDataToForm(new AccessList
                 {
                     Name = string.Empty,
-                    Type = AccessControlListType.NONE
+                    Type = AccessControlListType.None
                 });
 
                 UpdateStatusForm();                
@@ -162,7 +162,7 @@ namespace VelsaLin
                     }
                     return;
                 }
-                else if (License.CurrentEdition == CPEdition.STANDALONE && rdoByUser.Checked)
+                else if (License.CurrentEdition == CPEdition.StandAlone && rdoByUser.Checked)
                 {
                     MessageLicense frmToolRestrictionTypeDetail = new MessageLicense(KMResource.WarningLincenseStandAlone.Convert2EscapeCharacter(), KMResource.LinkContact);
                     if (!_objParent.isShowMessageValid)
@@ -215,12 +215,12 @@ namespace VelsaLin
                 }
 
                 // NONE is the fallback when neither other option is checked.
-                AccessControlListType type = AccessControlListType.NONE;
+                AccessControlListType type = AccessControlListType.None;
 
                 if (rdoBlockAdmins.Checked)
-                    type = AccessControlListType.BLOCK;
+                    type = AccessControlListType.BlockAdmins;
                 else if (rdoByUser.Checked)
-                    type = AccessControlListType.ALLOW;
+                    type = AccessControlListType.SpecifyUsers;
 
                 string CreateMessage;
 
@@ -229,7 +229,7 @@ namespace VelsaLin
                     // A "Specify Users" policy is stored through _acl only if the user dialog has
                     // returned OK. Otherwise the service inserts it with AuditOnly and no user
                     // list.
-                    if (type == AccessControlListType.ALLOW && _acl != null)
+                    if (type == AccessControlListType.SpecifyUsers && _acl != null)
                     {                                               
                         _acl.Name = tbAccessListName.Text;
                         _acl.PersistChanges();
@@ -242,7 +242,7 @@ namespace VelsaLin
                     }
                     else
                     {
-                        AccessListService.Insert(tbAccessListName.Text, type, AccessControlPolicyType.AuditOnly);
+                        AccessListService.Insert(tbAccessListName.Text, type, AccessControlPolicyType.InclusionPolicy);
                         CreateMessage = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Type: {2}", KMContext.Current.CurrentUser.Name, tbAccessListName.Text, type);
                     }
 
@@ -251,14 +251,14 @@ namespace VelsaLin
                 }
                 else if (_formMode == FormMode.Edit)
                 {
-                    if (type == AccessControlListType.ALLOW && _acl != null)
+                    if (type == AccessControlListType.SpecifyUsers && _acl != null)
                     {
                         _acl.Name = tbAccessListName.Text;
                         // The list returned here is logged as the "Before" state. The name typed
                         // in the box and _acl's settings are logged as "After".
                         AccessList acl = _acl.PersistChanges();
 
-                        if (acl.Type == AccessControlListType.ALLOW)
+                        if (acl.Type == AccessControlListType.SpecifyUsers)
                         {
                             CreateMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2}\t Policy Type: {3}\t User Source Type: {4})\t (After Object: {5}\t Type: {6}\t Policy Type: {7}\t User Source Type: {8})",
                                 KMContext.Current.CurrentUser.Name, acl.Name, acl.Type, acl.Inclusion, acl.UserSourceType, tbAccessListName.Text, type, _acl.PolicyType, _acl.UserSourceType);
@@ -282,7 +282,7 @@ namespace VelsaLin
                     // Edits are logged at Debugging severity, while creation above uses
                     // Informational.
                     LogService.Insert(KMResource.ProductName, "Application",
-                                    KMResource.ConsoleName, Severity.Debugging.ToString(), DateTime.Now, CreateMessage);
+                                    KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateMessage);
                 }
 
                 // The grid is reloaded before the mode returns to None, which clears the inputs
@@ -398,7 +398,7 @@ namespace VelsaLin
                             , KMContext.Current.CurrentUser.Name, tbPolicyName.Value, tbType.Value);
 
                         LogService.Insert(KMResource.ProductName, "Application",
-                            KMResource.ConsoleName, Severity.Debugging.ToString(), DateTime.Now, CreateDeleteMessage);
+                            KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateDeleteMessage);
 
 
                         LoadDataToGridView();
@@ -436,9 +436,9 @@ namespace VelsaLin
             // a member name throws.
             AccessControlListType type = (AccessControlListType)(Enum.Parse(typeof(AccessControlListType), gridACLList.Rows[e.RowIndex].Cells["Type"].Value.ToString()));
 
-            rdoNone.Checked = type == AccessControlListType.NONE;
-            rdoBlockAdmins.Checked = type == AccessControlListType.BLOCK;
-            rdoByUser.Checked = type == AccessControlListType.ALLOW;
+            rdoNone.Checked = type == AccessControlListType.None;
+            rdoBlockAdmins.Checked = type == AccessControlListType.BlockAdmins;
+            rdoByUser.Checked = type == AccessControlListType.SpecifyUsers;
 
             _formMode = FormMode.Select;
             UpdateStatusForm();

@@ -170,7 +170,7 @@ namespace VelsaLin
                     lblType.Visible = true;
                     break;
             }
-            if (ACL.PolicyType == AccessControlPolicyType.Inclusion) {
+            if (ACL.PolicyType == AccessControlPolicyType.InclusionPolicy) {
                 policyInclusionRadio.Checked = true;
                 policyExclusionRadio.Checked = false;
                 inclusionImage.Visible = true;
@@ -204,7 +204,7 @@ namespace VelsaLin
             // is rebuilt from the chosen source type.
             if (!_editMode || _aclChangedType) {
                 _acl = AccessControlListFactory.Make(userTypeList.Text);
-                _acl.PolicyType = policyInclusionRadio.Checked ? AccessControlPolicyType.Inclusion : AccessControlPolicyType.Exclusion;                
+                _acl.PolicyType = policyInclusionRadio.Checked ? AccessControlPolicyType.InclusionPolicy : AccessControlPolicyType.ExclusionPolicy;                
                 _acl.LoadDomainItemsCompleted += _acl_LoadDomainItemsCompleted;
                 _acl.LoadLocations();
                 // Keeps the old ID and marks the list as not new, so the replacement stands in for
@@ -273,7 +273,7 @@ namespace VelsaLin
                         sourceList.Items.Add(aci);
                     }
                 } catch (Exception ex) {
-                    FileLog.WriteDebug(DebugLocation.AdminConsole, "exception=" + ex);
+                    FileLog.WriteDebug(DebugLocation.KMConsole, "exception=" + ex);
                 }
             } else {
                 if (_acl.DomainItems.Count == 0) {
@@ -317,7 +317,7 @@ namespace VelsaLin
                     }                   
                 }                    
             } catch (Exception ex) {
-                FileLog.WriteDebug(DebugLocation.AdminConsole, "exception=" + ex);
+                FileLog.WriteDebug(DebugLocation.KMConsole, "exception=" + ex);
             }
         }       
 
@@ -326,13 +326,13 @@ namespace VelsaLin
                 exclusionImage.Visible = true;
                 inclusionImage.Visible = false;
                 if (_acl != null) {
-                    _acl.PolicyType = AccessControlPolicyType.Exclusion;
+                    _acl.PolicyType = AccessControlPolicyType.ExclusionPolicy;
                 }
             } else {             
                 exclusionImage.Visible = false;
                 inclusionImage.Visible = true;
                 if (_acl != null) {
-                    _acl.PolicyType = AccessControlPolicyType.Inclusion;
+                    _acl.PolicyType = AccessControlPolicyType.InclusionPolicy;
                 }
             }
         }
@@ -620,8 +620,8 @@ namespace VelsaLin
             this.userTypeList.FormattingEnabled = true;
             this.userTypeList.Items.AddRange(new object[] {
             "Active Directory Groups",
-            "SharePoint",
-            "Local Users"});
+            "Local Users",
+            "SharePoint"});
             this.userTypeList.Location = new System.Drawing.Point(82, 79);
             this.userTypeList.Name = "userTypeList";
             this.userTypeList.Size = new System.Drawing.Size(249, 21);

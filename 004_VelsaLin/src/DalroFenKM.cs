@@ -124,7 +124,7 @@ namespace VelsaLin
                 if (success)
                 {
                     this.LogService.Insert(KMResource.ProductName,
-                    "Application", KMResource.ConsoleName, Severity.Information.ToString(),
+                    "Application", KMResource.ConsoleName, Severity.Informational.ToString(),
                     System.DateTime.Now, "Master Encryption Key created and written to the registry.");
                 }
                 else
@@ -133,7 +133,7 @@ namespace VelsaLin
                          " that you can read/write to the DalroFen registry key.\nProbably, it's cause our " +
                          "console doesn't run properly");
                     this.LogService.Insert(KMResource.ProductName,
-                        "Application", KMResource.ConsoleName, Severity.Error.ToString(),
+                        "Application", KMResource.ConsoleName, Severity.One.ToString(),
                         System.DateTime.Now, "Error: Master Encryption Key was generated but not written to the registry.");
                 }
             }
@@ -486,7 +486,7 @@ namespace VelsaLin
             {
                 var client = new DalroFenClient(address, int.Parse(port));
 
-                command.Command = CPCommand.DetailsOfKM;
+                command.Command = CPCommand.RegisterKM;
                 string sb = client.WriteTo(command.Serialize2String<CPMessage>());
                 FileLog.WriteDebug(
               DebugLocation.KMConsole,
@@ -499,14 +499,14 @@ namespace VelsaLin
                     {
                         success = true;
                         this.LogService.Insert(KMResource.ProductName,
-                           "Application", KMResource.ConsoleName, Severity.FailureAudit.ToString(),
+                           "Application", KMResource.ConsoleName, Severity.Two.ToString(),
                            DateTime.Now, "User: " + KMContext.Current.CurrentUser.Name
                                                     + " " + "\t Request: Registered" + " \t Object: '" + address + ":" + port + "'");
 
                         client = new DalroFenClient(address, int.Parse(port));
 
                         command = new CPMessage();
-                        command.Command = CPCommand.LicenseData;
+                        command.Command = CPCommand.RequestLicense;
                         licenseData = client.WriteTo(command.Serialize2String<CPMessage>());
                         if (!string.IsNullOrEmpty(licenseData))
                         {
@@ -520,7 +520,7 @@ namespace VelsaLin
                         }
                     }
 
-                    else if (sb == CPCommand.basicRequirementsNotMet.ToString())
+                    else if (sb == CPCommand.InvalidLicense.ToString())
                     {
                         FileLog.WriteDebug(
                           DebugLocation.KMConsole,
@@ -529,7 +529,7 @@ namespace VelsaLin
                         MessageBox.Show(CommonResource.LicenseInvalidMessage);
                     }
 
-                    else if (sb == CPCommand.KMExistInSP.ToString())
+                    else if (sb == CPCommand.SPWasRegistered.ToString())
                     {
                         FileLog.WriteDebug(
                              DebugLocation.KMConsole,
@@ -596,7 +596,7 @@ namespace VelsaLin
         {
             DalroFenClient client = null;
 
-            var command = new CPMessage { Command = CPCommand.LicenseData };
+            var command = new CPMessage { Command = CPCommand.RequestLicense };
             string licenseData = null;
 
             try

@@ -86,7 +86,7 @@ namespace VelsaLin
                 else
                 {
                     AdminService.Delete(token);
-                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Log.Severity.Information.ToString(), DateTime.Now, "User: " + KMContext.Current.CurrentUser.Name + 
+                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, DalroFen.Utils.Log.Severity.Informational.ToString(), DateTime.Now, "User: " + KMContext.Current.CurrentUser.Name + 
                         "\t Request: Delete user \t Object: " + token);
                 }
             }

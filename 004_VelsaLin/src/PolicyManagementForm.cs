@@ -294,7 +294,7 @@ namespace VelsaLin
                                         KMResource.ProductName,
                                         "Application",
                                         KMResource.ConsoleName,
-                                        Severity.Information.ToString(),
+                                        Severity.Informational.ToString(),
                                         DateTime.Now,
                                         txtLog
                                         );
@@ -388,7 +388,7 @@ namespace VelsaLin
                                                     KMResource.ProductName,
                                                     "Application",
                                                     KMResource.ConsoleName,
-                                                    Severity.Information.ToString(),
+                                                    Severity.Informational.ToString(),
                                                     DateTime.Now,
                                                     txtLog
                                                     );

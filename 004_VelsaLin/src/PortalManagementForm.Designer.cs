@@ -313,7 +313,7 @@ namespace VelsaLin
             // 
             // IncludeSub
             // 
-            this.IncludeSub.DataPropertyName = "InclusionSubs";
+            this.IncludeSub.DataPropertyName = "IncludeSub";
             this.IncludeSub.HeaderText = "Inclusion Subs";
             this.IncludeSub.Name = "IncludeSub";
             this.IncludeSub.Visible = false;

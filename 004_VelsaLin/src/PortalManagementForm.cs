@@ -76,7 +76,7 @@ namespace VelsaLin
         /// </summary>
         private void LoadDataToTreeView()
         {
-            DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KM, "CreatePortalRule:LoadDataToTreeView", "BEGIN");
+            DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KMConsole, "CreatePortalRule:LoadDataToTreeView", "BEGIN");
 
             treeTopology.Nodes.Clear();
 
@@ -115,12 +115,12 @@ namespace VelsaLin
             }
             catch (System.IO.FileNotFoundException fnfex)
             {
-                DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KM, "CreatePortalRule:LoadDataToTreeView", fnfex.ToString());
+                DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KMConsole, "CreatePortalRule:LoadDataToTreeView", fnfex.ToString());
                 MessageBox.Show(KMResource.TopoNotFound.Convert2EscapeCharacter());
             }
             catch (System.Xml.XmlException xmle)
             {
-                DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KM, "CreatePortalRule:LoadDataToTreeView", xmle.ToString());
+                DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KMConsole, "CreatePortalRule:LoadDataToTreeView", xmle.ToString());
                 // The empty-file case is recognised by the framework's message text for a document
                 // with no root element. It matches only where that text is produced in exactly
                 // this wording.
@@ -133,7 +133,7 @@ namespace VelsaLin
                     MessageBox.Show(KMResource.TopoParseError.Convert2EscapeCharacter());
                 }
             }
-            DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KM, "CreatePortalRule:LoadDataToTreeView", "END");
+            DalroFen.Utils.Log.FileLog.WriteDebug(DebugLocation.KMConsole, "CreatePortalRule:LoadDataToTreeView", "END");
         }
 
         private void LoadDataToGridView()
@@ -275,7 +275,7 @@ namespace VelsaLin
                 {
                     // cboKeyManagement.Text is the selected policy's name. Only a key policy named
                     // "decrypt", in any case, is logged as a Decrypt request.
-                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                         "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
                         + (cboKeyManagement.Text.ToLower() == "decrypt" ? "Decrypt" : "Protect")
                         + " \t Object: '" + node.Text + "' with AccessList(" + cboAccessControls.Text + "), KeyManagement(" + cboKeyManagement.Text + ")"
@@ -284,7 +284,7 @@ namespace VelsaLin
                 }
                 else
                 {
-                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                    LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                         "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
                         + (cboKeyManagement.Text.ToLower() == "decrypt" ? "Decrypt" : "Protect")
                         + " \t Object: '" + node.Text + "' with AccessList(" + cboAccessControls.Text + "), KeyManagement(" + cboKeyManagement.Text + ") - Don't protect this item"
@@ -369,7 +369,7 @@ namespace VelsaLin
                             // editing value. The reload that follows rebinds the grid and drops
                             // the pending edit.
                             PortalService.UpdateStatus(Convert.ToInt32(cellId.Value), !Convert.ToBoolean(cell.Value));
-                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                                 "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
                                 + ((bool)cell.Value ? "Disable" : "Enable") + " " + (cellRequestType.Value.ToString().ToLower() == "decrypt" ? "Decrypt" : "Protect") + " \t Object: "
                                 + cellName.Value
@@ -411,7 +411,7 @@ namespace VelsaLin
                             MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                         {
                             PortalService.UpdateIncludeSub(Convert.ToInt32(cellId.Value), !Convert.ToBoolean(cell.Value));
-                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                                 "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
                                 + ((bool)cell.Value ? "Include subs" : "Not Include subs") + "" + (cellRequestType.Value.ToString().ToLower() == "decrypt" ? "Decrypt" : "Protect") + " \t Object: "
                                 + cellName.Value
@@ -452,7 +452,7 @@ namespace VelsaLin
                             MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                         {
                             PortalService.UpdateAllowView(Convert.ToInt32(cellId.Value), !Convert.ToBoolean(cell.Value));
-                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                                 "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
                                 + (!(bool)cell.Value ? "Enable Allow View" : "Disable Allow View")
                              + " \t Object: "
@@ -494,7 +494,7 @@ namespace VelsaLin
                             MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                         {
                             PortalService.Delete(Convert.ToInt32(cellId.Value));
-                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                                 "User: " + KMContext.Current.CurrentUser.Name + "\t Request: Delete rule \t Object: "
                                 + cellName.Value
                                 );
@@ -551,7 +551,7 @@ namespace VelsaLin
                      MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                     {
                         PortalService.Delete(Convert.ToInt32(cellId.Value));
-                        LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                        LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                             "User: " + KMContext.Current.CurrentUser.Name + "\t Request: Delete \t Object: "
                             + cellName.Value
                             );
@@ -572,7 +572,7 @@ namespace VelsaLin
                             cellId = (DataGridViewTextBoxCell)grvPortalRules.Rows[@rowItem].Cells["ID"];
                             var cellName = (DataGridViewTextBoxCell)grvPortalRules.Rows[@rowItem].Cells["PortalName"];
                             PortalService.Delete(Convert.ToInt32(cellId.Value));
-                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Info.ToString(), DateTime.Now,
+                            LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                             "User: " + KMContext.Current.CurrentUser.Name + "\t Request: Delete \t Object: "
                             + cellName.Value
                             );
@@ -744,13 +744,13 @@ namespace VelsaLin
                 DalroFenClient _cw = new DalroFenClient(_parentForm.Topology.SPMasterIP, _parentForm.Topology.Port);
                 string innerMessage = _cw.WriteTo(
                     CPSerialization.Serialize2String(
-                        new CPMessage() { Command = CPCommand.ListAllLibrariesForSubWeb, Message = nodeSelect.Text }));
+                        new CPMessage() { Command = CPCommand.RequestTopoMiddle, Message = nodeSelect.Text }));
 
                 // On an empty reply the method logs a warning and returns with the placeholder
                 // already cleared. The node then stays without children and will not load again.
                 if (string.IsNullOrEmpty(innerMessage))
                 {
-                    new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Warning.ToString(), DateTime.Now,
+                    new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Three.ToString(), DateTime.Now,
                         "The Topo is empty. Please check your network connection and your SharePoint server.");
                     return;
                 }

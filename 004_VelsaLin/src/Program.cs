@@ -24,12 +24,28 @@ namespace VelsaLin
             // pass.
             bool proceed = true;
             AuthorizationRuleCollection rules = null;
+            bool writable = false;
             try
             {
                 // Includes explicit and inherited rules, with identities as account names so they
                 // can be compared with the current user's name.
                 rules = Directory.GetAccessControl(CPRegistry.InstalledDirPath).
                     GetAccessRules(true, true, typeof(NTAccount));
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono reads no Windows access rules: there the user may write to the folder when
+                // he can create and delete a file in it.
+                try
+                {
+                    string probe = CPRegistry.InstalledDirPath + Path.GetRandomFileName();
+                    File.Create(probe).Close();
+                    File.Delete(probe);
+                    writable = true;
+                }
+                catch
+                {
+                }
             }
             catch
             {
@@ -38,7 +54,7 @@ namespace VelsaLin
                 MessageBox.Show("Your Windows account does not have read and write permissions to the Console installation folder.\nPlease contact your system administrator.");
                 proceed = false;
             }
-            if (rules == null)
+            if (rules == null && !writable)
             {
                 MessageBox.Show("Your Windows account does not have read and write permissions to the Console installation folder.\nPlease contact your system administrator.");
                 proceed = false;
@@ -115,8 +131,8 @@ namespace VelsaLin
             {
                 MessageBox.Show(String.Format("{0}\nPlease contact the admin for more information.", e.Exception.Message));
             }
-            FileLog.WriteDebug(DebugLocation.KEYSTORE, e.Exception.Message);
-            FileLog.WriteDebug(DebugLocation.KEYSTORE, e.Exception.StackTrace);
+            FileLog.WriteDebug(DebugLocation.KMConsole, e.Exception.Message);
+            FileLog.WriteDebug(DebugLocation.KMConsole, e.Exception.StackTrace);
         }
     }
 }

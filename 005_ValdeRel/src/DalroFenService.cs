@@ -45,14 +45,14 @@ namespace ValdeRel
 
         protected override void OnStart(string[] args)
         {
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStart", "BEGIN");
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStart", "*** Build V. 1.8.0.44 ***");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStart", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStart", "*** Build V. 1.8.0.44 ***");
             // A due time of 0 fires the first tick at once on a pool thread, alongside the rest of
             // OnStart. It then repeats every six hours. The watcher, channel and worker are only
             // ever created in that tick.
             _heartBeat = new Timer(heartBeat_Tick, null, 0, (long)System.TimeSpan.FromHours(6).TotalMilliseconds);
 
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStart", "Delete the old acl file on this machine");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStart", "Delete the old acl file on this machine");
             string fileName = CPRegistry.InstalledDirPath + "Config\\acls.cpf";
             if (File.Exists(fileName))
             {
@@ -61,7 +61,7 @@ namespace ValdeRel
                 CPRegistry.AclsIsDirty = "true";
             }
 
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStart", "Delete the old acl files on these machines: " + CPRegistry.SlaverIps);
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStart", "Delete the old acl files on these machines: " + CPRegistry.SlaverIps);
             if (!string.IsNullOrEmpty(CPRegistry.SlaverIps))
             {
                 // A trailing or doubled comma yields empty entries, which the check below skips.
@@ -76,12 +76,12 @@ namespace ValdeRel
                         {
                             DalroFenClient client = new DalroFenClient(ip, 5194);
                             CPMessage cpMessage = new CPMessage();
-                            cpMessage.Command = CPCommand.DeleteAcls;
+                            cpMessage.Command = CPCommand.SetAclDirty;
                             client.WriteTo(CPSerialization.Serialize2String(cpMessage));
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStart", ex.StackTrace);
+                            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStart", ex.StackTrace);
                         }
                     }
                 }
@@ -91,7 +91,7 @@ namespace ValdeRel
         protected override void OnStop()
         {
 
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStop", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStop", "BEGIN");
             if (_lensWatcher != null)
             {
                 _lensWatcher.Stop();
@@ -116,12 +116,12 @@ namespace ValdeRel
             }
             try
             {
-                _lensWatcherThread.Abort();
+                _cpWorkerThread.Abort();
             }
             catch
             {
             }
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:OnStop", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:OnStop", "END");
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace ValdeRel
         /// </summary>
         private void heartBeat_Tick(object sender)
         {
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "BEGIN");
             if (File.Exists(CPRegistry.InstalledDirPath + "BuildNumber.txt"))
             {
                 using (StreamReader streamReader = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt"))
@@ -138,19 +138,19 @@ namespace ValdeRel
                     try
                     {
                         string oldBuidNumber = streamReader.ReadToEnd();
-                        FileLog.WriteDebug(DebugLocation.Upgrade, KMResource.ProductName + "ValdeRel:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
+                        FileLog.WriteDebug(DebugLocation.SPService, KMResource.ProductName + "ValdeRel:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
                         // Only a stored value beginning with "1.7" upgrades the registry. Once the
                         // file is rewritten below with the current build, later ticks skip this.
                         if (oldBuidNumber.StartsWith("1.7"))
                         {
-                            FileLog.WriteDebug(DebugLocation.Upgrade, "Upgrade registry from old version " + oldBuidNumber);
+                            FileLog.WriteDebug(DebugLocation.SPService, "Upgrade registry from old version " + oldBuidNumber);
                             CPRegistry.UpgradeFrom172();
                         }
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.Upgrade, "There was a problem writing the build number.");
-                        FileLog.WriteDebug(DebugLocation.Upgrade, ex.ToString());
+                        FileLog.WriteDebug(DebugLocation.SPService, "There was a problem writing the build number.");
+                        FileLog.WriteDebug(DebugLocation.SPService, ex.ToString());
                     }
                 }
             }
@@ -160,7 +160,7 @@ namespace ValdeRel
             {
                 try
                 {
-                    FileLog.WriteDebug(DebugLocation.DalroFenService, "About to attempt writing the build number.");
+                    FileLog.WriteDebug(DebugLocation.SPService, "About to attempt writing the build number.");
                     // Keep this in step with the build logged in OnStart. The next tick compares
                     // this value against "1.7".
                     byte[] buildNumber = Encoding.Default.GetBytes("1.8.0.44");
@@ -169,7 +169,7 @@ namespace ValdeRel
                 }
                 catch (Exception ex)
                 {
-                    FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", ex.ToString());
+                    FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", ex.ToString());
                 }
             }
             
@@ -180,34 +180,34 @@ namespace ValdeRel
             }
             if (_lensWatcher == null)
             {
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "Defining the watcher thread");
+                FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "Defining the watcher thread");
                 _lensWatcher = new LensWatcher();
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "Watcher thread defined.");
+                FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "Watcher thread defined.");
             }
             // Only a null reference is checked, so the thread is started once and a later tick
             // never starts it again.
             if (_lensWatcherThread == null)
             {
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "Starting the watcher thread.");
+                FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "Starting the watcher thread.");
                 _lensWatcherThread = new Thread(new ThreadStart(_lensWatcher.DoWork));
                 _lensWatcherThread.Start();
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "Lens Watcher started fine.");
+                FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "Lens Watcher started fine.");
             }
             if (_cpWorker == null)
             {
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "DalroFenService:transferLogHeartBeat_Tick", "Defining the LogListener thread.");
+                FileLog.WriteDebug(DebugLocation.SPService, "DalroFenService:transferLogHeartBeat_Tick", "Defining the LogListener thread.");
                 _cpWorker = new CPWorker();
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "DalroFenService:transferLogHeartBeat_Tick", "LogListener thread is defined.");
+                FileLog.WriteDebug(DebugLocation.SPService, "DalroFenService:transferLogHeartBeat_Tick", "LogListener thread is defined.");
             }
             if (_cpWorkerThread == null)
             {
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "DalroFenService:transferLogHeartBeat_Tick", "Starting the LogListener thread.");
+                FileLog.WriteDebug(DebugLocation.SPService, "DalroFenService:transferLogHeartBeat_Tick", "Starting the LogListener thread.");
                 _cpWorkerThread = new Thread(new ThreadStart(_cpWorker.DoWork));
                 _cpWorkerThread.Start();
-                FileLog.WriteDebug(DebugLocation.DalroFenService, "DalroFenService:transferLogHeartBeat_Tick", "LogListener started fine.");
+                FileLog.WriteDebug(DebugLocation.SPService, "DalroFenService:transferLogHeartBeat_Tick", "LogListener started fine.");
             }
 
-            FileLog.WriteDebug(DebugLocation.DalroFenService, "ValdeRel:heartBeat_Tick", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "END");
         }
 
         protected override void Dispose(bool disposing)

@@ -35,7 +35,7 @@ namespace ValdeRel
             }
             catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm.SSLComm", ex.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm.SSLComm", ex.ToString());
             }
         }
            
@@ -47,24 +47,24 @@ namespace ValdeRel
 
         private void MessageReceived(string message, EndPoint remoteEndpoint, ref string reply)
         {
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "BEGIN");
             var remoteIp = remoteEndpoint.ToString().Substring(0, remoteEndpoint.ToString().LastIndexOf(":"));
 
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "We are talking to: " + remoteEndpoint);
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "The client sent a message of " + (message ?? String.Empty).Length + " characters.");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "We are talking to: " + remoteEndpoint);
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "The client sent a message of " + (message ?? String.Empty).Length + " characters.");
             if (string.IsNullOrEmpty(message))
                 return;
 
             string[] ips = null;
             var msg = CPSerialization.DeserializeFromString<CPMessage>(message);
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->MessageReceived", String.Format("Message have command '{0}'", msg.Command));
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->MessageReceived", String.Format("Message have command '{0}'", msg.Command));
             var spLicense = new CPLicense();
             switch (msg.Command)
             {
-                case CPCommand.Activate:
+                case CPCommand.RegisterKM:
                     if (!spLicense.IsValid())
                     {
-                        reply = CPCommand.FailedLicense.ToString();
+                        reply = CPCommand.InvalidLicense.ToString();
                         return;
                     }
                     if (String.IsNullOrEmpty(CPRegistry.KMServer))
@@ -73,35 +73,35 @@ namespace ValdeRel
                         reply = "Hello, " + CPRegistry.KMServer + ", you are now registered as the KM.";
                     }
                     else
-                        reply = (CPRegistry.KMServer != remoteIp) ? CPCommand.FailedIpKnown.ToString() : "Who the heck are you??";
+                        reply = (CPRegistry.KMServer != remoteIp) ? CPCommand.SPWasRegistered.ToString() : "Who the heck are you??";
                     break;
-                case CPCommand.Slave:
+                case CPCommand.RegisterSlaver:
                     if (!CPRegistry.SlaverIps.Contains(remoteIp) && remoteIp.CanBeSlaver())
                     {
                         CPRegistry.SlaverIps= CPRegistry.SlaverIps +  "," + remoteIp;
                     }
                     reply = "Who the heck are you??";
                     break;
-                case CPCommand.ChangeKM:
+                case CPCommand.SendKMIPToSlaver:
                     if ((String.IsNullOrEmpty(CPRegistry.KMServer)) || (CPRegistry.KMServer != msg.Message))
                     {
                         CPRegistry.KMServer = msg.Message;
                         reply = "Updated the KM successful.</P>";
                     }
                     break;
-                case CPCommand.Scan:
+                case CPCommand.RequestTopo:
                     reply = GetTopo();
                     break;
-                case CPCommand.GetTopoTop:
+                case CPCommand.RequestPartialTopo:
                     reply = GetTopoTop();
                     break;
-                case CPCommand.GetTopoLibs:
+                case CPCommand.RequestTopoMiddle:
                     reply = GetTopoLibs(msg.Message);
                     break;
-                case CPCommand.GetTopoUsers:
+                case CPCommand.RequestTopoUsers:
                     reply = GetTopoUsers(msg.Message);
                     break;
-                case CPCommand.TSend:
+                case CPCommand.SendAcl:
                     try
                     {
                         //Во первых мы должны почистить ключ там, чтобы тому человеку быт неопасен файл
@@ -120,14 +120,14 @@ namespace ValdeRel
                         var license = new CPLicense();
                         if (license.IsValid() && license.CurrentEdition == CPEdition.StandAlone)
                         {
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "'spLicense.CurrentEdition = " + license.CurrentEdition + "' don't send ACL to slavers");
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "'spLicense.CurrentEdition = " + license.CurrentEdition + "' don't send ACL to slavers");
                             return;
                         }
 
                         ips = CPRegistry.SlaverIps.Split(',');
                         foreach (var ip in ips.Where(ip => !String.IsNullOrEmpty(ip)))
                         {
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "Sending the ACL entry to = " + ip);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "Sending the ACL entry to = " + ip);
                             var theReply = String.Empty;
                             try
                             {
@@ -135,46 +135,46 @@ namespace ValdeRel
                             }
                             catch (Exception ex)
                             {
-                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", ex.ToString());
+                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", ex.ToString());
                             }
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "theReply = " + theReply);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "theReply = " + theReply);
                         }
                     }
                     catch (Exception ex)
                     {
-                        FileLog.WriteDebug(DebugLocation.LOCALFILE, "Exception: " + ex);
+                        FileLog.WriteDebug(DebugLocation.SPService, "Exception: " + ex);
                     }
                     reply = "<P>Tsend command complete.</P>";
                     break;
-                case CPCommand.SendDirty:
+                case CPCommand.SetAclDirty:
                     CPRegistry.AclsIsDirty = "true";
                     ips = CPRegistry.SlaverIps.Split(',');
                     foreach (var ip in ips.Where(ip => !String.IsNullOrEmpty(ip)))
                     {
-                        FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "Sending the ACL dirty to " + ip);
+                        FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "Sending the ACL dirty to " + ip);
                         try
                         {
                             new DalroFenClient(ip, _port).WriteTo(message);
                         }
                         catch (Exception ex)
                         {
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", ex.ToString());
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", ex.ToString());
                         }
                     }
                     reply = "Updated acls dirty successful";
                     break;
-                case CPCommand.License:
+                case CPCommand.RequestLicense:
                     reply = spLicense.Data;
                     break;
             }
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:MessageReceived", "theReply = " + reply);
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:MessageReceived", "theReply = " + reply);
         }
 
         public string GetTopoTop()
         {
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "BEGIN");
             var myXML = new XDocument();
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "XML document created.");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "XML document created.");
             try
             {
                 var top = new XElement("topo");
@@ -182,30 +182,30 @@ namespace ValdeRel
                 var farm = SPFarm.Local;
                 if (farm == null)
                 {
-                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "Unable to verify topology build. If this issue persists, please contact your administrator.");
-                    KMLog.Write(SPResource.ProductName, Severity.Error, "Cannot build topology. Unable to communicate with SharePoint. Please verify that the service identity is 'system account'.");
+                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "Unable to verify topology build. If this issue persists, please contact your administrator.");
+                    KMLog.Write(SPResource.ProductName, Severity.One, "Cannot build topology. Unable to communicate with SharePoint. Please verify that the service identity is 'system account'.");
                     return string.Empty;
                 }
 
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "Starting to build the XML file.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "Starting to build the XML file.");
 
                 top.Add(new XAttribute("numberOfWFEs", farm.Servers.Count(spserver => spserver.Role == SPServerRole.WebFrontEnd || spserver.Role == SPServerRole.Application || spserver.Role == SPServerRole.SingleServer)));
 
                 foreach (var service in farm.Services.Where(s => (s is SPWebService) && !s.Name.Equals("WSS_Administration")))
                 {
-                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "webService title = " + service.Name);
+                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "webService title = " + service.Name);
                     var webService = new XElement("webService", new XAttribute("title", service.Name), new XAttribute("guid", service.Id));
                     foreach (var webApp in ((SPWebService)service).WebApplications)
                     {
                         if (!webApp.IsAdministrationWebApplication)
                         {
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "\twebApp title = " + webApp.Name);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "\twebApp title = " + webApp.Name);
                             var webAppXml = new XElement("webApp", new XAttribute("title", webApp.Name), new XAttribute("info", webApp.ToString()));
                             foreach (SPSite spSite in webApp.Sites)
                             {
                                 try
                                 {
-                                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "\t\tspSite title = " + spSite.Url);
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "\t\tspSite title = " + spSite.Url);
                                     var spSiteXml = new XElement("siteCollection");
                                     spSiteXml.Add(new XAttribute("title", spSite.Url));
                                     spSiteXml.Add(new XAttribute("guid", spSite.ID));
@@ -216,7 +216,7 @@ namespace ValdeRel
                                         try
                                         {
 
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "\t\tspWeb title = " + spWeb.Url);
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "\t\tspWeb title = " + spWeb.Url);
                                             var spWebXml = new XElement("web",
                                                                         new XAttribute("title", spWeb.Title),
                                                                         new XAttribute("url", spWeb.Url),
@@ -226,7 +226,7 @@ namespace ValdeRel
                                         }
                                         catch (Exception ex1)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex1.ToString());
                                         }
                                         finally
                                         {
@@ -238,8 +238,8 @@ namespace ValdeRel
                                 }
                                 catch (Exception exx)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", exx.ToString());
-                                    KMLog.Write(SPResource.ProductName, Severity.Error, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", exx.ToString());
+                                    KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
                                 {
@@ -255,23 +255,23 @@ namespace ValdeRel
 
 
                 myXML.Add(top);
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "XML complete.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "XML complete.");
             }
             catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", ex.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex.ToString());
             }
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoTop", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", "END");
             return myXML.ToString();
         }
         public string GetTopoLibs(string webUrl)
         {
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "BEGIN");
 
             var skipListNames = new[] { "Style Library", "Site Assets", "SiteCollectionImages", "PublishingImages", "Site Pages" };
             var myXML = new XDocument();
             var top = new XElement("topo");
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "XML document created.");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML document created.");
             try
             {
                 SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
@@ -295,7 +295,7 @@ namespace ValdeRel
                                                 if (docLib.BaseTemplate == SPListTemplateType.DocumentLibrary ||
                                                     docLib.BaseTemplate == SPListTemplateType.XMLForm)
                                                 {
-                                                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
+                                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
                                                     var listXml = new XElement("library", new XAttribute("title", list.Title), new XAttribute("relativePath", "/" + list.RootFolder.Url), new XAttribute("id", list.ID));
                                                     top.Add(listXml);
                                                 }
@@ -308,16 +308,16 @@ namespace ValdeRel
                                                 (int)list.BaseTemplate != 150 &&
                                                 list.BaseTemplate != SPListTemplateType.Survey)
                                             {//GenericList
-                                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
+                                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
                                                 top.Add(new XElement("list", new XAttribute("title", list.Title), new XAttribute("relativePath", "/" + list.RootFolder.Url), new XAttribute("id", list.ID)));
                                             }
                                             break;
                                         case SPBaseType.Issue:
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
                                             top.Add(new XElement("list", new XAttribute("title", list.Title), new XAttribute("relativePath", "/" + list.RootFolder.Url), new XAttribute("id", list.ID)));
                                             break;
                                         default:
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "\t" + list.Title + " is a " + list.BaseType + " we are not interested in it.");
+                                            FileLog.WriteDebug(DebugLocation.SPService, "\t" + list.Title + " is a " + list.BaseType + " we are not interested in it.");
                                             break;
                                     }
                                 }
@@ -327,24 +327,24 @@ namespace ValdeRel
                     });
                 SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "XML complete.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML complete.");
             }
             catch (Exception ex9)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", ex9.ToString());
             }
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoLibs", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "END");
             
             return myXML.ToString();
         }
 
         public string GetTopoUsers(string webUrl)
         {
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoUsers", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "BEGIN");
 
             var myXML = new XDocument();
             var top = new XElement("topo");
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoUsers", "XML document created.");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML document created.");
             try
             {
                 SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
@@ -359,7 +359,7 @@ namespace ValdeRel
                                                                                            a.spUser.LoginName.ToLower() != "sharepoint\\system" && a.spUser.LoginName.ToLower() != "nt authority\\local service")).Where(a => !lstUser.Any(d => d.LoginName == a.spUser.LoginName && d.Sid == a.spUser.Sid)).Select(a => a.spUser))
                         {
                             lstUser.Add(spUser);
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
                             usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                           new XAttribute("uid", spUser.Sid),
                                                           new XAttribute("loginName", spUser.LoginName),
@@ -370,7 +370,7 @@ namespace ValdeRel
                             (spUser => spUser.LoginName.ToLower() != "sharepoint\\system" && spUser.LoginName.ToLower() != "nt authority\\local service")).Where(spUser => !lstUser.Any(d => d.LoginName == spUser.LoginName && d.Sid == spUser.Sid)))
                         {
                             lstUser.Add(spUser);
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
                             usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                           new XAttribute("uid", spUser.Sid),
                                                           new XAttribute("loginName", spUser.LoginName),
@@ -381,7 +381,7 @@ namespace ValdeRel
                            (spUser => spUser.LoginName.ToLower() != "sharepoint\\system" && spUser.LoginName.ToLower() != "nt authority\\local service" && spUser.LoginName.ToLower() != "nt authority\\system")).Where(spUser => !lstUser.Any(d => d.LoginName == spUser.LoginName && d.Sid == spUser.Sid)))
                         {
                             lstUser.Add(spUser);
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopoUsers", "\t\t\t\tspUser name = " + spUser.Name);
                             usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                           new XAttribute("uid", spUser.Sid),
                                                           new XAttribute("loginName", spUser.LoginName),
@@ -391,24 +391,24 @@ namespace ValdeRel
                 });
                 SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoUsers", "XML complete.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML complete.");
             }
             catch (Exception ex9)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoUsers", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", ex9.ToString());
             }
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm->GetTopoUsers", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "END");
 
             return myXML.ToString();
         }
 
         public string GetTopo()
         {
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "BEGIN");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "BEGIN");
 
             var skipListNames = new[] { "Style Library", "Site Assets", "SiteCollectionImages", "PublishingImages", "Site Pages" };
             var myXML = new XDocument();
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "XML document created.");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "XML document created.");
             try
             {
                 var top = new XElement("topo");
@@ -416,24 +416,24 @@ namespace ValdeRel
                 var farm = SPFarm.Local;
                 if (farm == null)
                 {
-                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "Unable to verify topology build. If this issue persists, please contact your administrator.");
-                    KMLog.Write(SPResource.ProductName, Severity.Error, "Can not build topology. Unable to communicate with SharePoint. Please verify that the service identity is farm owner.");
+                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "Unable to verify topology build. If this issue persists, please contact your administrator.");
+                    KMLog.Write(SPResource.ProductName, Severity.One, "Can not build topology. Unable to communicate with SharePoint. Please verify that the service identity is farm owner.");
                     return string.Empty;
                 }
 
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "Starting to build the XML file.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "Starting to build the XML file.");
 
                 top.Add(new XAttribute("numberOfWFEs", farm.Servers.Count(spserver => spserver.Role == SPServerRole.WebFrontEnd || spserver.Role == SPServerRole.Application || spserver.Role == SPServerRole.SingleServer)));
 
                 foreach (var service in farm.Services.Where(s => (s is SPWebService) && !s.Name.Equals("WSS_Administration")))
                 {
-                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "webService title = " + service.Name);
+                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "webService title = " + service.Name);
                     var webService = new XElement("webService", new XAttribute("title", service.Name), new XAttribute("guid", service.Id));
                     foreach (var webApp in ((SPWebService)service).WebApplications)
                     {
                         if (!webApp.IsAdministrationWebApplication)
                         {
-                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\twebApp title = " + webApp.Name);
+                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\twebApp title = " + webApp.Name);
                             var webAppXml = new XElement("webApp", new XAttribute("title", webApp.Name), new XAttribute("info", webApp.ToString()));
 
                             foreach (SPSite spSite in webApp.Sites)
@@ -441,7 +441,7 @@ namespace ValdeRel
                                 try
                                 {
 
-                                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\tspSite title = " + spSite.Url);
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\tspSite title = " + spSite.Url);
                                     var spSiteXml = new XElement("siteCollection");
                                     spSiteXml.Add(new XAttribute("title", spSite.Url));
                                     spSiteXml.Add(new XAttribute("guid", spSite.ID));
@@ -452,7 +452,7 @@ namespace ValdeRel
                                         try
                                         {
 
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\tspWeb title = " + spWeb.Title);
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\tspWeb title = " + spWeb.Title);
                                             var spWebXml = new XElement("web",
                                                                         new XAttribute("title", spWeb.Title),
                                                                         new XAttribute("url", spWeb.Url),
@@ -467,7 +467,7 @@ namespace ValdeRel
                                                                                            a.spUser.LoginName.ToLower() != "sharepoint\\system" && a.spUser.LoginName.ToLower() != "nt authority\\local service")).Where(a => !lstUser.Any(d => d.LoginName == a.spUser.LoginName && d.Sid == a.spUser.Sid)).Select(a => a.spUser))
                                             {
                                                 lstUser.Add(spUser);
-                                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
+                                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
                                                 usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                                               new XAttribute("uid", spUser.Sid),
                                                                               new XAttribute("loginName", spUser.LoginName),
@@ -478,7 +478,7 @@ namespace ValdeRel
                                                 (spUser => spUser.LoginName.ToLower() != "sharepoint\\system" && spUser.LoginName.ToLower() != "nt authority\\local service")).Where(spUser => !lstUser.Any(d => d.LoginName == spUser.LoginName && d.Sid == spUser.Sid)))
                                             {
                                                 lstUser.Add(spUser);
-                                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
+                                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
                                                 usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                                               new XAttribute("uid", spUser.Sid),
                                                                               new XAttribute("loginName", spUser.LoginName),
@@ -489,7 +489,7 @@ namespace ValdeRel
                                                (spUser => spUser.LoginName.ToLower() != "sharepoint\\system" && spUser.LoginName.ToLower() != "nt authority\\local service" && spUser.LoginName.ToLower() != "nt authority\\system")).Where(spUser => !lstUser.Any(d => d.LoginName == spUser.LoginName && d.Sid == spUser.Sid)))
                                             {
                                                 lstUser.Add(spUser);
-                                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
+                                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\tspUser name = " + spUser.Name);
                                                 usersNode.Add(new XElement("user", new XAttribute("name", spUser.Name),
                                                                               new XAttribute("uid", spUser.Sid),
                                                                               new XAttribute("loginName", spUser.LoginName),
@@ -511,7 +511,7 @@ namespace ValdeRel
                                                             if (docLib.BaseTemplate == SPListTemplateType.DocumentLibrary ||
                                                                 docLib.BaseTemplate == SPListTemplateType.XMLForm)
                                                             {
-                                                                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
+                                                                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
                                                                 var listXml = new XElement("library",
                                                                                            new XAttribute("title", list.Title),
                                                                                            new XAttribute("relativePath",
@@ -531,16 +531,16 @@ namespace ValdeRel
                                                             list.BaseTemplate != SPListTemplateType.Survey)
                                                         {//GenericList
 
-                                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
+                                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
                                                             spWebXml.Add(new XElement("list", new XAttribute("title", list.Title), new XAttribute("relativePath", "/" + list.RootFolder.Url), new XAttribute("id", list.ID)));
                                                         }
                                                         break;
                                                     case SPBaseType.Issue:
-                                                        FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
+                                                        FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "\t\t\t\t\toList title = " + list.Title);
                                                         spWebXml.Add(new XElement("list", new XAttribute("title", list.Title), new XAttribute("relativePath", "/" + list.RootFolder.Url), new XAttribute("id", list.ID)));
                                                         break;
                                                     default:
-                                                        FileLog.WriteDebug(DebugLocation.LOCALFILE, "\t" + list.Title + " is a " + list.BaseType + " we are not interested in it.");
+                                                        FileLog.WriteDebug(DebugLocation.SPService, "\t" + list.Title + " is a " + list.BaseType + " we are not interested in it.");
                                                         break;
                                                 }
                                             }
@@ -548,7 +548,7 @@ namespace ValdeRel
                                         }
                                         catch (Exception ex1)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex1.ToString());
                                         }
                                         finally
                                         {
@@ -560,8 +560,8 @@ namespace ValdeRel
                                 }
                                 catch (Exception exx)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", exx.ToString());
-                                    KMLog.Write(SPResource.ProductName, Severity.Error, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", exx.ToString());
+                                    KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
                                 {
@@ -577,13 +577,13 @@ namespace ValdeRel
 
 
                 myXML.Add(top);
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "XML complete.");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "XML complete.");
             }
             catch (Exception ex9)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex9.ToString());
             }
-            FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:GetTopo", "END");
+            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "END");
 
             return myXML.ToString();
         }
@@ -596,14 +596,14 @@ namespace ValdeRel
                 byte[] messageBytes = Encoding.Unicode.GetBytes(message);
                 _sharedMemory.Write(messageBytes, 0, messageBytes.Length);
 
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:Memory Mapped File",
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:Memory Mapped File",
                                        String.Format("A message of {0} bytes is written to the view.", messageBytes.Length));
 
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:Memory Mapped File", "Press ENTER to clean up resources and quit");
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:Memory Mapped File", "Press ENTER to clean up resources and quit");
             }
             catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.LOCALFILE, "SSLComm:Memory Mapped File", string.Format("The process throws the error: {0}", ex.Message));
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:Memory Mapped File", string.Format("The process throws the error: {0}", ex.Message));
             }
         }
     }

@@ -2,12 +2,9 @@ using System;
 using System.Windows.Forms;
 using System.ServiceProcess;
 using DalroFen.Utils.CPServer;
-using DalroFen.Utils.CPServer.CPWebSite;
-using DalroFen.Utils.CPServer.CPCryptoProvider;
 using System.IO;
 using DalroFen.Utils;
 using System.Drawing;
-using DalroFen.Utils.Console.Resouces;
 using DalroFen.Utils.Resouces;
    
 
@@ -31,7 +28,7 @@ namespace ServiceUninstall
             CPServerManager serverManager = new CPServerManager();
 
             // Uninstall Lens
-            CPWebApplication lensLocalTargetApplication = serverManager.GetWebApplicationByPort("80");
+            var lensLocalTargetApplication = serverManager.GetWebApplicationByPort("80");
             serverManager.UninstallLens(lensLocalTargetApplication);
 
             // Show confirmation dialog

@@ -5,12 +5,6 @@ using DalroFen.Utils.Log;
 
 namespace DalroFen.Utils.CPEncryptionFiles
 {
-    public enum CPEdition { 
-        Demo,
-        Eval,
-        Enterprise
-    }
-
     public class CPLicense : CpEncryptionFileBase<String>
     {
         private String _filePath;

@@ -15,6 +15,12 @@ namespace DalroFen.Utils.Crypt
     [StrongNameIdentityPermission(SecurityAction.Demand, PublicKey = "0024000004800000940000000602000000240000525341310004000001000100f1a31c234dc5c923d80928ad08dedad0abeb71b618b40cac72ba0f2f74f9df468984f8d5d55a3464e97fb395fb2b5a30ad938eab70b6322ed8a0085d328229e27faf921ff820306870e94b73ed7343d0ca43bece4d76c72c55f1ae4375e75e7fe7e191e494f3010aae8a757f382a4a2c70ec6687bd4566e6dab440905dc638d4")]
     public class SecureXDocument : XDocument
     {
+        /// <summary>
+        /// One character per byte for every byte value (Windows-1252, the ANSI code page the
+        /// files were written with); Encoding.Default is UTF-8 on Mono and would mangle the bytes.
+        /// </summary>
+        private static readonly Encoding CipherEncoding = Encoding.GetEncoding(1252);
+
         #region Static Helper Functions
         /// <summary>
         /// Reads a settings file that may be encrypted with the master key. Files without the
@@ -39,9 +45,9 @@ namespace DalroFen.Utils.Crypt
                     // leaves a 16-character IV and the ciphertext.
                     contents = contents.Remove(0, 2);
                     contents = contents.Remove(0, contents.IndexOf("^^") + 2);
-                    // The IV and ciphertext are taken with Encoding.Default, so they must be
+                    // The IV and ciphertext are taken with CipherEncoding, so they must be
                     // written with the same encoding Save uses.
-                    iVector = Encoding.Default.GetBytes(contents.Substring(0, 16));
+                    iVector = CipherEncoding.GetBytes(contents.Substring(0, 16));
                     contents = contents.Remove(0, 16);
                     
                 }
@@ -64,7 +70,7 @@ namespace DalroFen.Utils.Crypt
                     
                     var mekKey = Convert.FromBase64String(mekKeyStr.Substring(mekKeyStr.IndexOf('^')+1));
 
-                    byte[] value = dk.Decrypt(System.Text.Encoding.Default.GetBytes(contents), mekKey, iVector);
+                    byte[] value = dk.Decrypt(CipherEncoding.GetBytes(contents), mekKey, iVector);
 
                     mstream = new MemoryStream(value);
                 }
@@ -85,9 +91,9 @@ namespace DalroFen.Utils.Crypt
                         FileLog.WriteDebug(DebugLocation.CommonLibraries, "Read as 1.7.* format");
                         Decryptor dk = new Decryptor(EncryptionAlgorithm.Rijndael);
 
-                        byte[] key = Encoding.Default.GetBytes(Encoding.Default.GetString(Convert.FromBase64String(MekRegUtils.mekRegRead()[0])).Substring(0, 32));
+                        byte[] key = CipherEncoding.GetBytes(CipherEncoding.GetString(Convert.FromBase64String(MekRegUtils.mekRegRead()[0])).Substring(0, 32));
 
-                        byte[] value =  dk.Decrypt(Encoding.Default.GetBytes(contents), key, iVector);
+                        byte[] value =  dk.Decrypt(CipherEncoding.GetBytes(contents), key, iVector);
 
                         mstream = new MemoryStream(value);
 
@@ -123,7 +129,7 @@ namespace DalroFen.Utils.Crypt
         #endregion
 
         /// <summary>
-        /// Writes the header, then the IV, then the ciphertext, all as Encoding.Default characters,
+        /// Writes the header, then the IV, then the ciphertext, all as CipherEncoding characters,
         /// so Load can split them back apart.
         /// </summary>
         public void Save(string filename)
@@ -134,7 +140,7 @@ namespace DalroFen.Utils.Crypt
             Encryptor enc = new Encryptor(EncryptionAlgorithm.Rijndael);
             var iv = enc.GetAnIV();
             var data = enc.Encrypt(dataToEncrypt, key, iv);
-            String output = "^^Protected by DalroFen^^" + Encoding.Default.GetString(iv) + Encoding.Default.GetString(data);
+            String output = "^^Protected by DalroFen^^" + CipherEncoding.GetString(iv) + CipherEncoding.GetString(data);
             System.IO.File.WriteAllText(filename, output);
 
            

@@ -30,7 +30,7 @@ namespace DalroFen.Utils.Log
             }
 
             // Any other edition value is dropped without a trace.
-            if (edition == CPEdition.Enterprise || edition == CPEdition.Trial)
+            if (edition == CPEdition.Enterprise || edition == CPEdition.Eval)
             {
                 FileLog.WriteDebug(DebugLocation.CommonLibraries, source, message);
 

@@ -4,9 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Permissions;
 using System.Security.Principal;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Logging;
-using Microsoft.IdentityModel.Claims;
-using Microsoft.SharePoint.Administration;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 

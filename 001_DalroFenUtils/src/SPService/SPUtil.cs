@@ -26,10 +26,10 @@ namespace DalroFen.Utils.SPService
             string spLocation = string.Empty;
             using (RegistryKey spRegistrykey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions"))
             {
-                RegistryKey spVersionKey = spRegistrykey.OpenSubKey("14.0");
+                RegistryKey spVersionKey = spRegistrykey?.OpenSubKey("14.0");
                 if (spVersionKey == null)
                 {
-                    spVersionKey = spRegistrykey.OpenSubKey("12.0");
+                    spVersionKey = spRegistrykey?.OpenSubKey("12.0");
                 }
 
                 if (spVersionKey == null)

@@ -5,6 +5,8 @@ using DalroFen.Utils.XmlRepositories.Repositories.XmlImplements;
 
 namespace DalroFen.Utils.XmlRepositories
 {
+    using Log = DalroFen.Utils.XmlRepositories.Domains.Log;
+
     /// <summary>
     /// Represent database accessing.
     /// </summary>

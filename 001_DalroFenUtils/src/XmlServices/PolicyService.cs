@@ -5,7 +5,6 @@ using System.Web;
 using System.Xml.Linq;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.XmlRepositories.Domains;
-using DalroFen.Utils.XmlRepositories.Repositories.Uow;
 
 namespace DalroFen.Utils.XmlServices
 {
@@ -120,8 +119,8 @@ namespace DalroFen.Utils.XmlServices
         /// <param name="action"></param>
         public void ActionPolicyKeyDefault(ActionPolice action)
         {
-            // Any value other than Insert or Remove does nothing.
-            if (action == ActionPolice.Insert)
+            // Any value other than Add or Remove does nothing.
+            if (action == ActionPolice.Add)
             {
                 // Check if the type policy none exists not, if not then insert this.
                 if (!UnitOfWork.PolicyRepository.Any(e => e.Attribute("Algorithm").Value == "None" && e.Attribute("KeyLength").Value == "0 bit" && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue))
@@ -137,7 +136,7 @@ namespace DalroFen.Utils.XmlServices
                         ChangeEvery = 0,
                         KeepOldKeys = 0
                     };
-                    // Inserted only when no live "None"/"0 bit" row exists, so calling Insert
+                    // Inserted only when no live "None"/"0 bit" row exists, so calling Add
                     // again adds no duplicate.
                     UnitOfWork.PolicyRepository.Insert(localPolicy, true);
                 }

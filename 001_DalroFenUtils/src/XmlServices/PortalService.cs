@@ -73,36 +73,36 @@ namespace DalroFen.Utils.XmlServices
         }
 
         /// <summary>
-        /// An id found in the topology as a web is a Site, then as a library a Library; anything
-        /// else falls back to Mapper.
+        /// An id found in the topology as a web is a Web, then as a library a Library; anything
+        /// else falls back to CustomList (a list).
         /// </summary>
         public int GetType(string itemGuid)
         {
             if (TopoDocument.Descendants("web").Any(w => w.Attribute("id").Value == itemGuid))
             {
-                return (int) PortalAssignedObjectType.Site;
+                return (int) PortalType.Web;
             }
 
             if (TopoDocument.Descendants("library").Any(l => l.Attribute("id").Value == itemGuid))
             {
-                return (int)PortalAssignedObjectType.Library;
+                return (int)PortalType.Library;
             }
 
-            return (int)PortalAssignedObjectType.Mapper;
+            return (int)PortalType.CustomList;
         }
 
         public Portal Insert(string name, int accessId, int policyId, string itemGuid, bool includeSub, bool active, int keyLength, bool allowView)
         {
-            int assignedObjectType = (int)PortalAssignedObjectType.Mapper;
+            int assignedObjectType = (int)PortalType.CustomList;
             if (TopoDocument.Descendants("web").Any(w => w.Attribute("id").Value == itemGuid))
             {
-                assignedObjectType = (int)PortalAssignedObjectType.Site;
+                assignedObjectType = (int)PortalType.Web;
             }
 
             // This check runs after the web check, so an id found under both ends up as Library.
             if (TopoDocument.Descendants("library").Any(l => l.Attribute("id").Value == itemGuid))
             {
-                assignedObjectType = (int)PortalAssignedObjectType.Library;
+                assignedObjectType = (int)PortalType.Library;
             }
 
             // Generate the key.

@@ -94,7 +94,7 @@ namespace VelsaLin.Model
 
         public AccessControlListType Type
         {
-            get { return AccessControlListType.SharePoint; }
+            get { return AccessControlListType.SpecifyUsers; }
         }
 
         public DataSourceType UserSourceType { get; set; }
@@ -276,9 +276,9 @@ namespace VelsaLin.Model
 
         public virtual AccessList Update()
         {
-            FileLog.WriteDebug(DebugLocation.BusinessLayer, "AccessControlList->Update", "ID->" + this.ID);
+            FileLog.WriteDebug(DebugLocation.KMConsole, "AccessControlList->Update", "ID->" + this.ID);
             var aclOld = UnitOfWork.AccessListRepository.GetOne(e => e.Attribute("Id").ToInt() == this.ID && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue);
-            FileLog.WriteDebug(DebugLocation.BusinessLayer, "AccessControlList->Update", "aclOld->" + aclOld);
+            FileLog.WriteDebug(DebugLocation.KMConsole, "AccessControlList->Update", "aclOld->" + aclOld);
             AccessList aclNew = new AccessList()
             {
                 Name = Name,

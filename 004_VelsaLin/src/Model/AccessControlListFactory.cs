@@ -25,11 +25,11 @@ namespace VelsaLin.Model
                         acl = new NoneAccessControlList();
                         acl.Load(id);
                         break;
-                    case AccessControlListType.Override:
+                    case AccessControlListType.BlockAdmins:
                         acl = new BlockAdminsAccessControlList();
                         acl.Load(id);
                         break;
-                    case AccessControlListType.User:
+                    case AccessControlListType.SpecifyUsers:
                         // A user list with source 0 has no directory source, so it is handled as a
                         // None list.
                         if (accessList.UserSourceType.ToString() == "0")
@@ -98,7 +98,7 @@ namespace VelsaLin.Model
                     break;
                 case "Local Users":
                     acl = new LocalUserAccessControlList();
-                    acl.UserSourceType = DataSourceType.Local;
+                    acl.UserSourceType = DataSourceType.LocalMachine;
                     break;
                 default:
                     break;

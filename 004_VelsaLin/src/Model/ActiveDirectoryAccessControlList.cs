@@ -70,7 +70,7 @@ namespace VelsaLin.Model
             catch (System.Exception ex)
             {
                 // Any failure is logged and swallowed, so DomainItems may hold a partial list.
-                FileLog.WriteDebug(DebugLocation.TopologyManager, "ActiveDirectoryAccessControlList:LoadDomainItemsWorker", ex.ToString());
+                FileLog.WriteDebug(DebugLocation.KMConsole, "ActiveDirectoryAccessControlList:LoadDomainItemsWorker", ex.ToString());
             }
         }
 

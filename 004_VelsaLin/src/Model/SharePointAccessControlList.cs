@@ -84,13 +84,13 @@ namespace VelsaLin.Model
                     }
 
                     var client = new DalroFenClient(serverAddress.Address, serverAddress.Port);
-                    var text = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.WEBUSERS, Message = selected.DisplayName }));
+                    var text = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
                     // An empty reply is logged as an error, and the method returns with no users
                     // rather than throwing.
                     if (string.IsNullOrEmpty(text))
                     {
                         var topoEmpty = "The Topo is empty. Please check your network connection and your SharePoint server.";
-                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.ERROR.ToString(), DateTime.Now,topoEmpty);
+                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,topoEmpty);
                         return;
                     }
 
@@ -126,12 +126,12 @@ namespace VelsaLin.Model
                     {
                         // Uid and LoginName are joined with ";#" to form the DataValue that Save
                         // and Update split back apart.
-                        DomainItems.Add(new AccessControlListItem(user.DisplayName, user.Uid + ";#" + user.LoginName, UserType.Domain,
+                        DomainItems.Add(new AccessControlListItem(user.DisplayName, user.Uid + ";#" + user.LoginName, UserType.Group,
                                               selected.DisplayName));
                     }
                     else
                     {
-                        DomainItems.Add(new AccessControlListItem(user.DisplayName, user.Uid + ";#" + user.LoginName, UserType.System,
+                        DomainItems.Add(new AccessControlListItem(user.DisplayName, user.Uid + ";#" + user.LoginName, UserType.User,
                                               selected.DisplayName));
                     }
                 }
@@ -162,8 +162,8 @@ namespace VelsaLin.Model
 
             foreach (AccessUser user in UnitOfWork.AccessUserRepository.GetAll(e => e.Attribute("AccessListId").ToInt() == acl.Id && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue))
             {
-                // Every loaded item is given UserType.Domain, whatever UserType was stored.
-                this.Items.Add(new AccessControlListItem(user.UserName, user.UserId + ";#" + user.UserLoginName, UserType.Domain, user.Location));
+                // Every loaded item is given UserType.Group, whatever UserType was stored.
+                this.Items.Add(new AccessControlListItem(user.UserName, user.UserId + ";#" + user.UserLoginName, UserType.Group, user.Location));
             }
         }
     }

@@ -74,17 +74,17 @@ namespace VelsaLin.Model
             string message = "";
             if (loadFullTopo)
             {
-                message = cpclient.WriteTo(new CPMessage { Command = CPCommand.GetTopo }.Serialize2String());
+                message = cpclient.WriteTo(new CPMessage { Command = CPCommand.RequestTopo }.Serialize2String());
             }
             else
             {
-                message = cpclient.WriteTo(new CPMessage() { Command = CPCommand.GetKMTopo }.Serialize2String());
+                message = cpclient.WriteTo(new CPMessage() { Command = CPCommand.RequestPartialTopo }.Serialize2String());
             }
 
             // An empty reply is logged and nothing is written, so the existing file is kept.
             if (string.IsNullOrEmpty(message))
             {
-                new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Log.Severity.Critical.ToString(), DateTime.Now,
+                new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Critical.ToString(), DateTime.Now,
                     string.Format("The Topo is empty. Please check your network connection and your SharePoint server."));
                 return;
             }
@@ -98,7 +98,7 @@ namespace VelsaLin.Model
             {
                 if (attempts >= maxAttempts)
                 {
-                    new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Log.Severity.Critical.ToString(), DateTime.Now,
+                    new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Critical.ToString(), DateTime.Now,
                         string.Format("Cannot save the topo to the file. Please verify that you have rights to read/write to your installed folder."));
                     break;
                 }

@@ -1,7 +1,4 @@
 using System.Web;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
-using DalroFen.Utils.Security.SharePoint.Encryption;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Log;
 

@@ -64,7 +64,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                 // type returns the numeric value of Type.
                 if (Type == AccessControlListType.SpecifyUsers)
                 {
-                    if (Inclusion == AccessControlPolicyType.PolicyTypeInclude)
+                    if (Inclusion == AccessControlPolicyType.InclusionPolicy)
                         return 2;
                     return 3;
                 }
@@ -79,11 +79,11 @@ namespace DalroFen.Utils.XmlRepositories.Domains
         {
             get
             {
-                // Block types never have users. For other types, the result holds AccessUser
+                // None and BlockAdmins lists never have users. For other types, the result holds AccessUser
                 // entries whose AccessListId equals Id and whose DeletedDate is DateTime.MinValue.
                 // Each read queries the repository again and builds a new list, so editing the
                 // list stores nothing.
-                return Type == AccessControlListType.BlockAccessPublic || Type == AccessControlListType.BlockAdmins
+                return Type == AccessControlListType.None || Type == AccessControlListType.BlockAdmins
                            ? new List<AccessUser>()
                                                                                                : UnitOfWork.AccessUserRepository.
                                                                                                      GetAll(
