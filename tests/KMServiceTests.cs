@@ -32,6 +32,7 @@ namespace Security.Tests
         protected const string SiteId = "11111111-1111-1111-1111-111111111111";
         protected const string WebId = "22222222-2222-2222-2222-222222222222";
         protected const string LibraryId = "33333333-3333-3333-3333-333333333333";
+        protected const string ArchiveId = "44444444-4444-4444-4444-444444444444";
         protected const string PortalName = "http://sp/Docs";
 
         protected KMInstallFolder()
@@ -39,30 +40,40 @@ namespace Security.Tests
             CPRegistry.CreateDalroFenKey();
             _oldInstall = CPRegistry.InstalledDirPath;
             Folder = Path.Combine(Path.GetTempPath(), "km" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
+            // A fresh install's folders (the library ships them beside the program).
+            Directory.CreateDirectory(Path.Combine(Folder, "Config"));
+            Directory.CreateDirectory(Path.Combine(Folder, "WaitingTransfer"));
             CPRegistry.InstalledDirPath = Folder.Replace('/', '\\') + "\\";
         }
 
         public virtual void Dispose()
         {
             CPRegistry.IsConsoleServiceDebugMode = false;
+            CPRegistry.IsLensDebugMode = false;
             CPRegistry.InstalledDirPath = _oldInstall;
         }
 
-        /// <summary>The agent's topology (topo.xml) with one library, and an active portal on it.</summary>
-        protected Portal ProtectLibrary(bool active = true)
+        /// <summary>
+        /// The agent's topology (topo.xml) with the libraries Docs and Archive, and a portal on one
+        /// of them, as the console stores it.
+        /// </summary>
+        protected Portal ProtectLibrary(string libraryId = LibraryId, bool active = true)
         {
             new XElement("topo",
                 new XElement("webService", new XAttribute("guid", Guid.NewGuid()),
                     new XElement("webApp",
                         new XElement("siteCollection", new XAttribute("guid", SiteId),
                             new XElement("web", new XAttribute("id", WebId),
-                                new XElement("library", new XAttribute("id", LibraryId), new XAttribute("title", "Docs"), new XAttribute("relativePath", "/Docs")))))))
+                                new XElement("library", new XAttribute("id", LibraryId), new XAttribute("title", "Docs"), new XAttribute("relativePath", "/Docs")),
+                                new XElement("library", new XAttribute("id", ArchiveId), new XAttribute("title", "Archive"), new XAttribute("relativePath", "/Archive")))))))
                 .Save(Path.Combine(Folder, "topo.xml"));
-            new PolicyService().Insert("Yearly", "AES", "256 bits", 1, 1);
-            new AccessListService().Insert("Admins blocked", AccessControlListType.BlockAdmins);
-            return new PortalService().Insert(PortalName, new AccessListService().GetAll().Single().Id, new PolicyService().GetAll().Single(p => p.PolicyName == "Yearly").Id,
-                LibraryId, false, active, 256, true);
+            if (!new PolicyService().GetAll().Any(p => p.PolicyName == "Yearly"))
+            {
+                new PolicyService().Insert("Yearly", "AES", "256 bits", 1, 1);
+                new AccessListService().Insert("Admins blocked", AccessControlListType.BlockAdmins);
+            }
+            return new PortalService().Insert(libraryId == LibraryId ? PortalName : "http://sp/Archive", new AccessListService().GetAll().Single().Id,
+                new PolicyService().GetAll().Single(p => p.PolicyName == "Yearly").Id, libraryId, false, active, 256, true);
         }
 
         protected static Key KeyOf(Portal portal)
@@ -70,10 +81,16 @@ namespace Security.Tests
             return new KeyService().GetAllKeyByTopo(portal.Id).Single();
         }
 
-        /// <summary>Ages a key by its policy's intervals (1 year active, 1 more year kept): 18 months is Expired.</summary>
-        protected static void Age(Key key, int months)
+        /// <summary>
+        /// Ages a key in key.xml (the store keeps a key's creation date on update), against its
+        /// policy's intervals (1 year active, 1 more year kept): 18 months old is Expired.
+        /// </summary>
+        protected void Age(Key key, int months)
         {
-            new KeyService().Update(key.KeyGuid, DateTime.Now.AddMonths(-months), int.MinValue, int.MinValue);
+            string path = Path.Combine(Folder, "key.xml");
+            XDocument keys = XDocument.Load(path);
+            keys.Root.Elements().Single(e => e.Attribute("KeyGuid").Value == key.KeyGuid).SetAttributeValue("CreatedDate", DateTime.Now.AddMonths(-months));
+            keys.Save(path);
         }
 
         protected static IList<Log> Logs(string keyword)
@@ -110,14 +127,23 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>KMServer, listening on the fixed port 5194 for the tests of this class.</summary>
-    public class KMServerFixture : IDisposable
+    /// <summary>
+    /// KMServer, listening on the fixed port 5194 for the tests of this class; it starts with an
+    /// install folder of its own, as FileLog needs one the first time it is used.
+    /// </summary>
+    public class KMServerFixture : KMInstallFolder
     {
-        internal readonly KMServer Server = new KMServer();
+        internal readonly KMServer Server;
 
-        public void Dispose()
+        public KMServerFixture()
+        {
+            Server = new KMServer();
+        }
+
+        public override void Dispose()
         {
             Server.Stop();
+            base.Dispose();
         }
     }
 
@@ -141,12 +167,19 @@ namespace Security.Tests
             Portal portal = ProtectLibrary();
             Key old = KeyOf(portal);
             Age(old, 18);
-            string successor = Guid.NewGuid().ToString();
-            new KeyService().Insert(successor, portal.Id, KeyState.Active, "hash", 1, 1);
-            Key next = new KeyService().GetOne(successor);
-            next.ActualKey = "c3VjY2Vzc29yLWtleQ==";
-            new KeyService().Update(next);
             new KeyService().UpdateKeyState(new KeyService().GetOne(old.KeyGuid));
+            // The key a licensed KM made when the old one expired, as key.xml holds it.
+            string successor = Guid.NewGuid().ToString();
+            string path = Path.Combine(Folder, "key.xml");
+            XDocument keys = XDocument.Load(path);
+            var next = new XElement(keys.Root.Elements().Single());
+            next.SetAttributeValue("Id", 2);
+            next.SetAttributeValue("KeyGuid", successor);
+            next.SetAttributeValue("ActualKey", "c3VjY2Vzc29yLWtleQ==");
+            next.SetAttributeValue("State", KeyState.Active);
+            next.SetAttributeValue("CreatedDate", DateTime.Now);
+            keys.Root.Add(next);
+            keys.Save(path);
 
             Assert.Equal(successor + "#c3VjY2Vzc29yLWtleQ==", Send(CPCommand.RequestNewDEK, old.KeyGuid));
         }
@@ -255,7 +288,7 @@ namespace Security.Tests
         public void BuildAccessControlList_OneEntryPerActivePortalWithAnActiveKey()
         {
             Portal portal = ProtectLibrary();
-            ProtectLibrary(false);
+            ProtectLibrary(ArchiveId, false);
             Key key = KeyOf(portal);
 
             AclDTO acl = DTOUtil.BuildAccessControlList(new PortalService().GetActivePortal()).Single();
@@ -425,11 +458,12 @@ namespace Security.Tests
         public void Install_CreatesTheRegistryKeyAndKeepsTheTargetDir()
         {
             CPRegistry.KMServer = "10.0.0.5";
-            var installer = new ProjectInstaller { Context = new InstallContext(null, new[] { @"TARGETDIR=C:\Program Files\DalroFen\\" }) };
+            var installer = new ProjectInstaller { Context = new InstallContext(null, new[] { @"TARGETDIR=c:\program files\dalrofen\\" }) };
 
             installer.Install(new Hashtable());
 
-            Assert.Equal(@"C:\Program Files\DalroFen\", CPRegistry.InstalledDirPath);
+            // Mono's InstallContext gives the value in lower case.
+            Assert.Equal(@"c:\program files\dalrofen\", CPRegistry.InstalledDirPath);
             Assert.Equal("", CPRegistry.KMServer);
         }
     }

@@ -154,7 +154,7 @@ namespace Security.Tests
             app.FolderPath = _folder;
             app.InstallLens();
             var config = System.Xml.Linq.XDocument.Load(Path.Combine(_folder, "web.config"));
-            Assert.Equal(new[] { app.LensAssemblyFullName },
+            Assert.Equal(new[] { app.LensAssemblyFullName, app.LensAssemblyName },
                 config.Descendants("add").Select(e => (string)(e.Attribute("type") ?? e.Attribute("assembly"))).Distinct());
         }
 

@@ -30,7 +30,18 @@ namespace Security.Tests
             _oldInstall = CPRegistry.InstalledDirPath;
             _folder = Path.Combine(Path.GetTempPath(), "xmlstore" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_folder);
-            CPRegistry.InstalledDirPath = _folder + "/";
+            // A fresh install holds the folders the library ships beside the binaries.
+            foreach (string shipped in new[] { "Config", "WaitingTransfer" })
+            {
+                string target = Directory.CreateDirectory(Path.Combine(_folder, shipped)).FullName;
+                foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, shipped)))
+                {
+                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+                }
+            }
+            // The product keeps its install path with a closing backslash (FileLog names its file
+            // from it); MONO_IOMAP maps the backslashes.
+            CPRegistry.InstalledDirPath = _folder.Replace('/', '\\') + "\\";
         }
 
         public void Dispose()

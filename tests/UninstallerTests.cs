@@ -75,7 +75,6 @@ namespace Security.Tests
             RunAnswering(typeof(Dalrofen.KMUninstallConsole.Program).Assembly, "Yes", out error);
 
             Assert.Null(error);
-
             foreach (string name in DataFiles)
                 Assert.False(File.Exists(Path.Combine(installDir, name)), name);
             foreach (string name in ProgramFiles)

@@ -75,7 +75,7 @@ namespace DalroFen
             else
             {
                 //ignore guest accounts
-                if (req.LogonUserIdentity.Name.ToLower().EndsWith("guest"))
+                if (req.LogonIdentity().Name.ToLower().EndsWith("guest"))
                     return;
 
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Version 1.8.0.44");

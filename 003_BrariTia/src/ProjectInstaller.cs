@@ -44,9 +44,11 @@ namespace BrariTia
 
         public override void Uninstall(IDictionary savedState)
         {
-            string installedDir = CPRegistry.InstalledDirPath;
+            // Mono starts a program from a backslash path without its folder as the app base, and
+            // reads a closing backslash in the arguments as an escape: name the folder natively.
+            string installedDir = CPRegistry.InstalledDirPath.Replace('\\', Path.DirectorySeparatorChar);
             Process process = new Process();
-            process.StartInfo.FileName = CPRegistry.InstalledDirPath + "Encrypt Console Uninstall.exe";
+            process.StartInfo.FileName = installedDir + "Encrypt Console Uninstall.exe";
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.Arguments = installedDir;

@@ -54,7 +54,15 @@ namespace VelsaLin
             if (!_threadPolicySet)
             {
                 AppDomain currentDomain = AppDomain.CurrentDomain;
-                currentDomain.SetThreadPrincipal(customPrincipal);
+                try
+                {
+                    currentDomain.SetThreadPrincipal(customPrincipal);
+                }
+                catch (System.Security.Policy.PolicyException)
+                {
+                    // Mono already counts the default principal it made when the constructor read
+                    // Thread.CurrentPrincipal; the current thread holds the new principal anyway.
+                }
                 _threadPolicySet = true;
             }
         }

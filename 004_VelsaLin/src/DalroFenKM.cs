@@ -15,7 +15,6 @@ namespace VelsaLin
     using DalroFen.Utils;
     using DalroFen.Utils.CPEncryptionFiles;
     using DalroFen.Utils.Extension;
-    using DalroFen.Utils.Helpers;
     using DalroFen.Utils.MEK;
     using DalroFen.Utils.SecureComm;
     using DalroFen.Utils.XmlRepositories.Domains;

@@ -7,15 +7,11 @@ using System.Windows.Forms;
 using System.IO;
 
 using DalroFen.Utils.CPEncryptionFiles;
-using DalroFen.Utils.Framework.Globalization;
-using DalroFen.Utils.FileMetadatas;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Resouces;
-using DalroFen.Utils.XmlRepositories.DAO;
 using DalroFen.Utils.XmlServices;
-using DalroFen.Utils.XmlServices.CPFiles;
 
 namespace VelsaLin
 {

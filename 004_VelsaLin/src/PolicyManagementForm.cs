@@ -74,7 +74,7 @@ namespace VelsaLin
             // on.
             if (cpLicense.CurrentEdition == CPEdition.Enterprise)
             {
-                policyService.ActionPolicyKeyDefault(ActionPolice.IsDisplayAllKey);
+                policyService.ActionPolicyKeyDefault(ActionPolice.Remove);
                 this.pnlKeyPolicyProp.Visible = true;
                 this.cboKeyType.Items.Add("Decrypt - 0 bit");
                 this.cboKeyType.Items.Add("AES - 256 bits");
@@ -83,7 +83,7 @@ namespace VelsaLin
             }
             else
             {
-                policyService.ActionPolicyKeyDefault(ActionPolice.IsDisplayNoneDecrypt);
+                policyService.ActionPolicyKeyDefault(ActionPolice.Add);
                 this.pnlKeyPolicyProp.Visible = true;
                 this.cboKeyType.Items.Add("None - 0 bit");
                 this.cboKeyType.Items.Add("Decrypt - 0 bit");

@@ -5,7 +5,6 @@ using System.IO;
 using DalroFen.Utils;
 using System.Threading;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Events;
 using System.DirectoryServices.ActiveDirectory;
 using System.Security.AccessControl;
 using System.Security.Principal;

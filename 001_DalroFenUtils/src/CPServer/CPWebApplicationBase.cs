@@ -31,6 +31,15 @@ namespace DalroFen.Utils.CPServer
             get { return "DalroFen.EvraZo, EvraZo, Version=" + Constants.BuildNumber + ", Culture=neutral, PublicKeyToken=null"; }
         }
 
+        /// <summary>
+        /// The Lens assembly's own full name (LensAssemblyFullName without the type name), as
+        /// compilation/assemblies names it: ASP.NET loads each entry there as an assembly.
+        /// </summary>
+        public string LensAssemblyName
+        {
+            get { return LensAssemblyFullName.Substring(LensAssemblyFullName.IndexOf(',') + 1).Trim(); }
+        }
+
         public string ConfigPath
         {
             get { return Path.Combine(FolderPath, "web.config"); }

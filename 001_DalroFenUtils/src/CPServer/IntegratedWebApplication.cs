@@ -48,7 +48,7 @@ namespace DalroFen.Utils.CPServer
                 .Elements("assemblies")
                 .Elements("add")
                 .Any(e => e.Attribute("assembly").Value.ToLower().Contains("evrazo") &&
-                          e.Attribute("assembly").Value.ToLower() == LensAssemblyFullName.ToLower());
+                          e.Attribute("assembly").Value.ToLower() == LensAssemblyName.ToLower());
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace DalroFen.Utils.CPServer
                 .Elements("assemblies")
                 .Elements("add")
                 .Any(e => e.Attribute("assembly").Value.ToLower().Contains("evrazo") &&
-                          e.Attribute("assembly").Value.ToLower() != LensAssemblyFullName.ToLower());
+                          e.Attribute("assembly").Value.ToLower() != LensAssemblyName.ToLower());
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace DalroFen.Utils.CPServer
                 .Element("compilation")
                 .Element("assemblies")
                 .Add(new XElement("add", 
-                    new XAttribute("assembly", LensAssemblyFullName)));
+                    new XAttribute("assembly", LensAssemblyName)));
         }
 
         /// <summary>

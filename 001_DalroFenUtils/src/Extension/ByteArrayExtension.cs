@@ -35,9 +35,8 @@ namespace DalroFen.Utils.Extension
 
         public static string ToDefaultEncodingString(this byte[] bytes)
         {
-            // Encoding.Default is the machine's ANSI code page, so the result can differ between
-            // machines.
-            return Encoding.Default.GetString(bytes);
+            // Windows-1252, the pair of StringExtension.ToByteArray (see there).
+            return Encoding.GetEncoding(1252).GetString(bytes);
         }
 
         public static string ToUTF8EncodingString(this byte[] bytes)

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Principal;
 using System.Web;
 using System.Xml;
 
@@ -33,6 +34,22 @@ namespace DalroFen.Utils.Extension
             // The prefix match also accepts types with parameters, such as "application/json;
             // charset=utf-8".
             return request.ContentType.StartsWith("application/json", StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// The identity the web server signed the request in with (IIS: LogonUserIdentity). Mono's
+        /// System.Web does not implement LogonUserIdentity, so there the request's user stands in.
+        /// </summary>
+        public static IIdentity LogonIdentity(this HttpRequest req)
+        {
+            try
+            {
+                return req.LogonUserIdentity;
+            }
+            catch (NotImplementedException)
+            {
+                return HttpContext.Current.User.Identity;
+            }
         }
 
         /// <summary>

@@ -52,9 +52,9 @@ namespace DalroFen.Utils.Extension
         /// <returns>转换后的byte数组</returns>
         public static byte[] ToByteArray(this string s)
         {
-            // Encoding.Default is the machine's ANSI code page, so characters outside it become
-            // '?' and results differ between servers.
-            return Encoding.Default.GetBytes(s);
+            // Windows-1252 (Windows' usual ANSI code page) maps each byte to one character and back,
+            // so ciphertext carried as text round-trips; Encoding.Default is UTF-8 under Mono.
+            return Encoding.GetEncoding(1252).GetBytes(s);
         }
 
 

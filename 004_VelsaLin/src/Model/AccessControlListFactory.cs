@@ -1,5 +1,6 @@
 using System;
 using DalroFen.Utils;
+using DalroFen.Utils.Extension;
 using DalroFen.Utils.XmlRepositories;
 using DalroFen.Utils.XmlRepositories.Domains;
 

@@ -1,6 +1,7 @@
 using System.Web;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Log;
+using DalroFen.Utils.Extension;
 
 namespace DalroFen.Utils.Security.SharePoint
 {
@@ -20,11 +21,11 @@ namespace DalroFen.Utils.Security.SharePoint
         /// </summary>
         public override bool Authenticate()
         {
-            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPNonePolicy->Authenticate", "HttpContext.Request.LogonUserIdentity.IsAnonymous->" + HttpContext.Request.LogonUserIdentity.IsAnonymous);
+            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPNonePolicy->Authenticate", "HttpContext.Request.LogonIdentity().IsAuthenticated->" + HttpContext.Request.LogonIdentity().IsAuthenticated);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPIncludeSecurity->Authenticate", "SPWeb.CurrentUser.AllowView->" + this.Acl.AllowView);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPIncludeSecurity->Authenticate", "SPWeb.CurrentUser.IsViewRequest->" + this.IsViewRequest);
 
-            return (this.Acl.AllowView && this.IsViewRequest) || !HttpContext.Request.LogonUserIdentity.IsAnonymous;
+            return (this.Acl.AllowView && this.IsViewRequest) || HttpContext.Request.LogonIdentity().IsAuthenticated;
         }
     }
 }
