@@ -535,8 +535,9 @@ namespace Security.Tests
                             }
                         }
                     }
-                    catch (SocketException)
+                    catch (Exception)
                     {
+                        // The listener was stopped.
                     }
                 }) { IsBackground = true }.Start();
             }

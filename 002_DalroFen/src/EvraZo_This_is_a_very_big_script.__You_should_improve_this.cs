@@ -214,7 +214,7 @@ namespace DalroFen
                                     foreach (AclDTO dto in _protectList)
                                     {
                                         var endM = listUrl.IndexOf("/Forms");
-                                        var desUrl = listUrl.Remove(endM);
+                                        var desUrl = SPEncode.UrlDecodeAsUrl(listUrl.Remove(endM));
 
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
 

@@ -38,7 +38,7 @@ namespace VelsaLin
             this.lblMessage.Location = new System.Drawing.Point(12, 12);
             this.lblMessage.Name = "lblMessage";
             this.lblMessage.Size = new System.Drawing.Size(360, 70);
-            this.lblMessage.TabIndex = 0;
+            this.lblMessage.TabIndex = 2;
             // 
             // lnkContact
             // 
@@ -53,7 +53,7 @@ namespace VelsaLin
             this.btnOK.Location = new System.Drawing.Point(297, 122);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new System.Drawing.Size(75, 23);
-            this.btnOK.TabIndex = 2;
+            this.btnOK.TabIndex = 0;
             this.btnOK.Text = "OK";
             this.btnOK.UseVisualStyleBackColor = true;
             this.btnOK.Click += new System.EventHandler(this.btnOK_Click);

@@ -517,8 +517,8 @@ namespace VelsaLin
             for (int i = 0; i < dataGrid.ColumnCount; i++)
             {
                 if (dataGrid.Columns[i].Visible)
-                    dataGrid.Columns[i].Width =
-                        dataGrid.Columns[i].GetPreferredWidth(DataGridViewAutoSizeColumnMode.DisplayedCells, true);
+                    // Mono's GetPreferredWidth answers only the minimum width; the grid sizes the same way.
+                    dataGrid.AutoResizeColumn(i, DataGridViewAutoSizeColumnMode.DisplayedCells);
             }
         }
 

@@ -5,14 +5,14 @@
 // hosts ASP.NET there (System.Web.Hosting.ApplicationHost), signs users in from HTTP Basic
 // credentials (IIS's Windows sign-in), maps every SharePoint page, document, PUT and DELETE to a
 // handler that does nothing, and serves HTTP on 127.0.0.1. The farm is the SharePoint
-// stand-in's farm file named by SP_FARM_FILE; its web application's URL gives the port.
+// stand-in's farm file named by SP_FARM_FILE; the port is the one of its web application's URL.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -30,6 +30,7 @@ namespace LensHost
       <assemblies />
     </compilation>
     <customErrors mode=""Off"" />
+    <authentication mode=""None"" />
     <httpRuntime requestValidationMode=""2.0"" />
     <httpModules>
       <add name=""Logon"" type=""LensHost.Logon, LensHost"" />
@@ -48,9 +49,9 @@ namespace LensHost
             int port = int.Parse(args[1]);
             string bin = Path.Combine(site, "bin");
             Directory.CreateDirectory(bin);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+            foreach (string file in new[] { "LensHost.exe", "EvraZo.dll", "DalroFen.Utils.dll", "Microsoft.SharePoint.dll", "Microsoft.IdentityModel.dll" })
             {
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)), true);
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(bin, file), true);
             }
             File.WriteAllText(Path.Combine(site, "web.config"), WebConfig);
             new ClassicWebApplication { FolderPath = site }.InstallLens();
@@ -74,7 +75,9 @@ namespace LensHost
             {
                 while (true)
                 {
-                    HttpRuntime.ProcessRequest(new ListenerWorkerRequest(listener.GetContext()));
+                    // A thread of its own for each request: Response.End aborts the thread it runs on.
+                    var request = new ListenerWorkerRequest(listener.GetContext());
+                    new Thread(() => HttpRuntime.ProcessRequest(request)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
         }
@@ -88,6 +91,7 @@ namespace LensHost
     /// <summary>One HTTP request as ASP.NET asks for it; the answer is sent whole at the end.</summary>
     public class ListenerWorkerRequest : HttpWorkerRequest
     {
+        private static readonly Regex Script = new Regex(@"^.*?\.(aspx|asmx|ashx|svc|dll)(?=/)", RegexOptions.IgnoreCase);
         private readonly HttpListenerContext _context;
         private readonly byte[] _body;
         private readonly MemoryStream _output = new MemoryStream();
@@ -105,7 +109,8 @@ namespace LensHost
         public override string GetQueryString() { return _context.Request.Url.Query.TrimStart('?'); }
         public override string GetRawUrl() { return _context.Request.RawUrl; }
         public override string GetHttpVerbName() { return _context.Request.HttpMethod; }
-        public override string GetHttpVersion() { return "HTTP/" + _context.Request.ProtocolVersion; }
+        // The answer is sent whole with its length, so ASP.NET is told HTTP/1.0 and does not chunk it.
+        public override string GetHttpVersion() { return "HTTP/1.0"; }
         public override string GetRemoteAddress() { return _context.Request.RemoteEndPoint.Address.ToString(); }
         public override int GetRemotePort() { return _context.Request.RemoteEndPoint.Port; }
         public override string GetLocalAddress() { return _context.Request.LocalEndPoint.Address.ToString(); }
@@ -113,9 +118,10 @@ namespace LensHost
         public override string GetServerName() { return _context.Request.Url.Host; }
         public override string GetAppPath() { return HttpRuntime.AppDomainAppVirtualPath; }
         public override string GetAppPathTranslated() { return HttpRuntime.AppDomainAppPath; }
-        public override string GetFilePath() { return GetUriPath(); }
+        // As IIS does, the file path ends at the script (.aspx, .asmx, .ashx, .svc, .dll); the rest is path info.
+        public override string GetFilePath() { Match script = Script.Match(GetUriPath()); return script.Success ? script.Value : GetUriPath(); }
         public override string GetFilePathTranslated() { return MapPath(GetFilePath()); }
-        public override string GetPathInfo() { return ""; }
+        public override string GetPathInfo() { return GetUriPath().Substring(GetFilePath().Length); }
         public override string MapPath(string virtualPath) { return Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.TrimStart('/')); }
 
         public override string GetKnownRequestHeader(int index)

@@ -1,144 +1,65 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using System.Xml.XPath;
-using DalroFen.Utils.Log;
+
 namespace DalroFen.Utils.CPServer
 {
     /// <summary>
-    /// Edits the integrated pipeline's section system.webServer/modules for the request filter,
-    /// and system.web's compilation/assemblies for its assembly.
+    /// The integrated pipeline: the request filter is registered under system.webServer/modules;
+    /// its assembly stays under system.web's compilation/assemblies, as in the classic pipeline.
     /// </summary>
-    public class IntegratedWebApplication : CPWebApplicationBase
+    public class IntegratedWebApplication : ClassicWebApplication
     {
+        private XElement ModulesSection
+        {
+            get { return XConfig.Root.Element("system.webServer").Element("modules"); }
+        }
 
-        /// <summary>
-        /// True only when the module is registered under the expected name and its type matches the
-        /// current assembly name, compared case-insensitively.
-        /// </summary>
+        private IEnumerable<XElement> Modules(string name)
+        {
+            return XConfig.Descendants("system.webServer").Elements("modules").Elements("add")
+                .Where(e => e.Attribute("name").Value.ToLower() == name);
+        }
+
         protected override bool ExistedLens()
         {
-            return XConfig.Descendants("system.webServer")
-                .Elements("modules")
-                .Elements("add")
-                .Any(e => e.Attribute("name").Value.ToLower() == "evrazo" &&
-                          e.Attribute("type").Value.ToLower() == LensAssemblyFullName.ToLower());
+            return Modules("evrazo").Any(e => e.Attribute("type").Value.ToLower() == LensAssemblyFullName.ToLower());
         }
 
-        /// <summary>
-        /// True when a module with the same name points at a different assembly name, so an entry
-        /// from another build can be told apart from the current one.
-        /// </summary>
         protected override bool ExistedOldLens()
         {
-            return XConfig.Descendants("system.webServer")
-                .Elements("modules")
-                .Elements("add")
-                .Any(e => e.Attribute("name").Value.ToLower() == "evrazo" &&
-                          e.Attribute("type").Value.ToLower() != LensAssemblyFullName.ToLower());
+            return Modules("evrazo").Any(e => e.Attribute("type").Value.ToLower() != LensAssemblyFullName.ToLower());
         }
 
-        /// <summary>
-        /// Both conditions are applied, so only the entry whose full name equals the current
-        /// assembly name counts.
-        /// </summary>
-        protected override bool ExistedAssembly()
-        {
-            return XConfig.Descendants("system.web")
-                .Elements("compilation")
-                .Elements("assemblies")
-                .Elements("add")
-                .Any(e => e.Attribute("assembly").Value.ToLower().Contains("evrazo") &&
-                          e.Attribute("assembly").Value.ToLower() == LensAssemblyName.ToLower());
-        }
-
-        /// <summary>
-        /// Matches any assembly entry mentioning the add-on whose full name differs from the
-        /// current one.
-        /// </summary>
-        protected override bool ExistedOldAssembly()
-        {
-            return XConfig.Descendants("system.web")
-                .Elements("compilation")
-                .Elements("assemblies")
-                .Elements("add")
-                .Any(e => e.Attribute("assembly").Value.ToLower().Contains("evrazo") &&
-                          e.Attribute("assembly").Value.ToLower() != LensAssemblyName.ToLower());
-        }
-
-        /// <summary>
-        /// Throws if system.webServer or modules is absent; no duplicate check is made here, so
-        /// callers should consult ExistedLens first.
-        /// </summary>
         protected override void InsertLens()
         {
-            XConfig.Root.Element("system.webServer")
-                .Element("modules")
-                .Add(new XElement("add", new XAttribute("name", "EvraZo"),
-                    new XAttribute("type", LensAssemblyFullName)));
+            ModulesSection.Add(new XElement("add", new XAttribute("name", "EvraZo"), new XAttribute("type", LensAssemblyFullName)));
         }
 
-        protected override void InsertAssembly()
-        {
-            XConfig.Root.Element("system.web")
-                .Element("compilation")
-                .Element("assemblies")
-                .Add(new XElement("add", 
-                    new XAttribute("assembly", LensAssemblyName)));
-        }
-
-        /// <summary>
-        /// Removes only the first matching entry, and throws if none is present.
-        /// </summary>
         protected override void RemoveLens()
         {
-            XConfig.XPathSelectElement("configuration/system.webServer/modules/add[@name = 'EvraZo']").Remove();
+            Modules("evrazo").First().Remove();
         }
 
         /// <summary>
-        /// The XPath contains() is case-sensitive, unlike the ToLower checks used to detect
-        /// entries, so a differently cased entry can be detected yet not found here.
-        /// </summary>
-        protected override void RemoveAssembly()
-        {
-            XConfig.XPathSelectElement(
-                "configuration/system.web/compilation/assemblies/add[contains(@assembly, 'EvraZo')]").Remove();
-        }
-
-        /// <summary>
-        /// The registry flag records that this code removed the module, so uninstall restores it
-        /// only in that case. Nothing is saved when the module is already absent.
+        /// As in the classic pipeline, the registry flag records that this code removed the module.
         /// </summary>
         public override void InstallRemovalOutputCache()
         {
-            if (XConfig.Descendants("system.webServer")
-                .Elements("modules")
-                .Elements("add")
-                .Any(e => e.Attribute("name").Value.ToLower() == "outputcache"))
+            if (Modules("outputcache").Any())
             {
-                XConfig.XPathSelectElement("configuration/system.webServer/modules/add[@name = 'OutputCache']").Remove();
+                Modules("outputcache").First().Remove();
                 CPRegistry.DisableOutputCache = "true";
                 SaveConfig();
             }
         }
 
-        /// <summary>
-        /// Restores the module only when it is absent and the flag shows this code removed it,
-        /// leaving a site that never had it untouched.
-        /// </summary>
         public override void UninstallRemovalOutputCache()
         {
-            if (
-                XConfig.Descendants("system.webServer")
-                       .Elements("modules")
-                       .Elements("add")
-                       .All(e => e.Attribute("name").Value.ToLower() != "outputcache")
-                && CPRegistry.DisableOutputCache == "true")
+            if (!Modules("outputcache").Any() && CPRegistry.DisableOutputCache == "true")
             {
-                XConfig.Root.Element("system.webServer")
-                  .Element("modules")
-                  .Add(new XElement("add", new XAttribute("name", "OutputCache"),
-                      new XAttribute("type", "System.Web.Caching.OutputCacheModule")));
-
+                ModulesSection.Add(new XElement("add", new XAttribute("name", "OutputCache"),
+                    new XAttribute("type", "System.Web.Caching.OutputCacheModule")));
                 CPRegistry.DisableOutputCache = "false";
                 SaveConfig();
             }

@@ -57,7 +57,10 @@ namespace EvraZo.Filter
             {
                 _closed = true;
                 byte[] output = Transform(_buffer.ToArray());
-                _stream.Write(output, 0, output.Length);
+                if (output.Length > 0)
+                {
+                    _stream.Write(output, 0, output.Length);
+                }
                 _stream.Flush();
                 _stream.Close();
             }
