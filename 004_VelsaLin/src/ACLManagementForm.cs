@@ -50,7 +50,7 @@ namespace VelsaLin
                 if (license.CurrentEdition == CPEdition.StandAlone)
                 {
                     // The standalone edition needs the two built-in policies. They are looked up
-                    // by name and created with AuditOnly if absent, so this runs on every
+                    // by name and created with InclusionPolicy if absent, so this runs on every
                     // construction without adding duplicates.
                     if (!AccessListService.Exist("None"))
                         AccessListService.Insert("None",
@@ -228,7 +228,7 @@ namespace VelsaLin
                 if (_formMode == FormMode.New)
                 {
                     // A "Specify Users" policy is stored through _acl only if the user dialog has
-                    // returned OK. Otherwise the service inserts it with AuditOnly and no user
+                    // returned OK. Otherwise the service inserts it with InclusionPolicy and no user
                     // list.
                     if (type == AccessControlListType.SpecifyUsers && _acl != null)
                     {                                               
@@ -280,8 +280,6 @@ namespace VelsaLin
                             KMContext.Current.CurrentUser.Name, accessList.Name, accessList.Type, tbAccessListName.Text, type);
                     }
 
-                    // Edits are logged at Debugging severity, while creation above uses
-                    // Informational.
                     LogService.Insert(KMResource.ProductName, "Application",
                                     KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateMessage);
                 }
