@@ -654,13 +654,15 @@ namespace Security.Tests
                     // The users are fetched in the background; the dialog's handler of the result
                     // clears the wait cursor.
                     Pump(() => !Application.UseWaitCursor);
-                    Ctl<ComboBox>(dialog, "cboUserType").SelectedItem = UserType.Group;
                     CheckedListBox sourceList = Ctl<CheckedListBox>(dialog, "sourceList");
-                    source.AddRange(sourceList.Items.Cast<object>().Select(i => i.ToString()));
-
-                    sourceList.SetItemChecked(0, true);
-                    sourceList.SetItemChecked(1, true);
-                    Call(dialog, "addButton_Click", null, EventArgs.Empty);
+                    foreach (UserType userType in new[] { UserType.User, UserType.Group })
+                    {
+                        // The list shows the users or the groups of the web.
+                        Ctl<ComboBox>(dialog, "cboUserType").SelectedItem = userType;
+                        source.AddRange(sourceList.Items.Cast<object>().Select(i => i.ToString()));
+                        sourceList.SetItemChecked(0, true);
+                        Call(dialog, "addButton_Click", null, EventArgs.Empty);
+                    }
                     CheckedListBox aclList = Ctl<CheckedListBox>(dialog, "aclList");
                     aclList.SetItemChecked(aclList.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Sales"), true);
                     Call(dialog, "removeButton_Click", null, EventArgs.Empty);

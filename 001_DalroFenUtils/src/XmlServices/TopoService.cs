@@ -199,7 +199,7 @@ namespace DalroFen.Utils.XmlServices
                                    Uid = l.Attribute("uid").Value,
                                    LoginName = l.Attribute("loginName").Value,
                                    WebId = webId,
-                                   IsDomainGroup = (l.Attribute("isDomainGroup") == null) ? false : true
+                                   IsDomainGroup = (l.Attribute("isDomainGroup") == null) ? false : (bool)l.Attribute("isDomainGroup")
                                }).ToList();
         }
 

@@ -104,7 +104,7 @@ namespace VelsaLin.Model
                                     Uid = u.Attribute("uid").Value,
                                     LoginName = u.Attribute("loginName").Value,
                                     DisplayName = u.Attribute("name").Value,
-                                    IsDomainGroup = u.Attribute("isDomainGroup").Value == null ? false : true,
+                                    IsDomainGroup = (bool)u.Attribute("isDomainGroup"),
                                     WebId = selected.DataValue
                                 }).ToList();
                     // Only users fetched from the server are flagged for insertion, so users
