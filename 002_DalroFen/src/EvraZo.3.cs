@@ -132,7 +132,7 @@ namespace DalroFen
                             string keyGuid = "";
                             string keyDefaultGuid = "";
 
-                            // In the Enable state the key server is asked once per form for the
+                            // In the Expired state the key server is asked once per form for the
                             // current default key; the reply is "guid#base64key", and the fetched
                             // key overwrites the shared _encryptionKey for later uploads too.
                             if (_keyState == KeyState.Expired.ToString())
@@ -256,7 +256,7 @@ namespace DalroFen
                             var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                             miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
-                            // The log records keyDefaultGuid, which stays empty in the Default
+                            // The log records keyDefaultGuid, which stays empty in the Active
                             // state even though _keyGuid was used.
                             KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
                         }

@@ -18,7 +18,7 @@ namespace DalroFen
         private void PutAllFileDirectly(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
         {
             // One encryptor and one key-server client are set up per call; the client is only used
-            // when the key state is SLIGHTLY_OLD.
+            // when the key state is Expired.
             Encryptor eb = new Encryptor(EncryptionAlgorithm.Rijndael);
             DalroFenClient c = new DalroFenClient(CPRegistry.KMServer, 5194);
 
@@ -127,7 +127,7 @@ namespace DalroFen
                         }
                         else
                         {
-                            // Any key state other than GOOD or SLIGHTLY_OLD stores the upload
+                            // Any key state other than Active or Expired stores the upload
                             // unencrypted.
                             file = folder.Files.Add(fileName, hackBuffer, true);
                         }

@@ -20,11 +20,8 @@ namespace Microsoft.IdentityModel.Claims
     {
         public Claim(string claimType, string value)
         {
-            ClaimType = claimType;
             Value = value;
         }
-
-        public string ClaimType { get; private set; }
 
         public string Value { get; private set; }
     }

@@ -95,8 +95,7 @@ namespace VelsaLin.Model
                     }
 
                     // The reply must be XML whose "user" elements carry uid, loginName, name and
-                    // isDomainGroup attributes. A missing attribute makes .Value throw a
-                    // NullReferenceException.
+                    // isDomainGroup attributes. A missing attribute throws.
                     XDocument doc = XDocument.Parse(text);
                     users = doc.Descendants("user")
                                 .Select(u => new TopoUser()
