@@ -71,6 +71,7 @@ namespace Security.Tests
             _savedKM = CPRegistry.KMServer;
             _savedMekKey = CPRegistry.MekKey;
             _savedMekIV = CPRegistry.MekIV;
+            LibraryCryptoTests.NewMek();
             _savedFarm = Environment.GetEnvironmentVariable("SP_FARM_FILE");
             _savedDirectory = Environment.CurrentDirectory;
 
@@ -429,6 +430,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void LicenceTimer_WithTheStoresUnderAnotherMek_ShowsTheDecryptAlert()
+        {
+            new SPContactService().Insert("127.0.0.1", 5194);
+            AddAdmins();
+            CPRegistry.MasterIp = "Confirmed";
+            MakeMek();
+
+            List<string> shown = OnUi(() => Call(new DalroFenKM { _loggedIn = true }, "timer1_Tick", null, EventArgs.Empty));
+
+            Assert.Equal(new[] { Esc(KMResource.AlertCannotDecryptXmlFile) }, shown);
+        }
+
+        [Fact]
         public void LicenceTimer_ShowsNoPromptBeforeLoginOrWithoutAConfirmedAgent()
         {
             new SPContactService().Insert("127.0.0.1", 5194);
@@ -516,6 +530,7 @@ namespace Security.Tests
 
             Assert.Equal(new[] { "The Master Encryption Key was backed up to " + folder, "The Master Encryption Key was restored." }, shown);
             Assert.Equal(original, EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey));
+            Assert.Equal(3, new KMAdminService().GetCount());
         }
 
         [Fact]

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Xml.Linq;
 using BrariTia;
 using DalroFen.Utils;
+using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Resouces;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
@@ -28,7 +29,7 @@ namespace Security.Tests
     public abstract class KMInstallFolder : IDisposable
     {
         protected readonly string Folder;
-        private readonly string _oldInstall;
+        private readonly string _oldInstall, _oldMekKey, _oldMekIv;
         protected const string SiteId = "11111111-1111-1111-1111-111111111111";
         protected const string WebId = "22222222-2222-2222-2222-222222222222";
         protected const string LibraryId = "33333333-3333-3333-3333-333333333333";
@@ -39,6 +40,9 @@ namespace Security.Tests
         {
             CPRegistry.CreateDalroFenKey();
             _oldInstall = CPRegistry.InstalledDirPath;
+            _oldMekKey = CPRegistry.MekKey;
+            _oldMekIv = CPRegistry.MekIV;
+            LibraryCryptoTests.NewMek();
             Folder = Path.Combine(Path.GetTempPath(), "km" + Guid.NewGuid().ToString("N"));
             // A fresh install's folders (the library ships them beside the program).
             Directory.CreateDirectory(Path.Combine(Folder, "Config"));
@@ -51,6 +55,8 @@ namespace Security.Tests
             CPRegistry.IsConsoleServiceDebugMode = false;
             CPRegistry.IsLensDebugMode = false;
             CPRegistry.InstalledDirPath = _oldInstall;
+            CPRegistry.MekKey = _oldMekKey;
+            CPRegistry.MekIV = _oldMekIv;
         }
 
         /// <summary>
@@ -88,7 +94,7 @@ namespace Security.Tests
         protected void Age(Key key, int months)
         {
             string path = Path.Combine(Folder, "key.xml");
-            XDocument keys = XDocument.Load(path);
+            SecureXDocument keys = SecureXDocument.Load(path);
             keys.Root.Elements().Single(e => e.Attribute("KeyGuid").Value == key.KeyGuid).SetAttributeValue("CreatedDate", DateTime.Now.AddMonths(-months));
             keys.Save(path);
         }
@@ -110,6 +116,16 @@ namespace Security.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// Waits until the poller's thread sleeps, the only time it may be aborted here: an abort
+        /// inside Mono's file-backed registry (every log line reads it) leaves values.xml locked
+        /// for the rest of the run.
+        /// </summary>
+        protected static void WaitAsleep(Func<Thread> thread)
+        {
+            Assert.True(WaitFor(() => thread() != null && (thread().ThreadState & ThreadState.WaitSleepJoin) != 0, 30));
         }
 
         protected static bool WaitFor(Func<bool> condition, int seconds)
@@ -171,7 +187,7 @@ namespace Security.Tests
             // The key a licensed KM made when the old one expired, as key.xml holds it.
             string successor = Guid.NewGuid().ToString();
             string path = Path.Combine(Folder, "key.xml");
-            XDocument keys = XDocument.Load(path);
+            SecureXDocument keys = SecureXDocument.Load(path);
             var next = new XElement(keys.Root.Elements().Single());
             next.SetAttributeValue("Id", 2);
             next.SetAttributeValue("KeyGuid", successor);
@@ -362,6 +378,7 @@ namespace Security.Tests
             finally
             {
                 poller.Stop();
+                WaitAsleep(() => thread);
                 thread.Abort();
                 thread.Join();
             }
@@ -446,6 +463,7 @@ namespace Security.Tests
             }
             finally
             {
+                WaitAsleep(() => (Thread)typeof(BrariTia.BrariTia).GetField("_pollerThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service));
                 Call(service, "OnStop");
             }
             Assert.Equal("", Send(CPCommand.RequestDEK, key.KeyGuid));

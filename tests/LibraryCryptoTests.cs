@@ -43,7 +43,10 @@ namespace Security.Tests
             Directory.Delete(_folder, true);
         }
 
-        private static byte[] NewMek()
+        /// <summary>
+        /// A MEK written to the registry as the console's first start writes it.
+        /// </summary>
+        internal static byte[] NewMek()
         {
             using (var aes = new global::Security.Cryptography.AesCngProvider())
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using DalroFen.Utils;
+using DalroFen.Utils.Crypt;
 using DalroFen.Utils.XmlRepositories;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;
@@ -21,13 +22,16 @@ namespace Security.Tests
         private const string WebUrl = "http://sp.example";
         private const string LibraryId = "9a8b7c6d-5e4f-4a3b-8c2d-1e0f9a8b7c03";
 
-        private readonly string _oldInstall;
+        private readonly string _oldInstall, _oldMekKey, _oldMekIv;
         private readonly string _folder;
 
         public LibraryXmlStoreTests()
         {
             CPRegistry.CreateDalroFenKey();
             _oldInstall = CPRegistry.InstalledDirPath;
+            _oldMekKey = CPRegistry.MekKey;
+            _oldMekIv = CPRegistry.MekIV;
+            LibraryCryptoTests.NewMek();
             _folder = Path.Combine(Path.GetTempPath(), "xmlstore" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_folder);
             // A fresh install holds the folders the library ships beside the binaries.
@@ -47,6 +51,8 @@ namespace Security.Tests
         public void Dispose()
         {
             CPRegistry.InstalledDirPath = _oldInstall;
+            CPRegistry.MekKey = _oldMekKey;
+            CPRegistry.MekIV = _oldMekIv;
             Directory.Delete(_folder, true);
         }
 
@@ -64,7 +70,7 @@ namespace Security.Tests
                 users.Insert(new AccessUser { AccessListId = list.Id, UserId = "S-1-5-21-7", UserLoginName = "corp\\ann", Location = "corp", UserName = "Ann", UserType = "User", CreatedDate = DateTime.Now });
             }
 
-            Assert.Equal("root", XDocument.Load(Path.Combine(_folder, XmlFileNames.ACCESS_USER)).Root.Name.LocalName);
+            Assert.Equal("root", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.ACCESS_USER)).Root.Name.LocalName);
             Assert.Equal(2, partners.AccessType);
             Assert.Equal("corp\\ann", partners.Users.Single().UserLoginName);
             Assert.Empty(admins.Users);
@@ -89,7 +95,27 @@ namespace Security.Tests
             admins.Delete("admin");
             Assert.False(admins.Validate("admin", "secret"));
             Assert.False(admins.ExistAdmin("admin"));
-            Assert.Equal("root", XDocument.Load(Path.Combine(_folder, XmlFileNames.KMLOGIN)).Root.Name.LocalName);
+            Assert.Equal("root", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.KMLOGIN)).Root.Name.LocalName);
+        }
+
+        [Fact]
+        public void StoreIsWrittenPlainUntilTheRegistryHoldsAMekAndUnderItFromThen()
+        {
+            // The KM service can run before the console's first start writes the MEK.
+            CPRegistry.MekKey = string.Empty;
+            var admins = new KMAdminService();
+            admins.Insert("ann", "first-secret", "");
+            string path = Path.Combine(_folder, XmlFileNames.KMLOGIN);
+            Assert.Contains("first-secret", File.ReadAllText(path));
+
+            LibraryCryptoTests.NewMek();
+            admins.Insert("bob", "second-secret", "");
+
+            string stored = File.ReadAllText(path);
+            Assert.StartsWith("^^Protected by DalroFen^^", stored);
+            Assert.DoesNotContain("secret", stored);
+            Assert.True(admins.Validate("ann", "first-secret"));
+            Assert.True(admins.Validate("bob", "second-secret"));
         }
 
         [Fact]
@@ -106,7 +132,7 @@ namespace Security.Tests
             SetKeyCreatedDate(key.KeyGuid, DateTime.Now.AddYears(-1).AddDays(-1));
             keys.UpdateKeyState(keys.GetOne(key.KeyGuid));
             Assert.Equal(KeyState.Expired, keys.GetOne(key.KeyGuid).State);
-            Assert.Equal("Expired", XDocument.Load(Path.Combine(_folder, XmlFileNames.KEY)).Root.Element("key").Attribute("State").Value);
+            Assert.Equal("Expired", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.KEY)).Root.Element("key").Attribute("State").Value);
             Assert.Equal("Expired#" + key.ActualKey, keys.GetActualKey(key.KeyGuid));
 
             // An expired key asks for its replacement: without a licence none is made.
@@ -199,7 +225,7 @@ namespace Security.Tests
             SPContact contact = new SPContactService().GetTheFistSPContact();
             Assert.Equal("10.0.0.5", contact.Address);
             Assert.Equal(5194, contact.Port);
-            Assert.Equal("10.0.0.5", XDocument.Load(Path.Combine(_folder, XmlFileNames.SPCONTACT)).Root.Element("spContact").Attribute("Address").Value);
+            Assert.Equal("10.0.0.5", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.SPCONTACT)).Root.Element("spContact").Attribute("Address").Value);
         }
 
         [Fact]
@@ -233,7 +259,7 @@ namespace Security.Tests
         private void SetKeyCreatedDate(string keyGuid, DateTime createdDate)
         {
             string path = Path.Combine(_folder, XmlFileNames.KEY);
-            XDocument keys = XDocument.Load(path);
+            SecureXDocument keys = SecureXDocument.Load(path);
             keys.Root.Elements("key").Single(k => k.Attribute("KeyGuid").Value == keyGuid).SetAttributeValue("CreatedDate", createdDate);
             keys.Save(path);
         }

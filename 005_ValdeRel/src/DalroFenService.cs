@@ -97,9 +97,11 @@ namespace ValdeRel
                 _lensWatcher.Stop();
             }
             // The thread is still null if no tick has run yet. The empty catch absorbs that as
-            // well as any abort error.
+            // well as any abort error. The thread first gets a few seconds to end its round on
+            // Stop: an abort inside Mono's file-backed registry leaves values.xml locked.
             try
             {
+                _lensWatcherThread.Join(5000);
                 _lensWatcherThread.Abort();
             }
             catch
@@ -116,6 +118,7 @@ namespace ValdeRel
             }
             try
             {
+                _cpWorkerThread.Join(5000);
                 _cpWorkerThread.Abort();
             }
             catch

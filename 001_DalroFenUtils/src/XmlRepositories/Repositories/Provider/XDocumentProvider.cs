@@ -1,16 +1,18 @@
 using System.IO;
 using System.Xml.Linq;
+using DalroFen.Utils.Crypt;
 
 namespace DalroFen.Utils.XmlRepositories.Repositories.Provider
 {
     /// <summary>
-    /// One XML store file under the install folder (CPRegistry.InstalledDirPath). A missing file is
-    /// created with an empty "root" element, which every repository takes as its parent.
+    /// One XML store file under the install folder (CPRegistry.InstalledDirPath), kept under the
+    /// MEK through SecureXDocument. A missing file is created with an empty "root" element, which
+    /// every repository takes as its parent.
     /// </summary>
     public class XDocumentProvider
     {
         private readonly string _filePath;
-        private XDocument _document;
+        private SecureXDocument _document;
 
         public XDocumentProvider(string fileName)
         {
@@ -24,18 +26,35 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.Provider
         {
             if (_document == null || reload)
             {
-                if (!File.Exists(_filePath))
+                if (File.Exists(_filePath))
                 {
-                    new XDocument(new XElement("root")).Save(_filePath);
+                    _document = SecureXDocument.Load(_filePath);
                 }
-                _document = XDocument.Load(_filePath);
+                else
+                {
+                    _document = new SecureXDocument();
+                    _document.Add(new XElement("root"));
+                    Save();
+                }
             }
             return _document;
         }
 
+        /// <summary>
+        /// Until the console's first start writes the MEK to the registry (the KM service can run
+        /// before it), the store is written plain, as SecureXDocument.Load reads it too.
+        /// </summary>
         public void Save()
         {
-            GetDocument(false).Save(_filePath);
+            var document = (SecureXDocument)GetDocument(false);
+            if (string.IsNullOrEmpty(CPRegistry.MekKey))
+            {
+                ((XDocument)document).Save(_filePath);
+            }
+            else
+            {
+                document.Save(_filePath);
+            }
         }
     }
 }
