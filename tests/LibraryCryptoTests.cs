@@ -93,6 +93,7 @@ namespace Security.Tests
             string second = new CPPattern { KeyGuid = "k2", IV = "iv2", EncryptedString = "x[^]y" }.ToString();
 
             Assert.Equal("ProtectedByDalroFen15;k1[^]iv1[^]AbC=", first);
+            Assert.Equal("a " + first, string.Format("a {0}", new CPPattern { KeyGuid = "k1", IV = "iv1", EncryptedString = "AbC=" }));
             var parsed = new CPPattern("<p>" + second + "</p>");
             Assert.Equal(new[] { "k2", "iv2", "x[^]y" }, new[] { parsed.KeyGuid, parsed.IV, parsed.EncryptedString });
 
@@ -168,6 +169,23 @@ namespace Security.Tests
             Assert.NotEqual("", stored[1]);
             Assert.DoesNotContain(Convert.ToBase64String(key), stored[0]);
             Assert.Equal("This is Decrypted^" + Convert.ToBase64String(key), EncryptDecryptMekCng.DecryptStringAESCng(stored[0]));
+        }
+
+        [Fact]
+        public void FileIsEncryptedUnderTheMekAndDecryptedBack()
+        {
+            byte[] key = NewMek();
+            string iv = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
+            string plain = Path.Combine(_folder, "plain.txt"), encrypted = plain + ".enc", decrypted = plain + ".dec";
+            File.WriteAllText(plain, "Quarterly report: 42");
+
+            Assert.True(EncryptDecryptFileCNG.EncryptFileAesCng(plain, encrypted));
+            Assert.True(EncryptDecryptFileCNG.DecryptFileAesCng(encrypted, decrypted));
+
+            Assert.Equal("Quarterly report: 42", File.ReadAllText(decrypted));
+            byte[] underMek = new Decryptor(EncryptionAlgorithm.AES).Decrypt(File.ReadAllBytes(encrypted), key, Convert.FromBase64String(iv.Substring(iv.IndexOf('^') + 1)));
+            Assert.Equal("Quarterly report: 42", Encoding.UTF8.GetString(underMek));
+            Assert.False(EncryptDecryptFileCNG.EncryptFileAesCng(Path.Combine(_folder, "missing.txt"), encrypted));
         }
 
         private string BackupForTwoAdmins()

@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Web;
 using DalroFen.Utils;
 using DalroFen.Utils.CPServer;
+using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.SecureComm;
 using Xunit;
@@ -44,6 +46,38 @@ namespace Security.Tests
             using (var mek = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DalroFen\MEK"))
             {
                 Assert.Equal("key-text", mek.GetValue("MekKey"));
+            }
+        }
+
+        [Fact]
+        public void ProductKeyIsDeletedWithItsMekSubkey()
+        {
+            CPRegistry.MekKey = "key-text";
+
+            CPRegistry.DeleteDalroFenKey();
+
+            Assert.Null(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DalroFen"));
+            CPRegistry.CreateDalroFenKey();
+        }
+
+        [Fact]
+        public void AjaxHeaderIsSeenAndFormFieldsKeepTheirPaths()
+        {
+            Assert.True(new HttpContext(new AjaxRequest()).Request.IsAjax());
+
+            var items = CipherInfopath.XmlToList("<my:form xmlns:my=\"urn:f\"><my:group><my:field /></my:group><my:name>Ann</my:name></my:form>");
+
+            Assert.Equal(new[] { "/my:form/my:group/my:field", "/my:form/my:name" }, items.Select(i => i.Key));
+            Assert.Equal(new[] { "", "Ann" }, items.Select(i => i.Value));
+        }
+
+        private class AjaxRequest : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public AjaxRequest() : base("/", Path.GetTempPath(), "page.aspx", "", TextWriter.Null) { }
+
+            public override string[][] GetUnknownRequestHeaders()
+            {
+                return new[] { new[] { "X-Requested-With", "XMLHttpRequest" } };
             }
         }
 

@@ -86,7 +86,7 @@ namespace DalroFen.Utils
             return list;
         }
 
-        public string ToString()
+        public override string ToString()
         {
             // The length is taken over the joined payload; for KeyGuid "a", IV "b" and
             // EncryptedString "c" it is 7, giving "ProtectedByDalroFen7;a[^]b[^]c".

@@ -38,7 +38,7 @@ namespace DalroFen.Utils
         /// framework does not accept.
         /// </summary>
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, int samDesired, out int phkResult);
+        public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, int samDesired, out IntPtr phkResult);
 
         public enum RegWow64Options
         {
@@ -247,7 +247,7 @@ namespace DalroFen.Utils
             if (writable) rights = (int)RegistryRights.WriteKey;
             else rights = (int)RegistryRights.ReadKey;
 
-            int subKeyHandle;
+            IntPtr subKeyHandle;
             // The access rights are combined with the WOW64 view flag in a single samDesired mask.
             int ret = RegOpenKeyEx(GetRegistryKeyHandle(parentKey), subKeyName, 0, rights | (int)options, out subKeyHandle);
 
@@ -259,7 +259,7 @@ namespace DalroFen.Utils
 
             // ownsHandle is false, so the native handle is not released when the returned key is
             // closed.
-            RegistryKey key = PointerToRegistryKey((IntPtr)subKeyHandle, writable, false);
+            RegistryKey key = PointerToRegistryKey(subKeyHandle, writable, false);
             return key;
         }
 
@@ -439,7 +439,7 @@ namespace DalroFen.Utils
         }
 
         /// <summary>
-        /// DeleteSubKey throws if DalroFen still has subkeys such as MEK, or if it does not exist.
+        /// Deletes DalroFen with its subkeys such as MEK; throws if it does not exist.
         /// </summary>
         public static void DeleteDalroFenKey()
         {
@@ -447,7 +447,7 @@ namespace DalroFen.Utils
             rk = rk.OpenSubKey(@"SOFTWARE", true);
             if (rk != null)
             {
-                rk.DeleteSubKey("DalroFen");
+                rk.DeleteSubKeyTree("DalroFen");
                 rk.Close();
                 rk = null;
             }

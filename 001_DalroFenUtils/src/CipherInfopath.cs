@@ -29,9 +29,9 @@ namespace DalroFen.Utils
                 string name = XmlConvert.DecodeName(xmlNode.Name);
                 if (!string.IsNullOrEmpty(xmlNode.InnerXml))
                 {
-                    // A single child with no children of its own is a text leaf, and its text
-                    // becomes the value.
-                    if (xmlNode.ChildNodes.Count == 1 && !xmlNode.FirstChild.HasChildNodes)
+                    // A single child that is no element and has no children of its own is a text
+                    // leaf, and its text becomes the value.
+                    if (xmlNode.ChildNodes.Count == 1 && !xmlNode.FirstChild.HasChildNodes && xmlNode.FirstChild.NodeType != XmlNodeType.Element)
                     {
                         list.Add(new ItemXml { Key = name, Value = xmlNode.InnerText });
                     }

@@ -35,16 +35,16 @@ namespace DalroFen.Utils
             IntPtr lParam
         );
 
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr CreateFileMapping(
            int hFile,
-           SECURITY_ATTRIBUTES lpAttributes,
+           ref SECURITY_ATTRIBUTES lpAttributes,
            uint flProtect,
            uint dwMaxSizeHi,
            uint dwMaxSizeLow,
            string lpName
         );
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr CreateFileMapping(
            int hFile,
            IntPtr lpAttributes,
@@ -61,7 +61,7 @@ namespace DalroFen.Utils
             string lpName
         );
 
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr MapViewOfFile(
             IntPtr hFileMapping,
             uint dwDesiredAccess,
@@ -139,14 +139,15 @@ namespace DalroFen.Utils
                   (uint)size,
                   name);
             }
-            else if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 6)
+            else if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
             {
                 SECURITY_ATTRIBUTES sa = new SECURITY_ATTRIBUTES();
                 {
                     sa.nLength = Marshal.SizeOf(sa);
                     sa.bInheritHandle = 1;
 
-                    bool result = ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;OICI;GA;;;WD)", 1, out sa.lpSecurityDescriptor, IntPtr.Zero);
+                    // All access for SYSTEM and Administrators, read for IIS_IUSRS (the web worker processes).
+                    bool result = ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;OICI;GA;;;SY)(A;OICI;GA;;;BA)(A;OICI;GR;;;S-1-5-32-568)", 1, out sa.lpSecurityDescriptor, IntPtr.Zero);
                     if (!result)
                     {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -155,7 +156,7 @@ namespace DalroFen.Utils
 
                 _hSharedMemoryFile = CreateFileMapping(
                     INVALID_HANDLE_VALUE,
-                    sa,
+                    ref sa,
                     PAGE_READWRITE,
                     0,
                     (uint)size,
@@ -224,8 +225,8 @@ namespace DalroFen.Utils
             {
                 Marshal.Copy(
                     data,
-                    address,
-                    _pwData,
+                    0,
+                    new IntPtr(_pwData.ToInt64() + address),
                     size);
             }
             else

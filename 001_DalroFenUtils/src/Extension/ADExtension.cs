@@ -26,12 +26,14 @@ namespace DalroFen.Utils.Extension
                 foreach (Domain d in domain.Forest.Domains)
                 {
                     DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->IsGroup", "d -> " + d.Name);
-                    DirectorySearcher ds = new DirectorySearcher(d.GetDirectoryEntry(), "(&(objectClass=group)(objectSid=" + sid + "))");
-                    SearchResultCollection searchResult = ds.FindAll();
-                    DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->IsGroup", "searchResult.Count -> " + searchResult.Count);
-                    if (ds.FindAll().Count > 0)
+                    using (DirectorySearcher ds = new DirectorySearcher(d.GetDirectoryEntry(), "(&(objectClass=group)(objectSid=" + sid + "))"))
+                    using (SearchResultCollection searchResult = ds.FindAll())
                     {
-                        return true;
+                        DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->IsGroup", "searchResult.Count -> " + searchResult.Count);
+                        if (searchResult.Count > 0)
+                        {
+                            return true;
+                        }
                     }
                 }
             }
@@ -120,7 +122,8 @@ namespace DalroFen.Utils.Extension
                             var group = ds.FindOne();
                             if (group != null)
                             {
-                                authenGroup = group.GetDirectoryEntry().Name.Replace("CN=", "");
+                                // The group's distinguished name, unique in the forest, not its common name.
+                                authenGroup = group.Properties["distinguishedName"][0].ToString();
                                 DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->AuthForCipher", "groupName->a -> " + authenGroup);
                                 #region Check the user have in that group
                                 {
@@ -133,7 +136,7 @@ namespace DalroFen.Utils.Extension
                                     {
                                         string primaryGroup = GetPrimaryGroup(userResult.GetDirectoryEntry(), d.GetDirectoryEntry());
                                         DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->AuthForCipher", "Primary group -> " + primaryGroup);
-                                        if (GetGroupNameFromDistinguishedName(primaryGroup).ToLower() == authenGroup.ToLower())
+                                        if (primaryGroup.ToLower() == authenGroup.ToLower())
                                         {
                                             DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "The userid -> " + userSid + " is in group -> " + authenGroup);
                                             return true;
@@ -142,7 +145,7 @@ namespace DalroFen.Utils.Extension
                                         for (int i = 0; i < userResult.Properties["memberOf"].Count; i++)
                                         {
                                             DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->AuthForCipher", "resultGroup.Properties[\"memberOf\"][" + i + "] -> " + userResult.Properties["memberOf"][i]);
-                                            if (GetGroupNameFromDistinguishedName(userResult.Properties["memberOf"][i].ToString()).ToLower() == authenGroup.ToLower())
+                                            if (userResult.Properties["memberOf"][i].ToString().ToLower() == authenGroup.ToLower())
                                             {
                                                 DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->AuthForCipher", "The userid -> " + userSid + " is in group -> " + authenGroup);
                                                 return true;

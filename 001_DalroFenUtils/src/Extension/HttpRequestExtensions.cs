@@ -17,9 +17,8 @@ namespace DalroFen.Utils.Extension
         /// <returns></returns>
         public static bool IsAjax(this HttpRequest request)
         {
-            // This looks up a header literally named "HTTP_X_REQUESTED_WITH". A missing header
-            // compares as empty and gives false.
-            return (request.Headers.Get("HTTP_X_REQUESTED_WITH") ?? "").Equals("XMLHttpRequest",
+            // A missing X-Requested-With header compares as empty and gives false.
+            return (request.Headers.Get("X-Requested-With") ?? "").Equals("XMLHttpRequest",
                                                                           StringComparison.
                                                                               InvariantCultureIgnoreCase);
         }

@@ -16,7 +16,7 @@ namespace DalroFen.Utils.Extension
             foreach (DirectoryEntry child in entry.Children)
             {
                 FileLog.WriteDebug(DebugLocation.CommonLibraries, "IsGroup", "child.SchemaClassName = " + child.SchemaClassName);
-                FileLog.WriteDebug(DebugLocation.CommonLibraries, "IsGroup", "((byte[])child.Properties[\"objectSid\"].Value).ToSid() = " + ((byte[])child.Properties["objectSid"].Value).ToSid());
+                FileLog.WriteDebug(DebugLocation.CommonLibraries, "IsGroup", "((byte[])child.Properties[\"objectSid\"].Value).ToSid() = " + (child.Properties["objectSid"].Value == null ? "(none)" : ((byte[])child.Properties["objectSid"].Value).ToSid()));
                 // Any schema class ending in "Group" counts. The SID comparison is exact and
                 // case-sensitive.
                 if (child.SchemaClassName.EndsWith("Group") &&

@@ -12,10 +12,11 @@ namespace DalroFen.Utils.MEK
             try
             {
                 string[] strArray = new string[] { "", "" };
-                strArray[0] = CPRegistry.MekKey;
-                strArray[1] = CPRegistry.MekIV;
-                byte[] key = Convert.FromBase64String(strArray[0]);
-                byte[] initialVector = Convert.FromBase64String(strArray[1]);
+                strArray[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
+                strArray[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
+                // The decrypted text holds a prefix, then '^', then the base64 key or IV.
+                byte[] key = Convert.FromBase64String(strArray[0].Substring(strArray[0].IndexOf('^') + 1));
+                byte[] initialVector = Convert.FromBase64String(strArray[1].Substring(strArray[1].IndexOf('^') + 1));
                 string path = outputFile;
                 FileStream stream1 = new FileStream(path, FileMode.Create);
                 global::Security.Cryptography.AesCngProvider provider = new global::Security.Cryptography.AesCngProvider();
@@ -39,6 +40,7 @@ namespace DalroFen.Utils.MEK
             {
                 FileLog.WriteDebug(DebugLocation.CommonLibraries, "EncryptDecryptFileCNG.EncryptFileAesCng", exception.Message);
                 FileLog.WriteDebug(DebugLocation.CommonLibraries, "EncryptDecryptFileCNG.EncryptFileAesCng", exception.StackTrace);
+                return false;
             }
             return true;
         }
@@ -48,10 +50,11 @@ namespace DalroFen.Utils.MEK
             try
             {
                 string[] strArray = new string[] { "", "" };
-                strArray[0] = CPRegistry.MekKey;
-                strArray[1] = CPRegistry.MekIV;
-                byte[] key = Convert.FromBase64String(strArray[0]);
-                byte[] initialVector = Convert.FromBase64String(strArray[1]);
+                strArray[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
+                strArray[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
+                // The decrypted text holds a prefix, then '^', then the base64 key or IV.
+                byte[] key = Convert.FromBase64String(strArray[0].Substring(strArray[0].IndexOf('^') + 1));
+                byte[] initialVector = Convert.FromBase64String(strArray[1].Substring(strArray[1].IndexOf('^') + 1));
                 FileStream stream1 = new FileStream(inputFile, FileMode.Open);
                 global::Security.Cryptography.AesCngProvider provider = new global::Security.Cryptography.AesCngProvider();
                 ICryptoTransform transform = provider.CreateDecryptor(key, initialVector);
