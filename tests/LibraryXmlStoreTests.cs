@@ -214,6 +214,71 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void PortalChangesKeepTheInUseFlagsOfItsListsAndPolicies()
+        {
+            Portal portal = InsertLibraryPortal(changeEvery: 1, keepOldKeys: 1);
+            var portals = new PortalService();
+
+            portals.UpdateStatus(portal.Id, false);
+            Assert.False(new AccessListService().GetAll().Single().InUse);
+            Assert.False(new PolicyService().GetAll().Single().InUse);
+            portals.UpdateStatus(portal.Id, true);
+            Assert.True(new AccessListService().GetAll().Single().InUse);
+
+            new AccessListService().Insert("Staff", AccessControlListType.SpecifyUsers);
+            new PolicyService().Insert("Monthly", "AES", "256 bits", 1, 1);
+            int staff = new AccessListService().GetAll().Single(l => l.Name == "Staff").Id;
+            int monthly = new PolicyService().GetAll().Single(p => p.PolicyName == "Monthly").Id;
+            portals.Update(portal.Id, "Finance", staff, monthly, LibraryId, true, true, false);
+            Assert.Equal(new[] { "Staff" }, new AccessListService().GetAll().Where(l => l.InUse).Select(l => l.Name));
+            Assert.Equal(new[] { "Monthly" }, new PolicyService().GetAll().Where(p => p.InUse).Select(p => p.PolicyName));
+        }
+
+        [Fact]
+        public void DeletedListsUsersAndPoliciesStayDeletedWhenUpdated()
+        {
+            var lists = new AccessListService();
+            lists.Insert("Partners", AccessControlListType.SpecifyUsers);
+            var unitOfWork = new UnitOfWork();
+            AccessList partners = unitOfWork.AccessListRepository.GetAll().Single();
+            unitOfWork.AccessUserRepository.Insert(new AccessUser { AccessListId = partners.Id, UserId = "S-1-5-21-7", UserLoginName = "corp\\ann", Location = "corp", UserName = "Ann", UserType = "User", CreatedDate = DateTime.Now });
+            new PolicyService().Insert("Yearly", "AES", "256 bits", 1, 2);
+            lists.Delete(partners.Id);
+            new PolicyService().Delete(new PolicyService().GetAll().Single().Id);
+
+            AccessList list = unitOfWork.AccessListRepository.GetAll().Single();
+            AccessUser user = unitOfWork.AccessUserRepository.GetAll().Single();
+            Policy policy = unitOfWork.PolicyRepository.GetAll().Single();
+            Assert.NotEqual(DateTime.MinValue, user.DeletedDate);
+            unitOfWork.AccessListRepository.Update(list);
+            unitOfWork.AccessUserRepository.Update(user);
+            unitOfWork.PolicyRepository.Update(policy);
+
+            Assert.Empty(lists.GetAll());
+            Assert.Empty(new AccessUserService().GetAll());
+            Assert.Empty(new PolicyService().GetAll());
+        }
+
+        [Fact]
+        public void LibrariesAndListsOfAWebMissingFromTheTopologyKeepTheirWebUrl()
+        {
+            WriteTopology();
+            string cwd = Directory.GetCurrentDirectory();
+            // The console runs in the install folder, where topo.xml is.
+            Directory.SetCurrentDirectory(_folder);
+            try
+            {
+                Assert.Equal("http://sp.example:8080/Shared Documents", new TopoLibrary { WebId = WebId, WebUrl = "http://sp.example:8080", RelativePath = "/Shared Documents" }.FullUrl);
+                Assert.Equal("https://sp.example/sub/Lists/Tasks", new TopoList { WebId = WebId, WebUrl = "https://sp.example/sub", RelativePath = "/Lists/Tasks" }.FullUrl);
+                Assert.Equal(WebUrl + "/Lists/Tasks", new TopoList { WebId = WebId, WebUrl = WebUrl, RelativePath = "/Lists/Tasks" }.FullUrl);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        [Fact]
         public void AgentContactIsKeptInSpContactXml()
         {
             var contacts = new SPContactService();

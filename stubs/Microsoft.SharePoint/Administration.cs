@@ -2,6 +2,7 @@
 // web services and web applications), read from the farm file that SP_FARM_FILE names (FarmFile.cs).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -159,7 +160,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 return new Dictionary<SPUrlZone, SPIisSettings>
                 {
-                    { SPUrlZone.Default, new SPIisSettings(new List<SPServerBinding> { new SPServerBinding(FarmFile.Port(_x)) }) }
+                    { SPUrlZone.Default, new SPIisSettings(new List<SPServerBinding> { new SPServerBinding(FarmFile.Port(_x)) }, new DirectoryInfo(_farm.DiskPath(_x, ""))) }
                 };
             }
         }
@@ -172,12 +173,16 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPIisSettings
     {
-        internal SPIisSettings(List<SPServerBinding> bindings)
+        internal SPIisSettings(List<SPServerBinding> bindings, DirectoryInfo path)
         {
             ServerBindings = bindings;
+            Path = path;
         }
 
         public List<SPServerBinding> ServerBindings { get; private set; }
+
+        /// <summary>The site's home folder: the web application's documents folder (&lt;documents&gt;/&lt;port&gt;).</summary>
+        public DirectoryInfo Path { get; private set; }
     }
 
     public class SPServerBinding

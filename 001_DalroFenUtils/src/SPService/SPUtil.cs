@@ -57,16 +57,18 @@ namespace DalroFen.Utils.SPService
             // Load assemblies
             Assembly spAssembly = Assembly.LoadFrom(string.Format(@"{0}\ISAPI\Microsoft.SharePoint.dll", spLocation));
             Type spClass = spAssembly.GetType("Microsoft.SharePoint.Administration.SPWebService");
-            var spWebService = spClass.GetProperty("ContentService");
+            var spWebService = spClass.GetProperty("ContentService").GetValue(null, null);
 
-            List<object> webApplications = spWebService.GetType().GetProperty("WebApplications").GetValue(null, null) as List<object>;
+            IEnumerable webApplications = GetPropertyValue("WebApplications", spWebService) as IEnumerable;
             foreach (var extWebApplication in webApplications)
             {
                 DataRow webApplication = resultTable.NewRow();
-                var webSite = ((extWebApplication.GetType().GetProperty("IisSettings").GetValue(null, null)) as List<object>)[0];
-                webApplication["Name"] = extWebApplication.GetType().GetProperty("DisplayName").GetValue(null, null);
-                webApplication["Ports"] = ((webSite.GetType().GetProperty("ServerBindings").GetValue(null, null)) as List<object>)[0].GetType().GetProperty("Ports").GetValue(null, null);
-                webApplication["FullPath"] = webSite.GetType().GetProperty("Path").GetValue(null, null).GetType().GetProperty("FullName").GetValue(null, null); ;
+                // The IIS settings of the Default zone (SPUrlZone 0)
+                var iisSettings = GetPropertyValue("IisSettings", extWebApplication) as IDictionary;
+                var webSite = iisSettings[iisSettings.Keys.Cast<object>().First(z => Convert.ToInt32(z) == 0)];
+                webApplication["Name"] = GetPropertyValue("DisplayName", extWebApplication);
+                webApplication["Ports"] = GetPropertyValue("Port", (GetPropertyValue("ServerBindings", webSite) as IList)[0]);
+                webApplication["FullPath"] = GetPropertyValue("FullName", GetPropertyValue("Path", webSite));
                 resultTable.Rows.Add(webApplication);
             }
 
@@ -89,16 +91,18 @@ namespace DalroFen.Utils.SPService
             // Load assemblies
             Assembly spAssembly = Assembly.LoadFrom(string.Format(@"{0}\ISAPI\Microsoft.SharePoint.dll", spLocation));
             Type spClass = spAssembly.GetType("Microsoft.SharePoint.Administration.SPWebService");
-            var spWebService = spClass.GetProperty("ContentService");
+            var spWebService = spClass.GetProperty("ContentService").GetValue(null, null);
 
-            List<object> webApplications = spWebService.GetType().GetProperty("WebApplications").GetValue(null, null) as List<object>;
+            IEnumerable webApplications = GetPropertyValue("WebApplications", spWebService) as IEnumerable;
             foreach (var extWebApplication in webApplications)
             {
                 DataRow webApplication = resultTable.NewRow();
-                var webSite = ((extWebApplication.GetType().GetProperty("IisSettings").GetValue(null, null)) as List<object>)[0];
-                webApplication["Name"] = extWebApplication.GetType().GetProperty("DisplayName").GetValue(null, null);
-                webApplication["Ports"] = ((webSite.GetType().GetProperty("ServerBindings").GetValue(null, null)) as List<object>)[0].GetType().GetProperty("Ports").GetValue(null, null);
-                webApplication["FullPath"] = webSite.GetType().GetProperty("Path").GetValue(null, null).GetType().GetProperty("FullName").GetValue(null, null);
+                // The IIS settings of the Default zone (SPUrlZone 0)
+                var iisSettings = GetPropertyValue("IisSettings", extWebApplication) as IDictionary;
+                var webSite = iisSettings[iisSettings.Keys.Cast<object>().First(z => Convert.ToInt32(z) == 0)];
+                webApplication["Name"] = GetPropertyValue("DisplayName", extWebApplication);
+                webApplication["Ports"] = GetPropertyValue("Port", (GetPropertyValue("ServerBindings", webSite) as IList)[0]);
+                webApplication["FullPath"] = GetPropertyValue("FullName", GetPropertyValue("Path", webSite));
                 resultTable.Rows.Add(webApplication);
             }
 
@@ -307,8 +311,12 @@ namespace DalroFen.Utils.SPService
                             }
                         });
 
-                        // Do not iterate through subwebs if protected already
-                        return isProtected;
+                        // Do not check the other keys if protected already
+                        if (isProtected)
+                        {
+                            isLibraryInList = true;
+                            break;
+                        }
                     }
                 }
             }          
@@ -436,6 +444,10 @@ namespace DalroFen.Utils.SPService
                                 };
                             }
                             SPSecurity.RunWithElevatedPrivileges(adminBlock);
+                            if (!string.IsNullOrEmpty(isLibraryInList))
+                            {
+                                break;
+                            }
                         }
                     }
                 }

@@ -226,6 +226,7 @@ namespace DalroFen.Utils.XmlServices
             Portal portal = this.UnitOfWork.PortalRepository.GetOne(e => e.Attribute("Id").ToInt() == id);
             portal.Active = status;
             this.UnitOfWork.PortalRepository.Update(portal);
+            this.UpdateInUse(portal.AccessId, portal.PolicyId);
         }
 
         public void UpdateIncludeSub(int id, bool includeSub)
@@ -253,6 +254,7 @@ namespace DalroFen.Utils.XmlServices
                 throw new ArgumentException("The portal with id=" + id + " does not exist.");
             }
 
+            int oldAccessId = portal.AccessId, oldPolicyId = portal.PolicyId;
             portal.Name = name;
             portal.AccessId = accessId;
             portal.PolicyId = policyId;
@@ -263,6 +265,29 @@ namespace DalroFen.Utils.XmlServices
             portal.Active = active;
             portal.AllowView = allowView;
             this.UnitOfWork.PortalRepository.Update(portal);
+            this.UpdateInUse(oldAccessId, oldPolicyId);
+            this.UpdateInUse(accessId, policyId);
+        }
+
+        /// <summary>
+        /// An access list and a policy are in use while an active, undeleted portal refers to them
+        /// (the rule Insert and Delete keep).
+        /// </summary>
+        private void UpdateInUse(int accessId, int policyId)
+        {
+            var accessList = this.UnitOfWork.AccessListRepository.GetOne(e => e.Attribute("Id").ToInt() == accessId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue);
+            if (accessList != null)
+            {
+                accessList.InUse = this.UnitOfWork.PortalRepository.Any(e => e.Attribute("AccessId").ToInt() == accessId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue && e.Attribute("Active").ToBoolean());
+                UnitOfWork.AccessListRepository.Update(accessList);
+            }
+
+            var policy = this.UnitOfWork.PolicyRepository.GetOne(e => e.Attribute("Id").ToInt() == policyId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue);
+            if (policy != null)
+            {
+                policy.InUse = this.UnitOfWork.PortalRepository.Any(e => e.Attribute("PolicyId").ToInt() == policyId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue && e.Attribute("Active").ToBoolean());
+                UnitOfWork.PolicyRepository.Update(policy);
+            }
         }
 
         public IEnumerable<Portal> GetActivePortal()

@@ -29,16 +29,16 @@ namespace DalroFen.Utils.Security.SharePoint
         /// <returns></returns>
         public override bool Authenticate()
         {
-            // These debug lines read CurrentUser.Sid, so a null CurrentUser throws even when debug
-            // logging is off.
-            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPBlockAdminPolicy->Authenticate", "SPWeb.CurrentUser.Sid.ToUpper()->" + SPWeb.CurrentUser.Sid.ToUpper());
-            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPBlockAdminPolicy->Authenticate", "SPWeb.CurrentUser.IsSiteAdmin->" + SPWeb.CurrentUser.IsSiteAdmin);
+            // An anonymous visitor has no CurrentUser.
+            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPBlockAdminPolicy->Authenticate", "SPWeb.CurrentUser.Sid.ToUpper()->" + SPWeb.CurrentUser?.Sid.ToUpper());
+            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPBlockAdminPolicy->Authenticate", "SPWeb.CurrentUser.IsSiteAdmin->" + SPWeb.CurrentUser?.IsSiteAdmin);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPIncludeSecurity->Authenticate", "SPWeb.CurrentUser.AllowView->" + Acl.AllowView);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPIncludeSecurity->Authenticate", "SPWeb.CurrentUser.IsViewRequest->" + IsViewRequest);
 
             // The user counts as blocked when the SID is "S-1-0-0" or the user is a site
-            // administrator; the comparison is upper-case.
-            bool validUserType = SPWeb.CurrentUser.Sid.ToUpper() == "S-1-0-0" || SPWeb.CurrentUser.IsSiteAdmin;
+            // administrator; the comparison is upper-case. An anonymous visitor passes only on a
+            // permitted view.
+            bool validUserType = SPWeb.CurrentUser == null || SPWeb.CurrentUser.Sid.ToUpper() == "S-1-0-0" || SPWeb.CurrentUser.IsSiteAdmin;
             // The request passes when the ACL allows view on a view request. Otherwise it passes
             // only for users who are not blocked, so a blocked user gets through on a permitted
             // view and nowhere else.

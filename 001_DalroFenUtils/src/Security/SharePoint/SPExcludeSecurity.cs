@@ -29,7 +29,7 @@ namespace DalroFen.Utils.Security.SharePoint
                                    "HttpContext.User.Identity.Name->" + HttpContext.User.Identity.Name);
                 FileLog.WriteDebug(DebugLocation.CommonLibraries,
                                    "SPIncludeSecurity->Authenticate",
-                                   "SPWeb.CurrentUser.LoginName->" + SPWeb.CurrentUser.LoginName);
+                                   "SPWeb.CurrentUser.LoginName->" + SPWeb.CurrentUser?.LoginName);
                 FileLog.WriteDebug(DebugLocation.CommonLibraries,
                                    "SPIncludeSecurity->Authenticate",
                                    "SPWeb.CurrentUser.AllowView->" + Acl.AllowView);

@@ -85,14 +85,15 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                     // string.
                     int startIndex = this.WebUrl.IndexOf("://") + 3;
 
-                    // The scheme check ignores case.
+                    // The scheme check ignores case. A web or site missing from topo.xml keeps
+                    // the web url as it is.
                     if (this.WebUrl.ToLower().StartsWith("https://"))
                     {
-                        fullUrl = this.GetFullUrl(startIndex, Web.Site.Port == "443");
+                        fullUrl = this.GetFullUrl(startIndex, Web?.Site == null || Web.Site.Port == "443");
                     }
                     else if (this.WebUrl.ToLower().StartsWith("http://"))
                     {
-                        fullUrl = this.GetFullUrl(startIndex, Web.Site.Port == "80");
+                        fullUrl = this.GetFullUrl(startIndex, Web?.Site == null || Web.Site.Port == "80");
                     }
 
                     return fullUrl;

@@ -74,13 +74,14 @@ namespace DalroFen.Utils.XmlRepositories.Domains
             {
                 string url = string.Empty;
                 int startIndex = (this.WebUrl.IndexOf("://") + 3);
+                // A web or site missing from topo.xml keeps the web url as it is.
                 if (this.WebUrl.ToLower().StartsWith("https://"))
                 {
-                    url = GetFullUrl(startIndex, (Web.Site.Port == "443"));
+                    url = GetFullUrl(startIndex, (Web?.Site == null || Web.Site.Port == "443"));
                 }
                 else if(this.WebUrl.ToLower().StartsWith("http://"))
                 {
-                    url = GetFullUrl(startIndex, (Web.Site.Port == "80"));
+                    url = GetFullUrl(startIndex, (Web?.Site == null || Web.Site.Port == "80"));
                 }
                 return url;
             }

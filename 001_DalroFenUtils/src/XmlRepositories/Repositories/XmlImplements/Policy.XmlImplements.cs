@@ -19,7 +19,6 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
         {
             get
             {
-                // DeletedDate is written but not read back into the model here.
                 return x => new Policy
                 {
                     Id = x.Attribute("Id").ToInt(),
@@ -29,7 +28,8 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
                     KeyLength = x.Attribute("KeyLength").Value,
                     KeepOldKeys = x.Attribute("KeepOldKeys").ToInt(),
                     InUse = x.Attribute("InUse").ToBoolean(),
-                    CreatedDate = x.Attribute("CreatedDate").ToDateTime()
+                    CreatedDate = x.Attribute("CreatedDate").ToDateTime(),
+                    DeletedDate = x.Attribute("DeletedDate").ToDateTime()
                 };
             }
         }

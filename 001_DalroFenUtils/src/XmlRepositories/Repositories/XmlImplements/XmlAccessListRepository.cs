@@ -24,9 +24,8 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
         }
 
         /// <summary>
-        /// Only the attributes listed here are read back. DeletedDate is not mapped, so loaded
-        /// lists keep DeletedDate at its default. A missing Name attribute makes .Value throw
-        /// NullReferenceException.
+        /// Only the attributes listed here are read back. A missing Name attribute makes .Value
+        /// throw NullReferenceException.
         /// </summary>
         protected override Func<XElement, AccessList> Selector
         {
@@ -43,6 +42,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
                     UserSourceType =
                         x.Attribute(XName.Get("UserSourceType")).ToDataSourceType(),
                     CreatedDate = x.Attribute(XName.Get("CreatedDate")).ToDateTime(),
+                    DeletedDate = x.Attribute(XName.Get("DeletedDate")).ToDateTime(),
                 };
             }
         }

@@ -31,6 +31,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
                         Location = x.Attribute("Location").Value,
                         UserName = x.Attribute("UserName").Value,
                         CreatedDate = x.Attribute("CreatedDate").ToDateTime(),
+                        DeletedDate = x.Attribute("DeletedDate").ToDateTime(),
                         UserType = x.Attribute("UserType").Value
                     };
             }
