@@ -468,6 +468,42 @@ namespace Security.Tests
             }
             Assert.Equal("", Send(CPCommand.RequestDEK, key.KeyGuid));
         }
+
+        /// <summary>
+        /// Two heartbeat ticks at once, as the timer's pool threads run them when a tick outlasts
+        /// the 10 s period: one server, one poller and one polling thread are started.
+        /// </summary>
+        [Fact]
+        public void OverlappingTicks_StartOneServerAndOnePoller()
+        {
+            ProtectLibrary();
+            CPRegistry.IsConsoleServiceDebugMode = true;
+            var service = new BrariTia.BrariTia();
+            Call(service, "OnStart", new object[] { new string[0] });
+            var start = new Barrier(2);
+            var errors = new List<Exception>();
+            Thread[] ticks = Enumerable.Range(0, 2).Select(n => new Thread(() =>
+            {
+                start.SignalAndWait();
+                try
+                {
+                    typeof(BrariTia.BrariTia).GetMethod("heartBeat_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { null });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    lock (errors) errors.Add(ex.InnerException);
+                }
+            })).ToArray();
+            Array.ForEach(ticks, t => t.Start());
+            Array.ForEach(ticks, t => t.Join());
+            WaitAsleep(() => (Thread)typeof(BrariTia.BrariTia).GetField("_pollerThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service));
+            Call(service, "OnStop");
+
+            Assert.Empty(errors);
+            string[] debug = Directory.GetFiles(Folder, "* Debug Log.txt").SelectMany(File.ReadAllLines).ToArray();
+            Assert.Single(debug.Where(l => l.Contains("Open port'5194'")));
+            Assert.Single(debug.Where(l => l.Contains("KMPoller->Poll") && l.EndsWith("BEGIN")));
+        }
     }
 
     public class KMInstallerTests : KMInstallFolder

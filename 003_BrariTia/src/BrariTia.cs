@@ -20,6 +20,7 @@ namespace BrariTia
         private Timer _heartBeat;
         private Thread _pollerThread;
         private bool _pollerIsDown = true;
+        private readonly object _tickLock = new object();
 
         public BrariTia()
         {
@@ -36,7 +37,11 @@ namespace BrariTia
         {
             try
             {
-                _heartBeat.Dispose();
+                // A tick still running ends first, so the server and poller it starts are stopped below.
+                lock (_tickLock)
+                {
+                    _heartBeat.Dispose();
+                }
                 if (_daServer != null)
                 {
                     _daServer.Stop();
@@ -70,7 +75,12 @@ namespace BrariTia
 
         private void heartBeat_Tick(Object state)
         {
-
+            // One tick at a time: a tick that outlasts the period (an upgrade) would otherwise see
+            // the fields still null and start a second server, poller and polling thread.
+            if (!Monitor.TryEnter(_tickLock))
+            {
+                return;
+            }
 
             #region Check BuildNumber
             //check for the build number that we used to update the version where we reversed. Since we are
@@ -165,7 +175,7 @@ namespace BrariTia
 
                 }
             }
-
+            Monitor.Exit(_tickLock);
         }
     }
 }

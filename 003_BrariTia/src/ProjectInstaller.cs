@@ -36,6 +36,7 @@ namespace BrariTia
             catch (Exception ex)
             {
                 writeDebug("Install", ex.ToString());
+                throw;
             }
             string installedPath = Context.Parameters["TARGETDIR"].Replace("\\\\", "\\");
             CPRegistry.CreateDalroFenKey();
