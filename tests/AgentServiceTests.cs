@@ -205,12 +205,14 @@ namespace Security.Tests
         [Fact]
         public void RegisterSlaver_KeepsARemoteAddressButNotThisMachine()
         {
+            CPRegistry.SlaverIps = ",127.0.0.22";
             var comm = new SSLComm();
             try
             {
                 Assert.Equal("Who the heck are you??", Send(CPCommand.RegisterSlaver, null));
-                Assert.Equal(string.Empty, CPRegistry.SlaverIps);
+                Assert.Equal(",127.0.0.22", CPRegistry.SlaverIps);
 
+                // 127.0.0.2 is a part of the address already kept, yet another slave.
                 Assert.Equal("Who the heck are you??", SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.RegisterSlaver));
                 Assert.Contains("127.0.0.2", CPRegistry.SlaverIps.Split(','));
             }
@@ -221,11 +223,15 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SendKMIPToSlaver_KeepsANewKMOnly()
+        public void SendKMIPToSlaver_KeepsANewKMOnlyFromTheMaster()
         {
+            CPRegistry.MasterIp = "127.0.0.1";
             var comm = new SSLComm();
             try
             {
+                Assert.Equal(string.Empty, SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.SendKMIPToSlaver, "10.1.2.3"));
+                Assert.Equal(string.Empty, CPRegistry.KMServer);
+
                 Assert.Equal("Updated the KM successful.</P>", Send(CPCommand.SendKMIPToSlaver, "10.1.2.3"));
                 Assert.Equal("10.1.2.3", CPRegistry.KMServer);
                 Assert.Equal(string.Empty, Send(CPCommand.SendKMIPToSlaver, "10.1.2.3"));
@@ -237,11 +243,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void RequestTopo_DescribesTheWholeFarmWithUsers()
+        public void RequestTopo_DescribesTheWholeFarmWithUsersToTheKM()
         {
+            CPRegistry.KMServer = "127.0.0.1";
             var comm = new SSLComm();
             try
             {
+                Assert.Equal(string.Empty, SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.RequestTopo));
                 XElement topo = XElement.Parse(Send(CPCommand.RequestTopo, null));
 
                 Assert.Equal("1", (string)topo.Attribute("numberOfWFEs"));
@@ -265,6 +273,7 @@ namespace Security.Tests
         public void RequestTopo_WithoutAFarm_AnswersNothing()
         {
             Environment.SetEnvironmentVariable("SP_FARM_FILE", null);
+            CPRegistry.KMServer = "127.0.0.1";
             var comm = new SSLComm();
             try
             {
@@ -315,11 +324,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void RequestTopoUsers_ListsAWebsUsers()
+        public void RequestTopoUsers_ListsAWebsUsersToTheKM()
         {
+            CPRegistry.KMServer = "127.0.0.1";
             var comm = new SSLComm();
             try
             {
+                Assert.Equal(string.Empty, SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.RequestTopoUsers, "http://127.0.0.1:8080/projects"));
                 XElement topo = XElement.Parse(Send(CPCommand.RequestTopoUsers, "http://127.0.0.1:8080/projects"));
 
                 XElement sales = topo.Element("users").Elements("user").Single(u => (string)u.Attribute("name") == "Sales");
@@ -488,14 +499,14 @@ namespace Security.Tests
         }
 
         /// <summary>Sends from a given local address, as another machine would.</summary>
-        private static string SendFrom(IPAddress local, CPCommand command)
+        private static string SendFrom(IPAddress local, CPCommand command, string message = null)
         {
             using (var client = new TcpClient(new IPEndPoint(local, 0)))
             {
                 client.Connect(IPAddress.Loopback, Port);
                 var stream = client.GetStream();
                 var writer = new BinaryWriter(stream, Encoding.UTF8);
-                writer.Write(CPSerialization.Serialize2String(new CPMessage { Command = command }));
+                writer.Write(CPSerialization.Serialize2String(new CPMessage { Command = command, Message = message }));
                 writer.Flush();
                 return new BinaryReader(stream, Encoding.UTF8).ReadString();
             }

@@ -76,21 +76,22 @@ namespace ValdeRel
                         reply = (CPRegistry.KMServer != remoteIp) ? CPCommand.SPWasRegistered.ToString() : "Who the heck are you??";
                     break;
                 case CPCommand.RegisterSlaver:
-                    if (!CPRegistry.SlaverIps.Contains(remoteIp) && remoteIp.CanBeSlaver())
+                    if (!CPRegistry.SlaverIps.Split(',').Contains(remoteIp) && remoteIp.CanBeSlaver())
                     {
                         CPRegistry.SlaverIps= CPRegistry.SlaverIps +  "," + remoteIp;
                     }
                     reply = "Who the heck are you??";
                     break;
                 case CPCommand.SendKMIPToSlaver:
-                    if ((String.IsNullOrEmpty(CPRegistry.KMServer)) || (CPRegistry.KMServer != msg.Message))
+                    if (CPRegistry.MasterIp == remoteIp && ((String.IsNullOrEmpty(CPRegistry.KMServer)) || (CPRegistry.KMServer != msg.Message)))
                     {
                         CPRegistry.KMServer = msg.Message;
                         reply = "Updated the KM successful.</P>";
                     }
                     break;
                 case CPCommand.RequestTopo:
-                    reply = GetTopo();
+                    if (CPRegistry.KMServer == remoteIp)
+                        reply = GetTopo();
                     break;
                 case CPCommand.RequestPartialTopo:
                     reply = GetTopoTop();
@@ -99,7 +100,8 @@ namespace ValdeRel
                     reply = GetTopoLibs(msg.Message);
                     break;
                 case CPCommand.RequestTopoUsers:
-                    reply = GetTopoUsers(msg.Message);
+                    if (CPRegistry.KMServer == remoteIp)
+                        reply = GetTopoUsers(msg.Message);
                     break;
                 case CPCommand.SendAcl:
                     try
