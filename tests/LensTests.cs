@@ -58,6 +58,8 @@ namespace Security.Tests
         public readonly string Folder;
         public readonly int Port;
         public readonly Dictionary<string, string> KeyStates = new Dictionary<string, string>();
+        /// <summary>When set, the KM's reply to every request for a new key.</summary>
+        public string RenewalReply;
         private readonly DalroFenServer _km;
         private readonly Process _host;
         private readonly string _savedInstalledDir, _savedKM, _savedFarm;
@@ -121,6 +123,10 @@ namespace Security.Tests
             if (request.Command == CPCommand.RequestDEK)
             {
                 reply = (KeyStates.TryGetValue(request.Message, out state) ? state : "Active") + "#" + Convert.ToBase64String(Key(request.Message));
+            }
+            else if (request.Command == CPCommand.RequestNewDEK && RenewalReply != null)
+            {
+                reply = RenewalReply;
             }
             else if (request.Command == CPCommand.RequestNewDEK && KeyStates.TryGetValue(request.Message, out state) && state == "Expired")
             {
@@ -281,6 +287,7 @@ namespace Security.Tests
             _f = fixture;
             _f.WriteAcl(2);
             _f.KeyStates.Clear();
+            _f.RenewalReply = null;
         }
 
         public void Dispose()
@@ -305,6 +312,8 @@ namespace Security.Tests
             Assert.Empty(guest.Body);
             Assert.Equal(200, _f.Send(null, "GET", "/_layouts/images/blank.gif").Status);
             Assert.Equal(200, _f.Send("bob", "GET", "/Public/Forms/AllItems.aspx").Status);
+            File.WriteAllText(_f.Document("/" + name), Plain);
+            Assert.Equal(200, _f.Send("bob", "GET", "/" + name).Status);
         }
 
         [Theory]
@@ -334,6 +343,7 @@ namespace Security.Tests
         [InlineData("/_layouts/listedit.aspx?List=%7B" + LensHostFixture.DocsId + "%7D")]
         [InlineData("/_layouts/socialdataframe.aspx?ListId=%7B" + LensHostFixture.DocsId + "%7D")]
         [InlineData("/_vti_bin/shtml.dll/Shared%20Documents/Forms/upload.aspx")]
+        [InlineData("/_vti_bin/shtml.dll/_layouts/upload.aspx?List=%7B" + LensHostFixture.DocsId + "%7D")]
         public void PagesFormsViewsAndLinksOfAProtectedListAreChecked(string path)
         {
             Reply denied = _f.Send("bob", "GET", path);
@@ -410,6 +420,20 @@ namespace Security.Tests
             Assert.Equal("attachment;filename=\"" + name + "\"", download.Headers["Content-Disposition"]);
         }
 
+        [Theory]
+        [InlineData("")]
+        [InlineData("&source=")]
+        [InlineData("&FldUrl=")]
+        public void DownloadThroughThePulldownMenuNeedsNoTrailingSource(string tail)
+        {
+            string name = Name(".txt");
+            _f.StoreEncrypted("/Shared Documents", name, Encoding.UTF8.GetBytes(Plain), LensHostFixture.DocsKey);
+            string download = "/_layouts/download.aspx?SourceUrl=%2FShared%20Documents%2F" + name + tail;
+
+            Assert.Equal(Plain, _f.Send("alice", "GET", download).Text);
+            Assert.Equal(403, _f.Send("bob", "GET", download).Status);
+        }
+
         [Fact]
         public void AnInfoPathFormPutIsEncryptedFieldByField()
         {
@@ -427,6 +451,64 @@ namespace Security.Tests
                 XDocument.Parse(_f.Send("alice", "GET", "/Forms%20Library/" + name).Text).Root.Elements().Select(e => e.Value));
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void FormFieldsWithEscapedOrRichTextAreEncryptedEachUnderItsOwnIV(bool upload)
+        {
+            string name = Name(".xml");
+            string form = "<?xml version=\"1.0\" encoding=\"utf-8\"?><my:myFields xmlns:my=\"http://schemas.microsoft.com/office/infopath/2003/myXSD/2012-01-01\">"
+                          + "<my:NotesExtra>Contoso Ltd</my:NotesExtra><my:Customer>Smith &amp; Sons &lt;UK&gt;</my:Customer><my:Amount>1200 EUR</my:Amount>"
+                          + "<my:Notes><div xmlns=\"http://www.w3.org/1999/xhtml\">first line\nsecond line</div></my:Notes></my:myFields>";
+            if (upload)
+            {
+                byte[] kept = Encoding.UTF8.GetBytes(form.Replace("Contoso Ltd", "ProtectedByDalroFen7;a[^]b[^]c"));
+                DalroFen.EvraZo lens = _f.Lens(_f.Url("/_layouts/upload.aspx"), LensHostFixture.FormsKey, "Active");
+                HttpRequest request = HttpContext.Current.Request;
+                MethodInfo addFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic);
+                addFile.Invoke(request.Files, new object[] { "form", lens.ConstructHttpPostedFile(Encoding.UTF8.GetBytes(form), "form.xml", "text/xml") });
+                addFile.Invoke(request.Files, new object[] { "kept", lens.ConstructHttpPostedFile(kept, "kept.xml", "text/xml") });
+
+                LensHostFixture.Call(lens, "EncryptFilesInHttpRequest", request, SPContext.Current.Web.Lists[new Guid(LensHostFixture.FormsId)]);
+
+                Func<string, byte[]> posted = key => new BinaryReader(request.Files[key].InputStream).ReadBytes(request.Files[key].ContentLength);
+                Assert.Equal(kept, posted("kept"));
+                SPContext.Current.Web.GetFolder("/Forms Library").Files.Add(name, posted("form"), true);
+            }
+            else
+            {
+                DalroFen.EvraZo lens = _f.Lens(_f.Url("/Forms%20Library/" + name), LensHostFixture.FormsKey, "Active");
+                LensHostFixture.Call(lens, "UpdateFileDirectly", HttpContext.Current.Request, new MemoryStream(Encoding.UTF8.GetBytes(form)));
+            }
+
+            XElement[] stored = XDocument.Load(_f.Document("/Forms Library/" + name)).Root.Elements().ToArray();
+            Assert.All(stored, e => Assert.StartsWith("ProtectedByDalroFen", e.Value));
+            Assert.Equal(4, stored.Select(e => new CPPattern(e.Value).IV).Distinct().Count());
+            Assert.Equal(new[] { "Contoso Ltd", "Smith & Sons <UK>", "1200 EUR", "first line\nsecond line" },
+                XDocument.Parse(_f.Send("alice", "GET", "/Forms%20Library/" + name).Text).Root.Elements().Select(e => e.Value));
+        }
+
+        [Fact]
+        public void AWebDavPutThatCannotBeSavedFails()
+        {
+            DalroFen.EvraZo lens = _f.Lens(_f.Url("/Shared%20Documents/missing/" + Name(".txt")), LensHostFixture.DocsKey, "Active");
+
+            Assert.Throws<DirectoryNotFoundException>(() => LensHostFixture.Call(lens, "UpdateFileDirectly", HttpContext.Current.Request, new MemoryStream(Encoding.UTF8.GetBytes(Plain))));
+        }
+
+        [Fact]
+        public void AnUploadReplacesOnlyTheFileOfItsOwnName()
+        {
+            string name = Name(".doc");
+            DalroFen.EvraZo lens = _f.Lens(_f.Url("/Public/" + name + "x"), LensHostFixture.DocsKey, "Active");
+            SPContext.Current.Web.GetFolder("/Public").Files.Add(name, Encoding.UTF8.GetBytes("older document"), true);
+
+            LensHostFixture.Call(lens, "PutAllFileDirectly", Encoding.UTF8.GetBytes(Plain), HttpContext.Current.Request, SPContext.Current.Site, "/Public", name + "x");
+
+            Assert.Equal("older document", File.ReadAllText(_f.Document("/Public/" + name)));
+            Assert.StartsWith("ProtectedByDalroFen", File.ReadAllText(_f.Document("/Public/" + name + "x")));
+        }
+
         [Fact]
         public void AnExpiredKeyIsRenewedFromTheKMBeforeEncrypting()
         {
@@ -438,6 +520,19 @@ namespace Security.Tests
 
             var pattern = new CPPattern(File.ReadAllBytes(_f.Document("/Shared Documents/" + name)).ToDefaultEncodingString());
             Assert.NotEqual(oldKey, pattern.KeyGuid);
+            Assert.Equal(Plain, _f.Send("alice", "GET", "/Shared%20Documents/" + name).Text);
+        }
+
+        [Fact]
+        public void AnExpiredKeyWhoseRenewalReplyIsNoKeyStillStoresTheUpload()
+        {
+            string oldKey = Guid.NewGuid().ToString(), name = Name(".txt");
+            _f.RenewalReply = "Who the heck are you??";
+            DalroFen.EvraZo lens = _f.Lens(_f.Url("/Shared%20Documents/" + name), oldKey, "Expired");
+
+            LensHostFixture.Call(lens, "PutAllFileDirectly", Encoding.UTF8.GetBytes(Plain), HttpContext.Current.Request, SPContext.Current.Site, "/Shared Documents", name);
+
+            Assert.Equal(oldKey, new CPPattern(File.ReadAllBytes(_f.Document("/Shared Documents/" + name)).ToDefaultEncodingString()).KeyGuid);
             Assert.Equal(Plain, _f.Send("alice", "GET", "/Shared%20Documents/" + name).Text);
         }
 
@@ -458,6 +553,38 @@ namespace Security.Tests
             // The form server keeps the value and sends it back in its script reply.
             string reply = "[0,\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(encrypted) + "\"]";
             Assert.Equal("[0,\"Contoso Ltd\"]", (string)LensHostFixture.Call(lens, "DecryptInfoPathPostBackResponse", reply));
+            // A script literal may carry any character of the IV as an escape.
+            string iv = encrypted.Split(new[] { "^^" }, StringSplitOptions.None)[3];
+            string escaped = reply.Replace("^^" + iv + "^^", "^^\\u00" + ((int)iv[0]).ToString("x2") + iv.Substring(1) + "^^");
+            Assert.Equal("[0,\"Contoso Ltd\"]", (string)LensHostFixture.Call(lens, "DecryptInfoPathPostBackResponse", escaped));
+        }
+
+        [Fact]
+        public void TheDebugLogKeepsNoPlaintextOfFormsOrCellStorageBodies()
+        {
+            DalroFen.EvraZo lens = _f.Lens(_f.Url("/_layouts/Postback.FormServer.aspx"), LensHostFixture.FormsKey, "Active");
+            string iv = RandomPassword.Generate(16);
+            string encrypted = new Encryptor(Constants.CURRENT_ALGORITHM).Encrypt("Contoso Ltd".ToUTF8ByteArray(), LensHostFixture.Key(LensHostFixture.FormsKey), iv.ToByteArray()).ToBase64String();
+            string postback = "^^+Protected+by+DalroFen+^^" + LensHostFixture.FormsKey + "^^" + iv + "^^" + HttpUtility.UrlEncode(encrypted);
+            string stored = new CPPattern { KeyGuid = LensHostFixture.FormsKey, IV = iv, EncryptedString = encrypted }.ToString();
+            CPRegistry.IsLensDebugMode = true;
+            try
+            {
+                foreach (string value in new[] { postback, stored })
+                {
+                    Assert.Equal("[0,\"Contoso Ltd\"]", (string)LensHostFixture.Call(lens, "DecryptInfoPathPostBackResponse", "[0,\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(value) + "\"]"));
+                }
+                Assert.Equal(200, _f.Send("alice", "POST", "/_vti_bin/cellstorage.svc/CellStorageService", Encoding.UTF8.GetBytes("Contoso cell"), "application/octet-stream").Status);
+            }
+            finally
+            {
+                CPRegistry.IsLensDebugMode = false;
+            }
+
+            string log = string.Concat(Directory.GetFiles(_f.Folder, "* Debug Log.txt").Select(File.ReadAllText));
+            Assert.Contains("InfoPathDecryptionFilter", log);
+            Assert.Contains("cellstorage.svc", log);
+            Assert.DoesNotContain("Contoso", log);
         }
 
         [Fact]
@@ -483,6 +610,11 @@ namespace Security.Tests
             _f.KeyStates[key] = state;
 
             Assert.Equal(" ", _f.Send("alice", "GET", "/Shared%20Documents/" + name).Text);
+            // The same refusal when the key is held in the Lens's keyring.
+            _f.KeyStates.Clear();
+            DalroFen.EvraZo lens = _f.Lens(_f.Url("/Shared%20Documents/" + name), key, "Active");
+            LensHostFixture.Set(lens, "_keyring", new List<AclDTO> { new AclDTO { KeyGuid = key, KeyState = state, ActualKey = Convert.ToBase64String(LensHostFixture.Key(key)) } });
+            Assert.Equal(" ", ((byte[])LensHostFixture.Call(lens, "ReadTheFile", _f.Url("/"), "/Shared Documents/" + name)).ToDefaultEncodingString());
         }
 
         [Theory]
@@ -552,6 +684,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CopyFromAnUnprotectedToAProtectedLibraryStoresItEncrypted()
+        {
+            string name = Name(".txt");
+            new SPSite(_f.Url("/")).OpenWeb().GetFolder("/Public").Files.Add(name, Encoding.UTF8.GetBytes(Plain), true);
+            string copy = "/_layouts/copyresults.aspx?SourceUrl=%2FPublic%2F" + name + "&DestUrls=" + HttpUtility.UrlEncode(_f.Url("/Shared Documents/" + name))
+                          + "&Source=" + HttpUtility.UrlEncode(_f.Url("/Public/Forms/AllItems.aspx"));
+
+            Assert.Contains("commitPopup", _f.Send("alice", "GET", copy).Text);
+            Assert.StartsWith("ProtectedByDalroFen", File.ReadAllText(_f.Document("/Shared Documents/" + name)));
+            Assert.Equal(Plain, _f.Send("alice", "GET", "/Shared%20Documents/" + name).Text);
+        }
+
+        [Fact]
         public void CheckOutAndUndoCheckOutThroughListsAsmxAreRefusedToADeniedUser()
         {
             string name = Name(".txt");
@@ -565,8 +710,10 @@ namespace Security.Tests
             Assert.Empty(_f.Send("alice", "POST", "/_vti_bin/lists.asmx", soap("CheckOutFile"), "text/xml").Body);
         }
 
-        [Fact]
-        public void RecycleThroughClientSvcRecyclesForAnAllowedUserOnly()
+        [Theory]
+        [InlineData("GetById", "{" + LensHostFixture.DocsId + "}")]
+        [InlineData("GetByTitle", "Shared Documents")]
+        public void RecycleThroughClientSvcRecyclesForAnAllowedUserOnly(string getList, string list)
         {
             string name = Name(".txt");
             _f.StoreEncrypted("/Shared Documents", name, Encoding.UTF8.GetBytes(Plain), LensHostFixture.DocsKey);
@@ -575,12 +722,15 @@ namespace Security.Tests
                 "<Request xmlns=\"http://schemas.microsoft.com/sharepoint/clientquery/2009\" SchemaVersion=\"14.0.0.0\" LibraryVersion=\"14.0.4762.1000\" ApplicationName=\"Javascript Library\">"
                 + "<Actions><Method Name=\"Recycle\" Id=\"13\" ObjectPathId=\"11\" /></Actions><ObjectPaths>"
                 + "<Method Id=\"11\" ParentId=\"7\" Name=\"GetItemById\"><Parameters><Parameter Type=\"Number\">" + id + "</Parameter></Parameters></Method>"
-                + "<Method Id=\"7\" ParentId=\"5\" Name=\"GetById\"><Parameters><Parameter Type=\"String\">{" + LensHostFixture.DocsId + "}</Parameter></Parameters></Method>"
+                + "<Method Id=\"7\" ParentId=\"5\" Name=\"" + getList + "\"><Parameters><Parameter Type=\"String\">" + list + "</Parameter></Parameters></Method>"
                 + "</ObjectPaths></Request>");
 
             Assert.Contains("Access Denied", _f.Send("bob", "POST", "/_vti_bin/client.svc/ProcessQuery", query, "text/xml").Text);
             Assert.True(File.Exists(_f.Document("/Shared Documents/" + name)));
-            Assert.Contains("\"HasException\":false", _f.Send("alice", "POST", "/_vti_bin/client.svc/ProcessQuery", query, "text/xml").Text);
+            string recycled = _f.Send("alice", "POST", "/_vti_bin/client.svc/ProcessQuery", query, "text/xml").Text;
+            Assert.Contains("\"HasException\":false", recycled);
+            Assert.Contains(",11,{\r\"IsNull\":false\r},12,{", recycled);
+            Assert.Contains(":list:" + LensHostFixture.DocsId + ":item:" + id + ",1\",\"_ObjectVersion_\":\"1\",\"FileLeafRef\":\"" + name + "\"", recycled);
             Assert.False(File.Exists(_f.Document("/Shared Documents/" + name)));
             Assert.Single(Directory.GetFiles(Path.Combine(_f.Folder, "documents", ".recycle"), name, SearchOption.AllDirectories));
         }

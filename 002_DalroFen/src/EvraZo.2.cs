@@ -88,17 +88,17 @@ namespace DalroFen
                         }
                         else
                         {
-                            replacedString = replacedString.Substring(keyguid.Length + 2, replacedString.Length - keyguid.Length - 2);
+                            replacedString = replacedString.Substring(replacedString.IndexOf("^^") + 2);
 
 
                             // New IV is the first part
                             string ivValueString = replacedString.Substring(0, replacedString.IndexOf("^^")).ConvertAscii2Native();
-                            replacedString = replacedString.Substring(ivValueString.Length + 2, replacedString.Length - ivValueString.Length - 2);
+                            replacedString = replacedString.Substring(replacedString.IndexOf("^^") + 2);
                             // Encrypted Value is the second part
 
                             string responseText = decryptor.Decrypt(HttpUtility.UrlDecode(replacedString).ConvertAscii2Native().ToBase64ByteArray(), keyblock, ivValueString.ToByteArray()).ToUTF8EncodingString();
 
-                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "responseText = '" + responseText + "'");
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "responseText.Length = '" + responseText.Length + "'");
 
                             //bug#31183 workaround 
                             //need to remove the tags
@@ -110,7 +110,7 @@ namespace DalroFen
                     found = endOfFoundString + 2; // Terminating ^^ length
                 }
 
-                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
+                FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content length = '" + strNewContent.Length + "'");
             }
             // The old, Base64 encrypted document, format
             if (CPPattern.IsProtected(strNewContent))
@@ -165,7 +165,7 @@ namespace DalroFen
                 }
             }
 
-            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content = '" + strNewContent + "'");
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:InfoPathDecryptionFilter", "new content length = '" + strNewContent.Length + "'");
             return strNewContent;
         }
         #endregion Retrieve encrypted data for InfoPath documents

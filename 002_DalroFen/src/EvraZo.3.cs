@@ -89,8 +89,8 @@ namespace DalroFen
                 // swapped they disappear from it.
                 if ((hpf.ContentLength > 0) && IsSupported(fileExtension))
                 {
-                    // A new IV is drawn per file and shared by every field encrypted within one
-                    // form, so each field's pattern records the same IV.
+                    // A new IV is drawn per file, and in a form again for each encrypted field;
+                    // each pattern records its own IV.
                     string iv = RandomPassword.Generate(16);
 
                     byte[] fileContent = new byte[hpf.ContentLength];
@@ -117,17 +117,18 @@ namespace DalroFen
                         var xmns = d.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
                         XNamespace xns = xmns;
 
-                        // A form already holding a protected pattern is skipped and never added to
-                        // the new collection, so it drops out of the swapped request.
+                        // A form already holding a protected pattern is not encrypted again; it is
+                        // added to the new collection as it came.
                         if (!CPPattern.IsProtected(xdoc.OuterXml))
                         {
                             var xelements = d.Root.DescendantNodes().OfType<XElement>();
 
                             // A field is an element in the form namespace that is either a leaf or
                             // whose first descendant belongs to another namespace, such as
-                            // embedded rich text; the latter is encrypted as a whole block.
+                            // embedded rich text; the latter is encrypted as a whole block. A leaf's
+                            // value is taken as it is written in the markup, escaped characters included.
                             var fieldContainers = xelements.Where(x => x.Name.Namespace == xns && (x.HasElements == false || (x.HasElements == true && x.Descendants().First().Name.Namespace != xns)))
-                                                            .Select(x => new ae<XElement, string, string>(x, "my:" + x.Name.LocalName, (x.HasElements == false ? x.Value : x.ToString()))).Distinct().ToList();
+                                                            .Select(x => new ae<XElement, string, string>(x, "my:" + x.Name.LocalName, (x.HasElements == false ? xdoc.CreateTextNode(x.Value).OuterXml : x.ToString()))).Distinct().ToList();
 
                             string keyGuid = "";
                             string keyDefaultGuid = "";
@@ -139,12 +140,10 @@ namespace DalroFen
                             {
                                 keyGuid = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
-                                if (!String.IsNullOrEmpty(keyGuid))
+                                if (!String.IsNullOrEmpty(keyGuid) && keyGuid.Split('#').Length == 2)
                                 {
                                     string[] parms = keyGuid.Split('#');
                                     keyDefaultGuid = parms[0];
-                                    // A reply without "#" throws on parms[1]; the whole-file path
-                                    // checks the part count, this one does not.
                                     _encryptionKey = parms[1].ToBase64ByteArray();
                                 }
                             }
@@ -178,6 +177,7 @@ namespace DalroFen
 
                                 if (!isdate && !isbool)
                                 {
+                                    iv = RandomPassword.Generate(16);
                                     string sEncryptedValue = string.Empty;
                                     string sFormatedContent = string.Empty;
 
@@ -190,14 +190,12 @@ namespace DalroFen
                                             sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                             // Replacement is by literal text over the whole
                                             // document, so every field with the same name and
-                                            // value is replaced at once, and a value written with
-                                            // escaped characters will not match and stays
-                                            // unencrypted.
+                                            // value is replaced at once.
                                             xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, sFormatedContent));
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            // If the key server gave no reply, the field is still
+                                            // If the key server gave no usable reply, the field is still
                                             // encrypted with the last held key under _keyGuid and
                                             // a warning asks for the key state to be renewed.
                                             if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
@@ -218,18 +216,19 @@ namespace DalroFen
                                     }
                                     else
                                     {
-                                        // The lazy pattern takes the text between the first
-                                        // opening and closing tag of that name; the replacement
-                                        // then hits every occurrence of that text anywhere in the
-                                        // document.
-                                        string pattern = string.Format("<{0}.*?>(.*?)</{0}>", x.Name);
-                                        string catchvalue = System.Text.RegularExpressions.Regex.Match(xdoc.InnerXml, pattern).Groups[1].Value;
+                                        // The lazy pattern takes the text, over several lines too,
+                                        // between the first opening tag of exactly that name whose
+                                        // content is not yet protected and its closing tag; only
+                                        // that text is replaced.
+                                        string pattern = string.Format("<{0}(?:\\s[^>]*)?>(?!ProtectedByDalroFen)(.*?)</{0}>", x.Name);
+                                        Group catchgroup = Regex.Match(xdoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
+                                        string catchvalue = catchgroup.Value;
 
                                         if (_keyState == KeyState.Active.ToString())
                                         {
                                             sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                             sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                            xdoc.InnerXml = xdoc.InnerXml.Replace(catchvalue, sFormatedContent);
+                                            xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
@@ -237,7 +236,7 @@ namespace DalroFen
                                             {
                                                 sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 sFormatedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Replace(catchvalue, sFormatedContent);
+                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
                                             }
                                             else
                                             {
@@ -245,7 +244,7 @@ namespace DalroFen
 
                                                 sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Replace(catchvalue, sFormatedContent);
+                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
                                             }
                                         }
                                     }
@@ -259,6 +258,11 @@ namespace DalroFen
                             // The log records keyDefaultGuid, which stays empty in the Active
                             // state even though _keyGuid was used.
                             KMLog.Write(SPResource.ProductName, Severity.Five, "User: " + _currentLoginName + "\t Request: Upload file\t Object: " + desList.ParentWeb.Url + "/" + desList + "/" + fileName + "\t KeyGUID: " + keyDefaultGuid);
+                        }
+                        else
+                        {
+                            var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
+                            miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], ConstructHttpPostedFile(fileContent, hpf.FileName, hpf.ContentType) });
                         }
 
                     }
@@ -281,11 +285,9 @@ namespace DalroFen
                         {
                             string jj = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
-                            if (!String.IsNullOrEmpty(jj))
+                            if (!String.IsNullOrEmpty(jj) && jj.Split('#').Length == 2)
                             {
                                 string[] parms = jj.Split('#');
-                                // A reply that does not split into exactly two parts drops the
-                                // file from the new collection without a log entry.
                                 if (parms.Length == 2)
                                 {
                                     string keyDefaultGuid = parms[0];

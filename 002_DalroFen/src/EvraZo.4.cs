@@ -160,10 +160,10 @@ namespace DalroFen
                             {
                                 SPFile sourceFileIn = sourceWeb.GetFile(sourceUrl);
                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "sourceFile.Url = " + sourceFileIn.Url);
-                                sourceFileIn.OpenBinary();
+                                byte[] sourceData = sourceFileIn.OpenBinary();
                                 try
                                 {
-                                    sourceFileIn.CopyTo(des, true);
+                                    PutAllFileDirectly(sourceData, app.Request, SPContext.Current.Site, destFolder, destFileName);
                                     isSucess = true;
                                 }
                                 catch (Exception exc)
@@ -323,11 +323,9 @@ namespace DalroFen
             catch (Exception exc)
             {
                 FileLog.WriteDebug(DebugLocation.Lens, exc.ToString());
+                throw;
             }
-            finally
-            {
-                KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + _httpMode + req.Url.Authority + req.RawUrl + "\t KeyGUID: " + _keyGuid);
-            }
+            KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + _httpMode + req.Url.Authority + req.RawUrl + "\t KeyGUID: " + _keyGuid);
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "Data updated.");
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "END");
         }
@@ -350,7 +348,7 @@ namespace DalroFen
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
-                        if (req.RawUrl.ToLower().Contains((daItem).ToString().ToLower()))
+                        if (daItem.Name.ToLower() == fileName.ToLower())
                         {
                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", daItem.ToString());
                             fileToUpdate = daItem;
@@ -371,14 +369,14 @@ namespace DalroFen
                             {
                                 x,
                                 prefixedName = "my:" + x.Name.LocalName,
-                                realvalue = !x.HasElements ? x.Value : x.ToString()
+                                realvalue = !x.HasElements ? xmlDoc.CreateTextNode(x.Value).OuterXml : x.ToString()
                             }).Distinct().ToList();
                         var wsPath = "";
                         var kmKeyGuid = "";
                         if (_keyState == KeyState.Expired.ToString())
                         {
                             wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
-                            if (!string.IsNullOrEmpty(wsPath))
+                            if (!string.IsNullOrEmpty(wsPath) && wsPath.Split('#').Length == 2)
                             {
                                 var str = wsPath.Split('#');
                                 kmKeyGuid = str[0];
@@ -409,6 +407,7 @@ namespace DalroFen
                                 }
                                 if (!isDate && !isBool)
                                 {
+                                    ivStr = RandomPassword.Generate(16);
                                     string encryptStringV1 = string.Empty;
                                     string encodedString = string.Empty;
                                     if (!node.x.HasElements)
@@ -452,8 +451,9 @@ namespace DalroFen
                                     }
                                     else
                                     {
-                                        var pattern = string.Format("<{0}.*?>(.*?)</{0}>", node.prefixedName);
-                                        var hasSignatures = Regex.Match(xmlDoc.InnerXml, pattern).Groups[1].Value;
+                                        var pattern = string.Format("<{0}(?:\\s[^>]*)?>(?!ProtectedByDalroFen)(.*?)</{0}>", node.prefixedName);
+                                        var signaturesGroup = Regex.Match(xmlDoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
+                                        var hasSignatures = signaturesGroup.Value;
                                         if (_keyState == KeyState.Active.ToString())
                                         {
                                             encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
@@ -463,7 +463,7 @@ namespace DalroFen
                                                 IV = ivStr,
                                                 EncryptedString = encryptStringV1
                                             }.ToString();
-                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
@@ -476,7 +476,7 @@ namespace DalroFen
                                                     IV = ivStr,
                                                     EncryptedString = encryptStringV1
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
                                             }
                                             else
                                             {
@@ -487,7 +487,7 @@ namespace DalroFen
                                                     IV = ivStr,
                                                     EncryptedString = encryptStringV1
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(hasSignatures, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
                                             }
 
                                         }

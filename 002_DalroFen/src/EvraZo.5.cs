@@ -47,11 +47,9 @@ namespace DalroFen
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", ff.ToString().ToLower());
 
-                        // Matching is a case-insensitive substring test of the request's raw URL
-                        // against each file's string form, and the first hit wins. A short name
-                        // contained in a longer one can therefore match a different file than the
-                        // one being uploaded.
-                        if (req.RawUrl.ToLower().Contains(ff.ToString().ToLower()))
+                        // Matching is a case-insensitive comparison of each file's name with the
+                        // name being uploaded.
+                        if (ff.Name.ToLower() == fileName.ToLower())
                         {
                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", ff.ToString());
                             file = ff;
@@ -89,7 +87,7 @@ namespace DalroFen
                             // reply is expected as "guid#base64key", and only an exact two-part
                             // split is accepted.
                             string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
-                            if (!string.IsNullOrEmpty(messageFromServer))
+                            if (!string.IsNullOrEmpty(messageFromServer) && messageFromServer.Split('#').Length == 2)
                             {
                                 string[] info = messageFromServer.Split('#');
                                 if (info.Length == 2)
@@ -112,8 +110,9 @@ namespace DalroFen
                             }
                             else
                             {
-                                // If the key server gives no reply, the failure is logged and the
-                                // file is still encrypted, using the existing key and GUID.
+                                // If the key server gives no reply, or one that is not "guid#key",
+                                // the failure is logged and the file is still encrypted, using the
+                                // existing key and GUID.
                                 KMLog.Write(SPResource.ProductName, Severity.Critical, string.Format(SPResource.RenewKeystates, daLibrary));
                                 byte[] bffer = eb.Encrypt(hackBuffer, _encryptionKey, iv.ToByteArray());
                                 file = folder.Files.Add(fileName, new CPPattern
@@ -158,7 +157,7 @@ namespace DalroFen
                             // This is the same renewal exchange as for a new file; a successful
                             // reply replaces the module's key for all later calls.
                             string messageFromServer = c.WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
-                            if (!string.IsNullOrEmpty(messageFromServer))
+                            if (!string.IsNullOrEmpty(messageFromServer) && messageFromServer.Split('#').Length == 2)
                             {
                                 string[] info = messageFromServer.Split('#');
                                 if (info.Length == 2)

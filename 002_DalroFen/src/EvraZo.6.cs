@@ -241,10 +241,8 @@ namespace DalroFen
             AclDTO acl = _keyring.SingleOrDefault(k => k.KeyGuid == keyGuid);
             if (acl != null)
             {
-                // The local result is "guid#key", while the server path returns its raw reply
-                // unchanged, so callers get the same shape only if the server also answers with
-                // two '#'-separated parts.
-                return string.Format("{0}#{1}", acl.KeyGuid, acl.ActualKey);
+                // The local result is "state#key", the shape of the server's reply.
+                return string.Format("{0}#{1}", acl.KeyState, acl.ActualKey);
             }
             
             DalroFenClient secCom = new DalroFenClient(CPRegistry.KMServer, 5194);

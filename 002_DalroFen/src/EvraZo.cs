@@ -153,8 +153,8 @@ namespace DalroFen
         private void ProcessGetCommand(HttpApplication application, List<AclDTO> protectList, HttpRequest req)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessGetCommand", "BEGIN");
-            int destLibEndIndex = req.RawUrl.LastIndexOf('/') - 1;
-            string destLibName = req.RawUrl.Substring(1, destLibEndIndex);
+            int destLibEndIndex = req.FilePath.LastIndexOf('/') - 1;
+            string destLibName = req.FilePath.Substring(1, destLibEndIndex);
             destLibName = Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(destLibName.Replace("+", " "));
             if (!destLibName.StartsWith("/"))
             {
@@ -294,12 +294,12 @@ namespace DalroFen
             // EXTRACT source url from RawUrl
 
             int destLibStartIndex = req.RawUrl.IndexOf("SourceUrl=") + 13;
-            string srcUrl = req.RawUrl.Substring(destLibStartIndex, req.RawUrl.IndexOf("Source=") + "Source=".Length - destLibStartIndex);
+            string srcUrl = req.RawUrl.Substring(destLibStartIndex) + "&";
             srcUrl = Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(srcUrl);
 
             // Extract source URL that is used by the "pulldown" menu download of an office document.
-            // "&source=" can appear in the URL as uppercase or lowercase.
-            int pos = srcUrl.ToLower().LastIndexOf("&source=");
+            // It ends at the next parameter ("&Source=", "&source=" or any other) or at the URL's end.
+            int pos = srcUrl.IndexOf('&');
             srcUrl = srcUrl.Substring(0, pos);
 
             // Strip off the file name from the source URL to compare with document library name.
@@ -318,7 +318,7 @@ namespace DalroFen
             if (isLibraryInList(spList, protectList))
             {
                 int startIndex = req.RawUrl.IndexOf("SourceUrl=") + 10;
-                int count = req.RawUrl.IndexOf('&', startIndex) - startIndex;
+                int count = (req.RawUrl + "&").IndexOf('&', startIndex) - startIndex;
                 string srcFile = req.RawUrl.Substring(startIndex, count);
                 srcFile = Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(srcFile.Replace("+", " "));
 
@@ -426,7 +426,7 @@ namespace DalroFen
             else if (spInstallLocation.EndsWith("12\\"))
             {
                 int startIndex = req.RawUrl.IndexOf("SourceUrl=") + 10;
-                int count = req.RawUrl.IndexOf('&', startIndex) - startIndex;
+                int count = (req.RawUrl + "&").IndexOf('&', startIndex) - startIndex;
                 string srcFile = req.RawUrl.Substring(startIndex, count);
                 srcFile = Microsoft.SharePoint.Utilities.SPEncode.UrlDecodeAsUrl(srcFile.Replace("+", " "));
 

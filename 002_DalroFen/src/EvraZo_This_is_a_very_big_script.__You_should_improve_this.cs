@@ -201,7 +201,7 @@ namespace DalroFen
                     {
                         var listUrl = req.RawUrl.Replace("/_vti_bin/shtml.dll","");
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "listUrl = " + listUrl);
-                        if (!string.IsNullOrEmpty(listUrl))
+                        if (!string.IsNullOrEmpty(listUrl) && listUrl.Contains("/Forms"))
                         {
                             var isProtected = false;
                             //Grab a server admin so we can iterate through the lists.
@@ -562,7 +562,7 @@ namespace DalroFen
                                                                             _keyGuid
                                                                     }.Serialize2String());
 
-                                                            if (!String.IsNullOrEmpty(result))
+                                                            if (!String.IsNullOrEmpty(result) && result.Split('#').Length == 2)
                                                             {
                                                                 string[] keyinfo = result.Split(new[] { '#' });
 
@@ -907,7 +907,7 @@ namespace DalroFen
                                                     DalroFenClient dalroFenClient = new DalroFenClient(CPRegistry.KMServer, 5194);
                                                     var result = dalroFenClient.WriteTo(new CPMessage() { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
-                                                    if (!String.IsNullOrEmpty(result))
+                                                    if (!String.IsNullOrEmpty(result) && result.Split('#').Length == 2)
                                                     {
                                                         string[] keyinfo = result.Split(new[] { '#' });
 
@@ -1150,11 +1150,11 @@ namespace DalroFen
                     if(methodRecycle.Count>0)
                     {
                         var itemID = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "Number" && i.Parent.Parent.Attribute("Name").Value == "GetItemById" select new {Key= Convert.ToInt32(i.Parent.Parent.Attribute("Id").Value) , Value= (i.Value)}).ToList();
-                        var guid = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "String" && i.Parent.Parent.Attribute("Name").Value == "GetById" select new { Value = (i.Value) }).SingleOrDefault().Value;
+                        var guid = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "String" && (i.Parent.Parent.Attribute("Name").Value == "GetById" || i.Parent.Parent.Attribute("Name").Value == "GetByTitle") select new { Value = (i.Value) }).SingleOrDefault().Value;
                         
                         _redirectAddress = CreateRedirectAdress(req.RawUrl);
 
-                        var desList = SPContext.Current.Web.Lists[new Guid(guid)];
+                        var desList = guid.CanParseGuid() ? SPContext.Current.Web.Lists[new Guid(guid)] : SPContext.Current.Web.Lists.Cast<SPList>().First(l => l.Title.ToLower() == guid.ToLower());
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "desList->" + desList.RootFolder.Url);
                         if (isLibraryInList(desList, _protectList))
                         {
@@ -1181,13 +1181,15 @@ namespace DalroFen
                             }
                             else
                             {
-                                
+                                StringBuilder resultBuilder = new StringBuilder();
                                 foreach (var itemId in itemID)
                                 {
                                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "itemID->" + itemId);
+                                    var items = desList.GetItemById(int.Parse(itemId.Value));
+                                    resultBuilder.Append(string.Format(",{0},{{\r\"IsNull\":false\r}},{1},{{\r\"_ObjectType_\":\"SP.ListItem\",\"_ObjectIdentity_\":\"740c6a0b-85e2-48a0-a494-e0f1759d4aa7:web:{2}:list:{3}:item:{4},1\",\"_ObjectVersion_\":\"1\",\"FileLeafRef\":\"{5}\"\r}}", itemId.Key, itemId.Key + 1, desList.ParentWeb.ID, desList.ID, items.ID, items.Url.Substring(items.Url.LastIndexOf('/') + 1)));
                                     DeleteFile(desList.ID,int.Parse(itemId.Value), true);
                                 }
-                                var result = "[\r{\r\"SchemaVersion\":\"14.0.0.0\",\"LibraryVersion\":\"14.0.4762.1000\",\"ErrorInfo\":null\r},3,{\r\"IsNull\":false\r},5,{\r\"IsNull\":false\r},7,{\r\"IsNull\":false\r},9,{\r\"IsNull\":false\r},11,{\r\"IsNull\":false\r},12,{\r\"_ObjectType_\":\"SP.ListItem\",\"_ObjectIdentity_\":\"740c6a0b-85e2-48a0-a494-e0f1759d4aa7:web:53e1d2f2-5f66-4f08-9447-c4973e27dd94:list:c0b9015f-fe20-4087-9c01-a2d41e553c20:item:100,1\",\"_ObjectVersion_\":\"1\",\"FileLeafRef\":\"SslStream Class.htm\"\r},13,\"\\/Guid(ceb276f2-b994-4ac9-a186-2f5f7b788c63)\\/\",0,{\r\"HasException\":false,\"ErrorInfo\":null\r}\r]";
+                                var result = "[\r{\r\"SchemaVersion\":\"14.0.0.0\",\"LibraryVersion\":\"14.0.4762.1000\",\"ErrorInfo\":null\r},3,{\r\"IsNull\":false\r},5,{\r\"IsNull\":false\r},7,{\r\"IsNull\":false\r},9,{\r\"IsNull\":false\r}" + resultBuilder + ",0,{\r\"HasException\":false,\"ErrorInfo\":null\r}\r]";
                                 application.CompleteRequest();
                                 context.Response.ContentType = "application/json";
                                 context.Response.Write(result);
@@ -1281,7 +1283,7 @@ namespace DalroFen
                 {
                     FileLog.WriteDebug(DebugLocation.Lens,
                                        "EvraZo:PreRequestHandlerExecute",
-                                       "request stream is: " + req.BinaryRead(req.ContentLength).ToDefaultEncodingString());
+                                       "request length is: " + req.ContentLength);
                     return;
                 }
                 else
@@ -1303,8 +1305,8 @@ namespace DalroFen
                     if (IsSupported(fileExtension))
                     {
                         _redirectAddress = CreateRedirectAdress(req.RawUrl);
-                        int tmp = req.RawUrl.LastIndexOf('/') - 1;
-                        string urlSite = req.RawUrl.Substring(1, tmp);
+                        int tmp = req.FilePath.LastIndexOf('/');
+                        string urlSite = req.FilePath.Substring(0, tmp);
                         urlSite = SPEncode.UrlDecodeAsUrl(urlSite);
                         if (!urlSite.StartsWith("/"))
                         {
