@@ -349,6 +349,30 @@ namespace Security.Tests
 
         #endregion
 
+        [Fact]
+        public void ManageAdmins_TheDeleteKeyAsksFirstAsTheButtonDoes()
+        {
+            new KMAdminService().Insert("admin", "pw1", "first");
+            new KMAdminService().Insert("temp", "pw3", "contractor");
+
+            List<string> shown = OnUi(() =>
+            {
+                LogIn(new DalroFenKM(), "admin", "pw1");
+                var dialog = new DeleteLoginForm();
+                CheckedListBox list = Ctl<CheckedListBox>(dialog, "chklUser");
+                list.SetItemChecked(1, true);
+                list.SelectedIndex = 1;
+                Call(dialog, "chklUser_KeyDown", list, new KeyEventArgs(Keys.Delete));
+            }, form =>
+            {
+                All(form).OfType<Button>().First(b => b.Text == "No").PerformClick();
+                return true;
+            });
+
+            Assert.Equal(new[] { "Are you sure you want to delete the account temp?" }, shown);
+            Assert.Equal(2, new KMAdminService().GetCount());
+        }
+
         #region The agent: registration, licence, topology
 
         [Fact]
@@ -492,6 +516,27 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void GetTopology_AFileThatCannotBeWritten_IsReportedAsAnError()
+        {
+            var agent = new SSLComm();
+            try
+            {
+                var topology = new Topology { FilePath = Path.Combine(_root, "missing", "topo.xml"), SPMasterIP = "127.0.0.1", Port = 5194 };
+                Exception error = null;
+                var done = new ManualResetEvent(false);
+                topology.LoadTopologyCompleted += (s, e) => { error = e.Error; done.Set(); };
+                topology.LoadTopology(false);
+
+                Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)));
+                Assert.IsAssignableFrom<IOException>(error);
+            }
+            finally
+            {
+                agent.Stop();
+            }
+        }
+
         #endregion
 
         #region Backup and restore of the MEK
@@ -557,6 +602,30 @@ namespace Security.Tests
             Assert.False(thirdEnabled);
             Assert.Equal(new[] { "The passwords are not correct. The Master Encryption Key was not restored." }, shown);
             Assert.NotEqual(current, EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey));
+        }
+
+        [Fact]
+        public void RestoreMek_WithEmptyFields_MarksThemAndKeepsTheFormOpen()
+        {
+            string current = MakeMek();
+            var errors = new List<string>();
+            bool open = false;
+
+            List<string> shown = OnUi(() =>
+            {
+                var restore = new RestoreMEK();
+                restore.Show();
+                Call(restore, "button1_Click", null, EventArgs.Empty);
+                open = restore.Visible;
+                var provider = Ctl<ErrorProvider>(restore, "errorProvider1");
+                errors.AddRange(new[] { "txtFilePath", "txtAdm1", "txtAdm2", "txtAdm3" }.Select(n => provider.GetError(Ctl<System.Windows.Forms.Control>(restore, n))));
+                restore.Close();
+            });
+
+            Assert.Empty(shown);
+            Assert.True(open);
+            Assert.Equal(new[] { "Please select a file to restore from", "Required", "Required", "" }, errors);
+            Assert.Equal(current, EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey));
         }
 
         [Fact]
@@ -727,6 +796,91 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void Grids_TheInUseCellPaintsABooleanAndADatabaseNull()
+        {
+            OnUi(() =>
+            {
+                var table = new System.Data.DataTable();
+                table.Columns.Add("InUse", typeof(bool));
+                table.Rows.Add(true);
+                table.Rows.Add(DBNull.Value);
+                var grid = new DataGridView { AutoGenerateColumns = false, Size = new System.Drawing.Size(200, 100) };
+                grid.Columns.Add(new console::VelsaLin.Control.DataGridViewDisableCheckBoxColumn { DataPropertyName = "InUse", Name = "InUse" });
+                var form = new Form();
+                form.Controls.Add(grid);
+                form.Show();
+                grid.DataSource = table;
+                using (var bitmap = new System.Drawing.Bitmap(200, 100))
+                    grid.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, 200, 100));
+                form.Close();
+
+                // The policies grid's painter of the same column, given a row's boolean.
+                var policies = new PolicyManagementForm(new PolicyService(), new DalroFenKM());
+                DataGridView keys = Ctl<DataGridView>(policies, "gridKeyList");
+                using (var bitmap = new System.Drawing.Bitmap(100, 30))
+                using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                {
+                    var cell = new System.Drawing.Rectangle(0, 0, 100, 30);
+                    var paint = new DataGridViewCellPaintingEventArgs(keys, graphics, cell, cell, 0, keys.Columns["InUse"].Index, DataGridViewElementStates.None,
+                        true, true, string.Empty, keys.DefaultCellStyle, new DataGridViewAdvancedBorderStyle(), DataGridViewPaintParts.All);
+                    Call(policies, "OnPolicyCellPainting", keys, paint);
+                    Assert.True(paint.Handled);
+                }
+            });
+        }
+
+        [Fact]
+        public void SpecifyUsers_ASavedListKeepsItsUserTypesAndItsCreationDate()
+        {
+            AccessControlList acl = AccessControlListFactory.Make("SharePoint");
+            acl.Name = "Staff";
+            acl.CreatedDate = new DateTime(2020, 1, 2);
+            acl.Items.Add(new AccessControlListItem("Bob", "S-1;#dom\\bob", UserType.User, HomeUrl));
+            acl.Items.Add(new AccessControlListItem("Sales", "S-2;#dom\\sales", UserType.Group, HomeUrl));
+            int id = acl.PersistChanges().Id;
+
+            var loaded = (AccessControlList)AccessControlListFactory.Load(id);
+            loaded.IsNew = false;
+            Assert.Equal(new[] { "User", "Group" }, loaded.Items.Select(i => i.UserType.ToString()));
+            loaded.Name = "All staff";
+            loaded.PersistChanges();
+
+            AccessList saved = new AccessListService().GetAll().Single();
+            Assert.Equal("All staff", saved.Name);
+            Assert.Equal(new DateTime(2020, 1, 2), saved.CreatedDate);
+        }
+
+        [Fact]
+        public void SpecifyUsers_AListThatCannotBeLoadedOpensAsANewListUnderItsId()
+        {
+            AccessControlList acl = null;
+            OnUi(() =>
+            {
+                var dialog = new CreateACL(404);
+                ComboBox type = Ctl<ComboBox>(dialog, "userTypeList");
+                type.SelectedIndex = type.Items.IndexOf("Local Users");
+                acl = dialog.ACL;
+            });
+
+            Assert.Equal(404, acl.ID);
+            Assert.False(acl.IsNew);
+        }
+
+        [Fact]
+        public void SpecifyUsers_AFailedLoadOfUsersIsReportedToTheListeners()
+        {
+            // No location is selected, so the users' worker throws.
+            AccessControlList acl = AccessControlListFactory.Make("SharePoint");
+            Exception error = null;
+            var done = new ManualResetEvent(false);
+            acl.LoadDomainItemsCompleted += (s, e) => { error = e.Error; done.Set(); };
+            acl.LoadDomainItems();
+
+            Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.Equal("No locations were selected.", error.Message);
+        }
+
+        [Fact]
         public void SpecifyUsers_DirectoryAndLocalAccounts_NeedWindowsHostsThisMachineLacks()
         {
             Assert.Throws<NotImplementedException>(() => AccessControlListFactory.Make("Active Directory Groups").LoadLocations());
@@ -778,6 +932,58 @@ namespace Security.Tests
             finally
             {
                 agent.Stop();
+            }
+        }
+
+        [Fact]
+        public void Portals_AFailedExpandCanBeRetriedAndTwoWebsExpandedAtOnceGetTheirOwnLibraries()
+        {
+            WriteTopology(false);
+            // An agent whose reply lacks the libraries' ids.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    new BinaryReader(client.GetStream()).ReadString();
+                    new BinaryWriter(client.GetStream()).Write("<topo><library title='Specs' relativePath='/Specs' /></topo>");
+                }
+            });
+            var agent = new SSLComm();
+            try
+            {
+                var children = new List<string>();
+                List<string> shown = OnUi(() =>
+                {
+                    var km = new DalroFenKM();
+                    SetTopology(km);
+                    km.Topology.Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                    var form = new PortalManagementForm(null, null, null, null, null, null, km);
+                    var tree = Ctl<console::VelsaLin.Control.CPTreeView>(form, "treeTopology");
+                    TreeNode home = tree.Nodes[0], projects = tree.Nodes[ProjectsId];
+                    Posts.Here();
+                    Call(form, "treeTopology_BeforeExpand", tree, new TreeViewCancelEventArgs(projects, false, TreeViewAction.Expand));
+                    Pump(() => projects.Nodes.Count > 0);
+                    children.Add(string.Join(",", projects.Nodes.Cast<TreeNode>().Select(n => n.Text)));
+
+                    km.Topology.Port = 5194;
+                    // The message box's loop installed the WinForms context again.
+                    Posts.Here();
+                    Call(form, "treeTopology_BeforeExpand", tree, new TreeViewCancelEventArgs(home, false, TreeViewAction.Expand));
+                    Call(form, "treeTopology_BeforeExpand", tree, new TreeViewCancelEventArgs(projects, false, TreeViewAction.Expand));
+                    Pump(() => new[] { home, projects }.All(w => w.Nodes.Count > 0 && !w.Nodes.ContainsKey("Loading...")));
+                    children.AddRange(new[] { home, projects }.Select(w => string.Join(",", w.Nodes.Cast<TreeNode>().Select(n => n.Text))));
+                });
+
+                Assert.Equal(new[] { "Cannot access the specified location." }, shown);
+                Assert.Equal(new[] { "Loading...", HomeUrl + "/Shared Documents", ProjectsUrl + "/Specs" }, children);
+                Assert.Equal(new[] { "Shared Documents", "Specs" }, XDocument.Load(Path.Combine(_root, "topo.xml")).Descendants("library").Select(l => (string)l.Attribute("title")).OrderBy(t => t));
+            }
+            finally
+            {
+                agent.Stop();
+                listener.Stop();
             }
         }
 

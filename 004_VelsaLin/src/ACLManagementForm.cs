@@ -284,8 +284,10 @@ namespace VelsaLin
                                     KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateMessage);
                 }
 
-                // The grid is reloaded before the mode returns to None, which clears the inputs
-                // and re-enables the grid.
+                // Any pending user selection ends with this save, whatever type was saved. The
+                // grid is reloaded before the mode returns to None, which clears the inputs and
+                // re-enables the grid.
+                _acl = null;
                 LoadDataToGridView();
                 _formMode = FormMode.None;
                 UpdateStatusForm();                

@@ -35,7 +35,6 @@ namespace VelsaLin
             AdminService = adminService;
             _valid = ValidateLogins();
             InitializeComponent();
-            AdminService = new KMAdminService();
         }
 
         public KMAdminService AdminService { get; set; }
@@ -217,7 +216,7 @@ namespace VelsaLin
         private bool ValidateLogins()
         {
             bool success = true;
-            AdminService = new KMAdminService();
+            AdminService = AdminService ?? new KMAdminService();
             return success;
         }
 

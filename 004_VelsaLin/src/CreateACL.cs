@@ -13,8 +13,8 @@ namespace VelsaLin
 {
     public class CreateACL : Form {
         /// <summary>
-        /// Set only when the list loaded by ID is not an AccessControlList. The dialog then builds
-        /// a replacement of the chosen kind that keeps the old ID.
+        /// Set only when the list loaded by ID is not an AccessControlList, or could not be loaded.
+        /// The dialog then builds a replacement of the chosen kind that keeps the old ID.
         /// </summary>
         private readonly bool _aclChangedType;
         private readonly bool _editMode;
@@ -86,10 +86,10 @@ namespace VelsaLin
                 }
             }
             // Returns before any edit-mode UI is set up, leaving the controls in their new-list
-            // state.
+            // state. A list that could not be loaded (ac null) is handled the same way.
             if (!(ac is AccessControlList)) {
                 _aclChangedType = true;
-                _editingAccessControlListId = ac.ID;
+                _editingAccessControlListId = aclID;
                 return;
             }
             _acl = (AccessControlList)ac;

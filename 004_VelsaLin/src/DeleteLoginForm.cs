@@ -128,10 +128,10 @@ namespace VelsaLin
 
         private void chklUser_KeyDown(object sender, KeyEventArgs e)
         {
-            // Delete
+            // Delete, with the same confirmation as the Delete button
             if (e.KeyData.ToString() == "Delete" && btnDeleteUsers.Enabled == true)
             {
-                ActionDeleteUsers(); 
+                DeleteButton_Click(sender, e); 
             }
         }
 

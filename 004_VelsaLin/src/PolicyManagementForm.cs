@@ -672,7 +672,7 @@ namespace VelsaLin
                     e.Graphics.DrawRectangle(Pens.Blue, borderRect);
                     if (e.Value != null)
                     {
-                        e.Graphics.DrawString((String)e.Value, e.CellStyle.Font,
+                        e.Graphics.DrawString(e.Value.ToString(), e.CellStyle.Font,
                             Brushes.Crimson, e.CellBounds.X + 2,
                             e.CellBounds.Y + 2, StringFormat.GenericDefault);
                     }

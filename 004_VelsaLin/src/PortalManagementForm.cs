@@ -413,7 +413,7 @@ namespace VelsaLin
                             PortalService.UpdateIncludeSub(Convert.ToInt32(cellId.Value), !Convert.ToBoolean(cell.Value));
                             LogService.Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now,
                                 "User: " + KMContext.Current.CurrentUser.Name + "\t Request: "
-                                + ((bool)cell.Value ? "Include subs" : "Not Include subs") + "" + (cellRequestType.Value.ToString().ToLower() == "decrypt" ? "Decrypt" : "Protect") + " \t Object: "
+                                + (!(bool)cell.Value ? "Include subs" : "Not Include subs") + "" + (cellRequestType.Value.ToString().ToLower() == "decrypt" ? "Decrypt" : "Protect") + " \t Object: "
                                 + cellName.Value
                                 );
                             LoadDataToGridView();
@@ -699,39 +699,38 @@ namespace VelsaLin
             // user clicked on the dummy node
             if (e.Node.Nodes.ContainsKey("Loading..."))
             {
-                // The worker and its progress handler read nodeSelect rather than the argument
-                // passed to RunWorkerAsync. This field must keep pointing at the expanding node
-                // until the load finishes.
-                nodeSelect = e.Node;
+                // Each worker and its handlers are given the expanding node itself, so expanding
+                // another web before this load ends does not redirect it. The placeholder is
+                // cleared here, on the UI thread.
+                TreeNode nodeSelect = e.Node;
+                nodeSelect.Nodes.Clear();
 
                 BackgroundWorker bw = new BackgroundWorker();
 
                 // this allows our worker to report progress during work
                 bw.WorkerReportsProgress = true;
-                // what to do in the background thread
-                bw.DoWork += new DoWorkEventHandler(bw_DoWork);
+                // what to do in the background thread; the workers share the form's TopoService
+                // and topo.xml, so they take their turns
+                bw.DoWork += (s, args) => { lock (TopoService) bw_DoWork(s, args); };
                 // what to do when worker completes its task (notify the user)
-                bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
+                bw.RunWorkerCompleted += (s, args) => bw_RunWorkerCompleted(nodeSelect, args);
                 // what to do when progress changed (update the progress bar for example)
-                bw.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
+                bw.ProgressChanged += (s, args) => bw_ProgressChanged(nodeSelect, args);
 
-                bw.RunWorkerAsync(e.Node);
+                bw.RunWorkerAsync(nodeSelect);
 
             }
         }
         #endregion
-
-        private TreeNode nodeSelect;
 
         #region Bacground Worker
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             Cursor.Current = Cursors.WaitCursor;
 
-            nodeSelect.Nodes.Clear();
+            TreeNode nodeSelect = (TreeNode)e.Argument;
 
             BackgroundWorker worker = sender as BackgroundWorker;
-            nodeSelect.Nodes.Clear();
 
             List<TopoLibrary> listLibrary = TopoService.GetAllLibrariesByWebId(nodeSelect.Name, nodeSelect.Text);
             List<TopoList> listList = TopoService.GetAllListsByWebId(nodeSelect.Name, nodeSelect.Text);
@@ -746,8 +745,9 @@ namespace VelsaLin
                     CPSerialization.Serialize2String(
                         new CPMessage() { Command = CPCommand.RequestTopoMiddle, Message = nodeSelect.Text }));
 
-                // On an empty reply the method logs a warning and returns with the placeholder
-                // already cleared. The node then stays without children and will not load again.
+                // On an empty reply the method logs a warning and returns; BeforeExpand has
+                // already cleared the placeholder. The node then stays without children and will
+                // not load again.
                 if (string.IsNullOrEmpty(innerMessage))
                 {
                     new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Three.ToString(), DateTime.Now,
@@ -818,9 +818,13 @@ namespace VelsaLin
         }
         #endregion
 
+        /// <summary>
+        /// sender is the node being expanded.
+        /// </summary>
         private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             Cursor.Current = Cursors.WaitCursor;
+            TreeNode nodeSelect = (TreeNode)sender;
 
             int percentage = (int)e.ProgressPercentage;
             object[] arg = (object[])e.UserState;
@@ -833,9 +837,18 @@ namespace VelsaLin
 
         }
 
+        /// <summary>
+        /// sender is the node being expanded. A failed load puts its placeholder back, so
+        /// expanding the web again retries, and tells the user.
+        /// </summary>
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Cursor.Current = Cursors.Default;
+            if (e.Error != null)
+            {
+                ((TreeNode)sender).Nodes.Add("Loading...", "Loading...").ForeColor = Color.Blue;
+                MessageBox.Show(KMResource.DontAccessLocation);
+            }
         }
 
         private void btnRefresh_Click(object sender, EventArgs e)

@@ -38,7 +38,8 @@ namespace VelsaLin
                 errorProvider1.SetError(txtAdm2, "Required");
             }
 
-            if (txtAdm3.Text == "")
+            // The third box is enabled only for a backup made for three administrators.
+            if (txtAdm3.Text == "" && txtAdm3.Enabled)
             {
                 noOfPasswords = noOfPasswords - 1;
                 errorProvider1.SetError(txtAdm3, "Required");
@@ -49,14 +50,20 @@ namespace VelsaLin
                 errorProvider1.SetError(txtFilePath, "Please select a file to restore from");
             }
 
+            // A marked field keeps the form open for the user to complete it.
+            if (noOfPasswords < 3 || txtFilePath.Text == "")
+            {
+                return;
+            }
+
             string filename = txtFilePath.Text;
 
             string pwd1 = txtAdm1.Text;
             string pwd2 = txtAdm2.Text;
             string pwd3 = txtAdm3.Text;
 
-            // The returned string is shown as it is, and the form closes whatever it says, so
-            // another attempt means reopening the window.
+            // Once the fields are filled, the returned string is shown as it is, and the form
+            // closes whatever it says, so another attempt means reopening the window.
             string result = RestoreMekCngUtil.RestoreMek(filename, pwd1, pwd2, pwd3);
 
             MessageBox.Show(result);

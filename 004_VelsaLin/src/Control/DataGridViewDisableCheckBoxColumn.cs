@@ -68,11 +68,12 @@ namespace VelsaLin.Control
             Point point = new Point(
                 cellBounds.X + (cellBounds.Width / 2) - 7,
                 cellBounds.Y + (cellBounds.Height / 2) - 7);
-            // Convert.ToBoolean turns null into false, so an empty cell draws unchecked.
+            // Convert.ToBoolean turns null into false, so an empty cell draws unchecked; so does
+            // a database null.
             if (enabledValue)
-                CheckBoxRenderer.DrawCheckBox(graphics, point, (Convert.ToBoolean(value)) ? (System.Windows.Forms.VisualStyles.CheckBoxState.CheckedNormal) : (System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedNormal));
+                CheckBoxRenderer.DrawCheckBox(graphics, point, (!Convert.IsDBNull(value) && Convert.ToBoolean(value)) ? (System.Windows.Forms.VisualStyles.CheckBoxState.CheckedNormal) : (System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedNormal));
             else
-                CheckBoxRenderer.DrawCheckBox(graphics, point, (Convert.ToBoolean(value)) ? (System.Windows.Forms.VisualStyles.CheckBoxState.CheckedDisabled) : (System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedDisabled));
+                CheckBoxRenderer.DrawCheckBox(graphics, point, (!Convert.IsDBNull(value) && Convert.ToBoolean(value)) ? (System.Windows.Forms.VisualStyles.CheckBoxState.CheckedDisabled) : (System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedDisabled));
         }
     }
 }

@@ -232,12 +232,20 @@ namespace VelsaLin.Model
             LoadDomainItemsWorkerDelegate worker = (LoadDomainItemsWorkerDelegate)((AsyncResult)ar).AsyncDelegate;
             AsyncOperation async = (AsyncOperation)ar.AsyncState;
             // EndInvoke rethrows any exception from the worker, such as the "No locations were
-            // selected" one. When that happens, the completed event is not posted.
-            worker.EndInvoke(ar);
+            // selected" one; the completed event then carries it as its error.
+            Exception error = null;
+            try
+            {
+                worker.EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
 
-            // Always reports success with no error and no cancellation. An early return in the
-            // worker also ends here, leaving DomainItems empty.
-            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(null, false, null);
+            // Never reports a cancellation. An early return in the worker also ends here with no
+            // error, leaving DomainItems empty.
+            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(error, false, null);
             async.PostOperationCompleted(e => OnDomainLoadComplete((AsyncCompletedEventArgs)e), completedArgs);
         }
 
@@ -288,7 +296,7 @@ namespace VelsaLin.Model
                 Inclusion = PolicyType,
                 InUse = InUse,
                 UserSourceType = UserSourceType,
-                CreatedDate = DateTime.Now
+                CreatedDate = aclOld.CreatedDate
             };
             UnitOfWork.AccessListRepository.Update(aclNew, true);
 

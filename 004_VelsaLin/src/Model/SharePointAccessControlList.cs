@@ -161,8 +161,8 @@ namespace VelsaLin.Model
 
             foreach (AccessUser user in UnitOfWork.AccessUserRepository.GetAll(e => e.Attribute("AccessListId").ToInt() == acl.Id && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue))
             {
-                // Every loaded item is given UserType.Group, whatever UserType was stored.
-                this.Items.Add(new AccessControlListItem(user.UserName, user.UserId + ";#" + user.UserLoginName, UserType.Group, user.Location));
+                // UserType is stored as the enum name; an unknown name makes Enum.Parse throw.
+                this.Items.Add(new AccessControlListItem(user.UserName, user.UserId + ";#" + user.UserLoginName, (UserType)Enum.Parse(typeof(UserType), user.UserType), user.Location));
             }
         }
     }

@@ -43,13 +43,21 @@ namespace VelsaLin.Model
             AsyncOperation async = (AsyncOperation)ar.AsyncState;
 
             // EndInvoke must be called to release the call; an exception from the worker is
-            // rethrown here on the pool thread.
-            worker.EndInvoke(ar);
+            // rethrown here on the pool thread and handed to the completion as its error.
+            Exception error = null;
+            try
+            {
+                worker.EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
 
             // Finish the asynchronous operation.
-            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(null, false, null);
-            // Completion is always reported with no error and not cancelled, even when the layout
-            // was empty or unsaved.
+            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(error, false, null);
+            // Completion is never reported as cancelled. An empty reply is reported with no error,
+            // and the existing file is kept.
             async.PostOperationCompleted(e => OnTopologyLoadComplete((AsyncCompletedEventArgs)e), completedArgs);
         }
 
@@ -91,6 +99,7 @@ namespace VelsaLin.Model
 
             var stillLocked = true;
             var attempts = 0;
+            Exception lastError = null;
             const int maxAttempts = 5;
             // Saving retries up to 5 times, 500 ms apart, to wait out a locked file; about 2.5
             // seconds at most before giving up.
@@ -100,11 +109,11 @@ namespace VelsaLin.Model
                 {
                     new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.Critical.ToString(), DateTime.Now,
                         string.Format("Cannot save the topo to the file. Please verify that you have rights to read/write to your installed folder."));
-                    break;
+                    throw lastError;
                 }
                 attempts++;
                 // Parsing is inside the retry too, so malformed XML from the server also uses all
-                // 5 attempts and then logs the file-rights message.
+                // 5 attempts, logs the file-rights message and fails with the last error.
                 try
                 {
                     using (var stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(message)))
@@ -115,8 +124,9 @@ namespace VelsaLin.Model
                     }
                     stillLocked = false;
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    lastError = ex;
                     System.Threading.Thread.Sleep(500);
                 }
             }
