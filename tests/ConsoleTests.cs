@@ -484,6 +484,7 @@ namespace Security.Tests
         [Fact]
         public void GetTopology_WritesTheFullOrThePartialTopologyFromTheAgent()
         {
+            CPRegistry.KMServer = "127.0.0.1"; // the agent was registered by this KM
             var agent = new SSLComm();
             try
             {
@@ -721,6 +722,7 @@ namespace Security.Tests
         {
             WriteTopology(false);
             new SPContactService().Insert("127.0.0.1", 5194);
+            CPRegistry.KMServer = "127.0.0.1"; // the agent was registered by this KM
             var agent = new SSLComm();
             try
             {

@@ -257,6 +257,12 @@ namespace Security.Tests
             Assert.Empty(lists.GetAll());
             Assert.Empty(new AccessUserService().GetAll());
             Assert.Empty(new PolicyService().GetAll());
+
+            // An update keeps the list's creation date too.
+            var created = new DateTime(2020, 1, 2, 3, 4, 5);
+            unitOfWork.AccessListRepository.Insert(new AccessList { Name = "Everyone", Type = AccessControlListType.None, CreatedDate = created });
+            lists.Update(lists.GetAll().Single().Id, "Everyone else", AccessControlListType.None);
+            Assert.Equal(created, lists.GetAll().Single().CreatedDate);
         }
 
         [Fact]

@@ -146,8 +146,8 @@ namespace DalroFen.Utils
                     sa.nLength = Marshal.SizeOf(sa);
                     sa.bInheritHandle = 1;
 
-                    // All access for SYSTEM and Administrators, read for IIS_IUSRS (the web worker processes).
-                    bool result = ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;OICI;GA;;;SY)(A;OICI;GA;;;BA)(A;OICI;GR;;;S-1-5-32-568)", 1, out sa.lpSecurityDescriptor, IntPtr.Zero);
+                    // All access for SYSTEM (the agent service) and Administrators only.
+                    bool result = ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;OICI;GA;;;SY)(A;OICI;GA;;;BA)", 1, out sa.lpSecurityDescriptor, IntPtr.Zero);
                     if (!result)
                     {
                         throw new Win32Exception(Marshal.GetLastWin32Error());

@@ -64,7 +64,7 @@ namespace DalroFen.Utils.XmlServices
 				Inclusion = entity.Inclusion,
 				InUse = entity.InUse,
 				UserSourceType = entity.UserSourceType,
-				CreatedDate = DateTime.Now
+				CreatedDate = entity.CreatedDate
 			};
 
 			UnitOfWork.AccessListRepository.Update(accessList, true);
