@@ -347,8 +347,6 @@ namespace Security.Tests
             Assert.True(new KMAdminService().Validate("admin", "pw1"));
         }
 
-        #endregion
-
         [Fact]
         public void ManageAdmins_TheDeleteKeyAsksFirstAsTheButtonDoes()
         {
@@ -372,6 +370,8 @@ namespace Security.Tests
             Assert.Equal(new[] { "Are you sure you want to delete the account temp?" }, shown);
             Assert.Equal(2, new KMAdminService().GetCount());
         }
+
+        #endregion
 
         #region The agent: registration, licence, topology
 
