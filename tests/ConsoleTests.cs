@@ -25,7 +25,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The KM console (004_VelsaLin): its screens are made and driven in-process on a UI thread of
+    /// The KM console (VelsaLin): its screens are made and driven in-process on a UI thread of
     /// the test's own, through their own handlers; a timer answers the modal boxes they show, as a
     /// user would. The console's install folder is the test's own (CPRegistry's InstalledDirPath,
     /// restored after), and where a job talks to the agent, the agent's SSLComm answers on 5194
