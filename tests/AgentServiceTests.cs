@@ -22,7 +22,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The agent service (005_ValdeRel): its installer, its start and stop, SSLComm's answers on
+    /// The agent service (ValdeRel): its installer, its start and stop, SSLComm's answers on
     /// TCP 5194, CPWorker and LensWatcher. Each test has its own install folder and farm file.
     /// </summary>
     [Collection("Port5194")]
