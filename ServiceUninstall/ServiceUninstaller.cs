@@ -32,19 +32,19 @@ namespace ServiceUninstall
             serverManager.UninstallLens(lensLocalTargetApplication);
 
             // Show confirmation dialog
-            Form mover = new Form();
-            mover.Size = new Size(1, 1);
-            mover.StartPosition = FormStartPosition.Manual;
+            Form owner = new Form();
+            owner.Size = new Size(1, 1);
+            owner.StartPosition = FormStartPosition.Manual;
             Rectangle rectangle = SystemInformation.VirtualScreen;
             // A 1x1 owner form placed past the virtual screen's edges stays out of sight but gives
             // the confirmation box a window to sit in front of.
-            mover.Location = new Point(rectangle.Bottom + 10, rectangle.Right + 10);
-            mover.Show();
-            mover.Focus();
-            mover.BringToFront();
-            mover.TopMost = true;
+            owner.Location = new Point(rectangle.Bottom + 10, rectangle.Right + 10);
+            owner.Show();
+            owner.Focus();
+            owner.BringToFront();
+            owner.TopMost = true;
             // Button2 makes No the default, so pressing Enter does not confirm the deletion.
-            DialogResult result = MessageBox.Show(mover, SPResource.UninstallConfirmationMessage, "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+            DialogResult result = MessageBox.Show(owner, SPResource.UninstallConfirmationMessage, "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
             if (result == DialogResult.Yes)
             {
                 // Remove Dependency Files
