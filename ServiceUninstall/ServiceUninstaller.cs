@@ -28,8 +28,7 @@ namespace ServiceUninstall
             CPServerManager serverManager = new CPServerManager();
 
             // Uninstall Lens
-            var lensLocalTargetApplication = serverManager.GetWebApplicationByPort("80");
-            serverManager.UninstallLens(lensLocalTargetApplication);
+            serverManager.UninstallLens(serverManager.GetWebApplicationByPort("80"));
 
             // Show confirmation dialog
             Form owner = new Form();
