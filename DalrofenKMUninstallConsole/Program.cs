@@ -22,8 +22,8 @@ namespace Dalrofen.KMUninstallConsole
             // them.
             form.TopMost = true;
             // Defaults to No, so pressing Enter keeps the console installed.
-            DialogResult dr = MessageBox.Show(form, KMResource.UninstallConfirmationMessage, "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-            if (dr == DialogResult.Yes)
+            DialogResult result = MessageBox.Show(form, KMResource.UninstallConfirmationMessage, "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+            if (result == DialogResult.Yes)
             {
                 string dirPath = CPRegistry.InstalledDirPath;
                 CPRegistry.IsAgentServiceDebugMode = false;
