@@ -33,16 +33,14 @@ namespace Dalrofen.KMUninstallConsole
                 CPRegistry.IsLensDebugMode = false;
 
                 // Only top-level files; subfolder contents go with the recursive delete below.
-                string[] files = Directory.GetFiles(dirPath);
-                foreach (string file in files)
+                foreach (string file in Directory.GetFiles(dirPath))
                 {
                     // Lowercasing makes the extension match case-insensitive, so ".XML" is deleted
                     // too. Files with other extensions stay.
                     if (file.ToLower().EndsWith(".xml") || file.ToLower().EndsWith(".pfx") || file.ToLower().EndsWith(".txt") || file.ToLower().EndsWith(".tmp"))
                         File.Delete(file);
                 }
-                string[] dirs = Directory.GetDirectories(dirPath);
-                foreach (string dir in dirs)
+                foreach (string dir in Directory.GetDirectories(dirPath))
                 {
                     // Recursive delete; an exception here, such as from a locked file, stops the
                     // remaining folders from being removed.
