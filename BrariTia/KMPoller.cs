@@ -9,7 +9,7 @@ using System.Threading;
 
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;

@@ -8,7 +8,7 @@ using System.ServiceProcess;
 using System.Threading;
 
 using DalroFen.Utils;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace BrariTia
 {

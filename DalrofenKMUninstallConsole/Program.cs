@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using DalroFen.Utils;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace Dalrofen.KMUninstallConsole
 {

@@ -8,7 +8,7 @@ using DalroFen.Utils.Log;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 

@@ -16,7 +16,7 @@ using DalroFen.Utils;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Extension;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.SecureComm;
 using System.Globalization;

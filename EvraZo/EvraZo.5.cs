@@ -9,7 +9,7 @@ using DalroFen.Utils.Crypt;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Extension;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace DalroFen
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using System.Xml.Linq;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.XmlRepositories;

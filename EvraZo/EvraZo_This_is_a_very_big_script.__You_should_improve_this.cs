@@ -13,7 +13,7 @@ using System.Xml;
 using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Extension;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using EvraZo.Filter;
 using System.Collections.Generic;

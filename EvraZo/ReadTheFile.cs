@@ -4,7 +4,7 @@ using DalroFen.Utils;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace DalroFen
 {

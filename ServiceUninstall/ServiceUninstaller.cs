@@ -5,7 +5,7 @@ using DalroFen.Utils.CPServer;
 using System.IO;
 using DalroFen.Utils;
 using System.Drawing;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
    
 
 namespace ServiceUninstall

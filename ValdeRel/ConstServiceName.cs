@@ -1,4 +1,4 @@
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace ValdeRel
 {

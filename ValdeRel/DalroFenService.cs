@@ -8,7 +8,7 @@ using DalroFen.Utils;
 using System.Threading;
 using System.Configuration.Install;
 using System.ComponentModel;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using System.IO;
 using System.Security.AccessControl;

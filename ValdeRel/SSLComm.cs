@@ -7,7 +7,7 @@ using DalroFen.Utils;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.CPEncryptionFiles;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories.Domains;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;

@@ -12,7 +12,7 @@ using DalroFen.Utils.Extension;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Log;
 using System.Security.Cryptography;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using VelsaLin.Security;
 using DalroFen.Utils.CPEncryptionFiles;
 

@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using VelsaLin.Model;
 
 namespace VelsaLin

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using DalroFen;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using VelsaLin.Security;
 
 namespace VelsaLin

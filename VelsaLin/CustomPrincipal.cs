@@ -3,7 +3,7 @@ using System.Security.Principal;
 using System.Threading;
 using DalroFen.Utils;
 using DalroFen.Utils.Extension;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories.Domains;
 using VelsaLin.Model;
 

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using VelsaLin.Util;
 
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using VelsaLin.Security;
 using Security.Cryptography;
 

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using DalroFen;
 using DalroFen.Utils;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories.Domains;
 using VelsaLin.Security;
 

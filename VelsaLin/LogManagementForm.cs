@@ -10,7 +10,7 @@ using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.XmlRepositories.Domains;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlServices;
 
 namespace VelsaLin

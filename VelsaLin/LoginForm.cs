@@ -4,7 +4,7 @@ using System.Security.Principal;
 using System.Windows.Forms;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlServices;
 using VelsaLin.Security;
 

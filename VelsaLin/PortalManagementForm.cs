@@ -9,7 +9,7 @@ using DalroFen.Utils;
 using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;

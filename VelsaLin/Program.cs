@@ -98,7 +98,7 @@ namespace VelsaLin
                 {
                     // A group that cannot be translated ends the process here, so group is never
                     // null at the comparison below.
-                    MessageBox.Show(DalroFen.Utils.Resouces.KMResource.NoDomainTrust, "Untrusted Server");
+                    MessageBox.Show(DalroFen.Utils.Resources.KMResource.NoDomainTrust, "Untrusted Server");
                     Environment.Exit(0);
                 }
                 if (groupName.Equals(group.Value, StringComparison.CurrentCultureIgnoreCase))

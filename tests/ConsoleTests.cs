@@ -12,7 +12,7 @@ using System.Xml.Linq;
 using DalroFen.Utils;
 using DalroFen.Utils.CPEncryptionFiles;
 using DalroFen.Utils.MEK;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;
 using Microsoft.Win32;

@@ -14,7 +14,7 @@ using System.Xml.Linq;
 using BrariTia;
 using DalroFen.Utils;
 using DalroFen.Utils.Crypt;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.XmlServices;

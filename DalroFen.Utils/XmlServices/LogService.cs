@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using DalroFen.Utils.XmlRepositories.Domains;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.Log;
 using DalroFen.Utils.Extension;
 

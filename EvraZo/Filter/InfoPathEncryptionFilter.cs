@@ -6,7 +6,7 @@ using DalroFen.Utils;
 using DalroFen.Utils.Crypt;
 using DalroFen.Utils.Extension;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using Microsoft.SharePoint;
 

@@ -6,7 +6,7 @@ using System.Runtime.Remoting.Messaging;
 
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlRepositories;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Extension;

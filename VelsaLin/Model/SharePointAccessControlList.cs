@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.XmlServices;
 using DalroFen.Utils.XmlRepositories.Domains;
 using DalroFen.Utils.Extension;

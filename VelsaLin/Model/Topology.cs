@@ -5,7 +5,7 @@ using System.Text;
 using System.Xml;
 using DalroFen.Utils;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 using DalroFen.Utils.SecureComm;
 using DalroFen.Utils.XmlServices;
 

@@ -1,6 +1,6 @@
 using System;
 using DalroFen.Utils.Log;
-using DalroFen.Utils.Resouces;
+using DalroFen.Utils.Resources;
 
 namespace DalroFen.Utils.Security.SharePoint
 {

@@ -1,4 +1,4 @@
-namespace DalroFen.Utils.Resouces {
+namespace DalroFen.Utils.Resources {
     /// <summary>
     ///   一個強型別的資源類別，用於查詢當地語系化的字串等等。
     /// </summary>
@@ -26,7 +26,7 @@ namespace DalroFen.Utils.Resouces {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DalroFen.Utils.Resouces.SPResource", typeof(SPResource).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DalroFen.Utils.Resources.SPResource", typeof(SPResource).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -1,4 +1,4 @@
-namespace DalroFen.Utils.Resouces
+namespace DalroFen.Utils.Resources
 {
     /// <summary>
     /// Texts shared by the KM side and the SharePoint side.

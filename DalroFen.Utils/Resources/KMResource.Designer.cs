@@ -1,4 +1,4 @@
-namespace DalroFen.Utils.Resouces {
+namespace DalroFen.Utils.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -26,7 +26,7 @@ namespace DalroFen.Utils.Resouces {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DalroFen.Utils.Resouces.KMResource", typeof(KMResource).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DalroFen.Utils.Resources.KMResource", typeof(KMResource).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
