@@ -8,7 +8,7 @@ namespace Security.Cryptography
     /// missing (Mono has no AesCng and no bcrypt/ncrypt DLLs; Windows before Vista), the same
     /// AES work is done by the managed implementation.
     /// </summary>
-    public class AesCngProvider : Aes, ICngSymAlg
+    public class AesCngProvider : Aes, ICngSymmetricAlgorithm
     {
         private readonly Aes m_aes;
 
@@ -26,7 +26,7 @@ namespace Security.Cryptography
 
         public CngProvider Provider
         {
-            get { return CngProv2.MicrosoftPrimitiveAlgorithmProvider; }
+            get { return CngProvider2.MicrosoftPrimitiveAlgorithmProvider; }
         }
 
         public CngChainMode CngMode

@@ -5,7 +5,7 @@ namespace Security.Cryptography
     /// <summary>
     /// Caches one provider instance for the process.
     /// </summary>
-    public static class CngProv2
+    public static class CngProvider2
     {
         private static CngProvider s_primitiveAlgorithmProvider;
 

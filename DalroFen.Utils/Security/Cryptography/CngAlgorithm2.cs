@@ -2,7 +2,7 @@ namespace Security.Cryptography
 {
     using System.Security.Cryptography;
 
-    public static class CngAlg
+    public static class CngAlgorithm2
     {
         private static CngAlgorithm s_aes = null;
         private static CngAlgorithm s_rsa = null;

@@ -6,7 +6,7 @@ namespace Security.Cryptography
     /// Provides an object representation of a symmetric cryptographic algorithm by using the Cryptography API:
     /// Next Generation (CNG) interface.
     /// </summary>
-    public interface ICngSymAlg : ICngAlgorithm
+    public interface ICngSymmetricAlgorithm : ICngAlgorithm
     {
         /// <summary>
         /// Gets or sets the block cipher mode of operations.
