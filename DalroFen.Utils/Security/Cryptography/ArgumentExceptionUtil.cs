@@ -19,29 +19,29 @@ namespace Security.Cryptography {
         public ArgumentExceptionUtil() : base("Value does not fall within the expected range.")
         {
             // Every public constructor sets the same HResult as the Result constant.
-            base.HResult = -2147024809;
+            base.HResult = Result;
         }
 
         public ArgumentExceptionUtil(string message) : base(message)
         {
-            base.HResult = -2147024809;
+            base.HResult = Result;
         }
 
         public ArgumentExceptionUtil(string message, Exception innerException) : base(message, innerException)
         {
-            base.HResult = -2147024809;
+            base.HResult = Result;
         }
 
         public ArgumentExceptionUtil(string message, string paramName) : base(message)
         {
             this.param_name = paramName;
-            base.HResult = -2147024809;
+            base.HResult = Result;
         }
 
         public ArgumentExceptionUtil(string message, string paramName, Exception innerException) : base(message, innerException)
         {
             this.param_name = paramName;
-            base.HResult = -2147024809;
+            base.HResult = Result;
         }
 
         protected ArgumentExceptionUtil(SerializationInfo info, StreamingContext context) : base(info, context)
