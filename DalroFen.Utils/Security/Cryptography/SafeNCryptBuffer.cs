@@ -16,14 +16,14 @@ namespace Security.Cryptography
         [SecurityCritical]
         internal unsafe T ReadArray<T>(uint index) where T: struct
         {
-            uint num = (uint) Marshal.SizeOf(typeof(T));
-            if ((((long) num) % ((long) UIntPtr.Size)) != 0)
+            uint elementSize = (uint) Marshal.SizeOf(typeof(T));
+            if (elementSize % UIntPtr.Size != 0)
             {
-                num += (uint) (((long) UIntPtr.Size) - (((long) num) % ((long) UIntPtr.Size)));
+                elementSize += (uint) (UIntPtr.Size - elementSize % UIntPtr.Size);
             }
-            UIntPtr ptr = new UIntPtr(base.handle.ToPointer());
-            UIntPtr ptr2 = new UIntPtr((ptr.ToUInt64() + (num * index)));
-            return (T) Marshal.PtrToStructure(new IntPtr(ptr2.ToPointer()), typeof(T));
+            UIntPtr start = new UIntPtr(base.handle.ToPointer());
+            UIntPtr element = new UIntPtr(start.ToUInt64() + elementSize * index);
+            return (T) Marshal.PtrToStructure(new IntPtr(element.ToPointer()), typeof(T));
         }
 
         protected override bool ReleaseHandle()
