@@ -11,29 +11,28 @@ namespace DalroFen.Utils.MEK
         {
             try
             {
-                string[] strArray = new string[] { "", "" };
-                strArray[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
-                strArray[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
+                string[] keyAndIV = new string[] { "", "" };
+                keyAndIV[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
+                keyAndIV[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
                 // The decrypted text holds a prefix, then '^', then the base64 key or IV.
-                byte[] key = Convert.FromBase64String(strArray[0].Substring(strArray[0].IndexOf('^') + 1));
-                byte[] initialVector = Convert.FromBase64String(strArray[1].Substring(strArray[1].IndexOf('^') + 1));
-                string path = outputFile;
-                FileStream stream1 = new FileStream(path, FileMode.Create);
+                byte[] key = Convert.FromBase64String(keyAndIV[0].Substring(keyAndIV[0].IndexOf('^') + 1));
+                byte[] initialVector = Convert.FromBase64String(keyAndIV[1].Substring(keyAndIV[1].IndexOf('^') + 1));
+                FileStream outputStream = new FileStream(outputFile, FileMode.Create);
                 global::Security.Cryptography.AesCngProvider provider = new global::Security.Cryptography.AesCngProvider();
                 ICryptoTransform transform = provider.CreateEncryptor(key, initialVector);
-                CryptoStream stream = new CryptoStream(stream1, transform, CryptoStreamMode.Write);
-                FileStream stream2 = new FileStream(inputFile, FileMode.Open);
+                CryptoStream cryptoStream = new CryptoStream(outputStream, transform, CryptoStreamMode.Write);
+                FileStream inputStream = new FileStream(inputFile, FileMode.Open);
                 while (true)
                 {
-                    int num;
-                    if ((num = stream2.ReadByte()) == -1)
+                    int value;
+                    if ((value = inputStream.ReadByte()) == -1)
                     {
-                        stream2.Close();
-                        stream.Close();
-                        stream1.Close();
+                        inputStream.Close();
+                        cryptoStream.Close();
+                        outputStream.Close();
                         break;
                     }
-                    stream.WriteByte((byte) num);
+                    cryptoStream.WriteByte((byte) value);
                 }
             }
             catch (Exception exception)
@@ -49,28 +48,28 @@ namespace DalroFen.Utils.MEK
         {
             try
             {
-                string[] strArray = new string[] { "", "" };
-                strArray[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
-                strArray[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
+                string[] keyAndIV = new string[] { "", "" };
+                keyAndIV[0] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekKey);
+                keyAndIV[1] = EncryptDecryptMekCng.DecryptStringAESCng(CPRegistry.MekIV);
                 // The decrypted text holds a prefix, then '^', then the base64 key or IV.
-                byte[] key = Convert.FromBase64String(strArray[0].Substring(strArray[0].IndexOf('^') + 1));
-                byte[] initialVector = Convert.FromBase64String(strArray[1].Substring(strArray[1].IndexOf('^') + 1));
-                FileStream stream1 = new FileStream(inputFile, FileMode.Open);
+                byte[] key = Convert.FromBase64String(keyAndIV[0].Substring(keyAndIV[0].IndexOf('^') + 1));
+                byte[] initialVector = Convert.FromBase64String(keyAndIV[1].Substring(keyAndIV[1].IndexOf('^') + 1));
+                FileStream inputStream = new FileStream(inputFile, FileMode.Open);
                 global::Security.Cryptography.AesCngProvider provider = new global::Security.Cryptography.AesCngProvider();
                 ICryptoTransform transform = provider.CreateDecryptor(key, initialVector);
-                CryptoStream stream = new CryptoStream(stream1, transform, CryptoStreamMode.Read);
-                FileStream stream2 = new FileStream(outputFile, FileMode.Create);
+                CryptoStream cryptoStream = new CryptoStream(inputStream, transform, CryptoStreamMode.Read);
+                FileStream outputStream = new FileStream(outputFile, FileMode.Create);
                 while (true)
                 {
-                    int num;
-                    if ((num = stream.ReadByte()) == -1)
+                    int value;
+                    if ((value = cryptoStream.ReadByte()) == -1)
                     {
-                        stream2.Close();
-                        stream.Close();
-                        stream1.Close();
+                        outputStream.Close();
+                        cryptoStream.Close();
+                        inputStream.Close();
                         break;
                     }
-                    stream2.WriteByte((byte) num);
+                    outputStream.WriteByte((byte) value);
                 }
             }
             catch (Exception exception)
