@@ -259,8 +259,7 @@ namespace DalroFen.Utils
 
             // ownsHandle is false, so the native handle is not released when the returned key is
             // closed.
-            RegistryKey key = PointerToRegistryKey(subKeyHandle, writable, false);
-            return key;
+            return PointerToRegistryKey(subKeyHandle, writable, false);
         }
 
         /// <summary>
@@ -272,8 +271,7 @@ namespace DalroFen.Utils
             Type registryKeyType = typeof(RegistryKey);
             FieldInfo fieldInfo = registryKeyType.GetField("hkey", BindingFlags.NonPublic | BindingFlags.Instance);
             SafeHandle safeRegHandle = (SafeHandle)fieldInfo.GetValue(registryKey);
-            IntPtr handle = safeRegHandle.DangerousGetHandle();
-            return handle;
+            return safeRegHandle.DangerousGetHandle();
         }
 
         /// <summary>
@@ -294,8 +292,7 @@ namespace DalroFen.Utils
             Type[] registryKeyConstructorTypes = new Type[] { safeRegistryHandleType, typeof(bool) };
             ConstructorInfo registryKeyConstructor = registryKeyType.GetConstructor(privateConstructors, null,
             registryKeyConstructorTypes, null);
-            RegistryKey result = (RegistryKey)registryKeyConstructor.Invoke(new Object[] { safeHandle, writable });
-            return result;
+            return (RegistryKey)registryKeyConstructor.Invoke(new Object[] { safeHandle, writable });
         }
 
         /// <summary>
