@@ -62,7 +62,7 @@ namespace DalroFen.Utils.Crypt
                 {
                     
                     FileLog.WriteDebug(DebugLocation.CommonLibraries, "SecureXDocument", "Trying to read file as 1.8.0 way");
-                    Decryptor  dk = new Decryptor(EncryptionAlgorithm.Rijndael);
+                    Decryptor  decryptor = new Decryptor(EncryptionAlgorithm.Rijndael);
 
                     // The decrypted master key string holds a prefix, then '^', then the base64
                     // key; only the part after '^' is used.
@@ -70,7 +70,7 @@ namespace DalroFen.Utils.Crypt
                     
                     var mekKey = Convert.FromBase64String(mekKeyStr.Substring(mekKeyStr.IndexOf('^')+1));
 
-                    byte[] value = dk.Decrypt(CipherEncoding.GetBytes(contents), mekKey, iVector);
+                    byte[] value = decryptor.Decrypt(CipherEncoding.GetBytes(contents), mekKey, iVector);
 
                     mstream = new MemoryStream(value);
                 }
@@ -89,11 +89,11 @@ namespace DalroFen.Utils.Crypt
                         FileLog.WriteDebug(DebugLocation.CommonLibraries, "SecureXDocument", "Read file as 1.8.0 way is fail, trying to read as 1.7.2 way");
 
                         FileLog.WriteDebug(DebugLocation.CommonLibraries, "Read as 1.7.* format");
-                        Decryptor dk = new Decryptor(EncryptionAlgorithm.Rijndael);
+                        Decryptor decryptor = new Decryptor(EncryptionAlgorithm.Rijndael);
 
                         byte[] key = CipherEncoding.GetBytes(CipherEncoding.GetString(Convert.FromBase64String(MekRegUtils.mekRegRead()[0])).Substring(0, 32));
 
-                        byte[] value =  dk.Decrypt(CipherEncoding.GetBytes(contents), key, iVector);
+                        byte[] value =  decryptor.Decrypt(CipherEncoding.GetBytes(contents), key, iVector);
 
                         mstream = new MemoryStream(value);
 
@@ -116,13 +116,13 @@ namespace DalroFen.Utils.Crypt
             document.XmlResolver = null;
             document.Load(mstream);
 
-            var rValue = new SecureXDocument();
-            using (XmlWriter writer = rValue.CreateWriter())
+            var secureDocument = new SecureXDocument();
+            using (XmlWriter writer = secureDocument.CreateWriter())
             {
                 document.WriteTo(writer);
             }
             
-            return rValue;
+            return secureDocument;
 
             
         }
