@@ -5,10 +5,10 @@ namespace DalroFen.Utils.Resources
     /// </summary>
     public class CommonResource
     {
-        /// <summary>The installed name of the KM service (003's ProjectInstaller).</summary>
+        /// <summary>The installed name of the KM service (BrariTia's ProjectInstaller).</summary>
         public const string KMServiceName = "Melretro SharePoint encrypt Service";
 
-        /// <summary>The installed name of the agent service (005's DalroFenService).</summary>
+        /// <summary>The installed name of the agent service (ValdeRel's DalroFenService).</summary>
         public const string SPServiceName = "Melretro SharePoint encrypt Service";
 
         public const string LicenseInvalidMessage = "The DalroFen license is not valid. Please contact DalroFen to get a license.";
