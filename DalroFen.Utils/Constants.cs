@@ -58,7 +58,7 @@ namespace DalroFen.Utils
         /// Creates the error page body shown when copying a document to another location fails.
         /// </summary>
         /// <returns></returns>
-        public static StringBuilder CreatErrorPageCopyLocation()
+        public static StringBuilder CreateErrorPageCopyLocation()
         {
             // Used as a composite format string: {0} is placed in bold, {1} in a span and {2}
             // after a spacer. Literal braces added to this markup would have to be doubled.

@@ -236,7 +236,7 @@ namespace DalroFen
                         else
                         {
                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "Copy location failure '" + sourceUrl + "' to location '" + des + @"'");
-                            var template = Constants.CreatErrorPageCopyLocation();
+                            var template = Constants.CreateErrorPageCopyLocation();
                             var errorPage = string.Format(template.ToString(), SPContext.Current.Web.Url, des, "Copy location failure!!!");
                             if (!string.IsNullOrEmpty(errorPage))
                             {
