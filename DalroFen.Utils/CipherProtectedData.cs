@@ -16,7 +16,7 @@ namespace DalroFen.Utils
         /// The same entropy bytes must be used to unprotect. Changing this string makes all
         /// previously stored blobs unreadable.
         /// </summary>
-        private readonly byte[] _aditionalEntropy = Encoding.Default.GetBytes("Three cheers for DalroFenKM");
+        private readonly byte[] _additionalEntropy = Encoding.Default.GetBytes("Three cheers for DalroFenKM");
 
         public CipherProtectedData(byte[] data)
         {
@@ -28,7 +28,7 @@ namespace DalroFen.Utils
             try
             {
                 // Returns null on a cryptographic failure, so callers must check for null.
-                return ProtectedData.Protect(_data, _aditionalEntropy, DataProtectionScope.LocalMachine);
+                return ProtectedData.Protect(_data, _additionalEntropy, DataProtectionScope.LocalMachine);
             }
             catch (CryptographicException ex)
             {
@@ -42,7 +42,7 @@ namespace DalroFen.Utils
             try
             {
                 // Also returns null for data protected on another machine or with other entropy.
-                return ProtectedData.Unprotect(_data, _aditionalEntropy, DataProtectionScope.LocalMachine);
+                return ProtectedData.Unprotect(_data, _additionalEntropy, DataProtectionScope.LocalMachine);
             }
             catch (CryptographicException ex)
             {
