@@ -67,20 +67,20 @@ namespace DalroFen.Utils
         {
             List<CPPattern> list = new List<CPPattern>();
 
-            int indexOfBegining = 0;
+            int indexOfBeginning = 0;
             // Each pass reads one marker and then skips past its payload, so marker text inside a
             // payload is never scanned.
-            while (input.IndexOf(DALROFEN_MARK_STRING, indexOfBegining) >= 0)
+            while (input.IndexOf(DALROFEN_MARK_STRING, indexOfBeginning) >= 0)
             {
-                indexOfBegining = input.IndexOf(DALROFEN_MARK_STRING, indexOfBegining) + DALROFEN_MARK_STRING.Length;
-                int messageLength = int.Parse(input.Substring(indexOfBegining, input.IndexOf(';', indexOfBegining) - indexOfBegining));
-                indexOfBegining = input.IndexOf(';', indexOfBegining) + 1;
-                string[] subStrings = input.Substring(indexOfBegining, messageLength).Split(new[] { "[^]" }, StringSplitOptions.RemoveEmptyEntries);
+                indexOfBeginning = input.IndexOf(DALROFEN_MARK_STRING, indexOfBeginning) + DALROFEN_MARK_STRING.Length;
+                int messageLength = int.Parse(input.Substring(indexOfBeginning, input.IndexOf(';', indexOfBeginning) - indexOfBeginning));
+                indexOfBeginning = input.IndexOf(';', indexOfBeginning) + 1;
+                string[] subStrings = input.Substring(indexOfBeginning, messageLength).Split(new[] { "[^]" }, StringSplitOptions.RemoveEmptyEntries);
 
                 list.Add(new CPPattern { KeyGuid = subStrings[0], IV = subStrings[1], EncryptedString = String.Join("[^]", subStrings, 2, subStrings.Length - 2) });
 
                 // Moves the search start to just past this payload, ready for the next marker.
-                indexOfBegining += messageLength;
+                indexOfBeginning += messageLength;
             }
 
             return list;
