@@ -15,12 +15,12 @@ namespace DalroFen.Utils.Log
         /// the last segment names the log after the install folder: "C:\X\App\" gives "App Debug
         /// Log.txt".
         /// </summary>
-        private static readonly string uniqueID = CPRegistry.InstalledDirPath.Remove(CPRegistry.InstalledDirPath.LastIndexOf('\\'));
+        private static readonly string installDirectory = CPRegistry.InstalledDirPath.Remove(CPRegistry.InstalledDirPath.LastIndexOf('\\'));
         /// <summary>
         /// Both fields are computed once per process, so an install path changed later is not
         /// picked up.
         /// </summary>
-        private static readonly string LogName = uniqueID.Substring(uniqueID.LastIndexOf('\\') + 1) + " Debug Log.txt";
+        private static readonly string LogName = installDirectory.Substring(installDirectory.LastIndexOf('\\') + 1) + " Debug Log.txt";
 
         /// <summary>
         /// Writes a line to the debug log when debugging is switched on for the given location.
