@@ -306,8 +306,8 @@ namespace ValdeRel
                                             if (
                                                 list.BaseTemplate != SPListTemplateType.DiscussionBoard &&
                                                 list.BaseTemplate != SPListTemplateType.Tasks &&
-                                                (int)list.BaseTemplate != 1200 &&
-                                                (int)list.BaseTemplate != 150 &&
+                                                list.BaseTemplate != SPListTemplateType.AdminTasks &&
+                                                list.BaseTemplate != SPListTemplateType.GanttTasks &&
                                                 list.BaseTemplate != SPListTemplateType.Survey)
                                             {//GenericList
                                                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
@@ -528,8 +528,8 @@ namespace ValdeRel
                                                         if (
                                                             list.BaseTemplate != SPListTemplateType.DiscussionBoard &&
                                                             list.BaseTemplate != SPListTemplateType.Tasks &&
-                                                            (int)list.BaseTemplate != 1200 &&
-                                                            (int)list.BaseTemplate != 150 &&
+                                                            list.BaseTemplate != SPListTemplateType.AdminTasks &&
+                                                            list.BaseTemplate != SPListTemplateType.GanttTasks &&
                                                             list.BaseTemplate != SPListTemplateType.Survey)
                                                         {//GenericList
 
