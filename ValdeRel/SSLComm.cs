@@ -276,7 +276,7 @@ namespace ValdeRel
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML document created.");
             try
             {
-                SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
+                SPSecurity.RunWithElevatedPrivileges(() =>
                     {
                         using (SPSite spSite = new SPSite(new Uri(webUrl).ToString()))
                         {
@@ -327,7 +327,6 @@ namespace ValdeRel
                         }
                         return;
                     });
-                SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML complete.");
             }
@@ -349,7 +348,7 @@ namespace ValdeRel
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML document created.");
             try
             {
-                SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
+                SPSecurity.RunWithElevatedPrivileges(() =>
                 {
                     using (SPSite spSite = new SPSite(new Uri(webUrl).ToString()))
                     using (SPWeb web = spSite.OpenWeb())
@@ -391,7 +390,6 @@ namespace ValdeRel
                         }
                     }
                 });
-                SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML complete.");
             }
