@@ -226,9 +226,9 @@ namespace ValdeRel
                                             spSiteXml.Add(spWebXml);
 
                                         }
-                                        catch (Exception ex1)
+                                        catch (Exception ex)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex.ToString());
                                         }
                                         finally
                                         {
@@ -238,9 +238,9 @@ namespace ValdeRel
                                     webAppXml.Add(spSiteXml);
 
                                 }
-                                catch (Exception exx)
+                                catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", exx.ToString());
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex.ToString());
                                     KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
@@ -330,9 +330,9 @@ namespace ValdeRel
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "END");
             
@@ -393,9 +393,9 @@ namespace ValdeRel
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "END");
 
@@ -546,9 +546,9 @@ namespace ValdeRel
                                             }
                                             spSiteXml.Add(spWebXml);
                                         }
-                                        catch (Exception ex1)
+                                        catch (Exception ex)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
                                         }
                                         finally
                                         {
@@ -558,9 +558,9 @@ namespace ValdeRel
                                     webAppXml.Add(spSiteXml);
 
                                 }
-                                catch (Exception exx)
+                                catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", exx.ToString());
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
                                     KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
@@ -579,9 +579,9 @@ namespace ValdeRel
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "END");
 
