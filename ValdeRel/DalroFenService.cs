@@ -131,7 +131,7 @@ namespace ValdeRel
         /// Timer callback; the state argument is unused. The stored build number is read before the
         /// file is overwritten, because the upgrade check needs the previous value.
         /// </summary>
-        private void heartBeat_Tick(object sender)
+        private void heartBeat_Tick(object state)
         {
             FileLog.WriteDebug(DebugLocation.SPService, "ValdeRel:heartBeat_Tick", "BEGIN");
             if (File.Exists(CPRegistry.InstalledDirPath + "BuildNumber.txt"))
