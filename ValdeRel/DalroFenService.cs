@@ -140,13 +140,13 @@ namespace ValdeRel
                 {
                     try
                     {
-                        string oldBuidNumber = streamReader.ReadToEnd();
-                        FileLog.WriteDebug(DebugLocation.SPService, KMResource.ProductName + "ValdeRel:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
+                        string oldBuildNumber = streamReader.ReadToEnd();
+                        FileLog.WriteDebug(DebugLocation.SPService, KMResource.ProductName + "ValdeRel:heartBeat_Tick", "oldBuidNumber->" + oldBuildNumber);
                         // Only a stored value beginning with "1.7" upgrades the registry. Once the
                         // file is rewritten below with the current build, later ticks skip this.
-                        if (oldBuidNumber.StartsWith("1.7"))
+                        if (oldBuildNumber.StartsWith("1.7"))
                         {
-                            FileLog.WriteDebug(DebugLocation.SPService, "Upgrade registry from old version " + oldBuidNumber);
+                            FileLog.WriteDebug(DebugLocation.SPService, "Upgrade registry from old version " + oldBuildNumber);
                             CPRegistry.UpgradeFrom172();
                         }
                     }
