@@ -226,9 +226,9 @@ namespace ValdeRel
                                             spSiteXml.Add(spWebXml);
 
                                         }
-                                        catch (Exception ex1)
+                                        catch (Exception ex)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex.ToString());
                                         }
                                         finally
                                         {
@@ -238,9 +238,9 @@ namespace ValdeRel
                                     webAppXml.Add(spSiteXml);
 
                                 }
-                                catch (Exception exx)
+                                catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", exx.ToString());
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoTop", ex.ToString());
                                     KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
@@ -276,7 +276,7 @@ namespace ValdeRel
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML document created.");
             try
             {
-                SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
+                SPSecurity.RunWithElevatedPrivileges(() =>
                     {
                         using (SPSite spSite = new SPSite(new Uri(webUrl).ToString()))
                         {
@@ -306,8 +306,8 @@ namespace ValdeRel
                                             if (
                                                 list.BaseTemplate != SPListTemplateType.DiscussionBoard &&
                                                 list.BaseTemplate != SPListTemplateType.Tasks &&
-                                                (int)list.BaseTemplate != 1200 &&
-                                                (int)list.BaseTemplate != 150 &&
+                                                list.BaseTemplate != SPListTemplateType.AdminTasks &&
+                                                list.BaseTemplate != SPListTemplateType.GanttTasks &&
                                                 list.BaseTemplate != SPListTemplateType.Survey)
                                             {//GenericList
                                                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "\t\t\t\t\toList title = " + list.Title);
@@ -327,13 +327,12 @@ namespace ValdeRel
                         }
                         return;
                     });
-                SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoLibs", "END");
             
@@ -349,7 +348,7 @@ namespace ValdeRel
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML document created.");
             try
             {
-                SPSecurity.CodeToRunElevated fullControlToAdmin = new SPSecurity.CodeToRunElevated(() =>
+                SPSecurity.RunWithElevatedPrivileges(() =>
                 {
                     using (SPSite spSite = new SPSite(new Uri(webUrl).ToString()))
                     using (SPWeb web = spSite.OpenWeb())
@@ -391,13 +390,12 @@ namespace ValdeRel
                         }
                     }
                 });
-                SPSecurity.RunWithElevatedPrivileges(fullControlToAdmin);
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm->GetTopoUsers", "END");
 
@@ -528,8 +526,8 @@ namespace ValdeRel
                                                         if (
                                                             list.BaseTemplate != SPListTemplateType.DiscussionBoard &&
                                                             list.BaseTemplate != SPListTemplateType.Tasks &&
-                                                            (int)list.BaseTemplate != 1200 &&
-                                                            (int)list.BaseTemplate != 150 &&
+                                                            list.BaseTemplate != SPListTemplateType.AdminTasks &&
+                                                            list.BaseTemplate != SPListTemplateType.GanttTasks &&
                                                             list.BaseTemplate != SPListTemplateType.Survey)
                                                         {//GenericList
 
@@ -548,9 +546,9 @@ namespace ValdeRel
                                             }
                                             spSiteXml.Add(spWebXml);
                                         }
-                                        catch (Exception ex1)
+                                        catch (Exception ex)
                                         {
-                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex1.ToString());
+                                            FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
                                         }
                                         finally
                                         {
@@ -560,9 +558,9 @@ namespace ValdeRel
                                     webAppXml.Add(spSiteXml);
 
                                 }
-                                catch (Exception exx)
+                                catch (Exception ex)
                                 {
-                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", exx.ToString());
+                                    FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
                                     KMLog.Write(SPResource.ProductName, Severity.One, "Access denied. Please verify that the agent service account has the correct permissions. See the product user guide for more information.\t Object: " + spSite.Url);
                                 }
                                 finally
@@ -581,9 +579,9 @@ namespace ValdeRel
                 myXML.Add(top);
                 FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "XML complete.");
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex9.ToString());
+                FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", ex.ToString());
             }
             FileLog.WriteDebug(DebugLocation.SPService, "SSLComm:GetTopo", "END");
 
