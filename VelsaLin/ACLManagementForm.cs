@@ -118,7 +118,7 @@ namespace VelsaLin
             rdoByUser.Checked = accessList.Type == AccessControlListType.SpecifyUsers;            
         }
 
-        #endregion Fucntion
+        #endregion Function
 
         #region Event
 

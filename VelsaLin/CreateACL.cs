@@ -54,11 +54,11 @@ namespace VelsaLin
             ACL = acl;
             _acl.LoadDomainItemsCompleted += _acl_LoadDomainItemsCompleted;
             _acl.IsNew = acl.IsNew;
-            // Set before InitilizeEditModeUI, which changes userTypeList.SelectedIndex and so
+            // Set before InitializeEditModeUI, which changes userTypeList.SelectedIndex and so
             // raises userTypeList_SelectedIndexChanged; the flag keeps that handler from creating
             // a new list.
             _isPassValue = true;
-            InitilizeEditModeUI();            
+            InitializeEditModeUI();            
         }
 
         public CreateACL(Hashtable users)
@@ -97,7 +97,7 @@ namespace VelsaLin
             _acl.IsNew = false;
             // The index change made here reaches CreateAccessControlList, which does nothing
             // because _editMode is set and the type has not changed.
-            InitilizeEditModeUI();
+            InitializeEditModeUI();
         }
 
         public Hashtable users = new Hashtable();
@@ -146,7 +146,7 @@ namespace VelsaLin
         /// The source type is fixed for an existing list, so the type combo is disabled. Indexes 0,
         /// 1 and 2 get the same cboUserType visibility as the switch in CreateAccessControlList.
         /// </summary>
-        private void InitilizeEditModeUI() {
+        private void InitializeEditModeUI() {
             switch (ACL.UserSourceType) {
                 case DataSourceType.ActiveDirectory:
                     userTypeList.SelectedIndex = 0;

@@ -63,7 +63,7 @@ namespace VelsaLin
             }
 
             // Clearing the tab first keeps one hosted child form per tab.
-            this.RemovedControlsOnSelectedTab();
+            this.RemoveControlsOnSelectedTab();
             this.tabMain.SelectedTab.Controls.Add(policyManagementForm);
         }
 
@@ -362,7 +362,7 @@ namespace VelsaLin
         /// <summary>
         ///    Removed all controls on the selected tab control
         /// </summary>
-        private void RemovedControlsOnSelectedTab()
+        private void RemoveControlsOnSelectedTab()
         {
             // Removing from the last index down keeps the remaining indices valid during removal.
             if (this.tabMain.SelectedTab.Controls.Count > 0)
@@ -381,18 +381,18 @@ namespace VelsaLin
         private void tabMain_DrawItem(object sender, DrawItemEventArgs e)
         {
             Graphics g = e.Graphics;
-            Brush forceBrush;
+            Brush foreBrush;
             TabPage tab = this.tabMain.TabPages[e.Index];
 
             Rectangle tabRect = this.tabMain.GetTabRect(e.Index);
             if (e.State == DrawItemState.Selected)
             {
-                forceBrush = new SolidBrush(System.Drawing.Color.DarkBlue);
+                foreBrush = new SolidBrush(System.Drawing.Color.DarkBlue);
                 g.FillRectangle(System.Drawing.Brushes.LightSteelBlue, e.Bounds);
             }
             else
             {
-                forceBrush = new SolidBrush(System.Drawing.Color.Gray);
+                foreBrush = new SolidBrush(System.Drawing.Color.Gray);
                 g.FillRectangle(System.Drawing.Brushes.LightGray, e.Bounds);
             }
 
@@ -405,7 +405,7 @@ namespace VelsaLin
             var sf = new StringFormat();
             sf.Alignment = StringAlignment.Center;
             sf.LineAlignment = StringAlignment.Center;
-            g.DrawString(tab.Text, newFont, forceBrush, tabRect, new StringFormat(sf));
+            g.DrawString(tab.Text, newFont, foreBrush, tabRect, new StringFormat(sf));
             // Resets the wait cursor set in tabMain_SelectedIndexChanged.
             Cursor.Current = Cursors.Default;
         }
@@ -423,14 +423,14 @@ namespace VelsaLin
                 case "tabKeys":
                     var policyManagement = new PolicyManagementForm(this.PolicyService, this);
                     policyManagement.Dock = DockStyle.Fill;
-                    this.RemovedControlsOnSelectedTab();
+                    this.RemoveControlsOnSelectedTab();
                     this.tabMain.SelectedTab.Controls.Add(policyManagement);
                     break;
 
                 case "tabACL":
                     var aclManagement = new ACLManagementForm(this.AccessListService, this);
                     aclManagement.Dock = DockStyle.Fill;
-                    this.RemovedControlsOnSelectedTab();
+                    this.RemoveControlsOnSelectedTab();
                     this.tabMain.SelectedTab.Controls.Add(aclManagement);
                     break;
 
@@ -438,14 +438,14 @@ namespace VelsaLin
                     
                     var portalManagement = new PortalManagementForm(this.AccessListService, this.KeyService, this.LogService, this.PolicyService, this.PortalService, this.TopoService, this);
                     portalManagement.Dock = DockStyle.Fill;
-                    this.RemovedControlsOnSelectedTab();
+                    this.RemoveControlsOnSelectedTab();
                     this.tabMain.SelectedTab.Controls.Add(portalManagement);
                     break;
 
                 case "tabLogs":
                     var logManagement = new LogManagementForm(this.LogService, this);
                     logManagement.Dock = DockStyle.Fill;
-                    this.RemovedControlsOnSelectedTab();
+                    this.RemoveControlsOnSelectedTab();
                     this.tabMain.SelectedTab.Controls.Add(logManagement);
                     break;
             }

@@ -115,11 +115,11 @@ namespace VelsaLin
         /// </summary>
         private void LoadDataToLogSource()
         {
-            List<string> logSoucres = LogService.GetAllLogSource();
+            List<string> logSources = LogService.GetAllLogSource();
             // "All" is kept at index 0 as the no-filter entry. The search and export code test for
             // it by text, so a source actually named "all" would be read the same way.
-            logSoucres.Insert(0, "All");
-            cboLogSearch.DataSource = logSoucres;
+            logSources.Insert(0, "All");
+            cboLogSearch.DataSource = logSources;
         }
 
         /// <summary>

@@ -363,7 +363,7 @@ namespace VelsaLin
                 DataGridViewCheckBoxCell cIsUse = (DataGridViewCheckBoxCell)gridKeyList.Rows[e.RowIndex].Cells["InUse"];
                 DataGridViewTextBoxCell cAlgorithm = (DataGridViewTextBoxCell)gridKeyList.Rows[e.RowIndex].Cells["Algorithm"];
                 DataGridViewTextBoxCell cChangeEvery = (DataGridViewTextBoxCell)gridKeyList.Rows[e.RowIndex].Cells["ChangeEvery"];
-                DataGridViewTextBoxCell cKeepOldeKeys = (DataGridViewTextBoxCell)gridKeyList.Rows[e.RowIndex].Cells["KeepOldKeys"];
+                DataGridViewTextBoxCell cKeepOldKeys = (DataGridViewTextBoxCell)gridKeyList.Rows[e.RowIndex].Cells["KeepOldKeys"];
 
 
                 // A policy marked in use is never deleted. Convert.ToBoolean(null) returns false,
@@ -383,7 +383,7 @@ namespace VelsaLin
                                             cPolicy.Value,
                                             cAlgorithm.Value,
                                             cChangeEvery.Value,
-                                            cKeepOldeKeys.Value
+                                            cKeepOldKeys.Value
                                        );
                             this.LogService.Insert(
                                                     KMResource.ProductName,

@@ -231,12 +231,12 @@ namespace VelsaLin
             // The list items hold the ids as strings, which are parsed back here. SingleOrDefault
             // throws if two entries share an id.
             AccessList aclist = AccessListService.GetAll().SingleOrDefault(a => a.Id == Int32.Parse(((ListItem)cboAccessControls.SelectedItem).Value));
-            Policy policie = PolicyService.GetAll().SingleOrDefault(p => p.Id == Int32.Parse(((ListItem)cboKeyManagement.SelectedItem).Value));
+            Policy policy = PolicyService.GetAll().SingleOrDefault(p => p.Id == Int32.Parse(((ListItem)cboKeyManagement.SelectedItem).Value));
 
             // The algorithm name is compared case-insensitively. An access list of type None
             // combined with a key policy whose algorithm is "none" is refused before anything is
             // written.
-            if (aclist.Type == AccessControlListType.None && policie.Algorithm.ToLower() == "none")
+            if (aclist.Type == AccessControlListType.None && policy.Algorithm.ToLower() == "none")
             {
                 MessageBox.Show("Combining a 'None' ACL policy with a 'None' key policy is not supported in this release.");
                 cboAccessControls.Focus();
@@ -723,7 +723,7 @@ namespace VelsaLin
         }
         #endregion
 
-        #region Bacground Worker
+        #region Background Worker
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             Cursor.Current = Cursors.WaitCursor;
