@@ -382,21 +382,21 @@ namespace VelsaLin
                     return;
                 }
 
-                DataGridViewTextBoxCell tbID = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["ID"];
-                DataGridViewTextBoxCell tbPolicyName = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["PolicyName"];
-                DataGridViewCheckBoxCell tbInUse = (DataGridViewCheckBoxCell)gridACLList.Rows[e.RowIndex].Cells["InUse"];
-                DataGridViewTextBoxCell tbType = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["Type"];
+                DataGridViewTextBoxCell cellId = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["ID"];
+                DataGridViewTextBoxCell cellName = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["PolicyName"];
+                DataGridViewCheckBoxCell cellInUse = (DataGridViewCheckBoxCell)gridACLList.Rows[e.RowIndex].Cells["InUse"];
+                DataGridViewTextBoxCell cellType = (DataGridViewTextBoxCell)gridACLList.Rows[e.RowIndex].Cells["Type"];
 
                 // A policy marked in use is never deleted. The user is told why, and the row is
                 // shown as selected instead.
-                if (Convert.ToBoolean(tbInUse.Value) == false)
+                if (Convert.ToBoolean(cellInUse.Value) == false)
                 {
-                    if (MessageBox.Show(string.Format(KMResource.ConfirmDeleteACLPolicy, tbPolicyName.Value), "Delete confirmation", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                    if (MessageBox.Show(string.Format(KMResource.ConfirmDeleteACLPolicy, cellName.Value), "Delete confirmation", MessageBoxButtons.YesNo) == DialogResult.Yes)
                     {
-                        AccessListService.Delete(Convert.ToInt32(tbID.Value));
+                        AccessListService.Delete(Convert.ToInt32(cellId.Value));
 
                         string CreateDeleteMessage = string.Format("User: {0}\t Request: Delete ACL Policy\t Object: {1}\t Type: {2}"
-                            , KMContext.Current.CurrentUser.Name, tbPolicyName.Value, tbType.Value);
+                            , KMContext.Current.CurrentUser.Name, cellName.Value, cellType.Value);
 
                         LogService.Insert(KMResource.ProductName, "Application",
                             KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateDeleteMessage);

@@ -193,7 +193,7 @@ namespace VelsaLin
             PerformLayout();
         }
 
-        private void PopulateCheckbox()
+        private void PopulateAdminList()
         {
             if (AdminService.GetAll().Count < 2)
             {
@@ -222,7 +222,7 @@ namespace VelsaLin
 
         private void BackupMek_Load(object sender, EventArgs e)
         {
-            PopulateCheckbox();
+            PopulateAdminList();
             btnBackupMek.Enabled = false;
         }
 
@@ -251,7 +251,7 @@ namespace VelsaLin
             if (usrList.Count > 0)
             {
                 usrList.Clear();
-                PopulateCheckbox();
+                PopulateAdminList();
             }
 
             int i = 0;
@@ -267,16 +267,16 @@ namespace VelsaLin
                     }
                 }
 
-                var pw = txtFilePath.Text;
-                if (lstAdmins.SelectedItems.Count != 0 && (_f.Count != 0  && pw != ""))
+                var folder = txtFilePath.Text;
+                if (lstAdmins.SelectedItems.Count != 0 && (_f.Count != 0  && folder != ""))
                 {
-                    var invalid = false;
+                    var backedUp = false;
                     var writeFailed = false;
                     var otherFail = false;
 
                     try
                     {
-                        invalid = KmLib.MultiEncryptMekCng(_f, usrList, pw);
+                        backedUp = KmLib.MultiEncryptMekCng(_f, usrList, folder);
                     }
                     catch
                     {
@@ -284,17 +284,17 @@ namespace VelsaLin
                         writeFailed = true;
                     }
 
-                    if (invalid)
+                    if (backedUp)
                     {
                         if (usrList.Count == 2)
                         {
-                            MessageBox.Show("The Master Encryption Key was backed up to " + pw);
+                            MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
                         }
 
                         if (usrList.Count == 3)
                         {
-                            MessageBox.Show("The Master Encryption Key was backed up to " + pw);
+                            MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
                         }
                     }
@@ -304,7 +304,7 @@ namespace VelsaLin
                     }
                     else if (writeFailed)
                     {
-                        MessageBox.Show("Unable to complete request. You may not have write access to " + pw + ". Please confirm that you have write access to the directory. If you do, please contact your administrator for further help.", "Write Failed");
+                        MessageBox.Show("Unable to complete request. You may not have write access to " + folder + ". Please confirm that you have write access to the directory. If you do, please contact your administrator for further help.", "Write Failed");
                         
                     }
                 }

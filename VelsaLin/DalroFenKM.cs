@@ -147,8 +147,8 @@ namespace VelsaLin
 
             // From here on at least one SP contact is required. Topology is built from the first
             // one.
-            SPContact getSPContact = this.SPContactService.GetTheFistSPContact();
-            if (getSPContact == null)
+            SPContact spContact = this.SPContactService.GetTheFistSPContact();
+            if (spContact == null)
             {
                 throw new Exception("There isn't any web font end registered.");
             }
@@ -161,8 +161,8 @@ namespace VelsaLin
                 this.Topology = new Topology
                                     {
                                         FilePath = CPRegistry.InstalledDirPath + "topo.xml",
-                                        SPMasterIP = getSPContact.Address,
-                                        Port = getSPContact.Port
+                                        SPMasterIP = spContact.Address,
+                                        Port = spContact.Port
                                     };
 
                 // The handler restores the button that OnGetNewTopo disabled.

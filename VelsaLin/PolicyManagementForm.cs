@@ -223,9 +223,8 @@ namespace VelsaLin
 
                 // The combo text must keep the form "Algorithm - KeyLength". For "AES - 256 bits",
                 // IndexOf(" - ") is 3, so this yields "AES" and the next line starts at 3 + 3 = 6,
-                // giving "256 bits". Despite its name, policyName holds the algorithm part, not
-                // the policy name.
-                string policyName = this.cboKeyType.SelectedItem.ToString().Substring(0, this.cboKeyType.SelectedItem.ToString().IndexOf(" - "));
+                // giving "256 bits".
+                string algorithm = this.cboKeyType.SelectedItem.ToString().Substring(0, this.cboKeyType.SelectedItem.ToString().IndexOf(" - "));
                 string policyKeyLength = this.cboKeyType.SelectedItem.ToString().Substring(this.cboKeyType.SelectedItem.ToString().IndexOf(" - ") + 3);
                 int iKeyRotateInterval = (int)this.nudKeyRotateInterval.Value;
                 int iKeepKeysFor = (int)this.nudKeepKeysFor.Value;
@@ -261,7 +260,7 @@ namespace VelsaLin
                 // Every mode other than New is saved as an update of CurrentEntityId.
                 if (_formMode == FormMode.New)
                 {
-                    this.PolicyService.Insert(this.tbPolicyName.Text, policyName, policyKeyLength, (int)this.nudKeyRotateInterval.Value, (int)this.nudKeepKeysFor.Value);
+                    this.PolicyService.Insert(this.tbPolicyName.Text, algorithm, policyKeyLength, (int)this.nudKeyRotateInterval.Value, (int)this.nudKeepKeysFor.Value);
                     // SelectedItem logs the full combo text, e.g. "AES - 256 bits".
                     txtLog = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Algorithm: {2}\t Change Keys every: {3}\t Keep old keys for: {4}",
                                 VelsaLin.Security.KMContext.Current.CurrentUser.Name,
@@ -275,7 +274,7 @@ namespace VelsaLin
                 {
                     // Update returns the policy as it was before the change. Those values fill the
                     // "Before" half of the log line, and the form fields fill the "After" half.
-                    var currentPolicy = this.PolicyService.Update(this.CurrentEntityId, this.tbPolicyName.Text, policyName, CurrentEntityInuse, policyKeyLength, iKeyRotateInterval, iKeepKeysFor);
+                    var currentPolicy = this.PolicyService.Update(this.CurrentEntityId, this.tbPolicyName.Text, algorithm, CurrentEntityInuse, policyKeyLength, iKeyRotateInterval, iKeepKeysFor);
 
                     txtLog = string.Format("User: {0}\t Request: Edit Policy\t (Before Object: {1}\t Algorithm: {2}\t Change Keys every: {3}\t Keep old keys for: {4})\t (After Object: {5}\t Algorithm: {6}\t Change Keys every: {7}\t Keep old keys for: {8})",
                                 VelsaLin.Security.KMContext.Current.CurrentUser.Name,
@@ -284,7 +283,7 @@ namespace VelsaLin
                                 currentPolicy.ChangeEvery,
                                 currentPolicy.KeepOldKeys,
                                 this.tbPolicyName.Text,
-                                policyName,
+                                algorithm,
                                 this.nudKeyRotateInterval.Value,
                                 this.nudKeepKeysFor.Value
                             );

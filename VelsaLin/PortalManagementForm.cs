@@ -828,12 +828,12 @@ namespace VelsaLin
 
             int percentage = (int)e.ProgressPercentage;
             object[] arg = (object[])e.UserState;
-            string idGuidUrl = arg[0] as string;
-            string webUrl = arg[1] as string;
+            string guid = arg[0] as string;
+            string fullUrl = arg[1] as string;
 
             // The key is the item Guid and the text its full URL, the same pattern as the web
             // nodes, so OnSave treats any selected node alike.
-            nodeSelect.Nodes.Add(idGuidUrl, webUrl);
+            nodeSelect.Nodes.Add(guid, fullUrl);
 
         }
 

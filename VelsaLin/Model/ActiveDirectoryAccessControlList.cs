@@ -78,10 +78,10 @@ namespace VelsaLin.Model
         {
             // Called outside the try, so failing to reach the current domain propagates to the
             // caller.
-            var localTopo = Domain.GetCurrentDomain();
+            var currentDomain = Domain.GetCurrentDomain();
             try
             {
-                foreach (Domain d in localTopo.Forest.Domains)
+                foreach (Domain d in currentDomain.Forest.Domains)
                 {
                     // Skips domains already listed, so repeated calls add no duplicates.
                     if (!Locations.Any(e => e.DisplayName == d.Name && e.DataValue == d.Name))
@@ -93,7 +93,7 @@ namespace VelsaLin.Model
             catch (Exception)
             {
                 // If the forest cannot be enumerated, only the current domain is offered.
-                Locations.Add(new LocationItem(localTopo.Name, localTopo.Name, false));
+                Locations.Add(new LocationItem(currentDomain.Name, currentDomain.Name, false));
             } 
         }
 

@@ -77,13 +77,13 @@ namespace VelsaLin.Model
                 // users. With no contact, the method returns and DomainItems stays empty.
                 if (users.Count() == 0)
                 {
-                    var serverAddress = new SPContactService().GetTheFistSPContact();
-                    if (serverAddress== null)
+                    var spContact = new SPContactService().GetTheFistSPContact();
+                    if (spContact== null)
                     {
                         return;
                     }
 
-                    var client = new DalroFenClient(serverAddress.Address, serverAddress.Port);
+                    var client = new DalroFenClient(spContact.Address, spContact.Port);
                     var text = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
                     // An empty reply is logged as an error, and the method returns with no users
                     // rather than throwing.
