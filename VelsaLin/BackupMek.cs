@@ -6,15 +6,15 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DalroFen.Utils.XmlServices;
-using KmLib = DalroFen.Utils.MEK.BackupMekCngUtil;
+using DalroFen.Utils.MEK;
 
 namespace VelsaLin
 {
     public class BackupMek : Form
     {
-        private static bool cont = true;
-        private static readonly Dictionary<string, int> usrList = new Dictionary<string, int>();
-        private static readonly Dictionary<string, string> _f = new Dictionary<string, string>();
+        private static bool selectionValid = true;
+        private static readonly Dictionary<string, int> selectedAdmins = new Dictionary<string, int>();
+        private static readonly Dictionary<string, string> _adminPasswords = new Dictionary<string, string>();
         private IContainer components;
         private Button btnBackupMek;
         private TextBox txtFilePath;
@@ -204,11 +204,11 @@ namespace VelsaLin
             }
             
             lstAdmins.Items.Clear();
-            _f.Clear();
+            _adminPasswords.Clear();
             foreach (var admin in AdminService.GetAll())
             {
                 lstAdmins.Items.Add(admin.UserName);
-                _f.Add(admin.UserName, admin.Password);
+                _adminPasswords.Add(admin.UserName, admin.Password);
             }
         }
 
@@ -248,9 +248,9 @@ namespace VelsaLin
                 txtFilePath.Text = txtFilePath.Text.Substring(0, txtFilePath.Text.Length - 1);
             }
 
-            if (usrList.Count > 0)
+            if (selectedAdmins.Count > 0)
             {
-                usrList.Clear();
+                selectedAdmins.Clear();
                 PopulateAdminList();
             }
 
@@ -263,12 +263,12 @@ namespace VelsaLin
                     i ++;
                     if (i <= 3)
                     {
-                        usrList.Add(item, i);
+                        selectedAdmins.Add(item, i);
                     }
                 }
 
                 var folder = txtFilePath.Text;
-                if (lstAdmins.SelectedItems.Count != 0 && (_f.Count != 0  && folder != ""))
+                if (lstAdmins.SelectedItems.Count != 0 && (_adminPasswords.Count != 0  && folder != ""))
                 {
                     var backedUp = false;
                     var writeFailed = false;
@@ -276,7 +276,7 @@ namespace VelsaLin
 
                     try
                     {
-                        backedUp = KmLib.MultiEncryptMekCng(_f, usrList, folder);
+                        backedUp = BackupMekCngUtil.MultiEncryptMekCng(_adminPasswords, selectedAdmins, folder);
                     }
                     catch
                     {
@@ -286,13 +286,13 @@ namespace VelsaLin
 
                     if (backedUp)
                     {
-                        if (usrList.Count == 2)
+                        if (selectedAdmins.Count == 2)
                         {
                             MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
                         }
 
-                        if (usrList.Count == 3)
+                        if (selectedAdmins.Count == 3)
                         {
                             MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
@@ -309,7 +309,7 @@ namespace VelsaLin
                     }
                 }
 
-                usrList.Clear();
+                selectedAdmins.Clear();
             }
 
 
@@ -317,20 +317,20 @@ namespace VelsaLin
 
         private void btnSelect_Click(object sender, EventArgs e)
         {
-            cont = true;
+            selectionValid = true;
 
             if (lstAdmins.SelectedItems.Count < 2)
             {
                 MessageBox.Show("At least two Administrators must be chosen to backup the Master Encryption Key");
-                cont = false;
+                selectionValid = false;
             }
             if (lstAdmins.SelectedItems.Count > 3)
             {
                 MessageBox.Show("A maximum of three Administrators must be chosen to backup the Master Encryption Key");
-                cont = false;
+                selectionValid = false;
             }
 
-            if (cont)
+            if (selectionValid)
             {
                 lblSelected.Visible = true;
                 btnSelect.Enabled = false;

@@ -123,21 +123,21 @@ namespace VelsaLin
         /// Returns the width in pixels of the widest item text in the combo's font. For example,
         /// items measuring 120 and 180 give 180. An empty list keeps the current drop-down width.
         /// </summary>
-        private int DropDownWidth(ComboBox myCombo)
+        private int DropDownWidth(ComboBox combo)
         {
             int maxWidth = 0;
-            int mytmpWidth = 0;
-            foreach (object obj in myCombo.Items)
+            int itemWidth = 0;
+            foreach (object item in combo.Items)
             {
-                mytmpWidth = TextRenderer.MeasureText(obj.ToString(), myCombo.Font).Width;
-                if (mytmpWidth > maxWidth)
+                itemWidth = TextRenderer.MeasureText(item.ToString(), combo.Font).Width;
+                if (itemWidth > maxWidth)
                 {
-                    maxWidth = mytmpWidth;
+                    maxWidth = itemWidth;
                 }
             }
-            if (maxWidth == 0 && myCombo.Items.Count == 0)
+            if (maxWidth == 0 && combo.Items.Count == 0)
             {
-                maxWidth = myCombo.DropDownWidth;
+                maxWidth = combo.DropDownWidth;
             }
             return maxWidth;
         }

@@ -740,8 +740,8 @@ namespace VelsaLin
             // get read from local if exsit dat
             if (fullCount == 0) // get from service command
             {
-                DalroFenClient _cw = new DalroFenClient(_parentForm.Topology.SPMasterIP, _parentForm.Topology.Port);
-                string innerMessage = _cw.WriteTo(
+                DalroFenClient client = new DalroFenClient(_parentForm.Topology.SPMasterIP, _parentForm.Topology.Port);
+                string innerMessage = client.WriteTo(
                     CPSerialization.Serialize2String(
                         new CPMessage() { Command = CPCommand.RequestTopoMiddle, Message = nodeSelect.Text }));
 

@@ -117,14 +117,14 @@ namespace VelsaLin
                     // Only the first MEK element counts. If MEK or an AdminN child is missing,
                     // .Value below throws into the empty catch. Labels set before that point stay
                     // changed. For example, a missing Admin3 still enables the first two boxes.
-                    XElement firstXElement = (from xml2 in doc.Descendants("MEK")
-                                              select xml2.Element("Admin1")).FirstOrDefault();
+                    XElement firstXElement = (from mek in doc.Descendants("MEK")
+                                              select mek.Element("Admin1")).FirstOrDefault();
 
-                    XElement secondXElement = (from xml2 in doc.Descendants("MEK")
-                                               select xml2.Element("Admin2")).FirstOrDefault();
+                    XElement secondXElement = (from mek in doc.Descendants("MEK")
+                                               select mek.Element("Admin2")).FirstOrDefault();
 
-                    XElement thirdXElement = (from xml2 in doc.Descendants("MEK")
-                                              select xml2.Element("Admin3")).FirstOrDefault();
+                    XElement thirdXElement = (from mek in doc.Descendants("MEK")
+                                              select mek.Element("Admin3")).FirstOrDefault();
 
                     lblAdmPass1.Text = firstXElement.Value + "'s Password";
                     txtAdm1.Enabled = true;

@@ -78,15 +78,15 @@ namespace VelsaLin.Model
         /// </summary>
         private void LoadTopologyWorker(bool loadFullTopo)
         {
-            DalroFenClient cpclient = new DalroFenClient(SPMasterIP, Port);
+            DalroFenClient client = new DalroFenClient(SPMasterIP, Port);
             string message = "";
             if (loadFullTopo)
             {
-                message = cpclient.WriteTo(new CPMessage { Command = CPCommand.RequestTopo }.Serialize2String());
+                message = client.WriteTo(new CPMessage { Command = CPCommand.RequestTopo }.Serialize2String());
             }
             else
             {
-                message = cpclient.WriteTo(new CPMessage() { Command = CPCommand.RequestPartialTopo }.Serialize2String());
+                message = client.WriteTo(new CPMessage() { Command = CPCommand.RequestPartialTopo }.Serialize2String());
             }
 
             // An empty reply is logged and nothing is written, so the existing file is kept.
