@@ -215,9 +215,8 @@ namespace VelsaLin
         
         private bool ValidateLogins()
         {
-            bool success = true;
             AdminService = AdminService ?? new KMAdminService();
-            return success;
+            return true;
         }
 
         private void BackupMek_Load(object sender, EventArgs e)

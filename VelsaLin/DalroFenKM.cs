@@ -101,8 +101,7 @@ namespace VelsaLin
                 "*** " + strVersion + " ***");
 
             // mekRegRead returns the key at index 0 and the IV at index 1.
-            var regData = new string[2];
-            regData = MekRegUtils.mekRegRead();
+            var regData = MekRegUtils.mekRegRead();
             string regKey = regData.GetValue(0).ToString();
             string regIv = regData.GetValue(1).ToString();
             AesCngProvider myAes;
@@ -578,7 +577,7 @@ namespace VelsaLin
                "BEGIN");
 
             var dialog = new BackupMek(this.AdminService) { TopMost = true };
-            DialogResult result = dialog.ShowDialog();
+            dialog.ShowDialog();
 
             FileLog.WriteDebug(
                 DebugLocation.KMConsole,

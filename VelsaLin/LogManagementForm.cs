@@ -255,7 +255,7 @@ namespace VelsaLin
                 // a log source is selected
                 if (cboLogSearch.SelectedItem != null)
                 {
-                    IList<Log> logs = new List<Log>();
+                    IList<Log> logs;
                     if (cboLogSearch.SelectedValue.ToString().ToLower().Equals("all"))
                     {
                         logs = LogService.GetLogs(String.Empty, tbLogSearch.Text);

@@ -826,7 +826,6 @@ namespace VelsaLin
             Cursor.Current = Cursors.WaitCursor;
             TreeNode nodeSelect = (TreeNode)sender;
 
-            int percentage = (int)e.ProgressPercentage;
             object[] arg = (object[])e.UserState;
             string guid = arg[0] as string;
             string fullUrl = arg[1] as string;

@@ -202,8 +202,7 @@ namespace VelsaLin.Model
 
         public LocationItem GetSelectedLocation()
         {
-            var selectedLocation = Locations.Find(l => l.Selected);
-            return selectedLocation == null ? null : selectedLocation;
+            return Locations.Find(l => l.Selected);
         }
 
         private readonly object _syncRoot = new object();

@@ -89,8 +89,8 @@ namespace VelsaLin.Model
                     // rather than throwing.
                     if (string.IsNullOrEmpty(text))
                     {
-                        var topoEmpty = "The Topo is empty. Please check your network connection and your SharePoint server.";
-                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,topoEmpty);
+                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,
+                            "The Topo is empty. Please check your network connection and your SharePoint server.");
                         return;
                     }
 

@@ -12,8 +12,7 @@ namespace VelsaLin.Security
 
         public bool Authenticate(string userName, string password)
         {
-            KMAdminService mekUser = new KMAdminService();
-            return mekUser.Validate(userName, password);
+            return new KMAdminService().Validate(userName, password);
         }
 
         public bool IsInRole(string userName, string role)
