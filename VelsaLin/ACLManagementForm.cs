@@ -223,7 +223,7 @@ namespace VelsaLin
                 else if (rdoByUser.Checked)
                     type = AccessControlListType.SpecifyUsers;
 
-                string CreateMessage;
+                string logMessage;
 
                 if (_formMode == FormMode.New)
                 {
@@ -235,7 +235,7 @@ namespace VelsaLin
                         _acl.Name = tbAccessListName.Text;
                         _acl.PersistChanges();
 
-                        CreateMessage = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Type: {2}\t Policy Type: {3}\t User Source Type: {4}",
+                        logMessage = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Type: {2}\t Policy Type: {3}\t User Source Type: {4}",
                                     KMContext.Current.CurrentUser.Name, tbAccessListName.Text, type, _acl.PolicyType, _acl.UserSourceType);
                         // The pending selection is consumed by this save, so the next New or Edit
                         // starts without one.
@@ -244,11 +244,11 @@ namespace VelsaLin
                     else
                     {
                         AccessListService.Insert(tbAccessListName.Text, type, AccessControlPolicyType.InclusionPolicy);
-                        CreateMessage = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Type: {2}", KMContext.Current.CurrentUser.Name, tbAccessListName.Text, type);
+                        logMessage = string.Format("User: {0}\t Request: Created Policy\t Object: {1}\t Type: {2}", KMContext.Current.CurrentUser.Name, tbAccessListName.Text, type);
                     }
 
                     LogService.Insert(KMResource.ProductName, "Application",
-                                KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateMessage);
+                                KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, logMessage);
                 }
                 else if (_formMode == FormMode.Edit)
                 {
@@ -261,12 +261,12 @@ namespace VelsaLin
 
                         if (acl.Type == AccessControlListType.SpecifyUsers)
                         {
-                            CreateMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2}\t Policy Type: {3}\t User Source Type: {4})\t (After Object: {5}\t Type: {6}\t Policy Type: {7}\t User Source Type: {8})",
+                            logMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2}\t Policy Type: {3}\t User Source Type: {4})\t (After Object: {5}\t Type: {6}\t Policy Type: {7}\t User Source Type: {8})",
                                 KMContext.Current.CurrentUser.Name, acl.Name, acl.Type, acl.Inclusion, acl.UserSourceType, tbAccessListName.Text, type, _acl.PolicyType, _acl.UserSourceType);
                         }
                         else
                         {
-                            CreateMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2})\t (After Object: {3}\t Type: {4}\t Policy Type: {5}\t User Source Type: {6})",
+                            logMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2})\t (After Object: {3}\t Type: {4}\t Policy Type: {5}\t User Source Type: {6})",
                                 KMContext.Current.CurrentUser.Name, acl.Name, acl.Type, tbAccessListName.Text, type, _acl.PolicyType, _acl.UserSourceType);
                         }
                         _acl = null;
@@ -276,12 +276,12 @@ namespace VelsaLin
                         // The returned entity is logged as the "Before" state. CurrentEntityId
                         // comes from the last row shown by ShowEditCellSelected.
                         AccessList accessList = AccessListService.Update(CurrentEntityId, tbAccessListName.Text, type);
-                        CreateMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2})\t (After object: {3}\t Type: {4})",
+                        logMessage = string.Format("User: {0}\t Request: Edit ACL Policy\t (Before Object: {1}\t Type: {2})\t (After object: {3}\t Type: {4})",
                             KMContext.Current.CurrentUser.Name, accessList.Name, accessList.Type, tbAccessListName.Text, type);
                     }
 
                     LogService.Insert(KMResource.ProductName, "Application",
-                                    KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateMessage);
+                                    KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, logMessage);
                 }
 
                 // Any pending user selection ends with this save, whatever type was saved. The
@@ -395,11 +395,11 @@ namespace VelsaLin
                     {
                         AccessListService.Delete(Convert.ToInt32(cellId.Value));
 
-                        string CreateDeleteMessage = string.Format("User: {0}\t Request: Delete ACL Policy\t Object: {1}\t Type: {2}"
+                        string logMessage = string.Format("User: {0}\t Request: Delete ACL Policy\t Object: {1}\t Type: {2}"
                             , KMContext.Current.CurrentUser.Name, cellName.Value, cellType.Value);
 
                         LogService.Insert(KMResource.ProductName, "Application",
-                            KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, CreateDeleteMessage);
+                            KMResource.ConsoleName, Severity.Informational.ToString(), DateTime.Now, logMessage);
 
 
                         LoadDataToGridView();

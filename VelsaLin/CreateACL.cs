@@ -23,7 +23,7 @@ namespace VelsaLin
         /// Set only by the constructor that takes an existing list. It stops a source-type change
         /// from replacing that list.
         /// </summary>
-        private readonly bool _isPassValue;
+        private readonly bool _aclPassedIn;
         private AccessControlList _acl;
         private IContainer components;
         private GroupBox aclGroupBox;
@@ -57,7 +57,7 @@ namespace VelsaLin
             // Set before InitializeEditModeUI, which changes userTypeList.SelectedIndex and so
             // raises userTypeList_SelectedIndexChanged; the flag keeps that handler from creating
             // a new list.
-            _isPassValue = true;
+            _aclPassedIn = true;
             InitializeEditModeUI();            
         }
 
@@ -364,7 +364,7 @@ namespace VelsaLin
             aclList.DisplayMember = "DisplayName";           
             locationList.Text = "";                         
             // With a passed-in list, the controls are cleared but the list itself is kept.
-            if (!_isPassValue) {
+            if (!_aclPassedIn) {
                 CreateAccessControlList();
             }                  
         }

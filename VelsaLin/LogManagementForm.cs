@@ -438,10 +438,10 @@ namespace VelsaLin
         /// </summary>
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
-            object[] array = (object[])e.Argument;
-            string sourceLog = (string)array[0];
-            string searchKeyword = (string)array[1];
-            decimal currentPage = (decimal)array[2];
+            object[] arguments = (object[])e.Argument;
+            string sourceLog = (string)arguments[0];
+            string searchKeyword = (string)arguments[1];
+            decimal currentPage = (decimal)arguments[2];
 
             gridLogs.Rows.Clear();
             BackgroundWorker worker = (BackgroundWorker)sender;

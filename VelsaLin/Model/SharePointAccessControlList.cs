@@ -84,10 +84,10 @@ namespace VelsaLin.Model
                     }
 
                     var client = new DalroFenClient(spContact.Address, spContact.Port);
-                    var text = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
+                    var reply = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
                     // An empty reply is logged as an error, and the method returns with no users
                     // rather than throwing.
-                    if (string.IsNullOrEmpty(text))
+                    if (string.IsNullOrEmpty(reply))
                     {
                         new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,
                             "The Topo is empty. Please check your network connection and your SharePoint server.");
@@ -96,7 +96,7 @@ namespace VelsaLin.Model
 
                     // The reply must be XML whose "user" elements carry uid, loginName, name and
                     // isDomainGroup attributes. A missing attribute throws.
-                    XDocument doc = XDocument.Parse(text);
+                    XDocument doc = XDocument.Parse(reply);
                     users = doc.Descendants("user")
                                 .Select(u => new TopoUser()
                                 {
