@@ -6,15 +6,15 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DalroFen.Utils.XmlServices;
-using KmLib = DalroFen.Utils.MEK.BackupMekCngUtil;
+using DalroFen.Utils.MEK;
 
 namespace VelsaLin
 {
     public class BackupMek : Form
     {
-        private static bool cont = true;
-        private static readonly Dictionary<string, int> usrList = new Dictionary<string, int>();
-        private static readonly Dictionary<string, string> _f = new Dictionary<string, string>();
+        private static bool selectionValid = true;
+        private static readonly Dictionary<string, int> selectedAdmins = new Dictionary<string, int>();
+        private static readonly Dictionary<string, string> _adminPasswords = new Dictionary<string, string>();
         private IContainer components;
         private Button btnBackupMek;
         private TextBox txtFilePath;
@@ -193,7 +193,7 @@ namespace VelsaLin
             PerformLayout();
         }
 
-        private void PopulateCheckbox()
+        private void PopulateAdminList()
         {
             if (AdminService.GetAll().Count < 2)
             {
@@ -204,25 +204,24 @@ namespace VelsaLin
             }
             
             lstAdmins.Items.Clear();
-            _f.Clear();
+            _adminPasswords.Clear();
             foreach (var admin in AdminService.GetAll())
             {
                 lstAdmins.Items.Add(admin.UserName);
-                _f.Add(admin.UserName, admin.Password);
+                _adminPasswords.Add(admin.UserName, admin.Password);
             }
         }
 
         
         private bool ValidateLogins()
         {
-            bool success = true;
             AdminService = AdminService ?? new KMAdminService();
-            return success;
+            return true;
         }
 
         private void BackupMek_Load(object sender, EventArgs e)
         {
-            PopulateCheckbox();
+            PopulateAdminList();
             btnBackupMek.Enabled = false;
         }
 
@@ -248,10 +247,10 @@ namespace VelsaLin
                 txtFilePath.Text = txtFilePath.Text.Substring(0, txtFilePath.Text.Length - 1);
             }
 
-            if (usrList.Count > 0)
+            if (selectedAdmins.Count > 0)
             {
-                usrList.Clear();
-                PopulateCheckbox();
+                selectedAdmins.Clear();
+                PopulateAdminList();
             }
 
             int i = 0;
@@ -263,20 +262,20 @@ namespace VelsaLin
                     i ++;
                     if (i <= 3)
                     {
-                        usrList.Add(item, i);
+                        selectedAdmins.Add(item, i);
                     }
                 }
 
-                var pw = txtFilePath.Text;
-                if (lstAdmins.SelectedItems.Count != 0 && (_f.Count != 0  && pw != ""))
+                var folder = txtFilePath.Text;
+                if (lstAdmins.SelectedItems.Count != 0 && (_adminPasswords.Count != 0  && folder != ""))
                 {
-                    var invalid = false;
+                    var backedUp = false;
                     var writeFailed = false;
                     var otherFail = false;
 
                     try
                     {
-                        invalid = KmLib.MultiEncryptMekCng(_f, usrList, pw);
+                        backedUp = BackupMekCngUtil.MultiEncryptMekCng(_adminPasswords, selectedAdmins, folder);
                     }
                     catch
                     {
@@ -284,17 +283,17 @@ namespace VelsaLin
                         writeFailed = true;
                     }
 
-                    if (invalid)
+                    if (backedUp)
                     {
-                        if (usrList.Count == 2)
+                        if (selectedAdmins.Count == 2)
                         {
-                            MessageBox.Show("The Master Encryption Key was backed up to " + pw);
+                            MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
                         }
 
-                        if (usrList.Count == 3)
+                        if (selectedAdmins.Count == 3)
                         {
-                            MessageBox.Show("The Master Encryption Key was backed up to " + pw);
+                            MessageBox.Show("The Master Encryption Key was backed up to " + folder);
                             this.Close();
                         }
                     }
@@ -304,12 +303,12 @@ namespace VelsaLin
                     }
                     else if (writeFailed)
                     {
-                        MessageBox.Show("Unable to complete request. You may not have write access to " + pw + ". Please confirm that you have write access to the directory. If you do, please contact your administrator for further help.", "Write Failed");
+                        MessageBox.Show("Unable to complete request. You may not have write access to " + folder + ". Please confirm that you have write access to the directory. If you do, please contact your administrator for further help.", "Write Failed");
                         
                     }
                 }
 
-                usrList.Clear();
+                selectedAdmins.Clear();
             }
 
 
@@ -317,20 +316,20 @@ namespace VelsaLin
 
         private void btnSelect_Click(object sender, EventArgs e)
         {
-            cont = true;
+            selectionValid = true;
 
             if (lstAdmins.SelectedItems.Count < 2)
             {
                 MessageBox.Show("At least two Administrators must be chosen to backup the Master Encryption Key");
-                cont = false;
+                selectionValid = false;
             }
             if (lstAdmins.SelectedItems.Count > 3)
             {
                 MessageBox.Show("A maximum of three Administrators must be chosen to backup the Master Encryption Key");
-                cont = false;
+                selectionValid = false;
             }
 
-            if (cont)
+            if (selectionValid)
             {
                 lblSelected.Visible = true;
                 btnSelect.Enabled = false;

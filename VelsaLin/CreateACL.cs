@@ -23,7 +23,7 @@ namespace VelsaLin
         /// Set only by the constructor that takes an existing list. It stops a source-type change
         /// from replacing that list.
         /// </summary>
-        private readonly bool _isPassValue;
+        private readonly bool _aclPassedIn;
         private AccessControlList _acl;
         private IContainer components;
         private GroupBox aclGroupBox;
@@ -54,11 +54,11 @@ namespace VelsaLin
             ACL = acl;
             _acl.LoadDomainItemsCompleted += _acl_LoadDomainItemsCompleted;
             _acl.IsNew = acl.IsNew;
-            // Set before InitilizeEditModeUI, which changes userTypeList.SelectedIndex and so
+            // Set before InitializeEditModeUI, which changes userTypeList.SelectedIndex and so
             // raises userTypeList_SelectedIndexChanged; the flag keeps that handler from creating
             // a new list.
-            _isPassValue = true;
-            InitilizeEditModeUI();            
+            _aclPassedIn = true;
+            InitializeEditModeUI();            
         }
 
         public CreateACL(Hashtable users)
@@ -97,7 +97,7 @@ namespace VelsaLin
             _acl.IsNew = false;
             // The index change made here reaches CreateAccessControlList, which does nothing
             // because _editMode is set and the type has not changed.
-            InitilizeEditModeUI();
+            InitializeEditModeUI();
         }
 
         public Hashtable users = new Hashtable();
@@ -123,21 +123,21 @@ namespace VelsaLin
         /// Returns the width in pixels of the widest item text in the combo's font. For example,
         /// items measuring 120 and 180 give 180. An empty list keeps the current drop-down width.
         /// </summary>
-        private int DropDownWidth(ComboBox myCombo)
+        private int DropDownWidth(ComboBox combo)
         {
             int maxWidth = 0;
-            int mytmpWidth = 0;
-            foreach (object obj in myCombo.Items)
+            int itemWidth = 0;
+            foreach (object item in combo.Items)
             {
-                mytmpWidth = TextRenderer.MeasureText(obj.ToString(), myCombo.Font).Width;
-                if (mytmpWidth > maxWidth)
+                itemWidth = TextRenderer.MeasureText(item.ToString(), combo.Font).Width;
+                if (itemWidth > maxWidth)
                 {
-                    maxWidth = mytmpWidth;
+                    maxWidth = itemWidth;
                 }
             }
-            if (maxWidth == 0 && myCombo.Items.Count == 0)
+            if (maxWidth == 0 && combo.Items.Count == 0)
             {
-                maxWidth = myCombo.DropDownWidth;
+                maxWidth = combo.DropDownWidth;
             }
             return maxWidth;
         }
@@ -146,7 +146,7 @@ namespace VelsaLin
         /// The source type is fixed for an existing list, so the type combo is disabled. Indexes 0,
         /// 1 and 2 get the same cboUserType visibility as the switch in CreateAccessControlList.
         /// </summary>
-        private void InitilizeEditModeUI() {
+        private void InitializeEditModeUI() {
             switch (ACL.UserSourceType) {
                 case DataSourceType.ActiveDirectory:
                     userTypeList.SelectedIndex = 0;
@@ -364,7 +364,7 @@ namespace VelsaLin
             aclList.DisplayMember = "DisplayName";           
             locationList.Text = "";                         
             // With a passed-in list, the controls are cleared but the list itself is kept.
-            if (!_isPassValue) {
+            if (!_aclPassedIn) {
                 CreateAccessControlList();
             }                  
         }

@@ -115,11 +115,11 @@ namespace VelsaLin
         /// </summary>
         private void LoadDataToLogSource()
         {
-            List<string> logSoucres = LogService.GetAllLogSource();
+            List<string> logSources = LogService.GetAllLogSource();
             // "All" is kept at index 0 as the no-filter entry. The search and export code test for
             // it by text, so a source actually named "all" would be read the same way.
-            logSoucres.Insert(0, "All");
-            cboLogSearch.DataSource = logSoucres;
+            logSources.Insert(0, "All");
+            cboLogSearch.DataSource = logSources;
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace VelsaLin
                 // a log source is selected
                 if (cboLogSearch.SelectedItem != null)
                 {
-                    IList<Log> logs = new List<Log>();
+                    IList<Log> logs;
                     if (cboLogSearch.SelectedValue.ToString().ToLower().Equals("all"))
                     {
                         logs = LogService.GetLogs(String.Empty, tbLogSearch.Text);
@@ -438,10 +438,10 @@ namespace VelsaLin
         /// </summary>
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
-            object[] array = (object[])e.Argument;
-            string sourceLog = (string)array[0];
-            string searchKeyword = (string)array[1];
-            decimal currentPage = (decimal)array[2];
+            object[] arguments = (object[])e.Argument;
+            string sourceLog = (string)arguments[0];
+            string searchKeyword = (string)arguments[1];
+            decimal currentPage = (decimal)arguments[2];
 
             gridLogs.Rows.Clear();
             BackgroundWorker worker = (BackgroundWorker)sender;

@@ -231,12 +231,12 @@ namespace VelsaLin
             // The list items hold the ids as strings, which are parsed back here. SingleOrDefault
             // throws if two entries share an id.
             AccessList aclist = AccessListService.GetAll().SingleOrDefault(a => a.Id == Int32.Parse(((ListItem)cboAccessControls.SelectedItem).Value));
-            Policy policie = PolicyService.GetAll().SingleOrDefault(p => p.Id == Int32.Parse(((ListItem)cboKeyManagement.SelectedItem).Value));
+            Policy policy = PolicyService.GetAll().SingleOrDefault(p => p.Id == Int32.Parse(((ListItem)cboKeyManagement.SelectedItem).Value));
 
             // The algorithm name is compared case-insensitively. An access list of type None
             // combined with a key policy whose algorithm is "none" is refused before anything is
             // written.
-            if (aclist.Type == AccessControlListType.None && policie.Algorithm.ToLower() == "none")
+            if (aclist.Type == AccessControlListType.None && policy.Algorithm.ToLower() == "none")
             {
                 MessageBox.Show("Combining a 'None' ACL policy with a 'None' key policy is not supported in this release.");
                 cboAccessControls.Focus();
@@ -723,7 +723,7 @@ namespace VelsaLin
         }
         #endregion
 
-        #region Bacground Worker
+        #region Background Worker
         private void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             Cursor.Current = Cursors.WaitCursor;
@@ -740,8 +740,8 @@ namespace VelsaLin
             // get read from local if exsit dat
             if (fullCount == 0) // get from service command
             {
-                DalroFenClient _cw = new DalroFenClient(_parentForm.Topology.SPMasterIP, _parentForm.Topology.Port);
-                string innerMessage = _cw.WriteTo(
+                DalroFenClient client = new DalroFenClient(_parentForm.Topology.SPMasterIP, _parentForm.Topology.Port);
+                string innerMessage = client.WriteTo(
                     CPSerialization.Serialize2String(
                         new CPMessage() { Command = CPCommand.RequestTopoMiddle, Message = nodeSelect.Text }));
 
@@ -826,14 +826,13 @@ namespace VelsaLin
             Cursor.Current = Cursors.WaitCursor;
             TreeNode nodeSelect = (TreeNode)sender;
 
-            int percentage = (int)e.ProgressPercentage;
             object[] arg = (object[])e.UserState;
-            string idGuidUrl = arg[0] as string;
-            string webUrl = arg[1] as string;
+            string guid = arg[0] as string;
+            string fullUrl = arg[1] as string;
 
             // The key is the item Guid and the text its full URL, the same pattern as the web
             // nodes, so OnSave treats any selected node alike.
-            nodeSelect.Nodes.Add(idGuidUrl, webUrl);
+            nodeSelect.Nodes.Add(guid, fullUrl);
 
         }
 

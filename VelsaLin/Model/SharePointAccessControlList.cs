@@ -77,26 +77,26 @@ namespace VelsaLin.Model
                 // users. With no contact, the method returns and DomainItems stays empty.
                 if (users.Count() == 0)
                 {
-                    var serverAddress = new SPContactService().GetTheFistSPContact();
-                    if (serverAddress== null)
+                    var spContact = new SPContactService().GetTheFistSPContact();
+                    if (spContact== null)
                     {
                         return;
                     }
 
-                    var client = new DalroFenClient(serverAddress.Address, serverAddress.Port);
-                    var text = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
+                    var client = new DalroFenClient(spContact.Address, spContact.Port);
+                    var reply = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RequestTopoUsers, Message = selected.DisplayName }));
                     // An empty reply is logged as an error, and the method returns with no users
                     // rather than throwing.
-                    if (string.IsNullOrEmpty(text))
+                    if (string.IsNullOrEmpty(reply))
                     {
-                        var topoEmpty = "The Topo is empty. Please check your network connection and your SharePoint server.";
-                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,topoEmpty);
+                        new LogService().Insert(KMResource.ProductName, "Application", KMResource.ConsoleName, Severity.One.ToString(), DateTime.Now,
+                            "The Topo is empty. Please check your network connection and your SharePoint server.");
                         return;
                     }
 
                     // The reply must be XML whose "user" elements carry uid, loginName, name and
                     // isDomainGroup attributes. A missing attribute throws.
-                    XDocument doc = XDocument.Parse(text);
+                    XDocument doc = XDocument.Parse(reply);
                     users = doc.Descendants("user")
                                 .Select(u => new TopoUser()
                                 {
