@@ -15,8 +15,8 @@ namespace BrariTia
 {
     public partial class BrariTia : ServiceBase
     {
-        private KMPoller _daPoller;
-        private KMServer _daServer;
+        private KMPoller _poller;
+        private KMServer _server;
         private Timer _heartBeat;
         private Thread _pollerThread;
         private bool _pollerIsDown = true;
@@ -42,9 +42,9 @@ namespace BrariTia
                 {
                     _heartBeat.Dispose();
                 }
-                if (_daServer != null)
+                if (_server != null)
                 {
-                    _daServer.Stop();
+                    _server.Stop();
                 }
             }
 
@@ -53,9 +53,9 @@ namespace BrariTia
             }
             try
             {
-                if (_daPoller != null)
+                if (_poller != null)
                 {
-                    _daPoller.Stop();
+                    _poller.Stop();
                 }
 
             }
@@ -152,18 +152,18 @@ namespace BrariTia
             }
             #endregion
 
-            if (_daServer == null || _daServer.IsDown)
+            if (_server == null || _server.IsDown)
             {
-                _daServer = new KMServer();
+                _server = new KMServer();
             }
-            if (_daPoller == null)
+            if (_poller == null)
             {
-                _daPoller = new KMPoller();
-                _daPoller.Init();
+                _poller = new KMPoller();
+                _poller.Init();
             }
             if (_pollerThread == null)
             {
-                _pollerThread = new Thread(_daPoller.Poll);
+                _pollerThread = new Thread(_poller.Poll);
 
                 try
                 {
