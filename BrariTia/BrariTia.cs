@@ -92,13 +92,13 @@ namespace BrariTia
                 try
                 {
                     StreamReader rd = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
-                    string oldBuidNumber = rd.ReadToEnd();
+                    string oldBuildNumber = rd.ReadToEnd();
                     rd.Close();
                     rd = null;
-                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
-                    if (oldBuidNumber.StartsWith("1.7"))
+                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuildNumber);
+                    if (oldBuildNumber.StartsWith("1.7"))
                     {
-                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade registry from old version " + oldBuidNumber);
+                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade registry from old version " + oldBuildNumber);
                         CPRegistry.UpgradeFrom172();
 
                         FileLog.WriteDebug(DebugLocation.KMService, "Reverse ExpirationInterval and DeactivationInterval for 1.7.* buildnumber");
@@ -116,14 +116,14 @@ namespace BrariTia
                             FileLog.WriteDebug(DebugLocation.KMService, "Delete old file Topo.xml success");
                         }
 
-                        SPContact theFisrtSpContact = new SPContactService().GetTheFistSPContact();
-                        if (theFisrtSpContact != null)
+                        SPContact firstSpContact = new SPContactService().GetTheFistSPContact();
+                        if (firstSpContact != null)
                         {
                             Topology newTopology = new Topology()
                             {
                                 FilePath = CPRegistry.InstalledDirPath + "topo.xml",
-                                SPMasterIP = theFisrtSpContact.Address,
-                                Port = theFisrtSpContact.Port
+                                SPMasterIP = firstSpContact.Address,
+                                Port = firstSpContact.Port
                             };
                             newTopology.LoadTopology(false);
                         }
@@ -138,17 +138,17 @@ namespace BrariTia
             FileLog.WriteDebug(DebugLocation.KMService, "About to attempt writing the build number.");
             try
             {
-                FileStream writeText = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                FileStream buildNumberFile = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
                 byte[] bytes = Encoding.Default.GetBytes("1.8.0.44");
-                writeText.Write(bytes, 0, bytes.Length);
-                writeText.Flush();
-                writeText.Close();
-                writeText = null;
+                buildNumberFile.Write(bytes, 0, bytes.Length);
+                buildNumberFile.Flush();
+                buildNumberFile.Close();
+                buildNumberFile = null;
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
                 FileLog.WriteDebug(DebugLocation.KMService, "There was a problem writing the build number.");
-                FileLog.WriteDebug(DebugLocation.KMService, exx.ToString());
+                FileLog.WriteDebug(DebugLocation.KMService, ex.ToString());
             }
             #endregion
 
