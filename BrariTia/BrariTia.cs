@@ -29,8 +29,7 @@ namespace BrariTia
 
         protected override void OnStart(string[] args)
         {
-            var callback = new TimerCallback(heartBeat_Tick);
-            _heartBeat = new Timer(callback, null, 10000, 10000);
+            _heartBeat = new Timer(heartBeat_Tick, null, 10000, 10000);
         }
 
         protected override void OnStop()
