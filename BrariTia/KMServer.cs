@@ -84,7 +84,7 @@ namespace BrariTia
 
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer->MessageReceived", String.Format("Message have command '{0}'", cpMsg.Command));
 
-            String[] arrays = null;
+            String[] fields = null;
             switch (cpMsg.Command)
             {
                 case CPCommand.RequestAcl:
@@ -130,19 +130,19 @@ namespace BrariTia
                 case CPCommand.EnterLog:
                     byte[] bytes = Convert.FromBase64String(cpMsg.Message);
                     String log = System.Text.Encoding.Unicode.GetString(bytes);
-                    arrays = log.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 3)
+                    fields = log.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Count() > 3)
                     {
-                        new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);
+                        new LogService().Insert(fields[0], "Application", fields[0], fields[1], Convert.ToDateTime(fields[2]), fields[3]);
                     }
                     reply = "Write log ok";
                     return;
                 case CPCommand.DecryptedComplete:
-                    arrays = cpMsg.Message.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 4)
+                    fields = cpMsg.Message.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Count() > 4)
                     {
-                        string libraryGuid = arrays[4];
-                        new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);
+                        string libraryGuid = fields[4];
+                        new LogService().Insert(fields[0], "Application", fields[0], fields[1], Convert.ToDateTime(fields[2]), fields[3]);
                         if (!String.IsNullOrEmpty(libraryGuid))
                         {
                             new PortalService().Delete(libraryGuid);
