@@ -74,7 +74,6 @@ namespace BrariTia
 
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "Message from " + sRemoteEndpoint);
 
-            String IP = remoteEndpoint.ToString().Substring(0, remoteEndpoint.ToString().LastIndexOf(":"));
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "We are talking to: " + remoteEndpoint);
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "The client said that: " + message);
 
@@ -97,7 +96,7 @@ namespace BrariTia
                                                              }
                                                  ); //prepaire acl list
                         FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "message2send->" + _acl2Send);
-                        reply = SendAcl(IP);
+                        reply = SendAcl(sRemoteEndpoint);
                         FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "reply->" + reply);
                     }
                     catch (Exception ex)
