@@ -86,10 +86,10 @@ namespace BrariTia
                     }
                     Thread.Sleep(10000);
                 }
-                var poller = new DalroFenClient(_address, _port);
+                var client = new DalroFenClient(_address, _port);
                 try
                 {
-                    reply = poller.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RegisterKM } )  );
+                    reply = client.WriteTo(CPSerialization.Serialize2String(new CPMessage() { Command = CPCommand.RegisterKM } )  );
            
 
                     if(String.IsNullOrEmpty(reply))
@@ -125,14 +125,14 @@ namespace BrariTia
                         try
                         {
                             FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "CPSerialization.Serialize2String(newAcl.ToArray())->" + CPSerialization.Serialize2String(newAcl.ToArray()));
-                            var cpMsg = CPSerialization.Serialize2String(new CPMessage()
+                            var syncMessage = CPSerialization.Serialize2String(new CPMessage()
                             {
                                 Command = CPCommand.SendAcl,
                                 Message = CPSerialization.Serialize2String(newAcl.ToArray())
                             });
-                            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "message->" + cpMsg);
-                            poller = new DalroFenClient(_address, _port);
-                            reply = poller.WriteTo(cpMsg);
+                            FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "message->" + syncMessage);
+                            client = new DalroFenClient(_address, _port);
+                            reply = client.WriteTo(syncMessage);
                             FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Poll", "reply->" + reply);
                             if (!String.IsNullOrEmpty(reply))
                             {
