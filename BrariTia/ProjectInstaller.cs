@@ -64,9 +64,9 @@ namespace BrariTia
         /// <summary>
         /// Writes the debug.
         /// </summary>
-        /// <param name="installedPath">The installed path.</param>
+        /// <param name="source">Where the message comes from.</param>
         /// <param name="message">The message.</param>
-        private void writeDebug(string installedPath, string message)
+        private void writeDebug(string source, string message)
         {
             try
             {
