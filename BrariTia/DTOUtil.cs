@@ -22,7 +22,7 @@ namespace BrariTia
             FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "Begin");
 
             FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "portals.Count->" + portals.Count()); 
-            List<AclDTO> ret = new List<AclDTO>();
+            List<AclDTO> accessControlList = new List<AclDTO>();
             foreach (var item in portals)
             {
                 FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "item.Name->" + item.Name); 
@@ -64,7 +64,7 @@ namespace BrariTia
                     }
                     if (keyActive != null)
                     {
-                        ret.Add(new AclDTO
+                        accessControlList.Add(new AclDTO
                        {
                            AccessType = item.AccessList.AccessType,
                            ActualKey = keyActive.ActualKey,
@@ -89,7 +89,7 @@ namespace BrariTia
             FileLog.WriteDebug(DebugLocation.KMService, "DTOUtil->BuildAccessControlList", "End");
 
             // Returns an empty list when there are no portals or none qualify, never null.
-            return ret;
+            return accessControlList;
         }
     }
 }
