@@ -90,10 +90,10 @@ namespace BrariTia
             {
                 try
                 {
-                    StreamReader rd = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
-                    string oldBuildNumber = rd.ReadToEnd();
-                    rd.Close();
-                    rd = null;
+                    StreamReader reader = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                    string oldBuildNumber = reader.ReadToEnd();
+                    reader.Close();
+                    reader = null;
                     FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuildNumber);
                     if (oldBuildNumber.StartsWith("1.7"))
                     {
