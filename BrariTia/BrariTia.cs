@@ -15,8 +15,8 @@ namespace BrariTia
 {
     public partial class BrariTia : ServiceBase
     {
-        private KMPoller _daPoller;
-        private KMServer _daServer;
+        private KMPoller _poller;
+        private KMServer _server;
         private Timer _heartBeat;
         private Thread _pollerThread;
         private bool _pollerIsDown = true;
@@ -29,8 +29,7 @@ namespace BrariTia
 
         protected override void OnStart(string[] args)
         {
-            var callback = new TimerCallback(heartBeat_Tick);
-            _heartBeat = new Timer(callback, null, 10000, 10000);
+            _heartBeat = new Timer(heartBeat_Tick, null, 10000, 10000);
         }
 
         protected override void OnStop()
@@ -42,9 +41,9 @@ namespace BrariTia
                 {
                     _heartBeat.Dispose();
                 }
-                if (_daServer != null)
+                if (_server != null)
                 {
-                    _daServer.Stop();
+                    _server.Stop();
                 }
             }
 
@@ -53,9 +52,9 @@ namespace BrariTia
             }
             try
             {
-                if (_daPoller != null)
+                if (_poller != null)
                 {
-                    _daPoller.Stop();
+                    _poller.Stop();
                 }
 
             }
@@ -91,14 +90,14 @@ namespace BrariTia
             {
                 try
                 {
-                    StreamReader rd = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
-                    string oldBuidNumber = rd.ReadToEnd();
-                    rd.Close();
-                    rd = null;
-                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuidNumber);
-                    if (oldBuidNumber.StartsWith("1.7"))
+                    StreamReader reader = File.OpenText(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                    string oldBuildNumber = reader.ReadToEnd();
+                    reader.Close();
+                    reader = null;
+                    FileLog.WriteDebug(DebugLocation.KMService, KMResource.ProductName + "Service:heartBeat_Tick", "oldBuidNumber->" + oldBuildNumber);
+                    if (oldBuildNumber.StartsWith("1.7"))
                     {
-                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade registry from old version " + oldBuidNumber);
+                        FileLog.WriteDebug(DebugLocation.KMService, "Upgrade registry from old version " + oldBuildNumber);
                         CPRegistry.UpgradeFrom172();
 
                         FileLog.WriteDebug(DebugLocation.KMService, "Reverse ExpirationInterval and DeactivationInterval for 1.7.* buildnumber");
@@ -116,14 +115,14 @@ namespace BrariTia
                             FileLog.WriteDebug(DebugLocation.KMService, "Delete old file Topo.xml success");
                         }
 
-                        SPContact theFisrtSpContact = new SPContactService().GetTheFistSPContact();
-                        if (theFisrtSpContact != null)
+                        SPContact firstSpContact = new SPContactService().GetTheFistSPContact();
+                        if (firstSpContact != null)
                         {
                             Topology newTopology = new Topology()
                             {
                                 FilePath = CPRegistry.InstalledDirPath + "topo.xml",
-                                SPMasterIP = theFisrtSpContact.Address,
-                                Port = theFisrtSpContact.Port
+                                SPMasterIP = firstSpContact.Address,
+                                Port = firstSpContact.Port
                             };
                             newTopology.LoadTopology(false);
                         }
@@ -138,32 +137,32 @@ namespace BrariTia
             FileLog.WriteDebug(DebugLocation.KMService, "About to attempt writing the build number.");
             try
             {
-                FileStream writeText = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
+                FileStream buildNumberFile = File.Create(CPRegistry.InstalledDirPath + "BuildNumber.txt");
                 byte[] bytes = Encoding.Default.GetBytes("1.8.0.44");
-                writeText.Write(bytes, 0, bytes.Length);
-                writeText.Flush();
-                writeText.Close();
-                writeText = null;
+                buildNumberFile.Write(bytes, 0, bytes.Length);
+                buildNumberFile.Flush();
+                buildNumberFile.Close();
+                buildNumberFile = null;
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
                 FileLog.WriteDebug(DebugLocation.KMService, "There was a problem writing the build number.");
-                FileLog.WriteDebug(DebugLocation.KMService, exx.ToString());
+                FileLog.WriteDebug(DebugLocation.KMService, ex.ToString());
             }
             #endregion
 
-            if (_daServer == null || _daServer.IsDown)
+            if (_server == null || _server.IsDown)
             {
-                _daServer = new KMServer();
+                _server = new KMServer();
             }
-            if (_daPoller == null)
+            if (_poller == null)
             {
-                _daPoller = new KMPoller();
-                _daPoller.Init();
+                _poller = new KMPoller();
+                _poller.Init();
             }
             if (_pollerThread == null)
             {
-                _pollerThread = new Thread(_daPoller.Poll);
+                _pollerThread = new Thread(_poller.Poll);
 
                 try
                 {

@@ -74,7 +74,6 @@ namespace BrariTia
 
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "Message from " + sRemoteEndpoint);
 
-            String IP = remoteEndpoint.ToString().Substring(0, remoteEndpoint.ToString().LastIndexOf(":"));
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "We are talking to: " + remoteEndpoint);
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer:MessageReceived", "The client said that: " + message);
 
@@ -84,7 +83,7 @@ namespace BrariTia
 
             FileLog.WriteDebug(DebugLocation.KMService, "KMServer->MessageReceived", String.Format("Message have command '{0}'", cpMsg.Command));
 
-            String[] arrays = null;
+            String[] fields = null;
             switch (cpMsg.Command)
             {
                 case CPCommand.RequestAcl:
@@ -97,7 +96,7 @@ namespace BrariTia
                                                              }
                                                  ); //prepaire acl list
                         FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "message2send->" + _acl2Send);
-                        reply = SendAcl(IP);
+                        reply = SendAcl(sRemoteEndpoint);
                         FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMServer->MessageReceived", "reply->" + reply);
                     }
                     catch (Exception ex)
@@ -130,19 +129,19 @@ namespace BrariTia
                 case CPCommand.EnterLog:
                     byte[] bytes = Convert.FromBase64String(cpMsg.Message);
                     String log = System.Text.Encoding.Unicode.GetString(bytes);
-                    arrays = log.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 3)
+                    fields = log.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Count() > 3)
                     {
-                        new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);
+                        new LogService().Insert(fields[0], "Application", fields[0], fields[1], Convert.ToDateTime(fields[2]), fields[3]);
                     }
                     reply = "Write log ok";
                     return;
                 case CPCommand.DecryptedComplete:
-                    arrays = cpMsg.Message.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (arrays.Count() > 4)
+                    fields = cpMsg.Message.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Count() > 4)
                     {
-                        string libraryGuid = arrays[4];
-                        new LogService().Insert(arrays[0], "Application", arrays[0], arrays[1], Convert.ToDateTime(arrays[2]), arrays[3]);
+                        string libraryGuid = fields[4];
+                        new LogService().Insert(fields[0], "Application", fields[0], fields[1], Convert.ToDateTime(fields[2]), fields[3]);
                         if (!String.IsNullOrEmpty(libraryGuid))
                         {
                             new PortalService().Delete(libraryGuid);
