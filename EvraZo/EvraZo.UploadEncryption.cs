@@ -128,7 +128,7 @@ namespace DalroFen
                             // embedded rich text; the latter is encrypted as a whole block. A leaf's
                             // value is taken as it is written in the markup, escaped characters included.
                             var fieldContainers = xelements.Where(x => x.Name.Namespace == xns && (x.HasElements == false || (x.HasElements == true && x.Descendants().First().Name.Namespace != xns)))
-                                                            .Select(x => new ae<XElement, string, string>(x, "my:" + x.Name.LocalName, (x.HasElements == false ? xdoc.CreateTextNode(x.Value).OuterXml : x.ToString()))).Distinct().ToList();
+                                                            .Select(x => new { X = x, Name = "my:" + x.Name.LocalName, Value = (x.HasElements == false ? xdoc.CreateTextNode(x.Value).OuterXml : x.ToString()) }).Distinct().ToList();
 
                             string keyGuid = "";
                             string keyDefaultGuid = "";
@@ -148,7 +148,7 @@ namespace DalroFen
                                 }
                             }
 
-                            foreach (ae<XElement, string, string> x in fieldContainers)
+                            foreach (var x in fieldContainers)
                             {
                                 if (string.IsNullOrEmpty(x.Value))     //value为空，不需要加密
                                     continue;
