@@ -65,7 +65,7 @@ namespace DalroFen
             }
         }
 
-        private string CreateRedirectAdress(string requestUrl)
+        private string CreateRedirectAddress(string requestUrl)
         {
             string redirectTo = string.Empty;
             if (requestUrl.IndexOf("Source=") > -1)
@@ -98,7 +98,7 @@ namespace DalroFen
         private void ProcessCopyLocation(HttpApplication app, List<AclDTO> protectList, string sourceUrl, string[] destUrls)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "BEGIN");
-            bool isSucess = false;
+            bool isSuccess = false;
             using (SPSite sourceSite = new SPSite(SPContext.Current.Site.ID))
             {
                 using (SPWeb sourceWeb = sourceSite.OpenWeb(SPContext.Current.Web.ID))
@@ -140,7 +140,7 @@ namespace DalroFen
                                                 try
                                                 {
                                                     folder.Files.Add(destFileName, des_array, true);
-                                                    isSucess = true;
+                                                    isSuccess = true;
                                                 }
                                                 catch (Exception exc)
                                                 {
@@ -164,7 +164,7 @@ namespace DalroFen
                                 try
                                 {
                                     PutAllFileDirectly(sourceData, app.Request, SPContext.Current.Site, destFolder, destFileName);
-                                    isSucess = true;
+                                    isSuccess = true;
                                 }
                                 catch (Exception exc)
                                 {
@@ -184,7 +184,7 @@ namespace DalroFen
                                         try
                                         {
                                             sourceFileOut.CopyTo(des, true);
-                                            isSucess = true;
+                                            isSuccess = true;
                                         }
                                         catch (Exception exc)
                                         {
@@ -211,7 +211,7 @@ namespace DalroFen
                                     try
                                     {
                                         sourceFileOut.CopyTo(des, true);
-                                        isSucess = true;
+                                        isSuccess = true;
                                     }
                                     catch (Exception exc)
                                     {
@@ -225,7 +225,7 @@ namespace DalroFen
                             }
                         }
                         app.CompleteRequest();
-                        if (isSucess)
+                        if (isSuccess)
                         {
                             KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Copy \t Object: " + "From: " + _httpMode + app.Request.Url.Authority + sourceUrl + ", To: " + _httpMode + app.Request.Url.Authority + des);
                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "Copy sucess from location '" + sourceUrl + "' to location '" + des + @"'");

@@ -45,7 +45,7 @@ namespace DalroFen
 
         #endregion
 
-        #region Public Fileds
+        #region Public Fields
 
         /// <summary>
         /// Despite its underscore prefix this field is public and can be set from outside the

@@ -441,7 +441,7 @@ namespace DalroFen
                     }
                     else if (req.RawUrl.ToLower().Contains("copyresults.aspx?"))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Process copy location for Firefox browser");
                         var srcUrl = req.QueryString["SourceUrl"];
                         var dstUrls = req.QueryString["DestUrls"].Split(new[] { '|' });
@@ -729,7 +729,7 @@ namespace DalroFen
 
                     if (checkInList != null && isLibraryInList(checkInList, _aclList))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
                         CheckProtectLibraryAndPermissionUser(checkInList, _aclList, true);
 
                         AclDTO dto = _aclList.Single(
@@ -1152,7 +1152,7 @@ namespace DalroFen
                         var itemID = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "Number" && i.Parent.Parent.Attribute("Name").Value == "GetItemById" select new {Key= Convert.ToInt32(i.Parent.Parent.Attribute("Id").Value) , Value= (i.Value)}).ToList();
                         var guid = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "String" && (i.Parent.Parent.Attribute("Name").Value == "GetById" || i.Parent.Parent.Attribute("Name").Value == "GetByTitle") select new { Value = (i.Value) }).SingleOrDefault().Value;
                         
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
 
                         var desList = guid.CanParseGuid() ? SPContext.Current.Web.Lists[new Guid(guid)] : SPContext.Current.Web.Lists.Cast<SPList>().First(l => l.Title.ToLower() == guid.ToLower());
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "desList->" + desList.RootFolder.Url);
@@ -1304,7 +1304,7 @@ namespace DalroFen
 
                     if (IsSupported(fileExtension))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
                         int tmp = req.FilePath.LastIndexOf('/');
                         string urlSite = req.FilePath.Substring(0, tmp);
                         urlSite = SPEncode.UrlDecodeAsUrl(urlSite);

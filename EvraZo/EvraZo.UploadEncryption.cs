@@ -179,7 +179,7 @@ namespace DalroFen
                                 {
                                     iv = RandomPassword.Generate(16);
                                     string sEncryptedValue = string.Empty;
-                                    string sFormatedContent = string.Empty;
+                                    string formattedContent = string.Empty;
 
                                     if (x.X.HasElements == false)
                                     {
@@ -187,11 +187,11 @@ namespace DalroFen
                                         if (_keyState == KeyState.Active.ToString())
                                         {
                                             sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                            sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                            formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                             // Replacement is by literal text over the whole
                                             // document, so every field with the same name and
                                             // value is replaced at once.
-                                            xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, sFormatedContent));
+                                            xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, formattedContent));
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
@@ -201,16 +201,16 @@ namespace DalroFen
                                             if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
                                             {
                                                 sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                                sFormatedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, sFormatedContent));
+                                                formattedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                                xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, formattedContent));
                                             }
                                             else
                                             {
                                                 KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
                                                 sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                                sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, sFormatedContent));
+                                                formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                                xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, formattedContent));
                                             }
                                         }
                                     }
@@ -227,24 +227,24 @@ namespace DalroFen
                                         if (_keyState == KeyState.Active.ToString())
                                         {
                                             sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                            sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                            xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
+                                            formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                            xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
                                             if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
                                             {
                                                 sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                                sFormatedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
+                                                formattedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                             }
                                             else
                                             {
                                                 KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
                                                 sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
-                                                sFormatedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
-                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, sFormatedContent);
+                                                formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
+                                                xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                             }
                                         }
                                     }
@@ -388,7 +388,7 @@ namespace DalroFen
             return rawContent;
         }
 
-        private void CheckProtectLibraryAndPermissionUser(SPList desList, List<AclDTO> list, bool isViewReqest)
+        private void CheckProtectLibraryAndPermissionUser(SPList desList, List<AclDTO> list, bool isViewRequest)
         {
             // The query string is cut off before decoding so GetAction matches on the page path
             // only.
@@ -399,7 +399,7 @@ namespace DalroFen
 
             // On denial, HandleAccessDenied redirects to the access-denied page; any exception it
             // raises is logged and rethrown so the request does not continue.
-            if (!this.CPAuthenticate(desList, list, SPContext.Current.Web, isViewReqest))
+            if (!this.CPAuthenticate(desList, list, SPContext.Current.Web, isViewRequest))
             {
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:CheckProtectLibraryAndPermissionUser", "Access denied for " + this._currentLoginName + " when attempting to access /" + desList.RootFolder.Url);
 
