@@ -120,16 +120,16 @@ namespace DalroFen
                                 // authenticate permision
                                 if (CPAuthenticate(sourceList, protectList, SPContext.Current.Web, false))
                                 {
-                                    byte[] des_array = null;
+                                    byte[] fileData = null;
                                     try
                                     {
-                                        des_array = ReadTheFile(SPContext.Current.Site.Url, sourceUrl);
+                                        fileData = ReadTheFile(SPContext.Current.Site.Url, sourceUrl);
                                     }
                                     catch (Exception exc)
                                     {
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                     }
-                                    if (des_array != null)
+                                    if (fileData != null)
                                     {
                                         SPFolder folder = null;
                                         try
@@ -139,7 +139,7 @@ namespace DalroFen
                                             {
                                                 try
                                                 {
-                                                    folder.Files.Add(destFileName, des_array, true);
+                                                    folder.Files.Add(destFileName, fileData, true);
                                                     isSuccess = true;
                                                 }
                                                 catch (Exception exc)
@@ -269,17 +269,17 @@ namespace DalroFen
                     var fileExtensionPart = Path.GetExtension(postedFile.FileName);
                     var fileName = Path.GetFileName(postedFile.FileName);
                     FileLog.WriteDebug(DebugLocation.Lens, "UpdateAllFilesDirectly", "fileName->" + fileName);
-                    byte[] hackBufferByte = new byte[postedFile.ContentLength];
-                    postedFile.InputStream.Read(hackBufferByte, 0, (int)postedFile.InputStream.Length);
-                    string xmlDocument = hackBufferByte.ToDefaultEncodingString();
+                    byte[] fileData = new byte[postedFile.ContentLength];
+                    postedFile.InputStream.Read(fileData, 0, (int)postedFile.InputStream.Length);
+                    string xmlDocument = fileData.ToDefaultEncodingString();
                     if (fileExtensionPart == ".xml" && xmlDocument.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
-                        PutXmlInfoPathFile(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                        PutXmlInfoPathFile(fileData, req, SPContext.Current.Site, destination, fileName);
                     }
                     else
                     {
-                        PutAllFileDirectly(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                        PutAllFileDirectly(fileData, req, SPContext.Current.Site, destination, fileName);
                     }
                     KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + SPContext.Current.Site.Url + destination + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                 }
@@ -288,36 +288,35 @@ namespace DalroFen
             }
         }
 
-        private void UpdateFileDirectly(HttpRequest req, Stream anInputStream)
+        private void UpdateFileDirectly(HttpRequest req, Stream inputStream)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "BEGIN");
-            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "anInputStream.Length = " + anInputStream.Length);
-            var hackBuffer = new byte[anInputStream.Length];
-            anInputStream.Read(hackBuffer, 0, (int)anInputStream.Length);
-            var packageString = hackBuffer.ToDefaultEncodingString();
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "inputStream.Length = " + inputStream.Length);
+            var fileData = new byte[inputStream.Length];
+            inputStream.Read(fileData, 0, (int)inputStream.Length);
+            var packageString = fileData.ToDefaultEncodingString();
             if (packageString.Length > 16 && packageString.Substring(16).StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:propertyupdate"))
             {
                 var byteLength = Int32.Parse(packageString.Substring(0, packageString.IndexOf("<")), NumberStyles.HexNumber);
                 packageString = packageString.Substring(byteLength + 32);
             }
-            hackBuffer = packageString.ToByteArray();
+            fileData = packageString.ToByteArray();
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "About to upload directly to " + _httpMode + req.Url.Authority + req.RawUrl);
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", _currentLoginName + " is uploading " + req.RawUrl);
             try
             {
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "site = " + SPContext.Current.Site);
-                var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
-                var daLibrary = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
+                var libraryUrl = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
                 var fileName = req.RawUrl.Substring(req.RawUrl.LastIndexOf('/') + 1);
                 var fileExtensionPart = fileName.Substring(fileName.LastIndexOf(".")).ToLower();
                 if (fileExtensionPart == ".xml" && packageString.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
-                    PutXmlInfoPathFile(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                    PutXmlInfoPathFile(fileData, req, SPContext.Current.Site, libraryUrl, fileName);
                 }
                 else
                 {
-                    PutAllFileDirectly(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                    PutAllFileDirectly(fileData, req, SPContext.Current.Site, libraryUrl, fileName);
                 }
             }
             catch (Exception exc)
@@ -330,38 +329,38 @@ namespace DalroFen
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "END");
         }
 
-        private void PutXmlInfoPathFile(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
+        private void PutXmlInfoPathFile(byte[] fileData, HttpRequest req, SPSite site, string libraryUrl, string fileName)
         {
-            var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
-            using (SPSite site1 = new SPSite(site.ID))
+            var encryptor = new Encryptor(EncryptionAlgorithm.Rijndael);
+            using (SPSite reopenedSite = new SPSite(site.ID))
             {
-                using (SPWeb web = site1.OpenWeb())
+                using (SPWeb web = reopenedSite.OpenWeb())
                 {
                     web.AllowUnsafeUpdates = true;
                     web.Update();
-                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
-                    SPFolder daFolder = web.GetFolder(daLibrary);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + libraryUrl);
+                    SPFolder folder = web.GetFolder(libraryUrl);
                     SPFile fileToUpdate = null;
                     var ivStr = RandomPassword.Generate(16);
-                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + daFolder.Files.Count + " files.");
-                    foreach (SPFile daItem in daFolder.Files)
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + libraryUrl + " with " + folder.Files.Count + " files.");
+                    foreach (SPFile candidate in folder.Files)
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
-                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
-                        if (daItem.Name.ToLower() == fileName.ToLower())
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", candidate.ToString().ToLower());
+                        if (candidate.Name.ToLower() == fileName.ToLower())
                         {
-                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", daItem.ToString());
-                            fileToUpdate = daItem;
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", candidate.ToString());
+                            fileToUpdate = candidate;
                             break;
                         }
                     }
                     var xmlDoc = new XmlDocument { XmlResolver = null };
-                    xmlDoc.Load(new MemoryStream(hackBuffer));
+                    xmlDoc.Load(new MemoryStream(fileData));
                     var xRoot = XDocument.Parse(xmlDoc.OuterXml);
                     var myNamespace = (XNamespace)xRoot.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
                     if (!CPPattern.IsProtected(xmlDoc.OuterXml))
                     {
-                        var xx = xRoot.Root.DescendantNodes().OfType<XElement>().Where(x =>
+                        var fields = xRoot.Root.DescendantNodes().OfType<XElement>().Where(x =>
                         x.Name.Namespace == myNamespace
                         && (!x.HasElements
                         || x.HasElements && x.Descendants().First().Name.Namespace != myNamespace)
@@ -371,19 +370,19 @@ namespace DalroFen
                                 prefixedName = "my:" + x.Name.LocalName,
                                 realvalue = !x.HasElements ? xmlDoc.CreateTextNode(x.Value).OuterXml : x.ToString()
                             }).Distinct().ToList();
-                        var wsPath = "";
+                        var reply = "";
                         var kmKeyGuid = "";
                         if (_keyState == KeyState.Expired.ToString())
                         {
-                            wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
-                            if (!string.IsNullOrEmpty(wsPath) && wsPath.Split('#').Length == 2)
+                            reply = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
+                            if (!string.IsNullOrEmpty(reply) && reply.Split('#').Length == 2)
                             {
-                                var str = wsPath.Split('#');
-                                kmKeyGuid = str[0];
-                                _encryptionKey = str[1].ToBase64ByteArray();
+                                var keyParts = reply.Split('#');
+                                kmKeyGuid = keyParts[0];
+                                _encryptionKey = keyParts[1].ToBase64ByteArray();
                             }
                         }
-                        foreach (var node in xx)
+                        foreach (var node in fields)
                         {
                             if (!string.IsNullOrEmpty(node.realvalue))
                             {
@@ -408,42 +407,42 @@ namespace DalroFen
                                 if (!isDate && !isBool)
                                 {
                                     ivStr = RandomPassword.Generate(16);
-                                    string encryptStringV1 = string.Empty;
+                                    string encryptedValue = string.Empty;
                                     string encodedString = string.Empty;
                                     if (!node.x.HasElements)
                                     {
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
                                             {
                                                 KeyGuid = _keyGuid,
                                                 IV = ivStr,
-                                                EncryptedString = encryptStringV1
+                                                EncryptedString = encryptedValue
                                             }.ToString();
                                             xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = kmKeyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
                                                 xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                             }
                                             else
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = _keyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
                                                 xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                             }
@@ -452,42 +451,42 @@ namespace DalroFen
                                     else
                                     {
                                         var pattern = string.Format("<{0}(?:\\s[^>]*)?>(?!ProtectedByDalroFen)(.*?)</{0}>", node.prefixedName);
-                                        var signaturesGroup = Regex.Match(xmlDoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
-                                        var hasSignatures = signaturesGroup.Value;
+                                        var fieldGroup = Regex.Match(xmlDoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
+                                        var fieldContent = fieldGroup.Value;
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
                                             {
                                                 KeyGuid = _keyGuid,
                                                 IV = ivStr,
-                                                EncryptedString = encryptStringV1
+                                                EncryptedString = encryptedValue
                                             }.ToString();
-                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = kmKeyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                             }
                                             else
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = _keyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                             }
 
                                         }
@@ -502,7 +501,7 @@ namespace DalroFen
                     }
                     else
                     {
-                        fileToUpdate = daFolder.Files.Add(fileName, xmlDoc.OuterXml.ToUTF8ByteArray(), true);
+                        fileToUpdate = folder.Files.Add(fileName, xmlDoc.OuterXml.ToUTF8ByteArray(), true);
                     }
                     web.AllowUnsafeUpdates = false;
                     web.Update();
