@@ -22,17 +22,17 @@ namespace DalroFen
 {
     public partial class EvraZo : IHttpModule
     {
-        private void AuthorizeForInfoPath(SPList deslist, string name, List<AclDTO> list, bool isViewRequest)
+        private void AuthorizeForInfoPath(SPList desList, string name, List<AclDTO> list, bool isViewRequest)
         {
-            var path = "/" + deslist.RootFolder.Url;
+            var path = "/" + desList.RootFolder.Url;
             var requestURL = SPEncode.UrlDecodeAsUrl((HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?") != -1) ?
                                             HttpContext.Current.Request.Url.AbsoluteUri.Substring(0, HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?")) : HttpContext.Current.Request.Url.AbsoluteUri);
             var action = "";
-            action = GetAction(requestURL, deslist);
+            action = GetAction(requestURL, desList);
             if (!string.IsNullOrEmpty(name))
             {
                 path = path + "/" + name;
-                if (!CPAuthenticate(deslist, list, SPContext.Current.Web, isViewRequest))
+                if (!CPAuthenticate(desList, list, SPContext.Current.Web, isViewRequest))
                 {
 
 
@@ -41,7 +41,7 @@ namespace DalroFen
                                    "Access denied for " +
                                     _currentLoginName +
                                    " when attempting to access " + path );
-                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + desList.ParentWeb.Url + path + "\t Action: " + action);
                     try
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
@@ -60,7 +60,7 @@ namespace DalroFen
                 }
                 else
                 {
-                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + desList.ParentWeb.Url + path + "\t Action: " + action);
                 }
             }
         }

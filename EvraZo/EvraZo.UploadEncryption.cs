@@ -33,8 +33,8 @@ namespace DalroFen
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "web.Url->" + web.Url);
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "HttpContext.Current.User.Identity.Name->" + HttpContext.Current.User.Identity.Name);
-            SPUser daUser = null;
-            SPUser anotheruser = null;
+            SPUser matchedUser = null;
+            SPUser nullSidUser = null;
             foreach (SPUser aUser in web.AllUsers)
             {
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "aUser.LoginName->" + aUser.LoginName);
@@ -48,30 +48,30 @@ namespace DalroFen
 
                 if (currentUser == userName)
                 {
-                    daUser = aUser;
+                    matchedUser = aUser;
                 }
 
                 // A user with the null SID is kept as a fallback and returned only when no login
                 // name matches; null is returned if neither exists.
                 if (aUser.Sid == "S-1-0-0")
                 {
-                    anotheruser = aUser;
+                    nullSidUser = aUser;
                 }
             }
 
-            if (daUser == null)
+            if (matchedUser == null)
             {
-                daUser = anotheruser;
+                matchedUser = nullSidUser;
             }
 
-            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "daUser->" + (daUser == null ? "Null" : daUser.LoginName));
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:GetCurrentSPUser", "matchedUser->" + (matchedUser == null ? "Null" : matchedUser.LoginName));
 
-            return daUser;
+            return matchedUser;
         }
 
         private  void EncryptFilesInHttpRequest(HttpRequest req, SPList desList)
         {
-            Encryptor en = new Encryptor(EncryptionAlgorithm.Rijndael);
+            Encryptor encryptor = new Encryptor(EncryptionAlgorithm.Rijndael);
 
             // HttpFileCollection has no public constructor, so a fresh empty collection is built
             // by reflection; files added to it replace req.Files only at the end of the method.
@@ -114,8 +114,8 @@ namespace DalroFen
                         XDocument d = XDocument.Parse(xdoc.OuterXml);
                         // Single throws unless the root declares exactly one "my" namespace
                         // attribute, so a form without it aborts the upload.
-                        var xmns = d.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
-                        XNamespace xns = xmns;
+                        var myNamespaceUri = d.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
+                        XNamespace xns = myNamespaceUri;
 
                         // A form already holding a protected pattern is not encrypted again; it is
                         // added to the new collection as it came.
@@ -130,7 +130,7 @@ namespace DalroFen
                             var fieldContainers = xelements.Where(x => x.Name.Namespace == xns && (x.HasElements == false || (x.HasElements == true && x.Descendants().First().Name.Namespace != xns)))
                                                             .Select(x => new { X = x, Name = "my:" + x.Name.LocalName, Value = (x.HasElements == false ? xdoc.CreateTextNode(x.Value).OuterXml : x.ToString()) }).Distinct().ToList();
 
-                            string keyGuid = "";
+                            string reply = "";
                             string keyDefaultGuid = "";
 
                             // In the Expired state the key server is asked once per form for the
@@ -138,11 +138,11 @@ namespace DalroFen
                             // key overwrites the shared _encryptionKey for later uploads too.
                             if (_keyState == KeyState.Expired.ToString())
                             {
-                                keyGuid = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
+                                reply = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
-                                if (!String.IsNullOrEmpty(keyGuid) && keyGuid.Split('#').Length == 2)
+                                if (!String.IsNullOrEmpty(reply) && reply.Split('#').Length == 2)
                                 {
-                                    string[] parms = keyGuid.Split('#');
+                                    string[] parms = reply.Split('#');
                                     keyDefaultGuid = parms[0];
                                     _encryptionKey = parms[1].ToBase64ByteArray();
                                 }
@@ -186,7 +186,7 @@ namespace DalroFen
                                         // 如果是Default状态，使用默认Key,否则使用CipherKeep中的Key加密
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                            sEncryptedValue = encryptor.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                             formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                             // Replacement is by literal text over the whole
                                             // document, so every field with the same name and
@@ -198,9 +198,9 @@ namespace DalroFen
                                             // If the key server gave no usable reply, the field is still
                                             // encrypted with the last held key under _keyGuid and
                                             // a warning asks for the key state to be renewed.
-                                            if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(keyDefaultGuid))
                                             {
-                                                sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                                sEncryptedValue = encryptor.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 formattedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                                 xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, formattedContent));
                                             }
@@ -208,7 +208,7 @@ namespace DalroFen
                                             {
                                                 KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
-                                                sEncryptedValue = en.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                                sEncryptedValue = encryptor.Encrypt(x.Value.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                                 xdoc.InnerXml = xdoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", x.Name, x.Value), string.Format("<{0}>{1}</{0}>", x.Name, formattedContent));
                                             }
@@ -226,15 +226,15 @@ namespace DalroFen
 
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                            sEncryptedValue = encryptor.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                             formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                             xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            if (!string.IsNullOrEmpty(keyGuid) && !string.IsNullOrEmpty(keyDefaultGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(keyDefaultGuid))
                                             {
-                                                sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                                sEncryptedValue = encryptor.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 formattedContent = new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                                 xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                             }
@@ -242,7 +242,7 @@ namespace DalroFen
                                             {
                                                 KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
-                                                sEncryptedValue = en.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
+                                                sEncryptedValue = encryptor.Encrypt(catchvalue.ToUTF8ByteArray(), _encryptionKey, iv.ToByteArray()).ToBase64String();
                                                 formattedContent = new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = sEncryptedValue }.ToString();
                                                 xdoc.InnerXml = xdoc.InnerXml.Remove(catchgroup.Index, catchgroup.Length).Insert(catchgroup.Index, formattedContent);
                                             }
@@ -270,12 +270,12 @@ namespace DalroFen
                     {
                         if (_keyState == KeyState.Active.ToString())
                         {
-                            byte[] encrptbyte = en.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
+                            byte[] cipher = encryptor.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
 
                             // The ciphertext bytes are turned into a string with the default
                             // encoding and back, so decryption depends on the same conversion
                             // round-tripping them.
-                            HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = encrptbyte.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
+                            HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = cipher.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
                             var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                             miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
@@ -283,19 +283,19 @@ namespace DalroFen
                         }
                         else if (_keyState == KeyState.Expired.ToString())
                         {
-                            string jj = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
+                            string reply = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }.Serialize2String());
 
-                            if (!String.IsNullOrEmpty(jj) && jj.Split('#').Length == 2)
+                            if (!String.IsNullOrEmpty(reply) && reply.Split('#').Length == 2)
                             {
-                                string[] parms = jj.Split('#');
+                                string[] parms = reply.Split('#');
                                 if (parms.Length == 2)
                                 {
                                     string keyDefaultGuid = parms[0];
                                     _encryptionKey = parms[1].ToBase64ByteArray();
 
-                                    byte[] encrptbyte = en.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
+                                    byte[] cipher = encryptor.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
 
-                                    HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = encrptbyte.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
+                                    HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = keyDefaultGuid, IV = iv, EncryptedString = cipher.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
                                     var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                                     miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
@@ -306,9 +306,9 @@ namespace DalroFen
                             {
                                 KMLog.Write(SPResource.ProductName, Severity.Three, string.Format(SPResource.RenewKeystates, desList.RootFolder.Url));
 
-                                byte[] encrptbyte = en.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
+                                byte[] cipher = encryptor.Encrypt(fileContent, _encryptionKey, iv.ToByteArray());
 
-                                HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = encrptbyte.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
+                                HttpPostedFile xHpf = ConstructHttpPostedFile(new CPPattern { KeyGuid = _keyGuid, IV = iv, EncryptedString = cipher.ToDefaultEncodingString() }.ToString().ToByteArray(), hpf.FileName, hpf.ContentType);
                                 var miAddFile = typeof(HttpFileCollection).GetMethod("AddFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(string), typeof(HttpPostedFile) }, null);
                                 miAddFile.Invoke(files, new object[] { req.Files.AllKeys[i], xHpf });
 
