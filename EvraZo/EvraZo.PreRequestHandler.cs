@@ -213,8 +213,8 @@ namespace DalroFen
 
                                     foreach (AclDTO dto in _protectList)
                                     {
-                                        var endM = listUrl.IndexOf("/Forms");
-                                        var desUrl = SPEncode.UrlDecodeAsUrl(listUrl.Remove(endM));
+                                        var formsIndex = listUrl.IndexOf("/Forms");
+                                        var desUrl = SPEncode.UrlDecodeAsUrl(listUrl.Remove(formsIndex));
 
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
 
@@ -643,11 +643,11 @@ namespace DalroFen
                                                 //cp-1718 logging attachment operations
                                                 if (!string.IsNullOrEmpty(removedAttachment))
                                                 {
-                                                    var tmp = removedAttachment.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                                                    if (tmp.Length > 0)
+                                                    var removedIds = removedAttachment.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                                                    if (removedIds.Length > 0)
                                                     {
                                                         var item = checkInList.GetItemById(id);
-                                                        foreach (var s in tmp)
+                                                        foreach (var s in removedIds)
                                                         {
                                                             var mi = typeof(SPAttachmentCollection).GetMethod("FindIndexById", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                                                             var index = (int)mi.Invoke(item.Attachments, new object[]{new Guid(s)});
@@ -884,9 +884,9 @@ namespace DalroFen
                                             xmldoc.XmlResolver = null;
                                             xmldoc.LoadXml(nv[key]);
 
-                                            XDocument xelement = XDocument.Parse(xmldoc.OuterXml);
+                                            XDocument callbackXml = XDocument.Parse(xmldoc.OuterXml);
 
-                                            string oriData = (from v in xelement.Elements("Item")
+                                            string oriData = (from v in callbackXml.Elements("Item")
                                                               where v.Attribute("type").Value == "Add" 
                                                               select v.Element("RTEContents").Value).FirstOrDefault();
                                             if(!string.IsNullOrEmpty(oriData))
@@ -1031,17 +1031,17 @@ namespace DalroFen
                     {
                         foreach (var item in itemCheckOutFile)
                         {
-                            var flag = false;
+                            var isBoolean = false;
                             try
                             {
                                 Convert.ToBoolean(item.CheckoutToLocal);
-                                flag = true;
+                                isBoolean = true;
                             }
                             catch (Exception ex)
                             {
                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                             }
-                            if (flag)
+                            if (isBoolean)
                             {
                                 var responseCheckOut = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><CheckOutFileResponse xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"><CheckOutFileResult>{0}</CheckOutFileResult></CheckOutFileResponse></soap:Body></soap:Envelope>";
                                 var pageUrl = SPEncode.UrlDecodeAsUrl(item.PageUrl);
@@ -1305,8 +1305,8 @@ namespace DalroFen
                     if (IsSupported(fileExtension))
                     {
                         _redirectAddress = CreateRedirectAddress(req.RawUrl);
-                        int tmp = req.FilePath.LastIndexOf('/');
-                        string urlSite = req.FilePath.Substring(0, tmp);
+                        int lastSlash = req.FilePath.LastIndexOf('/');
+                        string urlSite = req.FilePath.Substring(0, lastSlash);
                         urlSite = SPEncode.UrlDecodeAsUrl(urlSite);
                         if (!urlSite.StartsWith("/"))
                         {

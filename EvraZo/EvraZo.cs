@@ -216,7 +216,7 @@ namespace DalroFen
                     XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                     // Call the descendant elements of this doc through "Descendants" 
-                    var r = doc.Descendants("mediaType")
+                    var contentType = doc.Descendants("mediaType")
                     // For each element find the child elements "fileExtension" and check their values
                     .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                     // For each element select the child element "contentType" and return its value
@@ -227,8 +227,8 @@ namespace DalroFen
 
                     application.Response.Clear();
                     application.Response.Buffer = true;
-                    application.Response.ContentType = r;
-                    if (r != "text/plain")
+                    application.Response.ContentType = contentType;
+                    if (contentType != "text/plain")
                     {
                         application.Response.AddHeader("Content-Disposition", "attachment;filename=\"" + ToHeaderFileName(baseFileName) + "\"");
                         application.Response.AddHeader("Content-Length", theFileData.Length.ToString());
@@ -377,7 +377,7 @@ namespace DalroFen
                         XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                         // Call the descendant elements of this doc through "Descendants" 
-                        var r = doc.Descendants("mediaType")
+                        var contentType = doc.Descendants("mediaType")
                         // For each element find the child elements "fileExtension" and check their values
                         .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                         // For each element select the child element "contentType" and return its value
@@ -388,7 +388,7 @@ namespace DalroFen
 
                         application.Response.Clear();
                         application.Response.Buffer = true;
-                        application.Response.ContentType = r;
+                        application.Response.ContentType = contentType;
 
                         // Make sure the encoding, encrypting, and sending back 
                         // to the browser of the file name works regardless of 
@@ -463,7 +463,7 @@ namespace DalroFen
                     XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                     // Call the descendant elements of this doc through "Descendants" 
-                    var r = doc.Descendants("mediaType")
+                    var contentType = doc.Descendants("mediaType")
                     // For each element find the child elements "fileExtension" and check their values
                     .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                     // For each element select the child element "contentType" and return its value
@@ -474,7 +474,7 @@ namespace DalroFen
 
                     application.Response.Clear();
                     application.Response.Buffer = true;
-                    application.Response.ContentType = r;
+                    application.Response.ContentType = contentType;
 
                     application.Response.AddHeader("Content-Disposition", "attachment;filename=\"" + ToHeaderFileName(baseFileName) + "\"");
                     application.Response.AddHeader("Content-Length", theFileData.Length.ToString());
@@ -502,16 +502,16 @@ namespace DalroFen
             SPContext.Current.Web.Update();
             try
             {
-                SPList l = SPContext.Current.Web.Lists[listId];
-                SPListItem i = l.GetItemById(itemId);
-                string strItemURL = i.Url;
-                i.Recycle();
+                SPList list = SPContext.Current.Web.Lists[listId];
+                SPListItem item = list.GetItemById(itemId);
+                string strItemURL = item.Url;
+                item.Recycle();
 
                 if (isLogToKM)
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DeleteFile", SPContext.Current.Web.Url + "/" + strItemURL + " has been deleted.");
                     string strKMMessage = "";
-                    if (l.BaseType == SPBaseType.DocumentLibrary)
+                    if (list.BaseType == SPBaseType.DocumentLibrary)
                     {
                         strKMMessage = "User: " + _currentLoginName + "\t Request: Delete file\t Object: " + SPContext.Current.Web.Url + "/" + strItemURL;
                     }
