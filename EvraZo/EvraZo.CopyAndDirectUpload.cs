@@ -27,8 +27,7 @@ namespace DalroFen
             var path = "/" + desList.RootFolder.Url;
             var requestURL = SPEncode.UrlDecodeAsUrl((HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?") != -1) ?
                                             HttpContext.Current.Request.Url.AbsoluteUri.Substring(0, HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?")) : HttpContext.Current.Request.Url.AbsoluteUri);
-            var action = "";
-            action = GetAction(requestURL, desList);
+            var action = GetAction(requestURL, desList);
             if (!string.IsNullOrEmpty(name))
             {
                 path = path + "/" + name;

@@ -321,12 +321,9 @@ namespace DalroFen
                 null, HttpInputStreamConstructorArgs, null).Invoke(new object[] { HttpRawUploadedContentInstance, 0, data.Length });
 
             // Construct HttpPostedFile
-            HttpPostedFile uploadedFile = (HttpPostedFile)typeof(HttpPostedFile).
+            return (HttpPostedFile)typeof(HttpPostedFile).
                 GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, HttpPostedFileConstructorArgs, null).
                 Invoke(new object[] { filename, contentType, HttpInputStreamInstance });
-
-            // Return the result!
-            return uploadedFile;
         }
 
         #endregion

@@ -393,9 +393,7 @@ namespace DalroFen
             // The query string is cut off before decoding so GetAction matches on the page path
             // only.
             string url = SPEncode.UrlDecodeAsUrl((HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?") != -1) ? HttpContext.Current.Request.Url.AbsoluteUri.Substring(0, HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?")) : HttpContext.Current.Request.Url.AbsoluteUri);
-            string action = "";
-
-            action = this.GetAction(url, desList);
+            string action = this.GetAction(url, desList);
 
             // On denial, HandleAccessDenied redirects to the access-denied page; any exception it
             // raises is logged and rethrown so the request does not continue.

@@ -100,12 +100,9 @@ namespace DalroFen
 
         private static string GetUrlPrimaryFile(string urlHistoryFile)
         {
-            string urlPrimaryFile = String.Empty;
-
             string append = urlHistoryFile.Substring(urlHistoryFile.IndexOf("/_vti_history/") + "/_vti_history/".Length);
             append = append.Substring(append.IndexOf("/"));
-            urlPrimaryFile = urlHistoryFile.Substring(0, urlHistoryFile.IndexOf("/_vti_history/")) + append;
-            return urlPrimaryFile;
+            return urlHistoryFile.Substring(0, urlHistoryFile.IndexOf("/_vti_history/")) + append;
 
         }
 
@@ -327,8 +324,7 @@ namespace DalroFen
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DownloadViaPulldown", srcFile + " has been decrypted for " + _currentLoginName);
                     KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + srcFile);
 
-                    byte[] theFileData = null;
-                    theFileData = ReadTheFile(SPContext.Current.Site.Url, srcFile);
+                    byte[] theFileData = ReadTheFile(SPContext.Current.Site.Url, srcFile);
 
                     try
                     {
