@@ -123,11 +123,11 @@ namespace DalroFen
         /// <summary>
         /// Determines whether is file protected.
         /// </summary>
-        /// <param name="aVersionFile">A file version.</param>
+        /// <param name="version">A file version.</param>
         /// <returns>
         /// 	<c>true</c> if is file protected; otherwise, <c>false</c>.
         /// </returns>
-        private bool IsFileProtected(SPFileVersion aVersionFile)
+        private bool IsFileProtected(SPFileVersion version)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsFileProtected", "BEGIN");
             bool result = false;
@@ -135,12 +135,12 @@ namespace DalroFen
             {
                 // The whole version is loaded into memory and decoded with the default encoding
                 // before the marker search.
-                string fileContent = aVersionFile.OpenBinary().ToDefaultEncodingString();
+                string fileContent = version.OpenBinary().ToDefaultEncodingString();
 
-                int endPos = aVersionFile.Url.LastIndexOf(".");
+                int endPos = version.Url.LastIndexOf(".");
                 if (endPos > -1)
                 {
-                    string extension = aVersionFile.Url.Substring(endPos);
+                    string extension = version.Url.Substring(endPos);
                     const string encryptedDataString = "<EncryptedData";
                     // This mirrors the static overload but checks the URL-encoded marker instead
                     // of the '+' form; UrlEncode also turns spaces into '+', so the '^' characters
@@ -177,12 +177,12 @@ namespace DalroFen
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsSupported", "BEGIN");
             bool result = false;
-            foreach (string t in _supportedFiles)
+            foreach (string supportedType in _supportedFiles)
             {
                 // Matching is case-insensitive and exact, so entries in _supportedFiles must be
                 // written the same way callers pass fileType, for example with or without the dot.
                 // A null fileType throws here.
-                if (fileType.ToLower().Equals(t.ToLower()))
+                if (fileType.ToLower().Equals(supportedType.ToLower()))
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:IsSupported", "The file type " + fileType + " is supported.");
                     result = true;
@@ -208,19 +208,19 @@ namespace DalroFen
                 return;
             }
 
-            DalroFenClient secCom = new DalroFenClient(CPRegistry.KMServer, 5194);
-            string strKey = secCom.WriteTo(new CPMessage
+            DalroFenClient kmClient = new DalroFenClient(CPRegistry.KMServer, 5194);
+            string reply = kmClient.WriteTo(new CPMessage
             {
                 Command = CPCommand.RequestDEK,
                 Message = _keyGuid
             }.Serialize2String());
-            if (!string.IsNullOrEmpty(strKey))
+            if (!string.IsNullOrEmpty(reply))
             {
                 // The key server reply must be exactly "state#key"; a reply with no '#' or with
                 // extra '#' characters falls through and clears the key state.
-                if (strKey.Split('#').Count() == 2)
+                if (reply.Split('#').Count() == 2)
                 {
-                    string[] parts = strKey.Split('#');
+                    string[] parts = reply.Split('#');
                     _keyState = parts[0];
                     _encryptionKey = parts[1].ToBase64ByteArray();
                     return;
@@ -245,15 +245,15 @@ namespace DalroFen
                 return string.Format("{0}#{1}", acl.KeyState, acl.ActualKey);
             }
             
-            DalroFenClient secCom = new DalroFenClient(CPRegistry.KMServer, 5194);
-            string strKey = secCom.WriteTo(new CPMessage
+            DalroFenClient kmClient = new DalroFenClient(CPRegistry.KMServer, 5194);
+            string reply = kmClient.WriteTo(new CPMessage
             {
                 Command = CPCommand.RequestDEK,
                 Message = keyGuid
             }.Serialize2String());
 
             // An empty or null reply is returned as is; no format check is made here.
-            return strKey;
+            return reply;
         }
 
         #region IHttpModule Members

@@ -207,9 +207,9 @@ namespace DalroFen
                             //Grab a server admin so we can iterate through the lists.
                             SPSecurity.RunWithElevatedPrivileges(delegate()
                             {
-                                using (SPSite siteSafe = new SPSite(req.Url.ToString()))
+                                using (SPSite elevatedSite = new SPSite(req.Url.ToString()))
                                 {
-                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + siteSafe.Url);
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + elevatedSite.Url);
 
                                     foreach (AclDTO dto in _protectList)
                                     {
@@ -218,7 +218,7 @@ namespace DalroFen
 
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
 
-                                        if (siteSafe.ID.ToString() == dto.SiteId && dto.ListAbsolutePath == siteSafe.Url + desUrl)
+                                        if (elevatedSite.ID.ToString() == dto.SiteId && dto.ListAbsolutePath == elevatedSite.Url + desUrl)
                                         {
                                             _keyGuid = dto.KeyGuid;
                                             _keyState = dto.KeyState;
