@@ -100,12 +100,9 @@ namespace DalroFen
 
         private static string GetUrlPrimaryFile(string urlHistoryFile)
         {
-            string urlPrimaryFile = String.Empty;
-
             string append = urlHistoryFile.Substring(urlHistoryFile.IndexOf("/_vti_history/") + "/_vti_history/".Length);
             append = append.Substring(append.IndexOf("/"));
-            urlPrimaryFile = urlHistoryFile.Substring(0, urlHistoryFile.IndexOf("/_vti_history/")) + append;
-            return urlPrimaryFile;
+            return urlHistoryFile.Substring(0, urlHistoryFile.IndexOf("/_vti_history/")) + append;
 
         }
 
@@ -216,7 +213,7 @@ namespace DalroFen
                     XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                     // Call the descendant elements of this doc through "Descendants" 
-                    var r = doc.Descendants("mediaType")
+                    var contentType = doc.Descendants("mediaType")
                     // For each element find the child elements "fileExtension" and check their values
                     .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                     // For each element select the child element "contentType" and return its value
@@ -227,8 +224,8 @@ namespace DalroFen
 
                     application.Response.Clear();
                     application.Response.Buffer = true;
-                    application.Response.ContentType = r;
-                    if (r != "text/plain")
+                    application.Response.ContentType = contentType;
+                    if (contentType != "text/plain")
                     {
                         application.Response.AddHeader("Content-Disposition", "attachment;filename=\"" + ToHeaderFileName(baseFileName) + "\"");
                         application.Response.AddHeader("Content-Length", theFileData.Length.ToString());
@@ -327,8 +324,7 @@ namespace DalroFen
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DownloadViaPulldown", srcFile + " has been decrypted for " + _currentLoginName);
                     KMLog.Write(SPResource.ProductName, Severity.Informational, "User: " + _currentLoginName + "\t Request: Download\t Object: " + _httpMode + req.Url.Authority + srcFile);
 
-                    byte[] theFileData = null;
-                    theFileData = ReadTheFile(SPContext.Current.Site.Url, srcFile);
+                    byte[] theFileData = ReadTheFile(SPContext.Current.Site.Url, srcFile);
 
                     try
                     {
@@ -377,7 +373,7 @@ namespace DalroFen
                         XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                         // Call the descendant elements of this doc through "Descendants" 
-                        var r = doc.Descendants("mediaType")
+                        var contentType = doc.Descendants("mediaType")
                         // For each element find the child elements "fileExtension" and check their values
                         .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                         // For each element select the child element "contentType" and return its value
@@ -388,7 +384,7 @@ namespace DalroFen
 
                         application.Response.Clear();
                         application.Response.Buffer = true;
-                        application.Response.ContentType = r;
+                        application.Response.ContentType = contentType;
 
                         // Make sure the encoding, encrypting, and sending back 
                         // to the browser of the file name works regardless of 
@@ -463,7 +459,7 @@ namespace DalroFen
                     XDocument doc = XDocument.Load(CPRegistry.InstalledDirPath + "Config\\" + "mediatypes.xml");
 
                     // Call the descendant elements of this doc through "Descendants" 
-                    var r = doc.Descendants("mediaType")
+                    var contentType = doc.Descendants("mediaType")
                     // For each element find the child elements "fileExtension" and check their values
                     .Where(v => v.Element("fileExtensions").Elements("fileExtension").Any(fe => fe.Value == fileType))
                     // For each element select the child element "contentType" and return its value
@@ -474,7 +470,7 @@ namespace DalroFen
 
                     application.Response.Clear();
                     application.Response.Buffer = true;
-                    application.Response.ContentType = r;
+                    application.Response.ContentType = contentType;
 
                     application.Response.AddHeader("Content-Disposition", "attachment;filename=\"" + ToHeaderFileName(baseFileName) + "\"");
                     application.Response.AddHeader("Content-Length", theFileData.Length.ToString());
@@ -502,16 +498,16 @@ namespace DalroFen
             SPContext.Current.Web.Update();
             try
             {
-                SPList l = SPContext.Current.Web.Lists[listId];
-                SPListItem i = l.GetItemById(itemId);
-                string strItemURL = i.Url;
-                i.Recycle();
+                SPList list = SPContext.Current.Web.Lists[listId];
+                SPListItem item = list.GetItemById(itemId);
+                string strItemURL = item.Url;
+                item.Recycle();
 
                 if (isLogToKM)
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:DeleteFile", SPContext.Current.Web.Url + "/" + strItemURL + " has been deleted.");
                     string strKMMessage = "";
-                    if (l.BaseType == SPBaseType.DocumentLibrary)
+                    if (list.BaseType == SPBaseType.DocumentLibrary)
                     {
                         strKMMessage = "User: " + _currentLoginName + "\t Request: Delete file\t Object: " + SPContext.Current.Web.Url + "/" + strItemURL;
                     }

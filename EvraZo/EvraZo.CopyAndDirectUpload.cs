@@ -22,17 +22,16 @@ namespace DalroFen
 {
     public partial class EvraZo : IHttpModule
     {
-        private void AuthorizeForInfoPath(SPList deslist, string name, List<AclDTO> list, bool isViewRequest)
+        private void AuthorizeForInfoPath(SPList desList, string name, List<AclDTO> list, bool isViewRequest)
         {
-            var path = "/" + deslist.RootFolder.Url;
+            var path = "/" + desList.RootFolder.Url;
             var requestURL = SPEncode.UrlDecodeAsUrl((HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?") != -1) ?
                                             HttpContext.Current.Request.Url.AbsoluteUri.Substring(0, HttpContext.Current.Request.Url.AbsoluteUri.IndexOf("?")) : HttpContext.Current.Request.Url.AbsoluteUri);
-            var action = "";
-            action = GetAction(requestURL, deslist);
+            var action = GetAction(requestURL, desList);
             if (!string.IsNullOrEmpty(name))
             {
                 path = path + "/" + name;
-                if (!CPAuthenticate(deslist, list, SPContext.Current.Web, isViewRequest))
+                if (!CPAuthenticate(desList, list, SPContext.Current.Web, isViewRequest))
                 {
 
 
@@ -41,7 +40,7 @@ namespace DalroFen
                                    "Access denied for " +
                                     _currentLoginName +
                                    " when attempting to access " + path );
-                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Denied\t Object: " + desList.ParentWeb.Url + path + "\t Action: " + action);
                     try
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, SPResource.ProductName, "try redirect to 'accessdenied.aspx' page");
@@ -60,12 +59,12 @@ namespace DalroFen
                 }
                 else
                 {
-                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + deslist.ParentWeb.Url + path + "\t Action: " + action);
+                    KMLog.Write(SPResource.ProductName, Severity.One, "User: " + _currentLoginName + "\t Request: Permitted\t Object: " + desList.ParentWeb.Url + path + "\t Action: " + action);
                 }
             }
         }
 
-        private string CreateRedirectAdress(string requestUrl)
+        private string CreateRedirectAddress(string requestUrl)
         {
             string redirectTo = string.Empty;
             if (requestUrl.IndexOf("Source=") > -1)
@@ -98,7 +97,7 @@ namespace DalroFen
         private void ProcessCopyLocation(HttpApplication app, List<AclDTO> protectList, string sourceUrl, string[] destUrls)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "BEGIN");
-            bool isSucess = false;
+            bool isSuccess = false;
             using (SPSite sourceSite = new SPSite(SPContext.Current.Site.ID))
             {
                 using (SPWeb sourceWeb = sourceSite.OpenWeb(SPContext.Current.Web.ID))
@@ -120,16 +119,16 @@ namespace DalroFen
                                 // authenticate permision
                                 if (CPAuthenticate(sourceList, protectList, SPContext.Current.Web, false))
                                 {
-                                    byte[] des_array = null;
+                                    byte[] fileData = null;
                                     try
                                     {
-                                        des_array = ReadTheFile(SPContext.Current.Site.Url, sourceUrl);
+                                        fileData = ReadTheFile(SPContext.Current.Site.Url, sourceUrl);
                                     }
                                     catch (Exception exc)
                                     {
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", exc.ToString());
                                     }
-                                    if (des_array != null)
+                                    if (fileData != null)
                                     {
                                         SPFolder folder = null;
                                         try
@@ -139,8 +138,8 @@ namespace DalroFen
                                             {
                                                 try
                                                 {
-                                                    folder.Files.Add(destFileName, des_array, true);
-                                                    isSucess = true;
+                                                    folder.Files.Add(destFileName, fileData, true);
+                                                    isSuccess = true;
                                                 }
                                                 catch (Exception exc)
                                                 {
@@ -164,7 +163,7 @@ namespace DalroFen
                                 try
                                 {
                                     PutAllFileDirectly(sourceData, app.Request, SPContext.Current.Site, destFolder, destFileName);
-                                    isSucess = true;
+                                    isSuccess = true;
                                 }
                                 catch (Exception exc)
                                 {
@@ -184,7 +183,7 @@ namespace DalroFen
                                         try
                                         {
                                             sourceFileOut.CopyTo(des, true);
-                                            isSucess = true;
+                                            isSuccess = true;
                                         }
                                         catch (Exception exc)
                                         {
@@ -211,7 +210,7 @@ namespace DalroFen
                                     try
                                     {
                                         sourceFileOut.CopyTo(des, true);
-                                        isSucess = true;
+                                        isSuccess = true;
                                     }
                                     catch (Exception exc)
                                     {
@@ -225,7 +224,7 @@ namespace DalroFen
                             }
                         }
                         app.CompleteRequest();
-                        if (isSucess)
+                        if (isSuccess)
                         {
                             KMLog.Write(SPResource.ProductName, Severity.Two, "User: " + _currentLoginName + "\t Request: Copy \t Object: " + "From: " + _httpMode + app.Request.Url.Authority + sourceUrl + ", To: " + _httpMode + app.Request.Url.Authority + des);
                             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:ProcessCopyLocation", "Copy sucess from location '" + sourceUrl + "' to location '" + des + @"'");
@@ -269,17 +268,17 @@ namespace DalroFen
                     var fileExtensionPart = Path.GetExtension(postedFile.FileName);
                     var fileName = Path.GetFileName(postedFile.FileName);
                     FileLog.WriteDebug(DebugLocation.Lens, "UpdateAllFilesDirectly", "fileName->" + fileName);
-                    byte[] hackBufferByte = new byte[postedFile.ContentLength];
-                    postedFile.InputStream.Read(hackBufferByte, 0, (int)postedFile.InputStream.Length);
-                    string xmlDocument = hackBufferByte.ToDefaultEncodingString();
+                    byte[] fileData = new byte[postedFile.ContentLength];
+                    postedFile.InputStream.Read(fileData, 0, (int)postedFile.InputStream.Length);
+                    string xmlDocument = fileData.ToDefaultEncodingString();
                     if (fileExtensionPart == ".xml" && xmlDocument.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
-                        PutXmlInfoPathFile(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                        PutXmlInfoPathFile(fileData, req, SPContext.Current.Site, destination, fileName);
                     }
                     else
                     {
-                        PutAllFileDirectly(hackBufferByte, req, SPContext.Current.Site, destination, fileName);
+                        PutAllFileDirectly(fileData, req, SPContext.Current.Site, destination, fileName);
                     }
                     KMLog.Write(SPResource.ProductName, Severity.Four, "User: " + _currentLoginName + "\t Request: Upload\t Object: " + SPContext.Current.Site.Url + destination + "/" + fileName + "\t KeyGUID: " + _keyGuid);
                 }
@@ -288,36 +287,35 @@ namespace DalroFen
             }
         }
 
-        private void UpdateFileDirectly(HttpRequest req, Stream anInputStream)
+        private void UpdateFileDirectly(HttpRequest req, Stream inputStream)
         {
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "BEGIN");
-            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "anInputStream.Length = " + anInputStream.Length);
-            var hackBuffer = new byte[anInputStream.Length];
-            anInputStream.Read(hackBuffer, 0, (int)anInputStream.Length);
-            var packageString = hackBuffer.ToDefaultEncodingString();
+            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "inputStream.Length = " + inputStream.Length);
+            var fileData = new byte[inputStream.Length];
+            inputStream.Read(fileData, 0, (int)inputStream.Length);
+            var packageString = fileData.ToDefaultEncodingString();
             if (packageString.Length > 16 && packageString.Substring(16).StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:propertyupdate"))
             {
                 var byteLength = Int32.Parse(packageString.Substring(0, packageString.IndexOf("<")), NumberStyles.HexNumber);
                 packageString = packageString.Substring(byteLength + 32);
             }
-            hackBuffer = packageString.ToByteArray();
+            fileData = packageString.ToByteArray();
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "About to upload directly to " + _httpMode + req.Url.Authority + req.RawUrl);
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", _currentLoginName + " is uploading " + req.RawUrl);
             try
             {
                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "site = " + SPContext.Current.Site);
-                var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
-                var daLibrary = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
+                var libraryUrl = req.RawUrl.Substring(0, req.RawUrl.LastIndexOf('/'));
                 var fileName = req.RawUrl.Substring(req.RawUrl.LastIndexOf('/') + 1);
                 var fileExtensionPart = fileName.Substring(fileName.LastIndexOf(".")).ToLower();
                 if (fileExtensionPart == ".xml" && packageString.Contains("http://schemas.microsoft.com/office/infopath/2003/myXSD"))
                 {
                     FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:WriteTheFile", "About upload infopath xml file!");
-                    PutXmlInfoPathFile(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                    PutXmlInfoPathFile(fileData, req, SPContext.Current.Site, libraryUrl, fileName);
                 }
                 else
                 {
-                    PutAllFileDirectly(hackBuffer, req, SPContext.Current.Site, daLibrary, fileName);
+                    PutAllFileDirectly(fileData, req, SPContext.Current.Site, libraryUrl, fileName);
                 }
             }
             catch (Exception exc)
@@ -330,38 +328,38 @@ namespace DalroFen
             FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:UpdateFileDirectly", "END");
         }
 
-        private void PutXmlInfoPathFile(byte[] hackBuffer, HttpRequest req, SPSite site, string daLibrary, string fileName)
+        private void PutXmlInfoPathFile(byte[] fileData, HttpRequest req, SPSite site, string libraryUrl, string fileName)
         {
-            var daUtils = new Encryptor(EncryptionAlgorithm.Rijndael);
-            using (SPSite site1 = new SPSite(site.ID))
+            var encryptor = new Encryptor(EncryptionAlgorithm.Rijndael);
+            using (SPSite reopenedSite = new SPSite(site.ID))
             {
-                using (SPWeb web = site1.OpenWeb())
+                using (SPWeb web = reopenedSite.OpenWeb())
                 {
                     web.AllowUnsafeUpdates = true;
                     web.Update();
-                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + daLibrary);
-                    SPFolder daFolder = web.GetFolder(daLibrary);
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "Attempting to open folder: " + libraryUrl);
+                    SPFolder folder = web.GetFolder(libraryUrl);
                     SPFile fileToUpdate = null;
                     var ivStr = RandomPassword.Generate(16);
-                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + daLibrary + " with " + daFolder.Files.Count + " files.");
-                    foreach (SPFile daItem in daFolder.Files)
+                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "We are looking for: " + libraryUrl + " with " + folder.Files.Count + " files.");
+                    foreach (SPFile candidate in folder.Files)
                     {
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", "In da loop");
-                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", (daItem).ToString().ToLower());
-                        if (daItem.Name.ToLower() == fileName.ToLower())
+                        FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", candidate.ToString().ToLower());
+                        if (candidate.Name.ToLower() == fileName.ToLower())
                         {
-                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", daItem.ToString());
-                            fileToUpdate = daItem;
+                            FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PutAllFileDirectly", candidate.ToString());
+                            fileToUpdate = candidate;
                             break;
                         }
                     }
                     var xmlDoc = new XmlDocument { XmlResolver = null };
-                    xmlDoc.Load(new MemoryStream(hackBuffer));
+                    xmlDoc.Load(new MemoryStream(fileData));
                     var xRoot = XDocument.Parse(xmlDoc.OuterXml);
                     var myNamespace = (XNamespace)xRoot.Root.Attributes().Single(a => a.Name.LocalName == "my").Value;
                     if (!CPPattern.IsProtected(xmlDoc.OuterXml))
                     {
-                        var xx = xRoot.Root.DescendantNodes().OfType<XElement>().Where(x =>
+                        var fields = xRoot.Root.DescendantNodes().OfType<XElement>().Where(x =>
                         x.Name.Namespace == myNamespace
                         && (!x.HasElements
                         || x.HasElements && x.Descendants().First().Name.Namespace != myNamespace)
@@ -371,19 +369,19 @@ namespace DalroFen
                                 prefixedName = "my:" + x.Name.LocalName,
                                 realvalue = !x.HasElements ? xmlDoc.CreateTextNode(x.Value).OuterXml : x.ToString()
                             }).Distinct().ToList();
-                        var wsPath = "";
+                        var reply = "";
                         var kmKeyGuid = "";
                         if (_keyState == KeyState.Expired.ToString())
                         {
-                            wsPath = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
-                            if (!string.IsNullOrEmpty(wsPath) && wsPath.Split('#').Length == 2)
+                            reply = new DalroFenClient(CPRegistry.KMServer, 5194).WriteTo(CPSerialization.Serialize2String(new CPMessage { Command = CPCommand.RequestNewDEK, Message = _keyGuid }));
+                            if (!string.IsNullOrEmpty(reply) && reply.Split('#').Length == 2)
                             {
-                                var str = wsPath.Split('#');
-                                kmKeyGuid = str[0];
-                                _encryptionKey = str[1].ToBase64ByteArray();
+                                var keyParts = reply.Split('#');
+                                kmKeyGuid = keyParts[0];
+                                _encryptionKey = keyParts[1].ToBase64ByteArray();
                             }
                         }
-                        foreach (var node in xx)
+                        foreach (var node in fields)
                         {
                             if (!string.IsNullOrEmpty(node.realvalue))
                             {
@@ -408,42 +406,42 @@ namespace DalroFen
                                 if (!isDate && !isBool)
                                 {
                                     ivStr = RandomPassword.Generate(16);
-                                    string encryptStringV1 = string.Empty;
+                                    string encryptedValue = string.Empty;
                                     string encodedString = string.Empty;
                                     if (!node.x.HasElements)
                                     {
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
                                             {
                                                 KeyGuid = _keyGuid,
                                                 IV = ivStr,
-                                                EncryptedString = encryptStringV1
+                                                EncryptedString = encryptedValue
                                             }.ToString();
                                             xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = kmKeyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
                                                 xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                             }
                                             else
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(node.realvalue.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = _keyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
                                                 xmlDoc.InnerXml = xmlDoc.InnerXml.Replace(string.Format("<{0}>{1}</{0}>", node.prefixedName, node.realvalue), string.Format("<{0}>{1}</{0}>", node.prefixedName, encodedString));
                                             }
@@ -452,42 +450,42 @@ namespace DalroFen
                                     else
                                     {
                                         var pattern = string.Format("<{0}(?:\\s[^>]*)?>(?!ProtectedByDalroFen)(.*?)</{0}>", node.prefixedName);
-                                        var signaturesGroup = Regex.Match(xmlDoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
-                                        var hasSignatures = signaturesGroup.Value;
+                                        var fieldGroup = Regex.Match(xmlDoc.InnerXml, pattern, RegexOptions.Singleline).Groups[1];
+                                        var fieldContent = fieldGroup.Value;
                                         if (_keyState == KeyState.Active.ToString())
                                         {
-                                            encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                            encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                             encodedString = new CPPattern
                                             {
                                                 KeyGuid = _keyGuid,
                                                 IV = ivStr,
-                                                EncryptedString = encryptStringV1
+                                                EncryptedString = encryptedValue
                                             }.ToString();
-                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                            xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                         }
                                         else if (_keyState == KeyState.Expired.ToString())
                                         {
-                                            if (!string.IsNullOrEmpty(wsPath) && !string.IsNullOrEmpty(kmKeyGuid))
+                                            if (!string.IsNullOrEmpty(reply) && !string.IsNullOrEmpty(kmKeyGuid))
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = kmKeyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                             }
                                             else
                                             {
-                                                encryptStringV1 = daUtils.Encrypt(hasSignatures.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
+                                                encryptedValue = encryptor.Encrypt(fieldContent.ToUTF8ByteArray(), _encryptionKey, ivStr.ToByteArray()).ToBase64String();
                                                 encodedString = new CPPattern
                                                 {
                                                     KeyGuid = _keyGuid,
                                                     IV = ivStr,
-                                                    EncryptedString = encryptStringV1
+                                                    EncryptedString = encryptedValue
                                                 }.ToString();
-                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(signaturesGroup.Index, signaturesGroup.Length).Insert(signaturesGroup.Index, encodedString);
+                                                xmlDoc.InnerXml = xmlDoc.InnerXml.Remove(fieldGroup.Index, fieldGroup.Length).Insert(fieldGroup.Index, encodedString);
                                             }
 
                                         }
@@ -502,7 +500,7 @@ namespace DalroFen
                     }
                     else
                     {
-                        fileToUpdate = daFolder.Files.Add(fileName, xmlDoc.OuterXml.ToUTF8ByteArray(), true);
+                        fileToUpdate = folder.Files.Add(fileName, xmlDoc.OuterXml.ToUTF8ByteArray(), true);
                     }
                     web.AllowUnsafeUpdates = false;
                     web.Update();

@@ -207,18 +207,18 @@ namespace DalroFen
                             //Grab a server admin so we can iterate through the lists.
                             SPSecurity.RunWithElevatedPrivileges(delegate()
                             {
-                                using (SPSite siteSafe = new SPSite(req.Url.ToString()))
+                                using (SPSite elevatedSite = new SPSite(req.Url.ToString()))
                                 {
-                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + siteSafe.Url);
+                                    FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "site.Url->" + elevatedSite.Url);
 
                                     foreach (AclDTO dto in _protectList)
                                     {
-                                        var endM = listUrl.IndexOf("/Forms");
-                                        var desUrl = SPEncode.UrlDecodeAsUrl(listUrl.Remove(endM));
+                                        var formsIndex = listUrl.IndexOf("/Forms");
+                                        var desUrl = SPEncode.UrlDecodeAsUrl(listUrl.Remove(formsIndex));
 
                                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:isLibraryInList", "key = " + dto.ListAbsolutePath + ", desUrl = " + desUrl);
 
-                                        if (siteSafe.ID.ToString() == dto.SiteId && dto.ListAbsolutePath == siteSafe.Url + desUrl)
+                                        if (elevatedSite.ID.ToString() == dto.SiteId && dto.ListAbsolutePath == elevatedSite.Url + desUrl)
                                         {
                                             _keyGuid = dto.KeyGuid;
                                             _keyState = dto.KeyState;
@@ -441,7 +441,7 @@ namespace DalroFen
                     }
                     else if (req.RawUrl.ToLower().Contains("copyresults.aspx?"))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "Process copy location for Firefox browser");
                         var srcUrl = req.QueryString["SourceUrl"];
                         var dstUrls = req.QueryString["DestUrls"].Split(new[] { '|' });
@@ -643,11 +643,11 @@ namespace DalroFen
                                                 //cp-1718 logging attachment operations
                                                 if (!string.IsNullOrEmpty(removedAttachment))
                                                 {
-                                                    var tmp = removedAttachment.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                                                    if (tmp.Length > 0)
+                                                    var removedIds = removedAttachment.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                                                    if (removedIds.Length > 0)
                                                     {
                                                         var item = checkInList.GetItemById(id);
-                                                        foreach (var s in tmp)
+                                                        foreach (var s in removedIds)
                                                         {
                                                             var mi = typeof(SPAttachmentCollection).GetMethod("FindIndexById", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                                                             var index = (int)mi.Invoke(item.Attachments, new object[]{new Guid(s)});
@@ -729,7 +729,7 @@ namespace DalroFen
 
                     if (checkInList != null && isLibraryInList(checkInList, _aclList))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
                         CheckProtectLibraryAndPermissionUser(checkInList, _aclList, true);
 
                         AclDTO dto = _aclList.Single(
@@ -884,9 +884,9 @@ namespace DalroFen
                                             xmldoc.XmlResolver = null;
                                             xmldoc.LoadXml(nv[key]);
 
-                                            XDocument xelement = XDocument.Parse(xmldoc.OuterXml);
+                                            XDocument callbackXml = XDocument.Parse(xmldoc.OuterXml);
 
-                                            string oriData = (from v in xelement.Elements("Item")
+                                            string oriData = (from v in callbackXml.Elements("Item")
                                                               where v.Attribute("type").Value == "Add" 
                                                               select v.Element("RTEContents").Value).FirstOrDefault();
                                             if(!string.IsNullOrEmpty(oriData))
@@ -1031,17 +1031,17 @@ namespace DalroFen
                     {
                         foreach (var item in itemCheckOutFile)
                         {
-                            var flag = false;
+                            var isBoolean = false;
                             try
                             {
                                 Convert.ToBoolean(item.CheckoutToLocal);
-                                flag = true;
+                                isBoolean = true;
                             }
                             catch (Exception ex)
                             {
                                 FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", ex.ToString());
                             }
-                            if (flag)
+                            if (isBoolean)
                             {
                                 var responseCheckOut = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><CheckOutFileResponse xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"><CheckOutFileResult>{0}</CheckOutFileResult></CheckOutFileResponse></soap:Body></soap:Envelope>";
                                 var pageUrl = SPEncode.UrlDecodeAsUrl(item.PageUrl);
@@ -1152,7 +1152,7 @@ namespace DalroFen
                         var itemID = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "Number" && i.Parent.Parent.Attribute("Name").Value == "GetItemById" select new {Key= Convert.ToInt32(i.Parent.Parent.Attribute("Id").Value) , Value= (i.Value)}).ToList();
                         var guid = (from i in xdoc.Descendants(nspace + "ObjectPaths").Descendants(nspace + "Parameter") where i.Attribute("Type").Value == "String" && (i.Parent.Parent.Attribute("Name").Value == "GetById" || i.Parent.Parent.Attribute("Name").Value == "GetByTitle") select new { Value = (i.Value) }).SingleOrDefault().Value;
                         
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
 
                         var desList = guid.CanParseGuid() ? SPContext.Current.Web.Lists[new Guid(guid)] : SPContext.Current.Web.Lists.Cast<SPList>().First(l => l.Title.ToLower() == guid.ToLower());
                         FileLog.WriteDebug(DebugLocation.Lens, "EvraZo:PreRequestHandlerExecute", "desList->" + desList.RootFolder.Url);
@@ -1304,9 +1304,9 @@ namespace DalroFen
 
                     if (IsSupported(fileExtension))
                     {
-                        _redirectAddress = CreateRedirectAdress(req.RawUrl);
-                        int tmp = req.FilePath.LastIndexOf('/');
-                        string urlSite = req.FilePath.Substring(0, tmp);
+                        _redirectAddress = CreateRedirectAddress(req.RawUrl);
+                        int lastSlash = req.FilePath.LastIndexOf('/');
+                        string urlSite = req.FilePath.Substring(0, lastSlash);
                         urlSite = SPEncode.UrlDecodeAsUrl(urlSite);
                         if (!urlSite.StartsWith("/"))
                         {
