@@ -74,7 +74,7 @@ namespace VelsaLin
             // on.
             if (cpLicense.CurrentEdition == CPEdition.Enterprise)
             {
-                policyService.ActionPolicyKeyDefault(ActionPolice.Remove);
+                policyService.ActionPolicyKeyDefault(ActionPolicy.Remove);
                 this.pnlKeyPolicyProp.Visible = true;
                 this.cboKeyType.Items.Add("Decrypt - 0 bit");
                 this.cboKeyType.Items.Add("AES - 256 bits");
@@ -83,7 +83,7 @@ namespace VelsaLin
             }
             else
             {
-                policyService.ActionPolicyKeyDefault(ActionPolice.Add);
+                policyService.ActionPolicyKeyDefault(ActionPolicy.Add);
                 this.pnlKeyPolicyProp.Visible = true;
                 this.cboKeyType.Items.Add("None - 0 bit");
                 this.cboKeyType.Items.Add("Decrypt - 0 bit");

@@ -180,11 +180,11 @@ namespace Security.Tests
             Assert.Equal("Yearly", before.PolicyName);
             Assert.Equal(3, policies.GetById(yearly.Id).KeepOldKeys);
 
-            policies.ActionPolicyKeyDefault(ActionPolice.Add);
-            policies.ActionPolicyKeyDefault(ActionPolice.Add);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Add);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Add);
             Assert.Equal(new[] { "Decrypt", "None", "Two-yearly" }, policies.GetAll().Select(p => p.PolicyName).OrderBy(n => n));
 
-            policies.ActionPolicyKeyDefault(ActionPolice.Remove);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Remove);
             policies.Delete(yearly.Id);
             Assert.Equal(new[] { "Decrypt" }, policies.GetAll().Select(p => p.PolicyName));
         }

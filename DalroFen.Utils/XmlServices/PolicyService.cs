@@ -114,13 +114,13 @@ namespace DalroFen.Utils.XmlServices
         }
 
         /// <summary>
-        /// Acording to ActionPolice is insert or delete policy None
+        /// According to ActionPolicy is insert or delete policy None
         /// </summary>
         /// <param name="action"></param>
-        public void ActionPolicyKeyDefault(ActionPolice action)
+        public void ActionPolicyKeyDefault(ActionPolicy action)
         {
             // Any value other than Add or Remove does nothing.
-            if (action == ActionPolice.Add)
+            if (action == ActionPolicy.Add)
             {
                 // Check if the type policy none exists not, if not then insert this.
                 if (!UnitOfWork.PolicyRepository.Any(e => e.Attribute("Algorithm").Value == "None" && e.Attribute("KeyLength").Value == "0 bit" && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue))
@@ -160,7 +160,7 @@ namespace DalroFen.Utils.XmlServices
                     UnitOfWork.PolicyRepository.Insert(localPolicy, true);
                 }
             }
-            else if (action == ActionPolice.Remove)
+            else if (action == ActionPolicy.Remove)
             {
                 // Only "None" is removed here; a "Decrypt" policy made by Insert stays. The list
                 // is materialised before deleting so the loop does not walk a document it is

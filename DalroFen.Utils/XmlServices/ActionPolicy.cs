@@ -3,7 +3,7 @@ namespace DalroFen.Utils.XmlServices
     /// <summary>
     /// Whether a policy entry is being added or removed.
     /// </summary>
-    public enum ActionPolice
+    public enum ActionPolicy
     {
         Add,
         Remove
