@@ -116,7 +116,7 @@ namespace BrariTia
                             FileLog.WriteDebug(DebugLocation.KMService, "Delete old file Topo.xml success");
                         }
 
-                        SPContact theFisrtSpContact = new SPContactService().GetTheFistSPContact();
+                        SPContact theFisrtSpContact = new SPContactService().GetTheFirstSPContact();
                         if (theFisrtSpContact != null)
                         {
                             Topology newTopology = new Topology()

@@ -27,7 +27,7 @@ namespace BrariTia
         public void Init()
         {
             FileLog.WriteDebug(DebugLocation.KMService, "BrariTia->KMPoller->Init", "BEGIN");
-            SPContact spContact = new SPContactService().GetTheFistSPContact();
+            SPContact spContact = new SPContactService().GetTheFirstSPContact();
             if (spContact != null)
             {
                 _address = spContact.Address;
@@ -70,7 +70,7 @@ namespace BrariTia
                 {
                     try
                     {
-                        SPContact spContact = new SPContactService().GetTheFistSPContact();
+                        SPContact spContact = new SPContactService().GetTheFirstSPContact();
                         if (spContact != null)
                         {
                             _address = spContact.Address;

@@ -108,7 +108,7 @@ namespace BrariTia
                 case CPCommand.EnterLicense:
                     //check ip
 
-                    SPContact spContact = new SPContactService().GetTheFistSPContact();
+                    SPContact spContact = new SPContactService().GetTheFirstSPContact();
                     String address = "";
                     if (spContact != null)
                     {

@@ -147,7 +147,7 @@ namespace VelsaLin
 
             // From here on at least one SP contact is required. Topology is built from the first
             // one.
-            SPContact getSPContact = this.SPContactService.GetTheFistSPContact();
+            SPContact getSPContact = this.SPContactService.GetTheFirstSPContact();
             if (getSPContact == null)
             {
                 throw new Exception("There isn't any web font end registered.");
@@ -600,7 +600,7 @@ namespace VelsaLin
 
             try
             {
-                client = new DalroFenClient(this.SPContactService.GetTheFistSPContact().Address, this.SPContactService.GetTheFistSPContact().Port);
+                client = new DalroFenClient(this.SPContactService.GetTheFirstSPContact().Address, this.SPContactService.GetTheFirstSPContact().Port);
 
                 licenseData = client.WriteTo(command.Serialize2String<CPMessage>());
 
@@ -699,7 +699,7 @@ namespace VelsaLin
 
                 try
                 {
-                    lblAgentIPAddress.Text = SPContactService.GetTheFistSPContact().Address;
+                    lblAgentIPAddress.Text = SPContactService.GetTheFirstSPContact().Address;
                 }
                 catch { }
             }

@@ -11,7 +11,7 @@ namespace DalroFen.Utils.XmlServices
         /// Gets the first SPContact.
         /// </summary>
         /// <returns>The first SPContact.</returns>
-        public SPContact GetTheFistSPContact()
+        public SPContact GetTheFirstSPContact()
         {
             // This returns null when no contact is stored.
             return UnitOfWork.SPContactRepository.GetAll().FirstOrDefault();

@@ -77,7 +77,7 @@ namespace VelsaLin.Model
                 // users. With no contact, the method returns and DomainItems stays empty.
                 if (users.Count() == 0)
                 {
-                    var serverAddress = new SPContactService().GetTheFistSPContact();
+                    var serverAddress = new SPContactService().GetTheFirstSPContact();
                     if (serverAddress== null)
                     {
                         return;
