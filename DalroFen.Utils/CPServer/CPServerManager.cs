@@ -63,7 +63,7 @@ namespace DalroFen.Utils.CPServer
         /// </value>
         public List<CPWebApplicationBase> ExistedWebsites { get; set; }
 
-        #region Interal Method
+        #region Internal Method
 
         /// <summary>
         /// Gets the iis version.

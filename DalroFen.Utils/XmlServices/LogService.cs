@@ -64,7 +64,7 @@ namespace DalroFen.Utils.XmlServices
         /// <summary>
         /// Inserts a log built from the specified values.
         /// </summary>
-        public void Insert(string soureEvent, string logEvent, string source, string severity, DateTime createdDate, string message)
+        public void Insert(string sourceEvent, string logEvent, string source, string severity, DateTime createdDate, string message)
         {
             var log = new Log
             {
@@ -86,7 +86,7 @@ namespace DalroFen.Utils.XmlServices
             UnitOfWork.LogRepository.Insert(log, true);
 
             //Write to event viewer
-            CPEventLog.Write(soureEvent, logEvent,  message, 
+            CPEventLog.Write(sourceEvent, logEvent,  message, 
                         severity.ToLower() == "one" || severity.ToLower() == "two"
                         ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
         }

@@ -17,9 +17,9 @@ namespace DalroFen.Utils.XmlRepositories.Repositories
         /// <summary>
         /// When autoPersist is false, changes stay pending until Save is called.
         /// </summary>
-        T Insert(T entidade, bool autoPersist = true);
-        void Update(T entidade, bool autoPersist = true);
-        void Delete(T entidade, bool autoPersist = true);
+        T Insert(T entity, bool autoPersist = true);
+        void Update(T entity, bool autoPersist = true);
+        void Delete(T entity, bool autoPersist = true);
         void Save();
     }
 }

@@ -26,7 +26,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories
 
         protected abstract XElement CreateXElement(T model);
 
-        protected abstract object GetEntityId(T entidade);
+        protected abstract object GetEntityId(T entity);
 
         #endregion
 
