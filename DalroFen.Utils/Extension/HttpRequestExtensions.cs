@@ -65,8 +65,7 @@ namespace DalroFen.Utils.Extension
             // Any read or parse failure returns an empty document whose DocumentElement is null.
             try
             {
-                string content = req.GetContentPost();
-                xmlDocument.LoadXml(content);
+                xmlDocument.LoadXml(req.GetContentPost());
             }
             catch { } // ignore the errors
             return xmlDocument;

@@ -255,14 +255,10 @@ namespace DalroFen.Utils.SPService
         /// <returns>URL of the primary document</returns>
         public static string GetUrlPrimaryFile(string historyFileUrl)
         {
-            string originalUrl = string.Empty;
-
             string tempUrl = historyFileUrl.Substring(historyFileUrl.IndexOf("/_vti_history/") + 14);
             tempUrl = tempUrl.Substring(tempUrl.IndexOf("/"));
 
-            originalUrl = historyFileUrl.Substring(0, historyFileUrl.IndexOf("/_vti_history/")) + tempUrl;
-
-            return originalUrl;
+            return historyFileUrl.Substring(0, historyFileUrl.IndexOf("/_vti_history/")) + tempUrl;
         }
 
         /// <summary>
@@ -363,7 +359,7 @@ namespace DalroFen.Utils.SPService
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:isLibraryInList", "destUrl=" + destUrl);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:isLibraryInList", "key = " + key + ", aDestLib = " + destUrl);
 
-            string[] keyparts = ((string)key).Split('#');
+            string[] keyparts = key.Split('#');
             if (!currentSiteId.Equals(new Guid(keyparts[0])))
             {
                 return false;
@@ -416,7 +412,7 @@ namespace DalroFen.Utils.SPService
                 {
                     FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:FindKey", "key = " + key + ", aDestLib = " + destUrl);
 
-                    string[] keyparts = ((string)key).Split('#');
+                    string[] keyparts = key.Split('#');
                     FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:FindKey", "include subs bit = " + protectedList[key].ToString().Substring(protectedList[key].ToString().LastIndexOf(',') + 1));
                     if (currentSiteId.Equals(new Guid(keyparts[0])))
                     {

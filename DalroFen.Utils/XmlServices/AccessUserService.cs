@@ -14,13 +14,11 @@ namespace DalroFen.Utils.XmlServices
     {
         public List<AccessUser> GetAll()
         {
-            var ret = UnitOfWork.AccessUserRepository.GetAll(e => e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue).OrderBy(d => d.UserLoginName);
-            return ret.ToList();
+            return UnitOfWork.AccessUserRepository.GetAll(e => e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue).OrderBy(d => d.UserLoginName).ToList();
         }
         public AccessUser GetById(Int32 id)
         {
-            var ret = UnitOfWork.AccessUserRepository.GetOne(e => e.Attribute("Id").ToInt() == id);
-            return ret;
+            return UnitOfWork.AccessUserRepository.GetOne(e => e.Attribute("Id").ToInt() == id);
         }
         public void Update(Int32 id, Int32 accessListId, string userId, string userLoginName, string location, string userName, string userType)
         {

@@ -12,18 +12,16 @@ namespace DalroFen.Utils.XmlServices
     {
         public Boolean Validate(String userName, String password)
         {            
-            var ret = UnitOfWork.KMLoginRepository.Any(e =>
+            return UnitOfWork.KMLoginRepository.Any(e =>
                 e.Attribute("UserName").Value.ToLower() == userName
                 && e.Attribute("Password").Value == password
                 && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue
                 );
-            return ret;
         }
         public Int32 GetCount()
         {
-            var ret = UnitOfWork.KMLoginRepository.GetAll(e =>
+            return UnitOfWork.KMLoginRepository.GetAll(e =>
                 e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue).Count();
-            return ret;
         }
         public void Insert(String userName, String password, String description)
         {
@@ -49,16 +47,14 @@ namespace DalroFen.Utils.XmlServices
         }        
         public Boolean ExistAdmin(String userName)
         {
-            var ret = UnitOfWork.KMLoginRepository.Any(e =>
+            return UnitOfWork.KMLoginRepository.Any(e =>
                 e.Attribute("UserName").Value.ToLower() == userName
                 && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue
                 );
-            return ret;
         }        
         public List<KMLogin> GetAll()
         {
-            var ret = UnitOfWork.KMLoginRepository.GetAll(e => e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue);
-            return ret.ToList();
+            return UnitOfWork.KMLoginRepository.GetAll(e => e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue).ToList();
         }
 
         public void Delete(Int32 id)

@@ -37,7 +37,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
         }
 
         public XmlLogRepository(XDocumentProvider xDocumentProvider)
-            : base((XName)"log", xDocumentProvider)
+            : base("log", xDocumentProvider)
         {
         }
 

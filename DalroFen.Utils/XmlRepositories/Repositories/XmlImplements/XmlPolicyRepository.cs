@@ -35,7 +35,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
         }
 
         public XmlPolicyRepository(XDocumentProvider xDocumentProvider)
-            : base((XName)"policy", xDocumentProvider)
+            : base("policy", xDocumentProvider)
         {
         }
 

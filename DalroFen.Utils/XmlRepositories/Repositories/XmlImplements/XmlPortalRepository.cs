@@ -44,7 +44,7 @@ namespace DalroFen.Utils.XmlRepositories.Repositories.XmlImplements
         /// one parent and one Id sequence.
         /// </summary>
         public XmlPortalRepository(XDocumentProvider xDocumentProvider)
-            : base((XName)"portal", xDocumentProvider)
+            : base("portal", xDocumentProvider)
         {
         }
 
