@@ -23,7 +23,7 @@ namespace DalroFen.Utils.XmlRepositories
             // calls never share an instance. Keep one reference when several operations must use
             // the same repository.
             get { return
-                      new XmlAccessListRepository(new XDocumentProvider("accessList.xml"));
+                      new XmlAccessListRepository(new XDocumentProvider(XmlFileNames.ACCESS_LIST));
             }
         }
 
@@ -37,7 +37,7 @@ namespace DalroFen.Utils.XmlRepositories
                 // AccessList.Users reads through this repository, so access users live in
                 // accessUser.xml, apart from the lists in accessList.xml.
                 return
-                    new XmlAccessUserRepository(new XDocumentProvider("accessUser.xml"));
+                    new XmlAccessUserRepository(new XDocumentProvider(XmlFileNames.ACCESS_USER));
             }
         }
 
@@ -49,7 +49,7 @@ namespace DalroFen.Utils.XmlRepositories
             get
             {
                 return
-                    new XmlKeyRepository(new XDocumentProvider("key.xml"));
+                    new XmlKeyRepository(new XDocumentProvider(XmlFileNames.KEY));
             }
         }
 
@@ -58,7 +58,7 @@ namespace DalroFen.Utils.XmlRepositories
         /// </summary>
         public IRepository<KMLogin> KMLoginRepository
         {
-            get { return new XmlKMLoginRepository(new XDocumentProvider("kmLogin.xml")); }
+            get { return new XmlKMLoginRepository(new XDocumentProvider(XmlFileNames.KMLOGIN)); }
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace DalroFen.Utils.XmlRepositories
         /// </summary>
         public IRepository<Log> LogRepository
         {
-            get { return new XmlLogRepository(new XDocumentProvider("log.xml")); }
+            get { return new XmlLogRepository(new XDocumentProvider(XmlFileNames.LOG)); }
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace DalroFen.Utils.XmlRepositories
         /// </summary>
         public IRepository<Policy> PolicyRepository
         {
-            get { return new XmlPolicyRepository(new XDocumentProvider("policy.xml")); }
+            get { return new XmlPolicyRepository(new XDocumentProvider(XmlFileNames.POLICY)); }
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace DalroFen.Utils.XmlRepositories
         {
             get
             { return
-                    new XmlPortalRepository(new XDocumentProvider("portals.xml"));
+                    new XmlPortalRepository(new XDocumentProvider(XmlFileNames.PORTAL));
             }
         }
 
@@ -96,7 +96,7 @@ namespace DalroFen.Utils.XmlRepositories
             get
             {
                 return
-                    new XmlSPContactRepository(new XDocumentProvider("spContact.xml"));
+                    new XmlSPContactRepository(new XDocumentProvider(XmlFileNames.SPCONTACT));
             }
         }
         #endregion

@@ -82,7 +82,7 @@ namespace DalroFen.Utils.XmlServices
         {
             // Overwrites topo.xml in the install directory; nothing is written until this is
             // called.
-            _topoDocument.Save(CPRegistry.InstalledDirPath + "topo.xml");
+            _topoDocument.Save(CPRegistry.InstalledDirPath + XmlFileNames.TOPO);
         }
 
         /// <summary>

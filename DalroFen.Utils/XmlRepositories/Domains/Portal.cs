@@ -72,7 +72,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                             // Ids are compared case-insensitively against the GUID text. If
                             // nothing matches, ".Parent" throws and the exception is logged, which
                             // leaves the key empty.
-                            webElement = XElement.Load(CPRegistry.InstalledDirPath + "topo.xml")
+                            webElement = XElement.Load(CPRegistry.InstalledDirPath + XmlFileNames.TOPO)
                                 .Descendants("siteCollection")
                                 .SingleOrDefault(element => element.Attribute("id").Value.ToLower() == ItemGuid.ToString().ToLower())
                                 .Parent;
@@ -95,7 +95,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                         {
                             // If more than one library has this id, SingleOrDefault throws, the
                             // exception is logged and the key is empty.
-                            libraryElement = XElement.Load(CPRegistry.InstalledDirPath + "topo.xml")
+                            libraryElement = XElement.Load(CPRegistry.InstalledDirPath + XmlFileNames.TOPO)
                                 .Descendants("library")
                                 .SingleOrDefault(element => element.Attribute("id").Value.ToLower() == ItemGuid.ToString().ToLower());
                         }
@@ -120,7 +120,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                         XElement listElement = null;
                         try
                         {
-                            listElement = XElement.Load(CPRegistry.InstalledDirPath + "topo.xml")
+                            listElement = XElement.Load(CPRegistry.InstalledDirPath + XmlFileNames.TOPO)
                                 .Descendants("list")
                                 .SingleOrDefault(element => element.Attribute("id").Value.ToLower() == ItemGuid.ToString().ToLower());
                         }

@@ -40,7 +40,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                         {
                             // Any exception here is caught and retried, including a missing
                             // attribute.
-                            XDocument doc = XDocument.Load("topo.xml");
+                            XDocument doc = XDocument.Load(XmlFileNames.TOPO);
 
 
                             // A web matches only when both its id and url attributes equal WebId

@@ -40,7 +40,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                         {
                             // Relative path, so the file is resolved against the process working
                             // directory. Only the first web matching both id and url is used.
-                            _web = XDocument.Load("topo.xml")
+                            _web = XDocument.Load(XmlFileNames.TOPO)
                                .Descendants("web")
                                .Where(s => s.Attribute("id").Value == WebId
                                    &&

@@ -67,7 +67,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                             // directory. A match needs the guid equal to SiteId and the title
                             // equal to SiteUrl. Any element missing one of these attributes
                             // throws, and that is then retried like a read failure.
-                            _site = (from s in XDocument.Load("topo.xml").Descendants("siteCollection").Where(s => s.Attribute("guid").Value.ToString() == SiteId && s.Attribute("title").Value == SiteUrl)
+                            _site = (from s in XDocument.Load(XmlFileNames.TOPO).Descendants("siteCollection").Where(s => s.Attribute("guid").Value.ToString() == SiteId && s.Attribute("title").Value == SiteUrl)
                                      select new TopoSite
                                      {
                                          Guid = SiteId,
