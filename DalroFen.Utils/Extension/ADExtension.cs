@@ -73,11 +73,11 @@ namespace DalroFen.Utils.Extension
                             for (int i = 0; i < resultGroup.Properties["member"].Count; i++)
                             {
                                 DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "resultGroup.Properties[\"member\"][" + i + "] -> " + resultGroup.Properties["member"][i]);
-                                DirectoryEntry dUser = new DirectoryEntry("LDAP://" + resultGroup.Properties["member"][i]);
-                                string tempSid = ((byte[])dUser.Properties["objectSid"][0]).ToSid();
-                                DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "tempSid -> " + tempSid);
-                                DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "tempSid == userSid -> " + (tempSid == userSid));
-                                if (tempSid == userSid)
+                                DirectoryEntry memberEntry = new DirectoryEntry("LDAP://" + resultGroup.Properties["member"][i]);
+                                string memberSid = ((byte[])memberEntry.Properties["objectSid"][0]).ToSid();
+                                DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "tempSid -> " + memberSid);
+                                DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "tempSid == userSid -> " + (memberSid == userSid));
+                                if (memberSid == userSid)
                                 {
                                     DalroFen.Utils.Log.FileLog.WriteDebug(DalroFen.Utils.Log.DebugLocation.CommonLibraries, "ADExtension->ExistUser", "The userid -> " + userSid + " is in group -> " + groupSid);
                                     return true;

@@ -81,18 +81,18 @@ namespace DalroFen.Utils.Extension
                         // group.
                         if (child.SchemaClassName.EndsWith("Group") && ((byte[])child.Properties["objectSid"].Value).ToSid() == "S-1-5-32-544")
                         {
-                            foreach (var arg in child.Invoke("Members") as System.Collections.IEnumerable)
+                            foreach (var member in child.Invoke("Members") as System.Collections.IEnumerable)
                             {
-                                using (DirectoryEntry childObject = new DirectoryEntry(arg))
+                                using (DirectoryEntry childObject = new DirectoryEntry(member))
                                 {
-                                    string k = string.Empty;
+                                    string propertyNames = string.Empty;
                                     // Collects all property names of the member, joined with ";#",
                                     // only for the debug log.
-                                    foreach (PropertyValueCollection kkk in childObject.Properties)
+                                    foreach (PropertyValueCollection property in childObject.Properties)
                                     {
-                                        k += kkk.PropertyName + ";#";
+                                        propertyNames += property.PropertyName + ";#";
                                     }
-                                    FileLog.WriteDebug(DebugLocation.CommonLibraries, "IsAdministrator",k);
+                                    FileLog.WriteDebug(DebugLocation.CommonLibraries, "IsAdministrator",propertyNames);
                                     
                                     // Names are compared case-insensitively by lowercasing both
                                     // sides. A null username throws here.

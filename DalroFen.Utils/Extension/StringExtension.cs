@@ -160,10 +160,10 @@ namespace DalroFen.Utils.Extension
         {
             // Checks only the layout of the digits, with no checksum. The ^ and $ anchors bind to
             // the two alternatives separately.
-            string ckNum = @"^((4\d{3})|(5[1-5]\d{2})|(6011))-?\d{4}-?\d{4}-?\d{4}|3[4,7][\d\s-]{15}$";
-            Regex isCkNum = new Regex(ckNum);
+            string cardPattern = @"^((4\d{3})|(5[1-5]\d{2})|(6011))-?\d{4}-?\d{4}-?\d{4}|3[4,7][\d\s-]{15}$";
+            Regex cardRegex = new Regex(cardPattern);
 
-            return isCkNum.IsMatch(num);
+            return cardRegex.IsMatch(num);
         }
 
         // Is an IP address assigned to any network interface on this machine?

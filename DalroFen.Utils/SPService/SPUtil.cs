@@ -169,13 +169,13 @@ namespace DalroFen.Utils.SPService
             string stringSID = anSID.ToString().ToUpper();
             try
             {
-                SPSite temp = new SPSite("http://" + hostName + "/");
+                SPSite hostSite = new SPSite("http://" + hostName + "/");
                 {
                     if (adminBlock == null)
                     {
                         adminBlock = delegate
                         {
-                            using (SPSite site = new SPSite(temp.ID))
+                            using (SPSite site = new SPSite(hostSite.ID))
                             {
                                 using (SPWeb aRootWeb = site.OpenWeb(site.OpenWeb().ID))
                                 {
@@ -197,7 +197,7 @@ namespace DalroFen.Utils.SPService
                         };
                     }
                     SPSecurity.RunWithElevatedPrivileges(adminBlock);
-                    temp.Close();
+                    hostSite.Close();
                 }
             }
             catch (Exception)
@@ -218,17 +218,17 @@ namespace DalroFen.Utils.SPService
         public static bool IsAdmin(SPUser aUser)
         {
             // first see if the user is the computer admin
-            bool aComputerAdmin = false;
+            bool isAdmin = false;
 
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "ACLFileUtil:IsAdmin", "aUser.Sid.ToUpper() == " + aUser.Sid.ToUpper());
             if (aUser.Sid.ToUpper() == "S-1-0-0")
             {
-                aComputerAdmin = true;
+                isAdmin = true;
             }
             else if (aUser.IsSiteAdmin)
             {
                 FileLog.WriteDebug(DebugLocation.CommonLibraries, "ACLFileUtil:IsAdmin", "aUser.IsSiteAdmin = " + aUser.IsSiteAdmin);
-                aComputerAdmin = true;
+                isAdmin = true;
             }
             // if still false then check if the user is in the local administrators group for this computer
             else
@@ -238,13 +238,13 @@ namespace DalroFen.Utils.SPService
                     if (aGroup.Name.ToLower() == "administrator")
                     {
                         FileLog.WriteDebug(DebugLocation.CommonLibraries, "ACLFileUtil:IsAdmin", "aGroup.Name.ToLower() = " + aGroup.Name.ToLower());
-                        aComputerAdmin = true;
+                        isAdmin = true;
                         break;
                     }
                 }
             }
 
-            return aComputerAdmin;
+            return isAdmin;
         }
 
  
@@ -396,7 +396,7 @@ namespace DalroFen.Utils.SPService
         public static string FindKey(Hashtable protectedList, string destUrl, Guid currentSiteId, Guid currentWebId)
         {
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:FindKey", "BEGIN");
-            string isLibraryInList = string.Empty;
+            string foundKey = string.Empty;
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:FindKey", "destUrl=" + destUrl);
             // Check if destUrl is a historical document
             if (destUrl.ToLower().Contains("/_vti_history/"))
@@ -420,7 +420,7 @@ namespace DalroFen.Utils.SPService
                         {
                             if (currentWebId.Equals(new Guid(keyparts[1])) && (((keyparts[2].ToLower() == "empty") || destUrl.ToLower().StartsWith(keyparts[2].ToLower()))))
                             {
-                                isLibraryInList = key;
+                                foundKey = key;
                                 break;
                             }
                         }
@@ -434,13 +434,13 @@ namespace DalroFen.Utils.SPService
                                     {
                                         using (SPWeb rootWeb = site.OpenWeb(new Guid(keyparts[1])))
                                         {
-                                            isLibraryInList = FindKey(keyparts, rootWeb, destUrl, currentWebId);
+                                            foundKey = FindKey(keyparts, rootWeb, destUrl, currentWebId);
                                         }
                                     }
                                 };
                             }
                             SPSecurity.RunWithElevatedPrivileges(adminBlock);
-                            if (!string.IsNullOrEmpty(isLibraryInList))
+                            if (!string.IsNullOrEmpty(foundKey))
                             {
                                 break;
                             }
@@ -448,9 +448,9 @@ namespace DalroFen.Utils.SPService
                     }
                 }
             }
-            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:isLibraryInList", "isLibraryInList = " + isLibraryInList);
+            FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:isLibraryInList", "isLibraryInList = " + foundKey);
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPUtil:isLibraryInList", "END");
-            return isLibraryInList;
+            return foundKey;
         }
 
         public static string FindKey(string[] keyParts, SPWeb spWeb, string destUrl, Guid currentWebId)

@@ -45,11 +45,11 @@ namespace DalroFen.Utils.XmlServices
             // it.
             if (!this.UnitOfWork.PortalRepository.Any(e => e.Attribute("AccessId").ToInt() == portal.AccessId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue && e.Attribute("Active").ToBoolean()))
             {
-                var a = this.UnitOfWork.AccessListRepository.GetOne(e => e.Attribute("Id").ToInt() == portal.AccessId && (e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue));
-                if (a != null)
+                var accessList = this.UnitOfWork.AccessListRepository.GetOne(e => e.Attribute("Id").ToInt() == portal.AccessId && (e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue));
+                if (accessList != null)
                 {
-                    a.InUse = false;
-                    UnitOfWork.AccessListRepository.Update(a);
+                    accessList.InUse = false;
+                    UnitOfWork.AccessListRepository.Update(accessList);
                 }
             }
 
@@ -57,11 +57,11 @@ namespace DalroFen.Utils.XmlServices
             // it.
             if (!this.UnitOfWork.PortalRepository.Any(e => e.Attribute("PolicyId").ToInt() == portal.PolicyId && e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue && e.Attribute("Active").ToBoolean()))
             {
-                var a = this.UnitOfWork.PolicyRepository.GetOne(e => (e.Attribute("Id").ToInt() == portal.PolicyId) && (e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue));
-                if (a != null)
+                var policy = this.UnitOfWork.PolicyRepository.GetOne(e => (e.Attribute("Id").ToInt() == portal.PolicyId) && (e.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue));
+                if (policy != null)
                 {
-                    a.InUse = false;
-                    UnitOfWork.PolicyRepository.Update(a);
+                    policy.InUse = false;
+                    UnitOfWork.PolicyRepository.Update(policy);
                 }
             }
         }
@@ -128,10 +128,10 @@ namespace DalroFen.Utils.XmlServices
             string actualKey = cryptoProvider.Key.ToBase64String();
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "PortalService.Insert", "actualKey generated");
 
-            UTF8Encoding u = new UTF8Encoding();
+            UTF8Encoding utf8 = new UTF8Encoding();
             // The hash is SHA-256 of the UTF-8 bytes of the GUID string, stored as base64 (44
             // characters).
-            string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(u.GetBytes(guid)));
+            string hash = Convert.ToBase64String(SHA256.Create().ComputeHash(utf8.GetBytes(guid)));
 
             Policy theSelectedPolicy = this.UnitOfWork.PolicyRepository.GetOne(e => e.Attribute("Id").ToInt() == policyId);
 

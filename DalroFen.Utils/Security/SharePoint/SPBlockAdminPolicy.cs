@@ -38,11 +38,11 @@ namespace DalroFen.Utils.Security.SharePoint
             // The user counts as blocked when the SID is "S-1-0-0" or the user is a site
             // administrator; the comparison is upper-case. An anonymous visitor passes only on a
             // permitted view.
-            bool validUserType = SPWeb.CurrentUser == null || SPWeb.CurrentUser.Sid.ToUpper() == "S-1-0-0" || SPWeb.CurrentUser.IsSiteAdmin;
+            bool isBlockedUser = SPWeb.CurrentUser == null || SPWeb.CurrentUser.Sid.ToUpper() == "S-1-0-0" || SPWeb.CurrentUser.IsSiteAdmin;
             // The request passes when the ACL allows view on a view request. Otherwise it passes
             // only for users who are not blocked, so a blocked user gets through on a permitted
             // view and nowhere else.
-            return (Acl.AllowView && IsViewRequest) || (!validUserType);
+            return (Acl.AllowView && IsViewRequest) || (!isBlockedUser);
         }
     }
 }

@@ -46,7 +46,7 @@ namespace DalroFen.Utils.Security.SharePoint
                 }
 
 
-                IACL sa = new SPSpecialUserACL
+                IACL specialUserAcl = new SPSpecialUserACL
                 {
                     AclUser = user,
                     SpWeb = SPWeb,
@@ -54,7 +54,7 @@ namespace DalroFen.Utils.Security.SharePoint
                 };
                 try
                 {
-                    if (sa.IsValid())
+                    if (specialUserAcl.IsValid())
                     {
                         // A match here means the user is excluded, so true from the check becomes
                         // false for access.
@@ -76,14 +76,14 @@ namespace DalroFen.Utils.Security.SharePoint
                     return false;
                 }
 
-                IACL ga = new SPGroupACL
+                IACL groupAcl = new SPGroupACL
                 {
                     AclUser = user,
                     SPWeb = SPWeb
                 };
                 try
                 {
-                    if (ga.IsValid())
+                    if (groupAcl.IsValid())
                     {
                         return false;
                     }
@@ -100,14 +100,14 @@ namespace DalroFen.Utils.Security.SharePoint
                                        "ex->" + ex);
                     return false;
                 }
-                IACL ada = new SPADGroupACL
+                IACL adGroupAcl = new SPADGroupACL
                 {
                     AclUser = user,
                     HttpContext = HttpContext
                 };
                 try
                 {
-                    if (ada.IsValid())
+                    if (adGroupAcl.IsValid())
                     {
                         return false;
                     }

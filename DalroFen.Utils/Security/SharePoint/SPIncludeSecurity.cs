@@ -46,7 +46,7 @@ namespace DalroFen.Utils.Security.SharePoint
 
                 // For each entry the checks run in order: special user, portal group, then
                 // directory group. The first match grants access.
-                IACL sa = new SPSpecialUserACL
+                IACL specialUserAcl = new SPSpecialUserACL
                 {
                     AclUser = user,
                     SpWeb = SPWeb,
@@ -54,7 +54,7 @@ namespace DalroFen.Utils.Security.SharePoint
                 };
                 try
                 {
-                    if (sa.IsValid())
+                    if (specialUserAcl.IsValid())
                     {
                         return true;
                     }
@@ -77,14 +77,14 @@ namespace DalroFen.Utils.Security.SharePoint
                     return false;
                 }
 
-                IACL ga = new SPGroupACL
+                IACL groupAcl = new SPGroupACL
                 {
                     AclUser = user,
                     SPWeb = SPWeb
                 };
                 try
                 {
-                    if (ga.IsValid())
+                    if (groupAcl.IsValid())
                     {
                         return true;
                     }
@@ -101,14 +101,14 @@ namespace DalroFen.Utils.Security.SharePoint
                                        "ex->" + ex);
                     return false;
                 }
-                IACL ada = new SPADGroupACL
+                IACL adGroupAcl = new SPADGroupACL
                 {
                     AclUser = user,
                     HttpContext = HttpContext
                 };
                 try
                 {
-                    if (ada.IsValid())
+                    if (adGroupAcl.IsValid())
                     {
                         return true;
                     }

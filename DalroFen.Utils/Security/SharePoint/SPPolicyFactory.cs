@@ -17,12 +17,12 @@ namespace DalroFen.Utils.Security.SharePoint
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPPolicyFactory->CreateInstance", "Begin");
             // Dereferences acl before the switch, so a null acl throws here.
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPPolicyFactory->CreateInstance", "aclType->" + acl.AccessType);
-            ICPPolicy p = null;
+            ICPPolicy policy = null;
             switch (acl.AccessType)
             {
                 case 0:
                     // The none policy is not given the SPWeb.
-                    p = new SPNonePolicy
+                    policy = new SPNonePolicy
                     {
                          HttpContext = httpContext,
                          Acl = acl,
@@ -31,7 +31,7 @@ namespace DalroFen.Utils.Security.SharePoint
                     break;
                 case 1:
                     // Block-admin gets no HttpContext, only the web.
-                    p = new SPBlockAdminPolicy
+                    policy = new SPBlockAdminPolicy
                     {
                         SPWeb = spWeb,
                         Acl = acl,
@@ -39,7 +39,7 @@ namespace DalroFen.Utils.Security.SharePoint
                     };
                     break;
                 case 2:
-                    p = new SPIncludeSecurity
+                    policy = new SPIncludeSecurity
                     {
                         HttpContext = httpContext,
                         SPWeb = spWeb,
@@ -48,7 +48,7 @@ namespace DalroFen.Utils.Security.SharePoint
                     };
                     break;
                 case 3:
-                    p = new SPExcludeSecurity
+                    policy = new SPExcludeSecurity
                     {
                         HttpContext = httpContext,
                         SPWeb = spWeb,
@@ -59,7 +59,7 @@ namespace DalroFen.Utils.Security.SharePoint
             }
 
             FileLog.WriteDebug(DebugLocation.CommonLibraries, "SPPolicyFactory->CreateInstance", "End");
-            return p;
+            return policy;
         }
     }
 }
