@@ -94,7 +94,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
         private string GetFullUrl(int startIndex, bool isDefaultPort)
         {
             //scheme is http or https, 443 is the default port for https, 80 is for http.
-            string root, webServerName, serverAndSub;
+            string fullUrl, webServerName, subPath;
             if (isDefaultPort)
             {
                 if (this.WebUrl.IndexOf('/', startIndex) == -1)
@@ -105,16 +105,16 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                 {
                     webServerName = this.WebUrl.Substring(0, this.WebUrl.IndexOf('/', startIndex));
                 }
-                serverAndSub = this.WebUrl.IndexOf('/', startIndex) == -1 ? "" : this.WebUrl.Substring(this.WebUrl.IndexOf('/', startIndex));
-                root = webServerName + serverAndSub + this.RelativePath;
+                subPath = this.WebUrl.IndexOf('/', startIndex) == -1 ? "" : this.WebUrl.Substring(this.WebUrl.IndexOf('/', startIndex));
+                fullUrl = webServerName + subPath + this.RelativePath;
             }
             else
             {
                 webServerName = this.WebUrl.Substring(0, this.WebUrl.IndexOf(':', startIndex));
-                serverAndSub = this.WebUrl.IndexOf('/', startIndex) == -1 ? "" : this.WebUrl.Substring(this.WebUrl.IndexOf('/', startIndex));
-                root = webServerName + ":" + Web.Site.Port + serverAndSub + this.RelativePath;
+                subPath = this.WebUrl.IndexOf('/', startIndex) == -1 ? "" : this.WebUrl.Substring(this.WebUrl.IndexOf('/', startIndex));
+                fullUrl = webServerName + ":" + Web.Site.Port + subPath + this.RelativePath;
             }
-            return root;
+            return fullUrl;
         }
     }
 }
