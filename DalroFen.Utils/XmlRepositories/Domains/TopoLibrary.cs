@@ -45,7 +45,7 @@ namespace DalroFen.Utils.XmlRepositories.Domains
 
                             // A web matches only when both its id and url attributes equal WebId
                             // and WebUrl. The first match wins.
-                            var data = (from s in doc.Descendants("web")
+                            this._web = (from s in doc.Descendants("web")
                                         where s.Attribute("id").Value.ToString() == this.WebId &&
                                         s.Attribute("url").Value == WebUrl
                                         select new TopoWeb
@@ -57,8 +57,6 @@ namespace DalroFen.Utils.XmlRepositories.Domains
                                             SiteUrl = s.Parent.Attribute("title").Value,
 
                                         }).FirstOrDefault();
-
-                            this._web = data;
 
                             continueLoop = false;
 
