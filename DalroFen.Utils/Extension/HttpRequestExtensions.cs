@@ -81,9 +81,9 @@ namespace DalroFen.Utils.Extension
             string content = "";
             // The stream position is saved and restored so later readers of InputStream start from
             // the same point.
-            long p = req.InputStream.Position;
+            long position = req.InputStream.Position;
             content = req.BinaryRead(req.ContentLength).ToUTF8EncodingString();
-            req.InputStream.Position = p;
+            req.InputStream.Position = position;
             return content;
         }
     }

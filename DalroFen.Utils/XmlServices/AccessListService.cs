@@ -44,9 +44,9 @@ namespace DalroFen.Utils.XmlServices
 			// Soft-deletes the list's live users after the list itself, with each one saved on its
 			// own.
 			List<AccessUser> accessUsers = UnitOfWork.AccessUserRepository.GetAll(u => u.Attribute("AccessListId").ToInt() == accessList.Id && u.Attribute("DeletedDate").ToDateTime() == DateTime.MinValue).ToList();
-            foreach (AccessUser aUser in accessUsers)
+            foreach (AccessUser accessUser in accessUsers)
             {
-				UnitOfWork.AccessUserRepository.Delete(aUser, true);
+				UnitOfWork.AccessUserRepository.Delete(accessUser, true);
             }
         }
 
