@@ -115,7 +115,7 @@ namespace BrariTia
                             FileLog.WriteDebug(DebugLocation.KMService, "Delete old file Topo.xml success");
                         }
 
-                        SPContact firstSpContact = new SPContactService().GetTheFistSPContact();
+                        SPContact firstSpContact = new SPContactService().GetTheFirstSPContact();
                         if (firstSpContact != null)
                         {
                             Topology newTopology = new Topology()

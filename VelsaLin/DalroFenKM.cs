@@ -146,7 +146,7 @@ namespace VelsaLin
 
             // From here on at least one SP contact is required. Topology is built from the first
             // one.
-            SPContact spContact = this.SPContactService.GetTheFistSPContact();
+            SPContact spContact = this.SPContactService.GetTheFirstSPContact();
             if (spContact == null)
             {
                 throw new Exception("There isn't any web font end registered.");
@@ -599,7 +599,7 @@ namespace VelsaLin
 
             try
             {
-                client = new DalroFenClient(this.SPContactService.GetTheFistSPContact().Address, this.SPContactService.GetTheFistSPContact().Port);
+                client = new DalroFenClient(this.SPContactService.GetTheFirstSPContact().Address, this.SPContactService.GetTheFirstSPContact().Port);
 
                 licenseData = client.WriteTo(command.Serialize2String<CPMessage>());
 
@@ -698,7 +698,7 @@ namespace VelsaLin
 
                 try
                 {
-                    lblAgentIPAddress.Text = SPContactService.GetTheFistSPContact().Address;
+                    lblAgentIPAddress.Text = SPContactService.GetTheFirstSPContact().Address;
                 }
                 catch { }
             }

@@ -180,11 +180,11 @@ namespace Security.Tests
             Assert.Equal("Yearly", before.PolicyName);
             Assert.Equal(3, policies.GetById(yearly.Id).KeepOldKeys);
 
-            policies.ActionPolicyKeyDefault(ActionPolice.Add);
-            policies.ActionPolicyKeyDefault(ActionPolice.Add);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Add);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Add);
             Assert.Equal(new[] { "Decrypt", "None", "Two-yearly" }, policies.GetAll().Select(p => p.PolicyName).OrderBy(n => n));
 
-            policies.ActionPolicyKeyDefault(ActionPolice.Remove);
+            policies.ActionPolicyKeyDefault(ActionPolicy.Remove);
             policies.Delete(yearly.Id);
             Assert.Equal(new[] { "Decrypt" }, policies.GetAll().Select(p => p.PolicyName));
         }
@@ -289,11 +289,11 @@ namespace Security.Tests
         {
             var contacts = new SPContactService();
             Assert.False(contacts.ExistAnySPContact());
-            Assert.Null(contacts.GetTheFistSPContact());
+            Assert.Null(contacts.GetTheFirstSPContact());
 
             contacts.Insert("10.0.0.5", 5194);
 
-            SPContact contact = new SPContactService().GetTheFistSPContact();
+            SPContact contact = new SPContactService().GetTheFirstSPContact();
             Assert.Equal("10.0.0.5", contact.Address);
             Assert.Equal(5194, contact.Port);
             Assert.Equal("10.0.0.5", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.SPCONTACT)).Root.Element("spContact").Attribute("Address").Value);

@@ -65,8 +65,7 @@ namespace DalroFen.Utils.Extension
             // Any read or parse failure returns an empty document whose DocumentElement is null.
             try
             {
-                string content = req.GetContentPost();
-                xmlDocument.LoadXml(content);
+                xmlDocument.LoadXml(req.GetContentPost());
             }
             catch { } // ignore the errors
             return xmlDocument;
@@ -82,9 +81,9 @@ namespace DalroFen.Utils.Extension
             string content = "";
             // The stream position is saved and restored so later readers of InputStream start from
             // the same point.
-            long p = req.InputStream.Position;
+            long position = req.InputStream.Position;
             content = req.BinaryRead(req.ContentLength).ToUTF8EncodingString();
-            req.InputStream.Position = p;
+            req.InputStream.Position = position;
             return content;
         }
     }

@@ -77,7 +77,7 @@ namespace VelsaLin.Model
                 // users. With no contact, the method returns and DomainItems stays empty.
                 if (users.Count() == 0)
                 {
-                    var spContact = new SPContactService().GetTheFistSPContact();
+                    var spContact = new SPContactService().GetTheFirstSPContact();
                     if (spContact== null)
                     {
                         return;
