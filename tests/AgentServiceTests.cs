@@ -119,7 +119,7 @@ namespace Security.Tests
             var installer = new ValdeRel.Installer();
             installer.Context = new InstallContext(null, new[] { "TARGETDIR=" + _root.Replace('/', '\\') + "\\\\" });
             CPRegistry.AclsIsDirty = "true";
-            CPRegistry.KMServer = "10.0.0.9";
+            CPRegistry.KMServer = "127.0.0.9";
 
             installer.Install(new Hashtable());
 
@@ -229,12 +229,12 @@ namespace Security.Tests
             var comm = new SSLComm();
             try
             {
-                Assert.Equal(string.Empty, SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.SendKMIPToSlaver, "10.1.2.3"));
+                Assert.Equal(string.Empty, SendFrom(IPAddress.Parse("127.0.0.2"), CPCommand.SendKMIPToSlaver, "127.1.2.3"));
                 Assert.Equal(string.Empty, CPRegistry.KMServer);
 
-                Assert.Equal("Updated the KM successful.</P>", Send(CPCommand.SendKMIPToSlaver, "10.1.2.3"));
-                Assert.Equal("10.1.2.3", CPRegistry.KMServer);
-                Assert.Equal(string.Empty, Send(CPCommand.SendKMIPToSlaver, "10.1.2.3"));
+                Assert.Equal("Updated the KM successful.</P>", Send(CPCommand.SendKMIPToSlaver, "127.1.2.3"));
+                Assert.Equal("127.1.2.3", CPRegistry.KMServer);
+                Assert.Equal(string.Empty, Send(CPCommand.SendKMIPToSlaver, "127.1.2.3"));
             }
             finally
             {

@@ -265,7 +265,7 @@ namespace Security.Tests
         [Fact]
         public void EnterLicense_FromAnotherAddressThanTheAgent_IsNotStored()
         {
-            new SPContactService().Insert("10.99.0.2", 5194);
+            new SPContactService().Insert("127.99.0.2", 5194);
             Send(CPCommand.EnterLicense, "not a licence");
 
             Assert.False(File.Exists(Path.Combine(Folder, "Config", "license.cpf")));
@@ -511,7 +511,7 @@ namespace Security.Tests
         [Fact]
         public void Install_CreatesTheRegistryKeyAndKeepsTheTargetDir()
         {
-            CPRegistry.KMServer = "10.0.0.5";
+            CPRegistry.KMServer = "127.0.0.5";
             var installer = new ProjectInstaller { Context = new InstallContext(null, new[] { @"TARGETDIR=c:\program files\dalrofen\\" }) };
 
             installer.Install(new Hashtable());

@@ -291,12 +291,12 @@ namespace Security.Tests
             Assert.False(contacts.ExistAnySPContact());
             Assert.Null(contacts.GetTheFirstSPContact());
 
-            contacts.Insert("10.0.0.5", 5194);
+            contacts.Insert("127.0.0.5", 5194);
 
             SPContact contact = new SPContactService().GetTheFirstSPContact();
-            Assert.Equal("10.0.0.5", contact.Address);
+            Assert.Equal("127.0.0.5", contact.Address);
             Assert.Equal(5194, contact.Port);
-            Assert.Equal("10.0.0.5", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.SPCONTACT)).Root.Element("spContact").Attribute("Address").Value);
+            Assert.Equal("127.0.0.5", SecureXDocument.Load(Path.Combine(_folder, XmlFileNames.SPCONTACT)).Root.Element("spContact").Attribute("Address").Value);
         }
 
         [Fact]
